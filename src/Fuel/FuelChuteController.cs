@@ -219,9 +219,9 @@ namespace TelviVia.ShipSystems.Fuel
             FuelChuteDeposit result = FuelChuteIntake.Classify(
                 grabbable, _owner != null, _owner != null ? _owner.Fuel : 0f,
                 _owner != null ? _owner.FuelCapacity : 0f, out fuelValue);
-            // WaitForOwner leaves the item in the pit without a transfer, so a later poll tries
+            // Wait leaves the item in the pit without a transfer, so a later poll tries
             // again once the owner or fuel state is valid.
-            if (result == FuelChuteDeposit.WaitForOwner)
+            if (result == FuelChuteDeposit.Wait)
             {
                 LogFuelConsumeRejected(
                     grabbable,

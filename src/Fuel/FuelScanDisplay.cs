@@ -3,7 +3,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using TelviVia.Experience;
+using TelviVia.Experience.UITheme;
 
 namespace TelviVia.ShipSystems.Fuel
 {
@@ -70,7 +70,7 @@ namespace TelviVia.ShipSystems.Fuel
             Restore();
             // Another reader of the shared label override takes precedence, so the markers stay
             // restored and untinted.
-            if (UITheme.ScanNodeLabelOverrides.HasReader || _hud == null || _hud.scanNodes == null) return;
+            if (ScanNodeLabelOverrides.HasReader || _hud == null || _hud.scanNodes == null) return;
             foreach (KeyValuePair<RectTransform, ScanNodeProperties> pair in _hud.scanNodes)
             {
                 RectTransform bounds = pair.Key;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using TelviVia.Experience;
 using TelviVia.TerminalCompatibility;
 
 namespace TelviVia.ShipSystems.Fuel

@@ -71,7 +71,7 @@ namespace TelviVia.ShipSystems.Fuel
         /// </summary>
         private static void CataloguePostfix(ref string __result)
         {
-            __result = Patches.AddMoonCatalogueFuelTags(__result, true);
+            __result = Layout.Patches.AddMoonCatalogueFuelTags(__result, true);
         }
     }
 }

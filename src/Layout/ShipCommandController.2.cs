@@ -397,6 +397,12 @@ namespace TelviVia.ShipSystems.Layout
             return ShipUpgradePurchaseResult.NotAvailable;
         }
 
+        // True once any host refit state is in hand (host: always). Client terminals show no price until
+        // the join sync lands; the server re-decides authoritatively on the request, so a stale client can
+        // only be shown a tag.
+        internal bool HasHostRefitState =>
+            NetworkRole.IsServerOrNotListening() || _hostState != null;
+
         internal bool TryGetRefitPrice(ShipUpgradeId upgrade, int level, out int price)
         {
             price = 0;
@@ -639,7 +645,7 @@ namespace TelviVia.ShipSystems.Layout
                 !RefitPurchaseRules.TryResolveUpgradeName(upgradeId, out ShipUpgradeId upgrade)
                     ? ShipUpgradeGrantResult.UnknownUpgrade
                     : EvaluateGrant(upgrade, out grantLevel);
-            if (result == ShipUpgradeGrantResult.Success)
+            if (result == ShipUpgradeGrantResult.Granted)
             {
                 // A throw here is logged; the level check below decides the result.
                 try
@@ -661,7 +667,7 @@ namespace TelviVia.ShipSystems.Layout
             }
 
             ShipLayoutBootstrap.Log.LogInfo(
-                result == ShipUpgradeGrantResult.Success
+                result == ShipUpgradeGrantResult.Granted
                     ? $"[MITEZOShipSystems] Granted ship upgrade {upgrade} level {grantLevel} for free."
                     : $"[MITEZOShipSystems] Ship upgrade grant '{upgradeId}' not granted: {result}.");
             return result;

@@ -204,7 +204,7 @@ internal static class ShipLayoutModIntegration
         try
         {
             // UnpatchID removes every patch registered under that Harmony id, not one patch.
-            Harmony.UnpatchID(modHarmonyId);
+            new Harmony(modHarmonyId).UnpatchAll(modHarmonyId);
             TelviVia.Bootstrap.ShipLayoutBootstrap.Log?.LogInfo(
                 $"[ShipLayoutModIntegration] Removed {label}'s auto-apply Harmony patches; TelviVia gates this layout behind its own ship upgrades instead.");
         }

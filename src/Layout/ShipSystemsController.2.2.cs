@@ -10,7 +10,6 @@ using TelviVia.ShipSystems.Power;
 using Unity.Collections;
 using Unity.Netcode;
 using Object = UnityEngine.Object;
-using StartOfRound = global::StartOfRound;
 using TelviVia.Bootstrap;
 
 namespace TelviVia.ShipSystems.Layout;
@@ -71,7 +70,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
         ShipSystemsBootstrap.Log.LogInfo($"[MITEZOShipSystems] Battery broken: {reason}");
 
         // Battery breached: every battery target is cleared.
-        BatterySabotageDirector.ClearAllBatteryTargets(restoreStateTransitions: true);
+        BatterySabotageDirector.ClearAllBatteryTargets(handBackToVanilla: true);
         BatterySabotageDirector.CleanupDeadEnemies();
         BatteryFailureStageBudget.Report("Break", hideStart);
     }
@@ -85,7 +84,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
         // The server state change runs before the local animator is forced, so clients receive the
         // open-door state and the host's door visuals match it.
         ForceHangarDoorOpenServer();
-        ApplyEmergencyProtocol(enabled: true);
+        ApplyEmergencyProtocol(active: true);
         BroadcastPowerState();
         BroadcastAbilityEvent(3);
         ForceHangarDoorOpenLocal();
@@ -509,7 +508,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
             return;
         }
 
-        _batteryWarnings.Pulse(alarm: true);
+        _batteryWarnings.Pulse(critical: true);
     }
 
     private void RestoreBatteryPower(bool usedApparatus, PlayerControllerB restoredBy = null)
@@ -530,7 +529,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
         _lastBatteryFeedbackAt = 0f;
         StopBatteryFailureSequences();
         SetShipAlarmAnimation(false);
-        ApplyEmergencyProtocol(enabled: false);
+        ApplyEmergencyProtocol(active: false);
         OnBatteryRestoredLocal(usedApparatus);
         BroadcastPowerState();
         // The event id tells clients which restore item was used: 6 for apparatus, 8 for spare

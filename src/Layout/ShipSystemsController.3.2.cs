@@ -124,7 +124,7 @@ namespace TelviVia.ShipSystems.Layout
             }
 
             _restoreUsesSpareBattery = true;
-            TrySpawnSpareBatteryFallback(force: true);
+            TrySpawnSpareBatteryFallback(forceRefresh: true);
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace TelviVia.ShipSystems.Layout
             {
                 // A non-forced spawn lets the spawner skip work when a spare already exists or
                 // cannot be placed yet.
-                TrySpawnSpareBatteryFallback(force: false);
+                TrySpawnSpareBatteryFallback(forceRefresh: false);
                 return;
             }
 
@@ -180,7 +180,7 @@ namespace TelviVia.ShipSystems.Layout
         {
             _restoreUsesSpareBattery = true;
             ShipSystemsBootstrap.Log.LogInfo($"[MITEZOShipSystems] Restore item switched to spare battery: {DescribeApparatusState(reason)}.");
-            TrySpawnSpareBatteryFallback(force: true);
+            TrySpawnSpareBatteryFallback(forceRefresh: true);
             // The broadcast comes after the spawn so clients receive the new restore item and the
             // state together.
             BroadcastPowerState();
@@ -475,9 +475,9 @@ namespace TelviVia.ShipSystems.Layout
             ShipSystemsBootstrap.Log.LogInfo(_batteryFreeRepairThisOutage
                 ? $"[MITEZOShipSystems] First-break repair from client {senderClientId} restores ship power at the socket."
                 : $"[MITEZOShipSystems] Field Mechanic repair from client {senderClientId} restores ship power at the socket.");
-            // The repair restores power with apparatusRecovered false, the same path a spare
+            // The repair restores power with usedApparatus false, the same path a spare
             // battery takes.
-            RestoreBatteryPower(apparatusRecovered: false, player);
+            RestoreBatteryPower(usedApparatus: false, player);
             // Set after the restore so a second repair in the same outage is rejected until the
             // outage state is cleared.
             _technicianRepairUsedThisOutage = true;
@@ -828,7 +828,7 @@ namespace TelviVia.ShipSystems.Layout
             }
 
             Instance = this;
-            ResetRunState(destroyVisuals: true, disableFeatures: false);
+            ResetRunState(fullPower: true, handBackToVanilla: false);
             EnsureBatteryAudioClips();
             ShipPresentationScopes.ExternalTakeoverChanged += OnExternalTakeoverScopeChanged;
             ShipPresentationScopes.PrimaryTakeoverChanged += OnPrimaryTakeoverScopeChanged;

@@ -8,12 +8,8 @@ using Unity.Netcode;
 using UnityEngine;
 using ZENRIRIXCore.Modules.ShipSystems;
 using TelviVia.Bootstrap;
-using TelviVia.ShipSystems.BubbleShield;
 using TelviVia.ShipSystems.Fuel;
-using TelviVia.ShipSystems.Ordnance;
 using TelviVia.ShipSystems.Power;
-using TelviVia.ShipSystems.Protocols;
-using TelviVia.ShipSystems.Translation;
 
 namespace TelviVia.ShipSystems.Layout
 {

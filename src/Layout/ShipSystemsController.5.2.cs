@@ -394,11 +394,11 @@ namespace TelviVia.ShipSystems.Layout
         private ShipFuelQuote DisabledFuelQuote()
         {
             return new ShipFuelQuote(
-                fuelSystemEnabled: false,
+                fuelSystemAvailable: false,
                 isAffordable: true,
                 isCurrentConstellation: true,
-                availableFuel: FuelCapacity,
-                capacity: FuelCapacity,
+                fuelAvailable: FuelCapacity,
+                fuelCapacity: FuelCapacity,
                 reservedFuel: 0f,
                 entryFuelCost: 0f,
                 moonFuelCost: 0f,
@@ -555,6 +555,26 @@ namespace TelviVia.ShipSystems.Layout
                 && (ShipSystemsBootstrap.Enabled?.Value ?? true)
                 && (ShipSystemsBootstrap.FuelSystemEnabled?.Value ?? true);
         }
+
+        internal bool FuelOnlyTravelActive =>
+            FuelOnlyTravelPolicy.IsActive(FuelSystemEnabled,
+                IsServer() ? HostFuelOnlyTravelSetting : _fuelOnlyTravel);
+
+        /// <summary>Static overload for the HUD in-flight overlay.</summary>
+        internal static bool IsFuelOnlyTravelActive()
+        {
+            var controller = Instance;
+            if (controller != null)
+                return controller.FuelOnlyTravelActive;
+
+            return FuelOnlyTravelPolicy.IsActive(IsFuelSystemEnabled(), HostFuelOnlyTravelSetting);
+        }
+
+        /// <summary>
+        /// A missing config entry means off, unlike the enabled flags, which default to on.
+        /// </summary>
+        private static bool HostFuelOnlyTravelSetting =>
+            ShipSystemsBootstrap.FuelOnlyTravel?.Value ?? false;
 
         private static bool IsServer()
         {

@@ -159,6 +159,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
     private const string MsgStateRequest = "MITEZOShipSystems.StateRequest.v1";
     private bool _systemsEnabled;
     private bool _fuelSystemEnabled;
+    private bool _fuelOnlyTravel;
     private Unity.Netcode.CustomMessagingManager _fuelStateMessaging;
     private const string MsgBatteryTargets = "MITEZOShipSystems.BatteryTargets";
     private const string MsgBatteryTargetRequest = "MITEZOShipSystems.BatteryTargetRequest";

@@ -6,7 +6,6 @@ using UnityEngine;
 using ZENRIRIXCore.Modules;
 using ZENRIRIXCore.Modules.Quota;
 using ZENRIRIXCore.Modules.ShipSystems;
-using TelviVia.ShipSystems.Backup;
 using TelviVia.ShipSystems.Fuel;
 using TelviVia.ShipSystems.ShipTerminal;
 

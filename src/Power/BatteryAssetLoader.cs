@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using TelviVia.Bootstrap;
 using TelviVia.ShipSystems.Assets;
-using TelviVia.ShipSystems.Maintenance;
 
 namespace TelviVia.ShipSystems.Power;
 

@@ -3,7 +3,6 @@ using HarmonyLib;
 using UnityEngine;
 using TelviVia.Bootstrap;
 using TelviVia.ShipSystems.Layout;
-using TelviVia.ShipSystems.Maintenance;
 
 namespace TelviVia.ShipSystems.Power;
 

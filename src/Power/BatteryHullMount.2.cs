@@ -48,23 +48,23 @@ namespace TelviVia.ShipSystems.Power
         }
 
         private static readonly BatteryMountSpec VanillaSpec = new BatteryMountSpec(
-            "Vanilla", ladderPath: "ShipInside",
-            wallColliderPath: "ShipHull", ladderX: 0.0584f,
-            hullRootX: -9.7073f, mountCentreX: -6.59394f, mountCentreZ: -0.0694f);
+            "Vanilla", hullColliderPath: "ShipInside",
+            skinRendererName: "ShipHull", skinOutset: 0.0584f,
+            ladderX: -9.7073f, standFloorY: -6.59394f, fallbackFaceZ: -0.0694f);
 
         private static readonly BatteryMountSpec WiderSpec = new BatteryMountSpec(
-            "Wider", ladderPath: "ShipInsideBoth/ship", wallColliderPath: null, ladderX: 0f,
-            hullRootX: -14.649f, mountCentreX: -6.52394f, mountCentreZ: -0.0679f);
+            "Wider", hullColliderPath: "ShipInsideBoth/ship", skinRendererName: null, skinOutset: 0f,
+            ladderX: -14.649f, standFloorY: -6.52394f, fallbackFaceZ: -0.0679f);
 
         private static readonly BatteryMountSpec TwoStorySpec = new BatteryMountSpec(
-            "TwoStory", ladderPath: "MelanieShip_MITEZO/WallOut",
-            wallColliderPath: "ShipHull", ladderX: 0.0584f, hullRootX: -9.7073f,
-            mountCentreX: -8.59394f, mountCentreZ: -0.2124f);
+            "TwoStory", hullColliderPath: "MelanieShip_MITEZO/WallOut",
+            skinRendererName: "ShipHull", skinOutset: 0.0584f, ladderX: -9.7073f,
+            standFloorY: -8.59394f, fallbackFaceZ: -0.2124f);
 
         private static readonly BatteryMountSpec WiderAndTwoStorySpec = new BatteryMountSpec(
-            "WiderAndTwoStory", ladderPath: "MelanieShip_MITEZO/WallOut",
-            wallColliderPath: null, ladderX: 0f, hullRootX: -14.649f,
-            mountCentreX: -8.59394f, mountCentreZ: -0.2124f);
+            "WiderAndTwoStory", hullColliderPath: "MelanieShip_MITEZO/WallOut",
+            skinRendererName: null, skinOutset: 0f, ladderX: -14.649f,
+            standFloorY: -8.59394f, fallbackFaceZ: -0.2124f);
 
         internal static readonly Vector3 FallbackOutwardNormal = new Vector3(0f, 0f, -1f);
 

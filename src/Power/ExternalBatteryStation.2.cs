@@ -1487,7 +1487,7 @@ namespace TelviVia.ShipSystems.Power
                     hasRoom,
                     out localPosition,
                     out localRotation,
-                    out BatteryPoseVerdict verdict) == BatteryFurniturePose.Resolution.AppliedSaved)
+                    out BatteryPoseVerdict verdict) == BatteryPoseSource.Saved)
             {
                 return;
             }
@@ -1628,7 +1628,7 @@ namespace TelviVia.ShipSystems.Power
                 hasRoom,
                 BatteryFurniturePose.ClampMaxDistance(distance));
 
-            if (verdict == BatteryPoseVerdict.Ok)
+            if (verdict == BatteryPoseVerdict.Valid)
             {
                 _hasAcceptedMove = true;
                 _acceptedPlacedPosition = placedPosition;
@@ -3804,14 +3804,14 @@ namespace TelviVia.ShipSystems.Power
             Vector3 outward = Vector3.zero;
             bool usedSkin = false;
 
-            Transform ladder = ship != null ? ship.Find(BatteryHullMount.LadderLocalPath) : null;
+            Transform ladder = ship != null ? ship.Find(BatteryHullMount.LadderAnchorPath) : null;
             if (ship == null)
             {
                 fallbackReason = "no ship root";
             }
             else if (ladder == null)
             {
-                fallbackReason = "no ladder anchor " + BatteryHullMount.LadderLocalPath;
+                fallbackReason = "no ladder anchor " + BatteryHullMount.LadderAnchorPath;
             }
             else
             {
@@ -3853,7 +3853,7 @@ namespace TelviVia.ShipSystems.Power
 
             anchor = "source=authored anchor=hull:" + spec.HullColliderPath
                 + (usedSkin ? "+skin:" + spec.SkinRendererName : string.Empty)
-                + " ladder:" + BatteryHullMount.LadderLocalPath
+                + " ladder:" + BatteryHullMount.LadderAnchorPath
                 + " x=" + ladderX.ToString("0.000", CultureInfo.InvariantCulture)
                 + setback
                 + " face=" + face.z.ToString("0.0000", CultureInfo.InvariantCulture)
@@ -3895,7 +3895,7 @@ namespace TelviVia.ShipSystems.Power
             outward = ship.InverseTransformDirection(hit.normal).normalized;
             // A normal pointing too far up or down means the probe hit a roof or floor, not the
             // wall.
-            if (Mathf.Abs(Vector3.Dot(outward, Vector3.up)) > BatteryHullMount.WallNormalUpMaximum)
+            if (Mathf.Abs(Vector3.Dot(outward, Vector3.up)) > BatteryHullMount.HullPoseForwardVerticalMin)
             {
                 return "hull " + spec.HullColliderPath + " probe hit a non-wall face";
             }

@@ -83,11 +83,11 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 unlockable.unlockableName,
                 unlockable.alwaysInStock,
                 placeable,
-                declaredUpgrade: unlockable.unlockableType == 0,
+                isSuit: unlockable.unlockableType == 0,
                 owned: unlockable.hasBeenUnlockedByPlayer || unlockable.alreadyUnlocked,
-                stored: unlockable.inStorage,
-                decorRotation: unlockable.alwaysInStock || InDecorRotation(unlockable.shopSelectionNode) || InDecorRotation(node),
-                lethalLib: _hints.Lookup(unlockable));
+                inStorage: unlockable.inStorage,
+                inStock: unlockable.alwaysInStock || InDecorRotation(unlockable.shopSelectionNode) || InDecorRotation(node),
+                hint: _hints.Lookup(unlockable));
             return true;
         }
 

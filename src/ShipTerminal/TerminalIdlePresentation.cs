@@ -122,7 +122,7 @@ internal static class TerminalIdlePresentation
     {
         // A local session is in use while the terminal is in use or the input
         // machine has left its start page.
-        bool localInUse = terminal.terminalInUse || TerminalInputDriver.Machine.State != TerminalUiState.StartPage;
+        bool localInUse = terminal.terminalInUse || TerminalInputDriver.Machine.State != TerminalInputState.Inactive;
 
         // Any other mod's open app is respected and never drawn over.
         bool externalOwns = enabled && !localInUse && ExternalTerminalApps.IsAppOpen();

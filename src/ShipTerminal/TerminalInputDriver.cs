@@ -1,6 +1,5 @@
 using System;
 using TelviVia.Bootstrap;
-using TelviVia.ShipSystems.Core;
 using ZENRIRIXCore.Modules.Hud;
 using ZENRIRIXCore.Modules.Presentation;
 using UnityEngine;

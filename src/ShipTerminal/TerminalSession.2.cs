@@ -973,7 +973,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             }
             TerminalInputMachine machine = TerminalInputDriver.Machine;
             if (machine.State == TerminalInputState.Menu
-                || machine.State == TerminalInputState.Typed && machine.Backdrop == TerminalTypedBackdrop.Closed)
+                || machine.State == TerminalInputState.Typed && machine.Backdrop == TerminalTypedBackdrop.Menu)
             {
                 if (!current.Equals(_header))
                 {

@@ -1036,7 +1036,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
 
         private static bool IsMoonFuelShown()
         {
-            return ShipSystemsApi.IsFuelSystemEnabled() && Patches.ShowFuelOnMoonScreens;
+            return ShipSystemsApi.IsFuelSystemEnabled() && Layout.Patches.ShowFuelOnMoonScreens;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using HarmonyLib;
 using TelviVia.Bootstrap;
 using ZENRIRIXCore.Modules.Hud;
-using TelviVia.ShipSystems.Progression;
 using UnityEngine.InputSystem;
 
 namespace TelviVia.ShipSystems.ShipTerminal

@@ -1063,7 +1063,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             bool improvable = definition == null || definition.SelectableLevels || row.Level < definition.MaxLevel;
             // An improvable upgrade that is simply not available shows the generic text and
             // ignores LockedReason.
-            if (row.Availability == ShipUpgradePurchaseResult.NotAvailable && improvable)
+            if (!row.Available && improvable)
             {
                 return NotAvailableYetText;
             }

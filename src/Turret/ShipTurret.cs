@@ -3177,7 +3177,7 @@ namespace TelviVia.ShipSystems.Turret
             {
                 int slash = part.Path.LastIndexOf('/');
                 Transform parent = slash < 0 ? root : root.Find(part.Path.Substring(0, slash));
-                GameObject partObject = part.Shape == ShipTurretRigContract.FallbackShape.None ? new GameObject() : GameObject.CreatePrimitive(ToPrimitive(part.Shape));
+                GameObject partObject = part.Shape == ShipTurretRigContract.FallbackShape.Empty ? new GameObject() : GameObject.CreatePrimitive(ToPrimitive(part.Shape));
                 partObject.name = slash < 0 ? part.Path : part.Path.Substring(slash + 1);
                 Transform partTransform = partObject.transform;
                 partTransform.SetParent(parent != null ? parent : root, false);

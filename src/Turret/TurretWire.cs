@@ -47,7 +47,7 @@ namespace TelviVia.ShipSystems.Turret
                 message = new TurretOperatorRequestWire(TurretOperatorOp.Release, TurretSide.Port);
                 return true;
             }
-            if ((op != (byte)TurretOperatorOp.Acquire && op != (byte)TurretOperatorOp.SelectSide) || !TurretSides.IsValid(side))
+            if ((op != (byte)TurretOperatorOp.Claim && op != (byte)TurretOperatorOp.Select) || !TurretSides.IsValid(side))
                 return false;
 
             message = new TurretOperatorRequestWire((TurretOperatorOp)op, (TurretSide)side);

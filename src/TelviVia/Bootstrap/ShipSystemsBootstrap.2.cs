@@ -38,6 +38,7 @@ internal static class ShipSystemsBootstrap
     internal static ConfigEntry<string> EmergencyMoonNameContains;
     internal static ConfigEntry<float> EmergencyMoonFuelCost;
     internal static ConfigEntry<string> FuelBlacklistedMoons;
+    internal static ConfigEntry<bool> FuelOnlyTravel;
     internal static ConfigEntry<bool> ShowFuelInMoonCatalogue;
     internal static ConfigEntry<bool> EnableFuelLootSpawnInjection;
     internal static ConfigEntry<bool> FuelMonitorEnabled;
@@ -112,7 +113,7 @@ internal static class ShipSystemsBootstrap
         // Fuel, battery and turret prefabs are registered before the Harmony patches are applied.
         EnsureFuelRuntimePrefabsRegistered();
 
-        _harmony.PatchAll(typeof(Patches));
+        _harmony.PatchAll(typeof(TelviVia.ShipSystems.Layout.Patches));
         // The optional-terminal and label helpers receive this instance, so their patches share
         // the PluginGuid owner.
         MoonFuelOptionalTerminalCompatibility.Initialize(_harmony);
@@ -207,6 +208,8 @@ internal static class ShipSystemsBootstrap
             "Host landing price in fuel units for Emergency Moons on every visit (0-20), not only when the tank is empty; explicit moon overrides take priority.");
         FuelBlacklistedMoons = config.Bind("Fuel Pricing", "Free Travel Moons", "",
             "Host comma-separated partial moon names whose routes cost no fuel, including constellation entry; explicitly edited moon prices take priority.");
+        FuelOnlyTravel = config.Bind("Fuel Pricing", "Fuel Only Travel", false,
+            "Host setting. When true, routing the ship to any moon costs no credits but still costs fuel. Covers every moon, modded moons included, in both the custom terminal and the vanilla terminal. Needs the fuel system: while General Enabled or Fuel Enabled is off this setting does nothing. Clients use the host's value; their own value has no effect. Set it back to false to restore the normal route prices.");
         // Name=price pairs by risk tier. With the defaults, an A-tier moon costs 26 units, an
         // unknown tier 12, and Company 0.
         MoonFuelCostByTier = config.Bind("Fuel Pricing", "Moon Prices by Risk", "Company=0,D=6,C=10,B=18,A=26,S=34,Unknown=12",

@@ -1,0 +1,304 @@
+// The host's part of the start: plays the plug-in loader and a hosted game session on the stand-ins in stubs/.
+// Nothing here is the plug-in's logic; it only builds what the game and the loader would hand it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GameNetcodeStuff;
+using TelviVia.ShipSystems;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Object = UnityEngine.Object;
+
+namespace ShipSystems.Example;
+
+public sealed class StandInGame
+{
+    public const float FrameSeconds = 1f / 30f;
+
+    public ShipSystemsPlugin Plugin { get; private set; }
+    public NetworkManager Network { get; private set; }
+    public StartOfRound Round { get; private set; }
+    public Terminal Terminal { get; private set; }
+    public TimeOfDay Time { get; private set; }
+    public RoundManager RoundManager { get; private set; }
+    public HUDManager Hud { get; private set; }
+    public GameNetworkManager GameNetwork { get; private set; }
+    public PlayerControllerB Player { get; private set; }
+    public StartMatchLever Lever { get; private set; }
+    public Transform Ship { get; private set; }
+    public string Root { get; private set; }
+
+    private readonly Dictionary<string, TerminalKeyword> _keywords = new Dictionary<string, TerminalKeyword>();
+
+    /// <summary>
+    /// Starts the plug-in as the loader does, then the hosted session. <paramref name="configure"/> runs
+    /// after the config folder is set and before the plug-in starts (e.g. to write a .cfg).
+    /// </summary>
+    public static StandInGame Start(string root, int credits = 1000, Action<string> configure = null)
+    {
+        var game = new StandInGame { Root = Path.GetFullPath(root) };
+        Paths.ConfigPath = Path.Combine(game.Root, "config");
+        Paths.PluginPath = Path.Combine(game.Root, "plugins");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        Directory.CreateDirectory(Paths.PluginPath);
+        configure?.Invoke(Paths.ConfigPath);
+
+        // The loader: a manager object that gets the plug-in component; Unity calls Awake at once.
+        var manager = new GameObject("BepInEx_Manager");
+        game.Plugin = manager.AddComponent<ShipSystemsPlugin>();
+        game.StartSession(credits);
+        game.Step(5);
+        return game;
+    }
+
+    private void StartSession(int credits)
+    {
+        Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        Network.StartHost();
+
+        // Each object is built inactive and filled in before Unity wakes it, as a scene does.
+        var environment = new GameObject("Environment");
+        var shipObject = new GameObject("HangarShip");
+        shipObject.transform.SetParent(environment.transform, false);
+        Ship = shipObject.transform;
+        new GameObject("ShipInside").transform.SetParent(Ship, false);
+
+        var systems = Inactive("Systems");
+        Time = systems.AddComponent<TimeOfDay>();
+        RoundManager = systems.AddComponent<RoundManager>();
+        Hud = systems.AddComponent<HUDManager>();
+        GameNetwork = systems.AddComponent<GameNetworkManager>();
+        systems.AddComponent<ShipBuildModeManager>();
+        systems.AddComponent<IngamePlayerSettings>();
+        GameNetwork.isHostingGame = true;
+        GameNetwork.currentSaveFileName = "LCSaveFile1";
+
+        var playerObject = Inactive("Player");
+        playerObject.transform.SetParent(Ship, false);
+        playerObject.AddComponent<NetworkObject>();
+        Player = playerObject.AddComponent<PlayerControllerB>();
+        Player.isPlayerControlled = true;
+        Player.isInHangarShipRoom = true;
+        Player.playerClientId = 0;
+        Player.gameplayCamera = new GameObject("PlayerCamera").AddComponent<Camera>();
+        GameNetwork.localPlayerController = Player;
+
+        var roundObject = Inactive("StartOfRound");
+        Round = roundObject.AddComponent<StartOfRound>();
+        Round.elevatorTransform = Ship;
+        Round.levels = Moons();
+        Round.currentLevelID = 0;
+        Round.currentLevel = Round.levels[0];
+        Round.allPlayerScripts = new[] { Player };
+        Round.localPlayerController = Player;
+        Round.ClientPlayerList[0] = 0;
+        Round.fullyLoadedPlayers.Add(0);
+        Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
+        Round.shipRoomLights = new GameObject("ShipLights").AddComponent<ShipLights>();
+        RoundManager.currentLevel = Round.currentLevel;
+
+        var leverObject = Inactive("StartGameLever");
+        leverObject.transform.SetParent(Ship, false);
+        Lever = leverObject.AddComponent<StartMatchLever>();
+        Lever.playersManager = Round;
+
+        var terminalObject = Inactive("Terminal");
+        terminalObject.transform.SetParent(Ship, false);
+        terminalObject.AddComponent<NetworkObject>();
+        Terminal = terminalObject.AddComponent<Terminal>();
+        Terminal.screenText = new GameObject("ScreenText").AddComponent<TMP_InputField>();
+        Terminal.screenText.textComponent = Terminal.screenText.gameObject.AddComponent<TextMeshProUGUI>();
+        Terminal.screenText.onValueChanged.AddListener(Terminal.TextChanged);
+        Terminal.groupCredits = credits;
+        Terminal.terminalNodes = Nodes();
+
+        foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
+            scene.SetActive(true);
+        Network.ConnectedClients[0].PlayerObject = playerObject.GetComponent<NetworkObject>();
+    }
+
+    private static GameObject Inactive(string name)
+    {
+        var gameObject = new GameObject(name);
+        gameObject.SetActive(false);
+        return gameObject;
+    }
+
+    private static SelectableLevel[] Moons()
+    {
+        string[] names = { "41 Experimentation", "220 Assurance", "56 Vow", "71 Gordion", "85 Rend" };
+        string[] risks = { "D", "D", "C", "Safe", "A" };
+        var levels = new SelectableLevel[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            levels[i] = ScriptableObject.CreateInstance<SelectableLevel>();
+            levels[i].name = names[i].Substring(names[i].IndexOf(' ') + 1) + "Level";
+            levels[i].PlanetName = names[i];
+            levels[i].riskLevel = risks[i];
+            levels[i].levelID = i;
+        }
+        return levels;
+    }
+
+    // The vanilla terminal's words: moons and store pages, the route verb with a confirmation page per
+    // moon, confirm and deny.
+    private TerminalNodesList Nodes()
+    {
+        var list = ScriptableObject.CreateInstance<TerminalNodesList>();
+        TerminalNode welcome = Node("Welcome", "Welcome to the FORTUNE-9 OS\n\n");
+        TerminalNode start = Node("StartPage", "Type \"Help\" for a list of commands.\n\n");
+        TerminalNode notEnough = Node("NotEnoughCredits", "You do not have enough credits.\n\n");
+        list.specialNodes.AddRange(new[] { welcome, start, notEnough });
+
+        var moons = Node("MoonsCatalogue", "MOONS\n\n* The Company Building\n* Experimentation\n* Assurance\n* Vow\n* Rend\n\n");
+        var store = Node("StoreCatalogue", "STORE\n\n[buyableItemsList]\n\n");
+        var help = Node("HelpCommands", ">MOONS\n>STORE\n>UPGRADES\n\n");
+        Keyword("moons", moons);
+        Keyword("store", store);
+        Keyword("help", help);
+        TerminalKeyword confirm = Keyword("confirm", null);
+        TerminalKeyword deny = Keyword("deny", null);
+        TerminalKeyword route = Keyword("route", null, verb: true);
+        Keyword("buy", null, verb: true);
+        TerminalNode cancelled = Node("CancelledRoute", "You have cancelled the order.\n\n");
+
+        int[] prices = { 0, 0, 0, 0, 550 };
+        var routeNouns = new List<CompatibleNoun>();
+        foreach (SelectableLevel level in Round.levels)
+        {
+            string word = level.PlanetName.Substring(level.PlanetName.IndexOf(' ') + 1).ToLowerInvariant();
+            if (word == "gordion") word = "company";
+            TerminalNode routed = Node(word + "Routed",
+                "Routing autopilot to " + level.PlanetName + ".\nYour new balance is [playerCredits].\n\n");
+            routed.buyRerouteToMoon = level.levelID;
+            routed.itemCost = prices[level.levelID];
+            TerminalNode ask = Node(word + "Route",
+                "The cost to route to " + level.PlanetName + " is [totalCost]. Please CONFIRM or DENY.\n\n");
+            ask.buyRerouteToMoon = -2;
+            ask.itemCost = prices[level.levelID];
+            ask.isConfirmationNode = true;
+            ask.overrideOptions = true;
+            ask.terminalOptions = new[] { new CompatibleNoun(confirm, routed), new CompatibleNoun(deny, cancelled) };
+            TerminalKeyword moon = Keyword(word, null);
+            moon.defaultVerb = route;
+            routeNouns.Add(new CompatibleNoun(moon, ask));
+        }
+        route.compatibleNouns = routeNouns.ToArray();
+        list.allKeywords = new List<TerminalKeyword>(_keywords.Values).ToArray();
+        return list;
+    }
+
+    private static TerminalNode Node(string name, string text)
+    {
+        var node = ScriptableObject.CreateInstance<TerminalNode>();
+        node.name = name;
+        node.displayText = text;
+        node.clearPreviousText = true;
+        return node;
+    }
+
+    private TerminalKeyword Keyword(string word, TerminalNode result, bool verb = false)
+    {
+        var keyword = ScriptableObject.CreateInstance<TerminalKeyword>();
+        keyword.name = word;
+        keyword.word = word;
+        keyword.isVerb = verb;
+        keyword.specialKeywordResult = result;
+        _keywords[word] = keyword;
+        return keyword;
+    }
+
+    public void Step(int frames = 1)
+    {
+        for (int i = 0; i < frames; i++)
+            StandInLoop.Step(FrameSeconds);
+    }
+
+    /// <summary>The player walks up to the terminal and starts using it.</summary>
+    public void UseTerminal()
+    {
+        if (!Terminal.terminalInUse)
+            Terminal.BeginUsingTerminal();
+        Step(2);
+    }
+
+    /// <summary>
+    /// One line typed as a player would: each character reaches the keyboard's text input and the
+    /// terminal's input field, then Enter is pressed and the input field submits. A line of key names in
+    /// angle brackets (e.g. "&lt;down&gt; &lt;enter&gt;") presses those keys, one a frame.
+    /// </summary>
+    public string Type(string line)
+    {
+        UseTerminal();
+        Keyboard keyboard = Keyboard.current;
+        if (line.TrimStart().StartsWith("<", StringComparison.Ordinal))
+        {
+            foreach (string token in line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                Press(KeyNamed(keyboard, token.Trim('<', '>')));
+            return Screen;
+        }
+
+        foreach (char character in line)
+        {
+            keyboard.StandInType(character.ToString());
+            Terminal.screenText.text += character;
+        }
+        Step();
+        keyboard.enterKey.StandInPress();
+        Step();
+        Terminal.OnSubmit();
+        keyboard.enterKey.StandInRelease();
+        Step(3);
+        return Screen;
+    }
+
+    private void Press(ButtonControl key)
+    {
+        key.StandInPress();
+        Step();
+        if (ReferenceEquals(key, Keyboard.current.enterKey))
+            Terminal.OnSubmit();
+        key.StandInRelease();
+        Step(2);
+    }
+
+    private static ButtonControl KeyNamed(Keyboard keyboard, string name)
+    {
+        switch (name.ToLowerInvariant())
+        {
+            case "up": return keyboard.upArrowKey;
+            case "down": return keyboard.downArrowKey;
+            case "left": return keyboard.leftArrowKey;
+            case "right": return keyboard.rightArrowKey;
+            case "enter": return keyboard.enterKey;
+            case "esc": return keyboard.escapeKey;
+            case "tab": return keyboard.tabKey;
+            case "backspace": return keyboard.backspaceKey;
+            default: throw new ArgumentException("unknown key <" + name + ">");
+        }
+    }
+
+    /// <summary>What the terminal's screen shows now.</summary>
+    public string Screen => Terminal.screenText.text;
+
+    /// <summary>The ship lands on the routed moon: the lever is pulled and the doors open.</summary>
+    public void Land()
+    {
+        Lever.LeverAnimation();
+        Step(10);
+    }
+
+    /// <summary>The ship leaves the moon and is back in orbit.</summary>
+    public void Leave()
+    {
+        Lever.LeverAnimation();
+        Step(10);
+    }
+
+    public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
+}

@@ -1,0 +1,13 @@
+// Own missing type, written from its callers (WiderShipSideRules): one physical side wall of the ship.
+namespace TelviVia.ShipSystems.Layout
+{
+    /// <summary>
+    /// One side wall of the ship. Unlike WiderShipSide it has no "both": a fixture sits on
+    /// exactly one face, and WiderShipSideRules decides whether that face is extended.
+    /// </summary>
+    internal enum HullFace
+    {
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,13 @@
+// Own missing type, written from its caller (RouteCatalogPublisher): the "zenririx.terminal.route_catalog" capability.
+using System.Collections.Generic;
+
+namespace TelviVia.Core;
+
+/// <summary>
+/// Hands out the current route catalog, ordered by route index. Registered in the capability
+/// registry so modules that mark routes can find them without referencing the terminal.
+/// </summary>
+internal interface IRouteCatalogProvider
+{
+    IReadOnlyList<RouteFeatureInfo> GetRouteCatalog();
+}

@@ -1,0 +1,17 @@
+// Own missing type, written from its caller (MoonDataProvider.2): why SpecialMoonRule counts a moon as special, or not.
+namespace TelviVia.Core;
+
+internal enum SpecialMoonReason
+{
+    None,
+    // spawnEnemiesAndScrap is off.
+    NoEnemiesOrScrap,
+    // It lists interiors, but every one has rarity 0, so none can generate.
+    NoInterior,
+    // A scrap drop-off desk was seen there while the ship was landed.
+    DropOffDesk,
+    // Named in the Special Moons setting.
+    Named,
+    // Excluded with "-name"; this beats every other reason.
+    Excluded
+}

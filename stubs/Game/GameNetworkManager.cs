@@ -1,0 +1,32 @@
+// Stand-in for the game's classes (Assembly-CSharp): GameNetworkManager (the session and its save file).
+using GameNetcodeStuff;
+using UnityEngine;
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance;
+
+    public PlayerControllerB localPlayerController;
+    public bool isHostingGame;
+    public bool gameHasStarted;
+    public string currentSaveFileName = "LCSaveFile1";
+
+    public void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Start()
+    {
+    }
+
+    public void Disconnect()
+    {
+        gameHasStarted = false;
+    }
+
+    // A new run: the save keeps nothing of the old crew (the stand-in's save lives in ES3's memory).
+    public void ResetSavedGameValues()
+    {
+    }
+}
