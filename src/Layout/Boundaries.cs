@@ -6,6 +6,8 @@ namespace TelviVia.ShipSystems.Layout;
 
 internal enum ShipLayoutType
 {
+    // No layout committed or computed yet; the value the placement code already uses as "none".
+    None = -1,
     Vanilla,
     Wider,
     TwoStory,

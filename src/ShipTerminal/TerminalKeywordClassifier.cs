@@ -191,9 +191,34 @@ namespace TelviVia.ShipSystems.ShipTerminal
             "route", "info",
         };
 
+        // Command words of a mod that lists the moons under its own word (Constellations); each
+        // opens the Moons page like "moons". Null clears them.
+        private static readonly HashSet<string> MoonsPageAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+        internal static void SetMoonsPageAliases(IEnumerable<string> wordsOrNull)
+        {
+            MoonsPageAliases.Clear();
+            if (wordsOrNull == null)
+            {
+                return;
+            }
+            foreach (var word in wordsOrNull)
+            {
+                if (!string.IsNullOrWhiteSpace(word))
+                {
+                    MoonsPageAliases.Add(word.Trim());
+                }
+            }
+        }
+
+        internal static bool IsMoonsPageAlias(string word)
+        {
+            return word != null && MoonsPageAliases.Contains(word.Trim());
+        }
+
         private static TerminalMenuPage PageForWord(string word)
         {
-            if (string.Equals(word, "moons", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(word, "moons", StringComparison.OrdinalIgnoreCase) || IsMoonsPageAlias(word))
             {
                 return TerminalMenuPage.Moons;
             }

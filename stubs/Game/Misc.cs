@@ -67,3 +67,8 @@ public static class ES3
         }
     }
 }
+
+// The company moon's drop-off desk; only found (or not) by the plug-in.
+public class DepositItemsDesk : Unity.Netcode.NetworkBehaviour
+{
+}

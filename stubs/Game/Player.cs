@@ -102,6 +102,26 @@ namespace GameNetcodeStuff
             Object.Destroy(item.gameObject);
         }
 
+        // Drops everything the player carries where they stand (here: the items are let go).
+        public void DropAllHeldItemsAndSyncNonexact()
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                GrabbableObject item = ItemSlots[i];
+                ItemSlots[i] = null;
+                if (item == null)
+                {
+                    continue;
+                }
+
+                item.isHeld = false;
+                item.playerHeldBy = null;
+            }
+
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+        }
+
         public void SetHoverTipAndCurrentInteractTrigger()
         {
         }

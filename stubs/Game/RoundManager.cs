@@ -11,6 +11,7 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager Instance;
 
     public SelectableLevel currentLevel;
+    public SteamValveHazard[] steamValves = new SteamValveHazard[0];
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public List<Animator> allPoweredLightsAnimators = new List<Animator>();
     public GameObject[] insideAINodes = new GameObject[0];

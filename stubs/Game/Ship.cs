@@ -10,6 +10,7 @@ using UnityEngine.Events;
 
 public class HangarShipDoor : NetworkBehaviour
 {
+    public Transform outsideDoorPoint;
     public Animator shipDoorsAnimator;
     public float doorPowerDuration = 20f;
 
@@ -278,6 +279,7 @@ public class AutoParentToShip : MonoBehaviour
 [Serializable]
 public class UnlockableItem
 {
+    public bool hasBeenMoved;
     public string unlockableName = "";
     public int unlockableType;
     public GameObject prefabObject;

@@ -220,9 +220,17 @@ public class SelectableLevel : ScriptableObject
     public int levelID;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
+    public bool spawnEnemiesAndScrap = true;
+    public IntWithRarity[] dungeonFlowTypes = new IntWithRarity[0];
 }
 
 [Serializable]
+public class IntWithRarity
+{
+    public int id;
+    public int rarity;
+}
+
 public class SpawnableItemWithRarity
 {
     public Item spawnableItem;
