@@ -95,6 +95,91 @@ namespace TelviVia.ShipSystems.Layout
         }
 
         /// <summary>
+        /// Keeps host, clients, server, and terminal credit displays anchored to
+        /// the same non-negative group credit total while Fuel Only Travel is on.
+        /// </summary>
+        [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ChangeLevelServerRpc), new Type[] { typeof(int), typeof(int) })]
+        [HarmonyPrefix]
+        [HarmonyPriority(Priority.First)]
+        private static void KeepHostCreditsOnFuelOnlyRoute(ref int newGroupCreditsAmount)
+        {
+            // This has Priority.First, so newGroupCreditsAmount is rewritten before the
+            // authorization prefix and the original read it. When no Terminal is found, the amount
+            // passes through unchanged.
+            if (!ShipSystemsController.IsFuelOnlyTravelActive())
+            {
+                return;
+            }
+
+            var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+            if (terminal != null)
+            {
+                newGroupCreditsAmount = ShipSystemsController.ServerAcceptedRouteCredits(
+                    newGroupCreditsAmount,
+                    terminal.groupCredits);
+            }
+        }
+
+        /// <summary>
+        /// This runs before the Priority.Last fuel-check prefix on the same method. The finalizer
+        /// below restores itemCost even when that prefix skips the original or the original throws,
+        /// so the zeroed cost never outlives the call.
+        /// </summary>
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.LoadNewNodeIfAffordable))]
+        [HarmonyPrefix]
+        [HarmonyPriority(Priority.First)]
+        private static void ClearRouteCreditsForPurchase(TerminalNode node, out int __state)
+        {
+            __state = 0;
+            if (node != null && FuelOnlyTravelPolicy.IsRouteConfirm(node.buyRerouteToMoon))
+            {
+                // __state stays 0 when the node is not a route confirm. Otherwise it holds
+                // whatever ZeroForCall returns, for RestoreAfterCall.
+                __state = FuelOnlyTravelPolicy.ZeroForCall(
+                    ref node.itemCost,
+                    ShipSystemsController.IsFuelOnlyTravelActive());
+            }
+        }
+
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.LoadNewNodeIfAffordable))]
+        [HarmonyFinalizer]
+        private static void RestoreRouteCreditsAfterPurchase(TerminalNode node, int __state)
+        {
+            if (node != null)
+            {
+                FuelOnlyTravelPolicy.RestoreAfterCall(ref node.itemCost, __state);
+            }
+        }
+
+        /// <summary>
+        /// LC prints node.itemCost directly in ORBITING and on CONFIRM, not the
+        /// accumulating totalCostOfItems. Keep totalCostOfItems zero for the
+        /// whole display call, then patch the real post-zero itemCost.
+        /// </summary>
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.TextPostProcess))]
+        [HarmonyPrefix]
+        [HarmonyPriority(Priority.First)]
+        private static void ShowRouteTotalAsFree(TerminalNode node, ref int ___totalCostOfItems, out int __state)
+        {
+            __state = 0;
+            if (node != null && FuelOnlyTravelPolicy.IsRouteNode(node.buyRerouteToMoon))
+            {
+                __state = FuelOnlyTravelPolicy.ZeroForCall(
+                    ref ___totalCostOfItems,
+                    ShipSystemsController.IsFuelOnlyTravelActive());
+            }
+        }
+
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.TextPostProcess))]
+        [HarmonyFinalizer]
+        private static void RestoreRouteTotal(ref int ___totalCostOfItems, int __state)
+        {
+            // As a finalizer this runs even when TextPostProcess throws, so the zeroed total is
+            // always restored.
+            FuelOnlyTravelPolicy.RestoreAfterCall(ref ___totalCostOfItems, __state);
+        }
+
+        /// <summary>
         /// Registration runs before Start so the furniture exists when the round builds its
         /// unlockables. Each registry has its own try block so one failure does not stop the other
         /// two.

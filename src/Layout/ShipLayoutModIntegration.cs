@@ -13,8 +13,8 @@ namespace TelviVia.ShipSystems.Layout;
 /// </summary>
 internal static class ShipLayoutModIntegration
 {
-    internal const string WiderShipModGuid = "wideshipmaker.WiderShipMod";
-    internal const string TwoStoryShipModGuid = "deckmaker.2StoryShip";
+    internal const string WiderShipModGuid = "mborsh.WiderShipMod";
+    internal const string TwoStoryShipModGuid = "MelanieMelicious.2StoryShip";
     internal const string CustomPostersModGuid = "CustomPosters";
 
     private const string WiderShipPluginTypeName = "WiderShipMod.WiderShipPlugin";

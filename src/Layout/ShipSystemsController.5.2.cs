@@ -571,6 +571,20 @@ namespace TelviVia.ShipSystems.Layout
         }
 
         /// <summary>
+        /// Server-owned destination-credit decision. Fuel-only travel clamps a stale,
+        /// modified, or otherwise rogue client's requested total down to the host's
+        /// current credits before vanilla debit/progression run. When that mode is off,
+        /// the client-supplied total flows through unchanged.
+        /// </summary>
+        internal static int ServerAcceptedRouteCredits(int requestedTotal, int hostCredits)
+        {
+            return FuelOnlyTravelPolicy.ServerAcceptedCredits(
+                requestedTotal,
+                hostCredits,
+                IsServer() && IsFuelOnlyTravelActive());
+        }
+
+        /// <summary>
         /// A missing config entry means off, unlike the enabled flags, which default to on.
         /// </summary>
         private static bool HostFuelOnlyTravelSetting =>

@@ -18,6 +18,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
             TerminalIdlePresentation.Evaluate(__instance, "BeginUsingTerminal");
             try
             {
+                // Re-registered on every use, so the vanilla words follow what the host offers now.
+                VanillaUpgradesCommand.Register(__instance, VanillaUpgradesGameHost.Instance);
                 TerminalUseSignal.Set(true);
                 var acts = TerminalInputDriver.Machine.Acts(TerminalHook.BeginUsingTerminal, TerminalBootstrap.CustomPresentationEnabled);
                 // When the setting is off, a fresh use ends any state left over instead of
@@ -77,11 +79,41 @@ namespace TelviVia.ShipSystems.ShipTerminal
     [HarmonyPatch(typeof(Terminal), "LoadNewNode")]
     internal static class TerminalLoadNewNodePatch
     {
+        [HarmonyPrefix]
+        private static void Prefix(Terminal __instance, ref TerminalNode node)
+        {
+            VanillaUpgradesCommand.OnLoad(__instance, ref node, VanillaUpgradesGameHost.Instance);
+        }
+
         [HarmonyPostfix]
         [HarmonyPriority(Priority.Last)]
-        private static void Postfix(Terminal __instance)
+        private static void Postfix(Terminal __instance, TerminalNode node)
         {
+            VanillaUpgradesCommand.OnNodeLoaded(__instance, node, VanillaUpgradesGameHost.Instance);
             TerminalIdlePresentation.Evaluate(__instance, "LoadNewNode");
+        }
+    }
+
+    /// <summary>
+    /// The vanilla terminal's "upgrades" and "buy &lt;upgrade&gt;" words (VanillaUpgradesCommand).
+    /// </summary>
+    [HarmonyPatch(typeof(Terminal), "ParsePlayerSentence")]
+    internal static class TerminalParsePatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Terminal __instance, ref TerminalNode __result)
+        {
+            VanillaUpgradesCommand.OnParsed(__instance, ref __result, VanillaUpgradesGameHost.Instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(Terminal), "TextPostProcess")]
+    internal static class TerminalTextPostProcessPatch
+    {
+        [HarmonyPostfix]
+        private static void Postfix(Terminal __instance, TerminalNode node, ref string __result)
+        {
+            VanillaUpgradesCommand.OnTextPostProcess(__instance, node, ref __result, VanillaUpgradesGameHost.Instance);
         }
     }
 

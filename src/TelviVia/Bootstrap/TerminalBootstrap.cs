@@ -12,7 +12,8 @@ internal static class TerminalBootstrap
     public const string PluginVersion = "1.0.0";
 
     internal static ManualLogSource Log { get; private set; }
-    internal static bool CustomPresentationEnabled => ShipSystemsBootstrap.EnableCustomTerminal?.Value ?? false;
+    internal static bool CustomPresentationEnabled => ClickableTerminalRules.EffectiveCustomTerminal(
+        ShipSystemsBootstrap.EnableCustomTerminal?.Value ?? false, ClickableTerminalCompat.Installed);
     private static bool _sceneUnloadHooked;
 
     internal static void Initialize(ManualLogSource Logger, Harmony harmony)
@@ -28,6 +29,8 @@ internal static class TerminalBootstrap
         activeHarmony.PatchAll(typeof(TerminalPressEscPatch));
         activeHarmony.PatchAll(typeof(TerminalSubmitPatch));
         activeHarmony.PatchAll(typeof(TerminalTextChangedPatch));
+        activeHarmony.PatchAll(typeof(TerminalParsePatch));
+        activeHarmony.PatchAll(typeof(TerminalTextPostProcessPatch));
         // The flag keeps a second Initialize from adding the handler twice, which would end the
         // terminal twice per unload.
         if (!_sceneUnloadHooked)
@@ -39,6 +42,13 @@ internal static class TerminalBootstrap
         TerminalSessionCoordinator.EnsureRegistered();
         RouteCatalogPublisher.EnsureRegistered();
         LogCompatibilitySummary();
+        // ClickableTerminal takes over the screen: the custom terminal stays off (see
+        // CustomPresentationEnabled) and the ship upgrades go into its store instead.
+        if (ClickableTerminalCompat.Installed)
+        {
+            Log.LogInfo(ClickableTerminalRules.OffNotice(ShipSystemsBootstrap.EnableCustomTerminal?.Value ?? false));
+            ClickableTerminalStoreBridge.Apply(activeHarmony);
+        }
         Log.LogInfo($"{PluginName} v{PluginVersion} loaded; custom presentation={(CustomPresentationEnabled ? "enabled" : "disabled")}.");
     }
 

@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => null;
 
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest();
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { m_IsDone = true };
 
         public void Unload(bool unloadAllLoadedObjects) { }
     }
