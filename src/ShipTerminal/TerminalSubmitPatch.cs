@@ -18,14 +18,15 @@ namespace TelviVia.ShipSystems.ShipTerminal
             TerminalIdlePresentation.Evaluate(__instance, "BeginUsingTerminal");
             try
             {
-                // Re-registered on every use, so the vanilla words follow what the host offers now.
-                VanillaUpgradesCommand.Register(__instance, VanillaUpgradesGameHost.Instance);
                 TerminalUseSignal.Set(true);
                 var acts = TerminalInputDriver.Machine.Acts(TerminalHook.BeginUsingTerminal, TerminalBootstrap.CustomPresentationEnabled);
                 // When the setting is off, a fresh use ends any state left over instead of
                 // beginning the menu.
                 if (!acts)
                 {
+                    // The vanilla terminal gets "upgrades" and "buy <upgrade>", refreshed on
+                    // every use so the words follow what the host offers now.
+                    VanillaUpgradesCommand.Register(__instance, VanillaUpgradesGameHost.Instance);
                     TerminalInputDriver.End();
                     return;
                 }

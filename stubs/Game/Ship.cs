@@ -114,12 +114,13 @@ public class ShipBuildModeManager : NetworkBehaviour
     public static ShipBuildModeManager Instance;
 
     public bool InBuildMode;
-    public bool CanConfirmPosition;
-    public PlaceableShipObject placingObject;
+    // Private in the game; the plug-in reaches these by reflection as non-public members.
+    internal bool CanConfirmPosition;
+    internal PlaceableShipObject placingObject;
     public Transform ghostObject;
-    public MeshRenderer ghostObjectRenderer;
-    public Material ghostObjectGreen;
-    public Material ghostObjectRed;
+    internal MeshRenderer ghostObjectRenderer;
+    internal Material ghostObjectGreen;
+    internal Material ghostObjectRed;
     public int placementMask;
     public int placementMaskAndBlockers;
 
@@ -189,6 +190,13 @@ public class ShipBuildModeManager : NetworkBehaviour
 
     public void PlaceShipObjectClientRpc(Vector3 newPosition, Vector3 newRotation, NetworkObjectReference objectRef, int playerWhoMoved)
     {
+        // The player who moved it has already placed it locally; the others follow.
+        PlayerControllerB local = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (local != null && (int)local.playerClientId == playerWhoMoved)
+        {
+            return;
+        }
+
         if (!objectRef.TryGet(out NetworkObject networkObject) || networkObject == null)
         {
             return;

@@ -172,7 +172,8 @@ public class StartOfRound : NetworkBehaviour
     {
     }
 
-    public void SpawnUnlockable(int unlockableIndex, bool spawnFromSave = false)
+    // Private in the game, and the code finds it by reflection with NonPublic: kept non-public here.
+    internal void SpawnUnlockable(int unlockableIndex, bool spawnFromSave = false)
     {
         if (unlockablesList == null || unlockablesList.unlockables == null
             || unlockableIndex < 0 || unlockableIndex >= unlockablesList.unlockables.Count)

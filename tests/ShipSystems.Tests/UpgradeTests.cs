@@ -1,0 +1,348 @@
+// Job tests for the ship upgrades (refits), J16-J29: each buys or grants a level through the plug-in's own
+// path (the terminal's SHIP UPGRADES page, the controller's purchase path, ShipSystemsApi) and checks
+// what the upgrade does in the hosted session.
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using TelviVia.ShipSystems.Layout;
+using TelviVia.ShipSystems.Power;
+using TelviVia.ShipSystems.Upgrades.BatteryShield;
+using TelviVia.ShipSystems.Upgrades.FuelEfficiency;
+using TelviVia.ShipSystems.Upgrades.PaintJobs;
+using TelviVia.ShipSystems.Upgrades.SurgeGuard;
+using ShipSystems.Example;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace ShipSystems.Tests;
+
+public class UpgradeTests : IDisposable
+{
+    private static StandInGame Game => Session.Game;
+
+    // Leaves the shared session as it found it: no refits owned, the starting credits.
+    public void Dispose()
+    {
+        Game.GameNetwork.ResetSavedGameValues();
+        Game.Terminal.groupCredits = 1000;
+        Game.Step(3);
+    }
+
+    [Fact]
+    public void J16_BuyingARefitOnTheTerminalChargesCreditsSetsAndSavesTheLevel()
+    {
+        ShipCommandController command = FreshShip(credits: 700);
+
+        OpenUpgrade("RESERVE CELL");
+        Game.Type("<enter>");
+        string screen = Plain(Game.Type("<enter>"));
+
+        Assert.Contains("RESERVE CELL installed for $600.", screen);
+        Assert.Equal(100, Game.Terminal.groupCredits);
+        Assert.Equal(1, command.GetUpgradeLevel(ShipUpgradeId.ReserveCell));
+        Assert.True(ShipSystemsApi.HasUpgrade("ReserveCell"));
+        Assert.Equal("v2;12:1", ES3.Load(RefitSaveCodec.SaveKey, Game.GameNetwork.currentSaveFileName, string.Empty));
+
+        // The host refuses what the crew cannot pay, and nothing is charged or owned.
+        OpenUpgrade("SURGE GUARD");
+        Game.Type("<enter>");
+        screen = Plain(Game.Type("<enter>"));
+        Assert.Contains("Insufficient credits for SURGE GUARD", screen);
+        Assert.Equal(100, Game.Terminal.groupCredits);
+        Assert.Equal(0, command.GetUpgradeLevel(ShipUpgradeId.SurgeGuard));
+    }
+
+    [Fact]
+    public void J19_FiringTheCrewWipesOwnedRefitsFromTheLedgerAndTheSave()
+    {
+        ShipCommandController command = FreshShip(credits: 0);
+        Grant("FuelEfficiency", times: 2);
+        Assert.Equal("v2;7:2", SavedLine());
+
+        Game.GameNetwork.ResetSavedGameValues();
+        Game.Step(2);
+
+        Assert.Equal(0, command.GetUpgradeLevel(ShipUpgradeId.FuelEfficiency));
+        Assert.Equal("v2", SavedLine());
+    }
+
+    [Fact]
+    public void J20_AnOwnedWiderShipWithoutItsModDegradesToVanillaAndTheLeverDepartsWithoutRefit()
+    {
+        ShipCommandController command = FreshShip(credits: 0);
+        Assert.Equal(ShipUpgradeGrantResult.RequiredModMissing, ShipSystemsApi.ServerGrantUpgrade("WiderShip"));
+
+        // A save made where the mod was installed still owns the refit.
+        string save = Game.GameNetwork.currentSaveFileName;
+        try
+        {
+            ES3.Save(RefitSaveCodec.SaveKey, "v2;1:1", "WiderSave");
+            Game.GameNetwork.currentSaveFileName = "WiderSave";
+            Game.Step(5);
+
+            Assert.Equal(1, command.GetUpgradeLevel(ShipUpgradeId.WiderShip));
+            Assert.Equal(ShipLayoutType.Vanilla, command.GetComputedLayout());
+            Assert.Equal(LeverStartDecision.Proceed, command.DecideShipStart(Game.Round, vanillaWouldStart: true));
+        }
+        finally
+        {
+            Game.GameNetwork.currentSaveFileName = save;
+            Game.Step(5);
+        }
+    }
+
+    [Fact]
+    public void J21_PaintJobsAppliesTheHeldSchemeAndSwitchesForFree()
+    {
+        ShipCommandController command = FreshShip(credits: 300);
+        Assert.Equal(ShipUpgradePurchaseResult.Success,
+            command.TryPurchaseUpgradeFromTerminal(ShipUpgradeId.PaintJobs, 3, Game.Terminal, out int cost));
+        Assert.Equal(250, cost);
+        Assert.Equal(3, ShipPaintScheme.AppliedLevel);
+
+        Assert.Equal(ShipUpgradePurchaseResult.Success,
+            command.TryPurchaseUpgradeFromTerminal(ShipUpgradeId.PaintJobs, 8, Game.Terminal, out cost));
+        Assert.Equal(0, cost);
+        Assert.Equal(50, Game.Terminal.groupCredits);
+        Assert.Equal(8, ShipPaintScheme.AppliedLevel);
+    }
+
+    [Fact]
+    public void J22_BatteryShieldHalvesEveryBatteryHitAndSlowsSwings()
+    {
+        FreshShip(credits: 0);
+        Assert.Equal(4, ExternalBatteryStation.DamageModifier?.ModifyDamage(4) ?? 4);
+
+        Grant("BatteryShield");
+
+        Assert.True(BatteryShieldHost.Installed);
+        Assert.Equal(2, ExternalBatteryStation.DamageModifier.ModifyDamage(4));
+        Assert.Equal(3f, ExternalBatteryStation.DamageModifier.ModifyHitInterval(2f), 3);
+    }
+
+    [Fact]
+    public void J23_SurgeGuardKillsTheMonsterWhoseBlowWouldBreakTheBattery()
+    {
+        FreshShip(credits: 0);
+        ShipSystemsController systems = ShipSystemsController.Instance;
+        EnemyAI monster = SpawnMonster("Crawler");
+        Assert.False(systems.TryDischargeSurgeGuard(monster, Vector3.zero, 3));
+
+        Grant("SurgeGuard");
+
+        Assert.True(SurgeGuardHost.Installed);
+        Assert.True(systems.TryDischargeSurgeGuard(monster, Vector3.zero, 3));
+        Assert.True(monster.isEnemyDead);
+    }
+
+    [Fact]
+    public void J24_ReserveCellAllowsAThirdBatteryBreakPerLanding()
+    {
+        FreshShip(credits: 0);
+        Assert.Equal(2, ShipSystemsController.BatteryBreaksAllowedThisRound);
+
+        Grant("ReserveCell");
+
+        Assert.Equal(3, ShipSystemsController.BatteryBreaksAllowedThisRound);
+    }
+
+    [Fact]
+    public void J25_DoorCapacitorHoldsTheHangarDoorLongerPerLevel()
+    {
+        FreshShip(credits: 0);
+        HangarShipDoor door = Door();
+        Assert.Equal(20f, door.doorPowerDuration);
+
+        float[] expected = { 30f, 40f, 50f };
+        for (int level = 0; level < expected.Length; level++)
+        {
+            Grant("DoorCapacitor");
+            Assert.Equal(expected[level], door.doorPowerDuration, 3);
+        }
+    }
+
+    [Fact]
+    public void J26_FuelEfficiencyCutsTheRouteFuelShownOnTheMoonsPage()
+    {
+        FreshShip(credits: 0);
+        // Orbiting Experimentation, so Rend is a route with a fuel cost.
+        Game.Round.currentLevelID = 0;
+        Game.Round.currentLevel = Game.Round.levels[0];
+        Game.RoundManager.currentLevel = Game.Round.currentLevel;
+        int full = RendFuel();
+        Assert.True(full > 0);
+
+        // 10, 20 and 30 percent off, e.g. the default 26 shows 23, 21 and 18.
+        for (int level = 1; level <= 3; level++)
+        {
+            Grant("FuelEfficiency");
+            Assert.Equal((int)FuelEfficiencyRules.ApplyCut(full, level * 10), RendFuel());
+        }
+    }
+
+    [Fact]
+    public void J27_ShipCamerasWithoutLethalCctvAreNotOfferedNorGranted()
+    {
+        FreshShip(credits: 1000);
+        string page = OpenShipUpgrades();
+
+        Assert.DoesNotContain("SHIP CAMERAS", page);
+        Assert.Contains("FLASHLIGHT SHELF", page);
+        Assert.Equal(ShipUpgradeGrantResult.RequiredModMissing, ShipSystemsApi.ServerGrantUpgrade("ShipCameras"));
+        Assert.Equal(ShipUpgradePurchaseResult.ModNotInstalled,
+            ShipCommandController.Instance.TryPurchaseUpgradeFromTerminal(ShipUpgradeId.ShipCameras, 1, Game.Terminal, out _));
+        Assert.Equal(1000, Game.Terminal.groupCredits);
+    }
+
+    [Fact]
+    public void J29_BrighterFloodlightsRaiseTheRoofLampsAndSweepAtLevelTwo()
+    {
+        FreshShip(credits: 0);
+        Light lamp = Floodlight(out Transform lampTransform);
+        Quaternion rest = lampTransform.localRotation;
+
+        Grant("Beacon");
+        Assert.Equal(20f, lamp.intensity, 3);
+        Assert.Equal(15f, lamp.range, 3);
+        Game.Step(10);
+        Assert.Equal(rest, lampTransform.localRotation);
+
+        Grant("Beacon");
+        Game.Step(10);
+        Assert.NotEqual(rest, lampTransform.localRotation);
+
+        // With the ship lights off the floodlights go back to their own values.
+        Game.Round.shipRoomLights.areLightsOn = false;
+        try
+        {
+            Game.Step(2);
+            Assert.Equal(10f, lamp.intensity, 3);
+        }
+        finally
+        {
+            Game.Round.shipRoomLights.areLightsOn = true;
+        }
+    }
+
+    // ---- host driving ---------------------------------------------------------------------------
+
+    // The crew is fired (the game's reset of saved values), so the plug-in wipes the owned refits and
+    // every test starts in orbit from an empty ledger.
+    private static ShipCommandController FreshShip(int credits)
+    {
+        StandInGame game = Game;
+        game.Round.inShipPhase = true;
+        game.GameNetwork.ResetSavedGameValues();
+        game.Terminal.groupCredits = credits;
+        game.Step(3);
+        Assert.NotNull(ShipCommandController.Instance);
+        return ShipCommandController.Instance;
+    }
+
+    private static void Grant(string upgrade, int times = 1)
+    {
+        for (int i = 0; i < times; i++)
+        {
+            Assert.Equal(ShipUpgradeGrantResult.Granted, ShipSystemsApi.ServerGrantUpgrade(upgrade));
+            Game.Step();
+        }
+    }
+
+    private static string SavedLine() =>
+        ES3.Load(RefitSaveCodec.SaveKey, Game.GameNetwork.currentSaveFileName, string.Empty);
+
+    // The screen without rich-text tags.
+    private static string Plain(string screen) => Regex.Replace(screen ?? string.Empty, "<[^>]*>", string.Empty);
+
+    private static string SelectedLine(string screen) =>
+        Plain(screen).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(">")) ?? string.Empty;
+
+    // Arrow keys down the current list until the wanted row is selected.
+    private static string Select(string label)
+    {
+        string screen = Game.Screen;
+        for (int i = 0; i < 20 && !SelectedLine(screen).Contains(label); i++)
+            screen = Game.Type("<down>");
+        Assert.Contains(label, SelectedLine(screen));
+        return screen;
+    }
+
+    private static string OpenMainMenuEntry(string entry)
+    {
+        // Back out of whatever page, prompt or level list is open, to the main menu.
+        for (int i = 0; i < 6 && !Plain(Game.Screen).Contains("// MAIN TERMINAL"); i++)
+            Game.Type("<esc>");
+        Game.Type("<up> <up> <up>");
+        Select(entry);
+        return Plain(Game.Type("<enter>"));
+    }
+
+    private static string OpenShipUpgrades() => OpenMainMenuEntry("SHIP UPGRADES");
+
+    private static void OpenUpgrade(string title)
+    {
+        OpenShipUpgrades();
+        Select(title);
+    }
+
+    // Rend's route fuel in the MOONS page's last column.
+    private static int RendFuel()
+    {
+        string page = OpenMainMenuEntry("MOONS");
+        string row = page.Split('\n').First(line => Regex.IsMatch(line, @"^\W*Rend\b"));
+        Assert.True(int.TryParse(row.Trim().Split(' ').Last(), out int fuel), page);
+        return fuel;
+    }
+
+    // The ship's hangar door as the scene holds it: authored to stay shut 20 s on power.
+    private static HangarShipDoor Door()
+    {
+        HangarShipDoor door = UnityEngine.Object.FindObjectOfType<HangarShipDoor>();
+        if (door == null)
+        {
+            var doorObject = new GameObject("HangarDoor");
+            doorObject.transform.SetParent(Game.Ship, false);
+            door = doorObject.AddComponent<HangarShipDoor>();
+            Game.Step();
+        }
+        return door;
+    }
+
+    // The roof floodlight post of the ship model: one lamp with its light and the cross bar.
+    private static Light Floodlight(out Transform lampTransform)
+    {
+        Transform post = Game.Ship.Find("ShipModels2b/ShipLightsPost");
+        if (post == null)
+        {
+            var models = Game.Ship.Find("ShipModels2b") ?? new GameObject("ShipModels2b").transform;
+            models.SetParent(Game.Ship, false);
+            post = new GameObject("ShipLightsPost").transform;
+            post.SetParent(models, false);
+            var lampObject = new GameObject("Floodlight1");
+            lampObject.transform.SetParent(post, false);
+            lampObject.transform.localPosition = new Vector3(1f, 0f, 0f);
+            var lightObject = new GameObject("Light");
+            lightObject.transform.SetParent(lampObject.transform, false);
+            Light light = lightObject.AddComponent<Light>();
+            light.intensity = 10f;
+            light.range = 10f;
+            new GameObject("Cube.006").transform.SetParent(post, false);
+        }
+        lampTransform = post.Find("Floodlight1");
+        return lampTransform.GetComponentInChildren<Light>(true);
+    }
+
+    // A monster at the battery: a spawned enemy that can die.
+    private static EnemyAI SpawnMonster(string name)
+    {
+        var monsterObject = new GameObject(name);
+        monsterObject.AddComponent<NetworkObject>();
+        EnemyAI monster = monsterObject.AddComponent<EnemyAI>();
+        monster.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        monster.enemyType.enemyName = name;
+        monster.enemyType.canDie = true;
+        monsterObject.GetComponent<NetworkObject>().Spawn();
+        return monster;
+    }
+}
