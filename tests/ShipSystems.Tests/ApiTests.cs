@@ -14,6 +14,9 @@ namespace ShipSystems.Tests;
 
 public class ApiTests
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public ApiTests() => Session.Fresh();
+
     [Fact]
     public void J35_ServerGrantUpgradeGrantsOneLevelAndSaysGranted()
     {

@@ -15,6 +15,9 @@ namespace ShipSystems.Tests;
 
 public class FuelTests : System.IDisposable
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public FuelTests() => Session.Fresh();
+
     private const int Experimentation = 0;
     private const int Rend = 4;
 

@@ -17,6 +17,9 @@ namespace ShipSystems.Tests;
 
 public class PlatformTests
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public PlatformTests() => Session.Fresh();
+
     [Fact]
     public void J1_AwakePublishesHandshakeAndLoadReceipt()
     {

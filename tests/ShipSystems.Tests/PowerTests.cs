@@ -16,6 +16,9 @@ namespace ShipSystems.Tests;
 
 public class PowerTests
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public PowerTests() => Session.Fresh();
+
     private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
     private static ShipSystemsController Controller => ShipSystemsController.Instance;
@@ -478,19 +481,6 @@ public class PowerTests
         player.isHoldingObject = item != null;
         if (item != null)
             item.playerHeldBy = player;
-    }
-
-    private static T SpawnEnemy<T>(string name, Vector3 position) where T : EnemyAI
-    {
-        var gameObject = new GameObject(name);
-        gameObject.transform.position = position;
-        gameObject.AddComponent<NetworkObject>();
-        T enemy = gameObject.AddComponent<T>();
-        enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
-        enemy.enemyType.enemyName = name;
-        enemy.isOutside = true;
-        Session.Game.RoundManager.SpawnedEnemies.Add(enemy);
-        return enemy;
     }
 
     private static BatteryNoiseListener Listener(BatterySaboteurKind kind, float distance, bool outdoor = true,

@@ -2,7 +2,9 @@
 // singletons are process-wide, so every test shares this hosted session and sets what it needs.
 using System;
 using System.IO;
+using System.Reflection;
 using ShipSystems.Example;
+using TelviVia.ShipSystems.Layout;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +16,30 @@ internal static class Session
     private static StandInGame _game;
 
     internal static StandInGame Game => _game ??= StandInGame.Start(NewRoot());
+
+    /// <summary>
+    /// The session as a new run finds it, whatever an earlier test left: nobody at the terminal, power on,
+    /// the ship in orbit at Experimentation with a full tank, no upgrades owned, the given credits.
+    /// </summary>
+    internal static StandInGame Fresh(int credits = 1000)
+    {
+        StandInGame game = Game;
+        game.Terminal.QuitTerminal();
+        ShipSystemsController ship = ShipSystemsController.Instance;
+        if (ship != null && (ship.BatteryBroken || !ship.ShipPowerOnline))
+            typeof(ShipSystemsController).GetMethod("RestoreBatteryPower", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(ship, new object[] { false, null });
+        if (!game.Round.inShipPhase)
+            game.Leave();
+        game.Round.currentLevelID = 0;
+        game.Round.currentLevel = game.Round.levels[0];
+        game.RoundManager.currentLevel = game.Round.currentLevel;
+        game.GameNetwork.ResetSavedGameValues();
+        game.Time.SetNewProfitQuota();
+        game.Terminal.groupCredits = credits;
+        game.Step(3);
+        return game;
+    }
 
     internal static string NewRoot()
     {

@@ -17,6 +17,9 @@ namespace ShipSystems.Tests;
 
 public class TerminalTests : IDisposable
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public TerminalTests() => Session.Fresh();
+
     private bool _used;
 
     // The player walks away after each test that used the terminal, as other tests expect to find it.

@@ -16,6 +16,9 @@ namespace ShipSystems.Tests;
 
 public class TurretTests
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public TurretTests() => Session.Fresh();
+
     private const ulong NoOperator = ulong.MaxValue;
 
     private static StandInGame Game => Session.Game;

@@ -19,6 +19,9 @@ namespace ShipSystems.Tests;
 
 public class UpgradeTests : IDisposable
 {
+    // Each test starts from a fresh run of the shared session (xunit makes a new instance per test).
+    public UpgradeTests() => Session.Fresh();
+
     private static StandInGame Game => Session.Game;
 
     // Leaves the shared session as it found it: no refits owned, the starting credits.
