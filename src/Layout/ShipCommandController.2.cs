@@ -237,9 +237,10 @@ namespace TelviVia.ShipSystems.Layout
                 return;
             }
 
-            // The ledger is cleared, persisted, announced and re-broadcast in that order, so a
-            // firing wipes refits from the save as well as from every client.
-            _owned.Clear();
+            // The ledger is reset to the starting upgrades, persisted, announced and re-broadcast in
+            // that order, so a firing wipes refits from the save as well as from every client.
+            StartingUpgrades.ResetLedgerForFiredCrew(
+                _owned, ConfiguredStartingUpgrades(), StartingUpgradeGateOf, ReportStartingUpgrade);
             AdvanceRefitLedgerGeneration();
             SaveOwnedRefits();
             NotifyLevelsChanged();
@@ -751,6 +752,21 @@ namespace TelviVia.ShipSystems.Layout
                     ShipLayoutBootstrap.Log.LogWarning("[MITEZOShipSystems] Failed to load owned refits: " + ex.Message);
                     return false;
                 }
+
+                if (StartingUpgrades.Raise(
+                        _owned,
+                        ConfiguredStartingUpgrades(),
+                        StartingUpgradeGateOf,
+                        ReportStartingUpgrade))
+                {
+                    changed = true;
+                    // A save that already carries the game's version key gets the raised levels
+                    // written back right away.
+                    if (ES3.KeyExists("FileGameVers", saveName))
+                    {
+                        SaveOwnedRefits();
+                    }
+                }
             }
 
             // Clients are told only when the decoded ledger actually differs. Reloading the same
@@ -762,6 +778,33 @@ namespace TelviVia.ShipSystems.Layout
             }
 
             return true;
+        }
+
+        private static IReadOnlyList<RefitLevel> ConfiguredStartingUpgrades()
+        {
+            return StartingUpgrades.Parse(
+                ShipSystemsBootstrap.StartingUpgrades?.Value,
+                WarnStartingUpgrade);
+        }
+
+        // Configured offer of the crew's starting upgrades, read by both the fired-crew reset and the
+        // load-time raise so the two stay one implementation.
+        private static StartingUpgradeGate StartingUpgradeGateOf(ShipUpgradeId upgrade)
+        {
+            return new StartingUpgradeGate(
+                IsRefitEnabled(upgrade),
+                RefitModPresence.IsRequiredModPresent(upgrade),
+                IsQuotaUnlocked(upgrade));
+        }
+
+        private static void WarnStartingUpgrade(string message)
+        {
+            ShipLayoutBootstrap.Log.LogWarning("[ShipSystems.Refit] " + message);
+        }
+
+        private static void ReportStartingUpgrade(string message)
+        {
+            ShipLayoutBootstrap.Log.LogInfo("[ShipSystems.Refit] " + message);
         }
 
         private void SaveOwnedRefits()

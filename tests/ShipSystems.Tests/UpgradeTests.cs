@@ -11,6 +11,7 @@ using TelviVia.ShipSystems.Upgrades.FuelEfficiency;
 using TelviVia.ShipSystems.Upgrades.PaintJobs;
 using TelviVia.ShipSystems.Upgrades.SurgeGuard;
 using ShipSystems.Example;
+using TelviVia.Bootstrap;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -57,17 +58,34 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J19_FiringTheCrewWipesOwnedRefitsFromTheLedgerAndTheSave()
+    public void J19_StartingUpgradesRaiseEachLoadedSaveAndAreAllAFiredCrewKeeps()
     {
         ShipCommandController command = FreshShip(credits: 0);
-        Grant("FuelEfficiency", times: 2);
-        Assert.Equal("v2;7:2", SavedLine());
+        string save = Game.GameNetwork.currentSaveFileName;
+        ShipSystemsBootstrap.StartingUpgrades.Value = "Fuel Efficiency:2";
+        try
+        {
+            // A save loaded with nothing owned starts with the list, for free.
+            Game.GameNetwork.currentSaveFileName = "StartingSave";
+            Game.Step(5);
+            Assert.Equal(2, command.GetUpgradeLevel(ShipUpgradeId.FuelEfficiency));
 
-        Game.GameNetwork.ResetSavedGameValues();
-        Game.Step(2);
+            Grant("ReserveCell");
+            Assert.Equal(1, command.GetUpgradeLevel(ShipUpgradeId.ReserveCell));
+            Game.GameNetwork.ResetSavedGameValues();
+            Game.Step(2);
 
-        Assert.Equal(0, command.GetUpgradeLevel(ShipUpgradeId.FuelEfficiency));
-        Assert.Equal("v2", SavedLine());
+            Assert.Equal(0, command.GetUpgradeLevel(ShipUpgradeId.ReserveCell));
+            Assert.Equal(2, command.GetUpgradeLevel(ShipUpgradeId.FuelEfficiency));
+            Assert.Equal("v2;7:2", SavedLine());
+        }
+        finally
+        {
+            ShipSystemsBootstrap.StartingUpgrades.Value = "";
+            Game.GameNetwork.currentSaveFileName = save;
+            Game.GameNetwork.ResetSavedGameValues();
+            Game.Step(5);
+        }
     }
 
     [Fact]

@@ -39,6 +39,7 @@ internal static class ShipSystemsBootstrap
     internal static ConfigEntry<float> EmergencyMoonFuelCost;
     internal static ConfigEntry<string> FuelBlacklistedMoons;
     internal static ConfigEntry<bool> FuelOnlyTravel;
+    internal static ConfigEntry<string> StartingUpgrades;
     internal static ConfigEntry<bool> ShowFuelInMoonCatalogue;
     internal static ConfigEntry<bool> EnableFuelLootSpawnInjection;
     internal static ConfigEntry<bool> FuelMonitorEnabled;
@@ -193,6 +194,8 @@ internal static class ShipSystemsBootstrap
         UpgradeClassificationOverrides = config.Bind("Terminal", "Upgrade Classification Overrides", "",
             "Local to this machine: comma-separated Name=Upgrade|Furniture|Hide entries override how the custom terminal sorts store entries. Without an override every buy entry is sorted into one of four kinds: Upgrade (SHIP UPGRADES / SYSTEMS), Furniture (SHIP UPGRADES / FURNITURE), Item (STORE / ITEMS) or Vehicle (STORE / VEHICLES). Upgrade and Furniture move an entry to those sections; Hide removes it from the custom terminal's lists. Names match the store name or buy word, case-insensitive; does not change what the host sells.");
         BindShipUpgradeKeys(config);
+        StartingUpgrades = config.Bind("Ship Upgrades", "Starting Upgrades", "",
+            "Host setting. Ship upgrades every save starts with, for free. Comma-separated upgrade names as shown in the terminal or in this section's Enabled keys, for example: Wider Ship, Fuel Efficiency:2. Case, spaces and punctuation do not matter. A name alone gives the highest level; Name:N gives level N, capped at the highest. Paint Jobs alone gives the first color scheme (Company Standard) and Paint Jobs:N gives scheme N, but only while the ship has no paint job; a scheme the crew already owns is never changed. Applied each time the host loads a save, new or existing; when the crew is fired, the ship starts over with just this list. It only adds: an upgrade the save already has at the same or a higher level is left as it is, and nothing is lowered, refunded or charged. Upgrades turned off with their Enabled setting, and upgrades whose required mod is not installed, are skipped. Quota locks do not apply. Unknown names, and levels that are not a whole number of 1 or more, are logged and skipped. Clients follow the host's list; their own value has no effect.");
         // Clients follow the host's fuel snapshot, so this local value only matters on the host.
         FuelSystemEnabled = config.Bind("Fuel", "Enabled", true,
             "Host fuel-only sub-switch for charges, pickups and chute; battery remains active if General Enabled is on. Clients wait for the host's fuel-state snapshot, never using this local value.");
