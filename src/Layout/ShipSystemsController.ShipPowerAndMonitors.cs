@@ -521,7 +521,7 @@ namespace TelviVia.ShipSystems.Layout
         /// Candidates are checked in order: the assembly's own Audio folder first, then the fixed
         /// plugin-folder layouts. The first file that exists wins, and null means none was found.
         /// </summary>
-        private static string ResolveBatteryAudioPath(string fileName)
+        internal static string ResolveBatteryAudioPath(string fileName)
         {
             string assemblyDirectory = System.IO.Path.GetDirectoryName(typeof(ShipSystemsBootstrap).Assembly.Location) ?? string.Empty;
             string[] candidates =
