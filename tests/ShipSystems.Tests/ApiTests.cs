@@ -20,7 +20,7 @@ public class ApiTests
     [Fact]
     public void J35_ServerGrantUpgradeGrantsOneLevelAndSaysGranted()
     {
-        ShipCommandController command = InOrbitWithNoUpgrades();
+        ShipCommandController command = ShipCommandController.Instance;
         try
         {
             Assert.Equal(ShipUpgradeGrantResult.Granted, ShipSystemsApi.ServerGrantUpgrade(" batteryshield "));
@@ -37,7 +37,7 @@ public class ApiTests
     [Fact]
     public void J35_HasUpgradeNeverReportsTheTurretEvenWhenOwned()
     {
-        ShipCommandController command = InOrbitWithNoUpgrades();
+        ShipCommandController command = ShipCommandController.Instance;
         try
         {
             Assert.Equal(ShipUpgradeGrantResult.Granted, ShipSystemsApi.ServerGrantUpgrade("Turret"));
@@ -54,7 +54,7 @@ public class ApiTests
     [Fact]
     public void J39_RegisteredProvidersAnswerFromTheLiveShip()
     {
-        ShipCommandController command = InOrbitWithNoUpgrades();
+        ShipCommandController command = ShipCommandController.Instance;
         try
         {
             ShipSystemsModuleProviders.EnsureRegistered();
@@ -84,7 +84,7 @@ public class ApiTests
     [Fact]
     public void J40_QuotaRewardsPayFuelIntoTheTankAndGrantAnUpgrade()
     {
-        ShipCommandController command = InOrbitWithNoUpgrades();
+        ShipCommandController command = ShipCommandController.Instance;
         try
         {
             SetFuel(50f);
@@ -195,18 +195,6 @@ public class ApiTests
     }
 
     // ---- host driving ----
-
-    // The ship sits in orbit (where refits may be granted) and the crew owns no upgrade.
-    private static ShipCommandController InOrbitWithNoUpgrades()
-    {
-        var game = Session.Game;
-        game.Round.inShipPhase = true;
-        game.Round.shipHasLanded = false;
-        game.Step();
-        ShipCommandController command = ShipCommandController.Instance;
-        command.OnSavedGameValuesReset();
-        return command;
-    }
 
     // The tank's level as a round of travel would leave it; the controller keeps it in a private field.
     private static void SetFuel(float fuel)

@@ -1,7 +1,6 @@
 // Tests of the fuel jobs (J3-J9) through the shared hosted session, and of the price and fuel-only-travel rules they rest on.
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using ShipSystems.Example;
 using TelviVia.Bootstrap;
 using TelviVia.ShipSystems.Fuel;
@@ -33,7 +32,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J3_RouteReservesFuelChargesOnLandingAndQuotaRefills()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
 
         TypeCommands(game, "route rend", "confirm");
 
@@ -54,7 +53,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J3_RouteTheTankCannotPayIsRefused()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
         try
         {
             ShipSystemsBootstrap.FuelTankSize.Value = 25f;
@@ -80,7 +79,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J4_FuelOnlyTravelRoutesForFuelWithoutCredits()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
         try
         {
             ShipSystemsBootstrap.FuelOnlyTravel.Value = true;
@@ -101,7 +100,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J5_GeneratedMoonPriceEntryOverridesTheTierPrice()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
         string file = File.ReadAllText(ShipSystemsBootstrap.ConfigFile.ConfigFilePath);
         Assert.Contains("[" + MoonFuelCatalogue.MoonPriceSection + "]", file);
         Assert.Matches(@"85 Rend = 26\b", file);
@@ -111,7 +110,7 @@ public class FuelTests : System.IDisposable
         {
             rend.Binding.Value = 40f;
             TypeCommands(game, "moons");
-            Assert.Matches(@"Rend\s+Clear\s+A\s+\$550\s+40\b", Plain(game.Screen));
+            Assert.Matches(@"Rend\s+Clear\s+A\s+\$550\s+40\b", Session.Plain(game.Screen));
         }
         finally
         {
@@ -122,7 +121,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J6_LandingAddsTheFuelItemsToTheMoonsScrapPool()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
 
         game.Land();
         var fuelScrap = game.RoundManager.currentLevel.spawnableScrap
@@ -136,7 +135,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J7_InteractingWithTheChuteOpensAndClosesIt()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
         FuelChuteController chute = Object.FindObjectOfType<FuelChuteController>();
         Assert.NotNull(chute);
         bool wasOpen = Ship.FuelChuteOpen;
@@ -153,7 +152,7 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J8_FuelMonitorBesideTheQuotaScreenFollowsTheTank()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
         BuildQuotaMonitor(game.Round);
         try
         {
@@ -175,14 +174,14 @@ public class FuelTests : System.IDisposable
     [Fact]
     public void J9_VanillaMoonsCatalogueShowsFuelTags()
     {
-        StandInGame game = InOrbitWithFullTank(Experimentation, credits: 1000);
+        StandInGame game = Session.Game;
         game.Terminal.QuitTerminal();
         ShipSystemsBootstrap.EnableCustomTerminal.Value = false;
         try
         {
             string screen = game.Type("moons");
             Assert.Contains("<sprite name=\"ship_fuel\"", screen);
-            Assert.Matches(@"\* Rend\s*26\b", Plain(screen));
+            Assert.Matches(@"\* Rend\s*26\b", Session.Plain(screen));
         }
         finally
         {
@@ -279,20 +278,6 @@ public class FuelTests : System.IDisposable
 
     // Host driving
 
-    /// <summary>The ship in orbit at a moon with a full tank (the quota rollover refills it).</summary>
-    private static StandInGame InOrbitWithFullTank(int level, int credits)
-    {
-        StandInGame game = Session.Game;
-        if (!game.Round.inShipPhase)
-            game.Leave();
-        game.Round.currentLevelID = level;
-        game.Round.currentLevel = game.Round.levels[level];
-        game.RoundManager.currentLevel = game.Round.currentLevel;
-        game.Terminal.groupCredits = credits;
-        game.Time.SetNewProfitQuota();
-        return game;
-    }
-
     /// <summary>Walks up to the terminal afresh and types vanilla words into the command bar (TAB).</summary>
     private static void TypeCommands(StandInGame game, params string[] lines)
     {
@@ -314,5 +299,4 @@ public class FuelTests : System.IDisposable
         round.profitQuotaMonitorText.transform.SetParent(screen.transform, false);
     }
 
-    private static string Plain(string rich) => Regex.Replace(rich, "<[^>]*>", "");
 }

@@ -439,9 +439,7 @@ public class PowerTests
 
     private static void RestorePower()
     {
-        if (Controller.BatteryBroken || !Controller.ShipPowerOnline)
-            typeof(ShipSystemsController).GetMethod("RestoreBatteryPower", Private)
-                .Invoke(Controller, new object[] { false, null });
+        Session.RestorePower();
         Session.Game.Step(2);
     }
 

@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using ShipSystems.Example;
 using TelviVia.ShipSystems.Layout;
 using Xunit;
@@ -25,10 +26,7 @@ internal static class Session
     {
         StandInGame game = Game;
         game.Terminal.QuitTerminal();
-        ShipSystemsController ship = ShipSystemsController.Instance;
-        if (ship != null && (ship.BatteryBroken || !ship.ShipPowerOnline))
-            typeof(ShipSystemsController).GetMethod("RestoreBatteryPower", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(ship, new object[] { false, null });
+        RestorePower();
         if (!game.Round.inShipPhase)
             game.Leave();
         game.Round.currentLevelID = 0;
@@ -40,6 +38,18 @@ internal static class Session
         game.Step(3);
         return game;
     }
+
+    /// <summary>The battery's own restore, as a repair would run it, when the power is out.</summary>
+    internal static void RestorePower()
+    {
+        ShipSystemsController ship = ShipSystemsController.Instance;
+        if (ship != null && (ship.BatteryBroken || !ship.ShipPowerOnline))
+            typeof(ShipSystemsController).GetMethod("RestoreBatteryPower", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(ship, new object[] { false, null });
+    }
+
+    /// <summary>Screen text without its rich-text tags.</summary>
+    internal static string Plain(string screen) => Regex.Replace(screen ?? string.Empty, "<[^>]*>", string.Empty);
 
     internal static string NewRoot()
     {

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using HarmonyLib;
 using ShipSystems.Example;
 using TelviVia.Bootstrap;
@@ -112,7 +111,7 @@ public class TerminalTests : IDisposable
         Select(game, "PAINT JOBS");
         game.Type("<enter>");
         Select(game, "Deep Navy", "<down>");
-        Assert.Contains("[ENTER] confirm $250", Plain(game.Type("<enter>")));
+        Assert.Contains("[ENTER] confirm $250", Session.Plain(game.Type("<enter>")));
         Assert.Contains("PAINT JOBS installed for $250", game.Type("<enter>"));
         Assert.Equal(750, game.Terminal.groupCredits);
         Assert.Equal(3, ShipCommandController.Instance.GetUpgradeLevel(ShipUpgradeId.PaintJobs));
@@ -453,11 +452,10 @@ public class TerminalTests : IDisposable
     }
 
     // The screen as read: rich-text tags dropped.
-    private static string Plain(string screen) => Regex.Replace(screen, "<[^>]*>", string.Empty);
 
     private static string Selected(string screen)
     {
-        return Plain(screen).Split('\n')
+        return Session.Plain(screen).Split('\n')
             .Select(line => line.Trim())
             .FirstOrDefault(line => line.StartsWith(">", StringComparison.Ordinal)) ?? string.Empty;
     }

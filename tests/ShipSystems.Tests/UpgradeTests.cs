@@ -40,7 +40,7 @@ public class UpgradeTests : IDisposable
 
         OpenUpgrade("RESERVE CELL");
         Game.Type("<enter>");
-        string screen = Plain(Game.Type("<enter>"));
+        string screen = Session.Plain(Game.Type("<enter>"));
 
         Assert.Contains("RESERVE CELL installed for $600.", screen);
         Assert.Equal(100, Game.Terminal.groupCredits);
@@ -51,7 +51,7 @@ public class UpgradeTests : IDisposable
         // The host refuses what the crew cannot pay, and nothing is charged or owned.
         OpenUpgrade("SURGE GUARD");
         Game.Type("<enter>");
-        screen = Plain(Game.Type("<enter>"));
+        screen = Session.Plain(Game.Type("<enter>"));
         Assert.Contains("Insufficient credits for SURGE GUARD", screen);
         Assert.Equal(100, Game.Terminal.groupCredits);
         Assert.Equal(0, command.GetUpgradeLevel(ShipUpgradeId.SurgeGuard));
@@ -252,11 +252,7 @@ public class UpgradeTests : IDisposable
     // every test starts in orbit from an empty ledger.
     private static ShipCommandController FreshShip(int credits)
     {
-        StandInGame game = Game;
-        game.Round.inShipPhase = true;
-        game.GameNetwork.ResetSavedGameValues();
-        game.Terminal.groupCredits = credits;
-        game.Step(3);
+        Session.Fresh(credits);
         Assert.NotNull(ShipCommandController.Instance);
         return ShipCommandController.Instance;
     }
@@ -274,10 +270,9 @@ public class UpgradeTests : IDisposable
         ES3.Load(RefitSaveCodec.SaveKey, Game.GameNetwork.currentSaveFileName, string.Empty);
 
     // The screen without rich-text tags.
-    private static string Plain(string screen) => Regex.Replace(screen ?? string.Empty, "<[^>]*>", string.Empty);
 
     private static string SelectedLine(string screen) =>
-        Plain(screen).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(">")) ?? string.Empty;
+        Session.Plain(screen).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(">")) ?? string.Empty;
 
     // Arrow keys down the current list until the wanted row is selected.
     private static string Select(string label)
@@ -292,11 +287,11 @@ public class UpgradeTests : IDisposable
     private static string OpenMainMenuEntry(string entry)
     {
         // Back out of whatever page, prompt or level list is open, to the main menu.
-        for (int i = 0; i < 6 && !Plain(Game.Screen).Contains("// MAIN TERMINAL"); i++)
+        for (int i = 0; i < 6 && !Session.Plain(Game.Screen).Contains("// MAIN TERMINAL"); i++)
             Game.Type("<esc>");
         Game.Type("<up> <up> <up>");
         Select(entry);
-        return Plain(Game.Type("<enter>"));
+        return Session.Plain(Game.Type("<enter>"));
     }
 
     private static string OpenShipUpgrades() => OpenMainMenuEntry("SHIP UPGRADES");
