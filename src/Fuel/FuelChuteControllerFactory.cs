@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (ShipSystemsController.4.2, FuelChuteFurnitureRegistry.2) and FuelChuteController: builds the fuel chute GameObject.
 using UnityEngine;
 
 namespace TelviVia.ShipSystems.Fuel

@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (ShipSystemsController.5.2, ConstellationsModBridge, Patches): the rules of the host's "Fuel Only Travel" setting.
 using System;
 
 namespace TelviVia.ShipSystems.Layout

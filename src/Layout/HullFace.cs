@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (WiderShipSideRules): one physical side wall of the ship.
 namespace TelviVia.ShipSystems.Layout
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (WiderShipSideRules, RefitSideWire): the hull face(s) the Wider layout extends.
 namespace TelviVia.ShipSystems.Layout
 {
     /// <summary>

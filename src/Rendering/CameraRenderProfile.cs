@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (FuelMonitorDisplay.2, BatteryWarningDisplay.2, ShipTurret): the render role given to cameras the mod creates.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

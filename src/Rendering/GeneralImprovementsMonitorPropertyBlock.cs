@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (FuelMonitorDisplay.2, BatteryWarningDisplay.2): a texture lease on one material slot of a ship monitor.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (FuelMonitorDisplay.2, BatteryWarningDisplay.2): where the off-screen text rigs are parked.
 namespace TelviVia.ShipSystems.Rendering;
 
 /// <summary>The off-screen rigs that each need their own parking place.</summary>

@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (VanillaUpgradesCommand, ClickableTerminalStoreBridge): the seam between the vanilla-terminal "upgrades" command and the game.
 using System.Collections.Generic;
 using TelviVia.ShipSystems.Layout;
 

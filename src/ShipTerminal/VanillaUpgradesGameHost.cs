@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (ClickableTerminalStoreBridge, VanillaUpgradesCommand): IVanillaUpgradesHost over the live game.
 using System.Collections.Generic;
 using TelviVia.Bootstrap;
 using TelviVia.ShipSystems.Layout;

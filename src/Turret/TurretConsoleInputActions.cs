@@ -1,4 +1,3 @@
-// Own missing type: the console's input-action holder that the plug-in creates at start.
 namespace TelviVia.ShipSystems.Turret;
 
 /// <summary>

@@ -1,4 +1,3 @@
-// Own missing type: hides the game's own HUD while the turret console holds the player.
 using System.Collections.Generic;
 using UnityEngine;
 using ZENRIRIXCore.Modules.Hud;

@@ -1,4 +1,3 @@
-// Own missing type: the rules a peer applies to turret state the host sent.
 using System;
 using TelviVia.ShipSystems.Layout;
 

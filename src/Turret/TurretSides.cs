@@ -1,4 +1,3 @@
-// Own missing type: helpers over TurretSide for wire checks, switching and labels.
 namespace TelviVia.ShipSystems.Turret;
 
 internal static class TurretSides

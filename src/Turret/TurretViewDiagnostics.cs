@@ -1,4 +1,3 @@
-// Own missing type: text formatters for the turret feed's view and sky checks, and the hook
 // through which the console describes its screen to them.
 using System;
 using System.Globalization;

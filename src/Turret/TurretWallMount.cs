@@ -1,4 +1,3 @@
-// Own missing types: the wall mounting table of the two ship guns (pose per layout and side),
 // their aim limits, and the bracket boxes the rig builds between wall and gun.
 using System;
 using TelviVia.ShipSystems.Layout;

@@ -1,4 +1,3 @@
-// Own missing types: the seven turret network messages that TurretWire encodes and decodes.
 using UnityEngine;
 
 namespace TelviVia.ShipSystems.Turret

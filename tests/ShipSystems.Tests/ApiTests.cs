@@ -52,6 +52,16 @@ public class ApiTests
     }
 
     [Fact]
+    public void J39_RouteCatalogIsReadByItsPublicTypeFromTheTerminal()
+    {
+        // Other mods read the catalog through the registry by type, so the types must be visible outside.
+        Assert.True(typeof(TelviVia.Core.IRouteCatalogProvider).IsPublic && typeof(TelviVia.Core.RouteFeatureInfo).IsPublic);
+        Assert.True(ModuleCapabilityRegistry.TryGet("zenririx.terminal.route_catalog", out TelviVia.Core.IRouteCatalogProvider routes));
+        TelviVia.Core.RouteFeatureInfo rend = Assert.Single(routes.GetRouteCatalog(), route => route.DisplayName.Contains("Rend"));
+        Assert.Equal(Array.Find(Session.Game.Round.levels, level => level.PlanetName == "85 Rend").levelID, rend.LevelId);
+    }
+
+    [Fact]
     public void J39_RegisteredProvidersAnswerFromTheLiveShip()
     {
         ShipCommandController command = ShipCommandController.Instance;

@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (ShipTurret.LogOutlineScan): the result of the last outline composite.
 namespace TelviVia.ShipSystems.Rendering.Outlines;
 
 internal enum OutlineCompositeStatus

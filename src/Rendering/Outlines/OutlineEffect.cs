@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (ShipTurret): the enemy outline effect on the turret camera feed.
 using System.Collections.Generic;
 using UnityEngine;
 

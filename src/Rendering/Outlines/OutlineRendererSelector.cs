@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (ShipTurret.ScanOutlineTargets): picks the renderers of one enemy to outline.
 using System.Collections.Generic;
 using UnityEngine;
 

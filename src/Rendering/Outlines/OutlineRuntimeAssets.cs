@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (ShipTurret.EnsureOutline): whether the outline shaders are loaded.
 using UnityEngine;
 
 namespace TelviVia.ShipSystems.Rendering.Outlines;

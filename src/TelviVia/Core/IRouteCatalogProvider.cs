@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (RouteCatalogPublisher): the "zenririx.terminal.route_catalog" capability.
 using System.Collections.Generic;
 
 namespace TelviVia.Core;
@@ -7,7 +6,7 @@ namespace TelviVia.Core;
 /// Hands out the current route catalog, ordered by route index. Registered in the capability
 /// registry so modules that mark routes can find them without referencing the terminal.
 /// </summary>
-internal interface IRouteCatalogProvider
+public interface IRouteCatalogProvider
 {
     IReadOnlyList<RouteFeatureInfo> GetRouteCatalog();
 }

@@ -1,11 +1,10 @@
-// Own missing type, written from its caller (RouteCatalogPublisher): one route of the published route catalog.
 namespace TelviVia.Core;
 
 /// <summary>
 /// One routable moon as other modules see it, keyed by its route index in the terminal's
 /// route list. Immutable, since it is handed out through the capability registry.
 /// </summary>
-internal sealed class RouteFeatureInfo
+public sealed class RouteFeatureInfo
 {
     internal RouteFeatureInfo(int routeIndex, int levelId, string displayName, string constellationKey,
         string constellationName, bool isCompanyMoon, bool hasFacility)
@@ -20,11 +19,11 @@ internal sealed class RouteFeatureInfo
         HasFacility = hasFacility;
     }
 
-    internal int RouteIndex { get; }
-    internal int LevelId { get; }
-    internal string DisplayName { get; }
-    internal string ConstellationKey { get; }
-    internal string ConstellationName { get; }
-    internal bool IsCompanyMoon { get; }
-    internal bool HasFacility { get; }
+    public int RouteIndex { get; }
+    public int LevelId { get; }
+    public string DisplayName { get; }
+    public string ConstellationKey { get; }
+    public string ConstellationName { get; }
+    public bool IsCompanyMoon { get; }
+    public bool HasFacility { get; }
 }

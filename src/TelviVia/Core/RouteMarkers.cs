@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (RouteCatalogPublisher, TerminalSession.Ui): per-route markers such as "lucky8".
 using System;
 using ZENRIRIXCore.Modules;
 

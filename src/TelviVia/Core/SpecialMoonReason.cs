@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (MoonDataProvider.2): why SpecialMoonRule counts a moon as special, or not.
 namespace TelviVia.Core;
 
 internal enum SpecialMoonReason

@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (ShipSystemsBootstrap.2, MoonDataProvider.2, MoonRouteVisibility) and the "Terminal / Special Moons" config text: which moons form the special group in MOONS.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (ExternalBatteryStation.2): where machine-local data files live.
 using System.IO;
 using BepInEx;
 

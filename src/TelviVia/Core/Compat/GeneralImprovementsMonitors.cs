@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (FuelMonitorDisplay.2, BatteryWarningDisplay.2, ShipSystemsController.ShipPowerAndMonitors): a reflection bridge to the GeneralImprovements monitor system.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

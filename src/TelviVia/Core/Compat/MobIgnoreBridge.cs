@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (BatterySabotageDirector.2): asks another mod whether enemies ignore a player.
 using System;
 using System.Reflection;
 using BepInEx;

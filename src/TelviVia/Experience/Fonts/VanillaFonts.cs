@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (TurretConsole.ResolveSightFont): finds fonts the game has already loaded.
 using System;
 using TMPro;
 using UnityEngine;

@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (FuelChuteController, FuelLootItem): the header, subtext and colour of one scan marker.
 using System;
 using UnityEngine;
 

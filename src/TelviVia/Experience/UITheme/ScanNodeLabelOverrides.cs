@@ -1,4 +1,3 @@
-// Own missing type, written from its callers (FuelChuteController, FuelLootItem, FuelScanDisplay): a shared table of scan-marker label overrides.
 using System.Runtime.CompilerServices;
 using ZENRIRIXCore.Modules;
 

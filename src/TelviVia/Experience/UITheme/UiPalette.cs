@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (TerminalPalette): a colour palette derived from one hue.
 using UnityEngine;
 
 namespace TelviVia.Experience.UITheme;

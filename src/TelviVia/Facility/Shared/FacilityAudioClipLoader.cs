@@ -1,4 +1,3 @@
-// Own missing type, written from its caller (ShipSystemsController.ShipPowerAndMonitors.PrewarmObjectiveChime): loads an audio file from the plug-in folders.
 using System;
 using System.Collections;
 using System.IO;
