@@ -7,8 +7,8 @@ namespace TelviVia.ShipSystems.Rendering;
 /// Lends one material slot of a monitor renderer to an owner, who shows a texture there. Several
 /// displays may paint the same screens (fuel readout, battery warning); the slot shows the
 /// latest Apply, and a Release only frees it when the releasing owner still holds it, so one
-/// display never blanks a screen another has taken over. Nothing is drawn here: the lease keeps
-/// the texture, scale and offset that the slot shows, and which owner holds each slot.
+/// display never blanks a screen another has taken over. The texture, scale and offset go on the
+/// slot through the renderer's MaterialPropertyBlock, so the shared screen material is untouched.
 /// </summary>
 internal sealed class GeneralImprovementsMonitorPropertyBlock
 {
@@ -30,6 +30,10 @@ internal sealed class GeneralImprovementsMonitorPropertyBlock
     // The owner token of the lease that applied last to each slot.
     private static readonly Dictionary<SlotKey, int> Holders = new Dictionary<SlotKey, int>(new SlotKeyComparer());
     private static int _lastOwnerToken;
+    private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
+    private static readonly int MainTexStId = Shader.PropertyToID("_MainTex_ST");
+
+    private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
 
     private readonly int _ownerToken;
     private bool _released;
@@ -79,6 +83,10 @@ internal sealed class GeneralImprovementsMonitorPropertyBlock
         Texture = texture;
         Scale = scale;
         Offset = offset;
+        Renderer.GetPropertyBlock(_block, MaterialIndex);
+        if (texture != null) _block.SetTexture(MainTexId, texture);
+        _block.SetVector(MainTexStId, new Vector4(scale.x, scale.y, offset.x, offset.y));
+        Renderer.SetPropertyBlock(_block, MaterialIndex);
         Holders[Key] = _ownerToken;
     }
 
@@ -90,6 +98,8 @@ internal sealed class GeneralImprovementsMonitorPropertyBlock
         if (Holders.TryGetValue(Key, out int holder) && holder == _ownerToken)
         {
             Holders.Remove(Key);
+            // Clearing the block brings back what the screen material showed before.
+            if (Renderer != null) Renderer.SetPropertyBlock(null, MaterialIndex);
         }
     }
 

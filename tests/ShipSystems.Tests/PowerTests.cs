@@ -205,14 +205,47 @@ public class PowerTests
             Assert.False(ShipSystemsApi.IsBatteryBroken());
             object warnings = typeof(ShipSystemsController).GetField("_batteryWarnings", Private).GetValue(Controller);
             Assert.Contains("BATTERY CRITICAL", (string)warnings.GetType().GetField("_message", Private).GetValue(warnings));
-            var shown = (List<GeneralImprovementsMonitorPropertyBlock>)warnings.GetType().GetField("_screens", Private).GetValue(warnings);
-            Assert.Contains(shown, slot => slot.Renderer == screen && slot.Texture != null);
+            var block = new MaterialPropertyBlock();
+            screen.GetPropertyBlock(block, 0);
+            Assert.NotNull(block.GetTexture("_MainTex"));
+
+            game.Step(60);
+            screen.GetPropertyBlock(block, 0);
+            Assert.True(block.isEmpty);
         }
         finally
         {
             Object.Destroy(monitor);
             game.Step(60);
             ForgetHits();
+        }
+    }
+
+    [Fact]
+    public void MonitorSlotRelease_LeavesALaterOwnersTextureOnScreen()
+    {
+        MeshRenderer screen = new GameObject("MonitorScreen").AddComponent<MeshRenderer>();
+        screen.sharedMaterials = new[] { new Material((Shader)null) { name = "ScreenMat" } };
+        var first = new GeneralImprovementsMonitorPropertyBlock(screen, 0, GeneralImprovementsMonitorPropertyBlock.NextOwnerToken());
+        var second = new GeneralImprovementsMonitorPropertyBlock(screen, 0, GeneralImprovementsMonitorPropertyBlock.NextOwnerToken());
+        var fuel = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+        var block = new MaterialPropertyBlock();
+        try
+        {
+            first.Apply(new Texture2D(2, 2, TextureFormat.RGBA32, false), Vector2.one, Vector2.zero);
+            second.Apply(fuel, new Vector2(1f, 0.5f), new Vector2(0f, 0.5f));
+            first.Release();
+            screen.GetPropertyBlock(block, 0);
+            Assert.Same(fuel, block.GetTexture("_MainTex"));
+            Assert.Equal(new Vector4(1f, 0.5f, 0f, 0.5f), block.GetVector("_MainTex_ST"));
+
+            second.Release();
+            screen.GetPropertyBlock(block, 0);
+            Assert.True(block.isEmpty);
+        }
+        finally
+        {
+            Object.Destroy(screen.gameObject);
         }
     }
 

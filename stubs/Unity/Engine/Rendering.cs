@@ -168,15 +168,27 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<int, Color> _colors = new Dictionary<int, Color>();
+        private readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
+        private readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
+
+        public bool isEmpty => _colors.Count == 0 && _textures.Count == 0 && _vectors.Count == 0;
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _colors[nameID] = value;
+        public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
+        public Texture GetTexture(string name) => _textures.TryGetValue(Shader.PropertyToID(name), out var t) ? t : null;
+        public void SetVector(int nameID, Vector4 value) => _vectors[nameID] = value;
+        public Vector4 GetVector(string name) => _vectors.TryGetValue(Shader.PropertyToID(name), out var v) ? v : default;
 
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             _colors.Clear();
+            _textures.Clear();
+            _vectors.Clear();
             if (other == null) return;
             foreach (var pair in other._colors) _colors[pair.Key] = pair.Value;
+            foreach (var pair in other._textures) _textures[pair.Key] = pair.Value;
+            foreach (var pair in other._vectors) _vectors[pair.Key] = pair.Value;
         }
     }
 
