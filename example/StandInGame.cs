@@ -117,6 +117,10 @@ public sealed class StandInGame
         Terminal.screenText.onValueChanged.AddListener(Terminal.TextChanged);
         Terminal.groupCredits = credits;
         Terminal.terminalNodes = Nodes();
+        BuildShipParts(leverObject);
+        BuildStore();
+        BuildWeather();
+        WriteSaveFile();
 
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
             scene.SetActive(true);
@@ -302,4 +306,115 @@ public sealed class StandInGame
     }
 
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
+
+    // The ship's model parts the plug-in finds by name or type, blank: the monitor wall with its screens and the
+    // quota monitor, the roof floodlight post, the outside ladder, the hangar door; the lever's trigger and the
+    // player's cursor tip.
+    private void BuildShipParts(GameObject leverObject)
+    {
+        Transform models = Child(Ship, "ShipModels2b");
+        Transform wall = Child(models, "MonitorWall");
+        for (int i = 1; i <= 2; i++)
+        {
+            var screen = Child(wall, "Screen" + i).gameObject.AddComponent<MeshRenderer>();
+            var feed = new Material((Shader)null) { name = "ScreenFeed" + i, mainTexture = new RenderTexture(512, 512, 16, RenderTextureFormat.ARGB32) };
+            screen.sharedMaterials = new[] { feed };
+        }
+        Transform canvas = Child(wall, "Canvas");
+        canvas.gameObject.AddComponent<Canvas>();
+        Round.profitQuotaMonitorBGImage = Child(canvas, "QuotaMonitorBG").gameObject.AddComponent<UnityEngine.UI.Image>();
+        Round.profitQuotaMonitorText = Child(canvas, "QuotaMonitorText").gameObject.AddComponent<TextMeshProUGUI>();
+
+        Transform post = Child(models, "ShipLightsPost");
+        for (int i = 1; i <= 2; i++)
+        {
+            Transform lamp = Child(post, "Floodlight" + i);
+            lamp.localPosition = new Vector3(i == 1 ? 1f : -1f, 0f, 0f);
+            Light light = Child(lamp, "Light").gameObject.AddComponent<Light>();
+            light.intensity = 10f;
+            light.range = 10f;
+        }
+        Child(post, "Cube.006");
+
+        Transform ladder = Child(Ship, "LadderShort (1)");
+        ladder.localPosition = new Vector3(-9.7073f, 0f, 0f);
+        Child(ladder, "LadderTrigger").gameObject.AddComponent<InteractTrigger>().isLadder = true;
+
+        Child(Ship, "HangarShipDoor").gameObject.AddComponent<HangarShipDoor>();
+
+        Lever.triggerScript = leverObject.AddComponent<InteractTrigger>();
+        Lever.triggerScript.hoverTip = "Pull lever";
+        Player.cursorTip = new GameObject("CursorTip").AddComponent<TextMeshProUGUI>();
+        Player.cursorIcon = new GameObject("CursorIcon").AddComponent<UnityEngine.UI.Image>();
+    }
+
+    private static Transform Child(Transform parent, string name)
+    {
+        var child = new GameObject(name).transform;
+        child.SetParent(parent, false);
+        return child;
+    }
+
+    // A few of the game's store items, each with its buy word, a confirmation page and the order page.
+    private void BuildStore()
+    {
+        string[] names = { "Walkie-talkie", "Pro-flashlight", "Shovel", "Boombox" };
+        int[] prices = { 12, 25, 30, 60 };
+        TerminalKeyword buy = _keywords["buy"];
+        TerminalNode cancelled = Node("CancelledOrder", "You have cancelled the order.\n\n");
+        var items = new Item[names.Length];
+        var nouns = new List<CompatibleNoun>(buy.compatibleNouns);
+        for (int i = 0; i < names.Length; i++)
+        {
+            items[i] = ScriptableObject.CreateInstance<Item>();
+            items[i].name = names[i];
+            items[i].itemName = names[i];
+            items[i].creditsWorth = prices[i];
+            Round.allItemsList.itemsList.Add(items[i]);
+
+            string word = names[i].ToLowerInvariant();
+            TerminalNode ordered = Node("buy" + names[i] + "2",
+                "Ordered " + names[i] + ". Your new balance is [playerCredits].\n\n");
+            ordered.buyItemIndex = i;
+            ordered.itemCost = prices[i];
+            TerminalNode ask = Node("buy" + names[i],
+                "You have requested to order " + names[i] + ". Total cost of items: [totalCost].\n\nPlease CONFIRM or DENY.\n\n");
+            ask.buyItemIndex = i;
+            ask.itemCost = prices[i];
+            ask.isConfirmationNode = true;
+            ask.overrideOptions = true;
+            ask.terminalOptions = new[] { new CompatibleNoun(_keywords["confirm"], ordered), new CompatibleNoun(_keywords["deny"], cancelled) };
+            TerminalKeyword noun = Keyword(word, null);
+            noun.defaultVerb = buy;
+            nouns.Add(new CompatibleNoun(noun, ask));
+        }
+        buy.compatibleNouns = nouns.ToArray();
+        Terminal.buyableItemsList = items;
+        Terminal.itemSalesPercentages = new[] { 100, 100, 100, 100 };
+        Terminal.terminalNodes.allKeywords = new List<TerminalKeyword>(_keywords.Values).ToArray();
+    }
+
+    // The weather: one effect per kind of weather (the storm's holds its static electricity), and weather on
+    // two moons.
+    private void BuildWeather()
+    {
+        var weather = new GameObject("TimeAndWeather").transform;
+        Time.effects = new WeatherEffect[(int)LevelWeatherType.Eclipsed + 1];
+        for (int i = 0; i < Time.effects.Length; i++)
+        {
+            Transform effect = Child(weather, (LevelWeatherType)i + "Weather");
+            effect.gameObject.SetActive(false);
+            Time.effects[i] = new WeatherEffect { effectObject = effect.gameObject };
+        }
+        Time.effects[(int)LevelWeatherType.Stormy].effectObject.AddComponent<StormyWeather>().staticElectricityParticle =
+            Child(weather.Find("StormyWeather"), "StaticElectricity").gameObject.AddComponent<ParticleSystem>();
+        Round.levels[2].currentWeather = LevelWeatherType.Rainy;
+        Round.levels[4].currentWeather = LevelWeatherType.Stormy;
+    }
+
+    // The save file the session plays, as the game writes it: it carries the game's version.
+    private void WriteSaveFile()
+    {
+        ES3.Save("FileGameVers", 1, GameNetwork.currentSaveFileName);
+    }
 }

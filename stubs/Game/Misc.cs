@@ -23,7 +23,13 @@ public interface IHittable
 
 public enum LevelWeatherType
 {
-    None
+    None = -1,
+    DustClouds = 0,
+    Rainy = 1,
+    Stormy = 2,
+    Foggy = 3,
+    Flooded = 4,
+    Eclipsed = 5
 }
 
 // The save files live in memory for the life of the process.

@@ -122,8 +122,29 @@ namespace GameNetcodeStuff
             isHoldingObject = false;
         }
 
+        // The local player's frame: the cursor tip follows what the player looks at.
+        public void Update()
+        {
+            if (IsOwner && isPlayerControlled && !isPlayerDead)
+            {
+                SetHoverTipAndCurrentInteractTrigger();
+            }
+        }
+
+        // The game casts a ray from the camera to find the trigger looked at; no ray meets anything here, so
+        // the trigger is the one the host says the player looks at (hoveringOverTrigger).
         public void SetHoverTipAndCurrentInteractTrigger()
         {
+            InteractTrigger trigger = hoveringOverTrigger;
+            if (cursorIcon != null)
+            {
+                cursorIcon.enabled = trigger != null;
+            }
+
+            if (cursorTip != null)
+            {
+                cursorTip.text = trigger == null ? "" : trigger.interactable ? trigger.hoverTip : trigger.disabledHoverTip;
+            }
         }
 
         public void OpenMenu_performed(InputAction.CallbackContext context)

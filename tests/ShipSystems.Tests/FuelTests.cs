@@ -110,7 +110,7 @@ public class FuelTests : System.IDisposable
         {
             rend.Binding.Value = 40f;
             TypeCommands(game, "moons");
-            Assert.Matches(@"Rend\s+Clear\s+A\s+\$550\s+40\b", Session.Plain(game.Screen));
+            Assert.Matches(@"Rend\s+Stormy\s+A\s+\$550\s+40\b", Session.Plain(game.Screen));
         }
         finally
         {
@@ -153,7 +153,6 @@ public class FuelTests : System.IDisposable
     public void J8_FuelMonitorBesideTheQuotaScreenFollowsTheTank()
     {
         StandInGame game = Session.Game;
-        BuildQuotaMonitor(game.Round);
         try
         {
             ShipSystemsBootstrap.FuelTankSize.Value = 50f;
@@ -286,17 +285,6 @@ public class FuelTests : System.IDisposable
         game.Type("<tab>");
         foreach (string line in lines)
             game.Type(line);
-    }
-
-    private static void BuildQuotaMonitor(StartOfRound round)
-    {
-        if (round.profitQuotaMonitorText != null)
-            return;
-        var screen = new GameObject("QuotaMonitorScreen");
-        round.profitQuotaMonitorBGImage = new GameObject("QuotaBG").AddComponent<UnityEngine.UI.Image>();
-        round.profitQuotaMonitorBGImage.transform.SetParent(screen.transform, false);
-        round.profitQuotaMonitorText = new GameObject("QuotaText").AddComponent<TextMeshProUGUI>();
-        round.profitQuotaMonitorText.transform.SetParent(screen.transform, false);
     }
 
 }

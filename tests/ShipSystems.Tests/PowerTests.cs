@@ -190,11 +190,7 @@ public class PowerTests
     public void J15_CriticalHitFlashesTheWarningOnTheShipMonitors()
     {
         StandInGame game = FreshLanding();
-        var monitor = new GameObject("MonitorWall");
-        monitor.transform.SetParent(game.Ship, false);
-        MeshRenderer screen = new GameObject("Screen").AddComponent<MeshRenderer>();
-        screen.transform.SetParent(monitor.transform, false);
-        screen.sharedMaterials = new[] { new Material((Shader)null) { name = "ScreenMat" } };
+        MeshRenderer screen = game.Ship.Find("ShipModels2b/MonitorWall").GetComponentInChildren<MeshRenderer>();
         try
         {
             Controller.TryGetBatterySocketPosition(out Vector3 socket);
@@ -210,7 +206,6 @@ public class PowerTests
         }
         finally
         {
-            Object.Destroy(monitor);
             game.Step(60);
             ForgetHits();
         }

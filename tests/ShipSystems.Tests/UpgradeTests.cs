@@ -311,41 +311,13 @@ public class UpgradeTests : IDisposable
         return fuel;
     }
 
-    // The ship's hangar door as the scene holds it: authored to stay shut 20 s on power.
-    private static HangarShipDoor Door()
-    {
-        HangarShipDoor door = UnityEngine.Object.FindObjectOfType<HangarShipDoor>();
-        if (door == null)
-        {
-            var doorObject = new GameObject("HangarDoor");
-            doorObject.transform.SetParent(Game.Ship, false);
-            door = doorObject.AddComponent<HangarShipDoor>();
-            Game.Step();
-        }
-        return door;
-    }
+    // The ship's hangar door, as the host's scene holds it.
+    private static HangarShipDoor Door() => UnityEngine.Object.FindObjectOfType<HangarShipDoor>();
 
-    // The roof floodlight post of the ship model: one lamp with its light and the cross bar.
+    // A lamp of the ship's roof floodlight post, as the host's scene holds it.
     private static Light Floodlight(out Transform lampTransform)
     {
-        Transform post = Game.Ship.Find("ShipModels2b/ShipLightsPost");
-        if (post == null)
-        {
-            var models = Game.Ship.Find("ShipModels2b") ?? new GameObject("ShipModels2b").transform;
-            models.SetParent(Game.Ship, false);
-            post = new GameObject("ShipLightsPost").transform;
-            post.SetParent(models, false);
-            var lampObject = new GameObject("Floodlight1");
-            lampObject.transform.SetParent(post, false);
-            lampObject.transform.localPosition = new Vector3(1f, 0f, 0f);
-            var lightObject = new GameObject("Light");
-            lightObject.transform.SetParent(lampObject.transform, false);
-            Light light = lightObject.AddComponent<Light>();
-            light.intensity = 10f;
-            light.range = 10f;
-            new GameObject("Cube.006").transform.SetParent(post, false);
-        }
-        lampTransform = post.Find("Floodlight1");
+        lampTransform = Game.Ship.Find("ShipModels2b/ShipLightsPost/Floodlight1");
         return lampTransform.GetComponentInChildren<Light>(true);
     }
 
