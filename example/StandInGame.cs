@@ -307,13 +307,16 @@ public sealed class StandInGame
 
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
 
-    // The ship's model parts the plug-in finds by name or type, blank: the monitor wall with its screens and the
-    // quota monitor, the roof floodlight post, the outside ladder, the hangar door; the lever's trigger and the
-    // player's cursor tip.
+    // The ship's parts the plug-in finds by name or type, blank: the monitor wall with its screens and the quota
+    // monitor (where the plug-in's survey has it), the roof floodlight post, the hanging lamps, the outside ladder,
+    // the hangar door; the lever's trigger and the player's cursor tip.
     private void BuildShipParts(GameObject leverObject)
     {
         Transform models = Child(Ship, "ShipModels2b");
         Transform wall = Child(models, "MonitorWall");
+        wall.localPosition = new Vector3(9.6725f, 4.4832f, -6.25f);
+        wall.localEulerAngles = new Vector3(0f, 9.192f, 0f);
+        wall.localScale = Vector3.one * 1.1554868f;
         for (int i = 1; i <= 2; i++)
         {
             var screen = Child(wall, "Screen" + i).gameObject.AddComponent<MeshRenderer>();
@@ -335,6 +338,10 @@ public sealed class StandInGame
             light.range = 10f;
         }
         Child(post, "Cube.006");
+
+        Transform lamps = Child(Ship, "ShipElectricLights");
+        for (int i = 1; i <= 3; i++)
+            Child(lamps, "HangingLamp (" + i + ")").gameObject.AddComponent<Light>();
 
         Transform ladder = Child(Ship, "LadderShort (1)");
         ladder.localPosition = new Vector3(-9.7073f, 0f, 0f);
