@@ -342,7 +342,22 @@ public class Terminal : NetworkBehaviour
 
         return modifiedDisplayText
             .Replace("[totalCost]", totalCostOfItems.ToString())
-            .Replace("[playerCredits]", groupCredits.ToString());
+            .Replace("[playerCredits]", groupCredits.ToString())
+            .Replace("[buyableItemsList]", BuyableItemsText());
+    }
+
+    // The store page's list: one line per item at its sale price.
+    private string BuyableItemsText()
+    {
+        var text = new System.Text.StringBuilder();
+        for (int i = 0; i < buyableItemsList.Length; i++)
+        {
+            int percent = i < itemSalesPercentages.Length ? itemSalesPercentages[i] : 100;
+            text.Append("\n* ").Append(buyableItemsList[i].itemName).Append("  //  Price: $")
+                .Append((int)(buyableItemsList[i].creditsWorth * (percent / 100f)));
+        }
+
+        return text.ToString();
     }
 
     public void SyncGroupCreditsClientRpc(int newGroupCredits, int numItemsInShip)
