@@ -44,6 +44,7 @@ public sealed class StandInGame
         var game = new StandInGame { Root = Path.GetFullPath(root) };
         Paths.ConfigPath = Path.Combine(game.Root, "config");
         Paths.PluginPath = Path.Combine(game.Root, "plugins");
+        ES3.StandInSaveFolder = Path.Combine(game.Root, "saves");
         Directory.CreateDirectory(Paths.ConfigPath);
         Directory.CreateDirectory(Paths.PluginPath);
         configure?.Invoke(Paths.ConfigPath);
@@ -151,10 +152,7 @@ public sealed class StandInGame
     private TerminalNodesList Nodes()
     {
         var list = ScriptableObject.CreateInstance<TerminalNodesList>();
-        TerminalNode welcome = Node("Welcome", "Welcome to the FORTUNE-9 OS\n\n");
-        TerminalNode start = Node("StartPage", "Type \"Help\" for a list of commands.\n\n");
-        TerminalNode notEnough = Node("NotEnoughCredits", "You do not have enough credits.\n\n");
-        list.specialNodes.AddRange(new[] { welcome, start, notEnough });
+        list.specialNodes.AddRange(SpecialNodes());
 
         var moons = Node("MoonsCatalogue", "MOONS\n\n* The Company Building\n* Experimentation\n* Assurance\n* Vow\n* Rend\n\n");
         var store = Node("StoreCatalogue", "STORE\n\n[buyableItemsList]\n\n");
@@ -302,4 +300,14 @@ public sealed class StandInGame
     }
 
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
+
+    // The terminal's own pages, in the places it looks for them: welcome, start page, the refusal of a
+    // purchase the credits do not cover, and the answer to a sentence it cannot parse.
+    private static TerminalNode[] SpecialNodes() => new[]
+    {
+        Node("Welcome", "Welcome to the FORTUNE-9 OS\n\n"),
+        Node("StartPage", "Type \"Help\" for a list of commands.\n\n"),
+        Node("NotEnoughCredits", "You do not have enough credits.\n\n"),
+        Node("ParserError", "No command matches that word.\n\n"),
+    };
 }

@@ -25,7 +25,7 @@ public class GameNetworkManager : MonoBehaviour
         gameHasStarted = false;
     }
 
-    // A new run: the save keeps nothing of the old crew (the stand-in's save lives in ES3's memory).
+    // A new run: the game rewrites its own keys of the save; the stand-in's save holds none of them.
     public void ResetSavedGameValues()
     {
     }

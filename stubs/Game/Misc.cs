@@ -1,6 +1,10 @@
 // Stand-in for the game's classes (Assembly-CSharp and its firstpass assembly): ScanNodeProperties, IHittable,
-// LevelWeatherType, and ES3 (Easy Save 3, the game's save system) kept in memory by file and key.
+// LevelWeatherType, and ES3 (Easy Save 3, the game's save system) keeping keys in a file per save.
+using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Xml.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 
@@ -26,45 +30,79 @@ public enum LevelWeatherType
     None
 }
 
-// The save files live in memory for the life of the process.
+// Each save is one file of keys in the save folder the host sets, read and written on every call, so what
+// one run saved is there on the next start.
 public static class ES3
 {
-    private static readonly Dictionary<string, Dictionary<string, object>> Files = new Dictionary<string, Dictionary<string, object>>();
+    private static readonly object Gate = new object();
+
+    // The game's save folder; the host sets it.
+    public static string StandInSaveFolder = "";
 
     public static bool KeyExists(string key, string filePath)
     {
-        lock (Files)
+        lock (Gate)
         {
-            return Files.TryGetValue(filePath ?? "", out Dictionary<string, object> file) && file.ContainsKey(key ?? "");
+            return Read(filePath).ContainsKey(key ?? "");
         }
     }
 
     public static T Load<T>(string key, string filePath, T defaultValue)
     {
-        lock (Files)
+        lock (Gate)
         {
-            if (Files.TryGetValue(filePath ?? "", out Dictionary<string, object> file)
-                && file.TryGetValue(key ?? "", out object value) && value is T typed)
+            if (!Read(filePath).TryGetValue(key ?? "", out string value))
             {
-                return typed;
+                return defaultValue;
             }
 
-            return defaultValue;
+            try
+            {
+                return (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
         }
     }
 
     public static void Save<T>(string key, T value, string filePath)
     {
-        lock (Files)
+        lock (Gate)
         {
-            if (!Files.TryGetValue(filePath ?? "", out Dictionary<string, object> file))
+            Dictionary<string, string> file = Read(filePath);
+            file[key ?? ""] = Convert.ToString(value, CultureInfo.InvariantCulture);
+            var root = new XElement("save");
+            foreach (KeyValuePair<string, string> pair in file)
             {
-                file = new Dictionary<string, object>();
-                Files[filePath ?? ""] = file;
+                root.Add(new XElement("key", new XAttribute("name", pair.Key), pair.Value));
             }
 
-            file[key ?? ""] = value;
+            string path = PathOf(filePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            root.Save(path);
         }
+    }
+
+    private static Dictionary<string, string> Read(string filePath)
+    {
+        var file = new Dictionary<string, string>();
+        string path = PathOf(filePath);
+        if (File.Exists(path))
+        {
+            foreach (XElement key in XElement.Load(path).Elements("key"))
+            {
+                file[(string)key.Attribute("name") ?? ""] = key.Value;
+            }
+        }
+
+        return file;
+    }
+
+    private static string PathOf(string filePath)
+    {
+        return Path.GetFullPath(Path.Combine(StandInSaveFolder ?? "", filePath ?? ""));
     }
 }
 

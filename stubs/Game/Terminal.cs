@@ -1,6 +1,6 @@
 // Stand-in for the game's classes (Assembly-CSharp): Terminal, TerminalNode, TerminalKeyword, CompatibleNoun,
-// TerminalNodesList, BuyableVehicle. The terminal turns a typed sentence into a node through its keywords and
-// charges a node's cost; nothing is drawn.
+// TerminalNodesList, BuyableVehicle. The terminal turns a typed sentence into a node through its keywords (or its
+// parser-error page) and charges a node's cost (or shows its not-enough-credits page); nothing is drawn.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -101,10 +101,10 @@ public class Terminal : NetworkBehaviour
             return;
         }
 
-        TerminalNode node = ParsePlayerSentence();
+        // Nothing matched: the terminal answers with its parser-error page.
+        TerminalNode node = ParsePlayerSentence() ?? SpecialNode(ParserErrorNode);
         if (node == null)
         {
-            // Nothing matched: the typed words stay on the screen and are no longer counted as input.
             currentText = screenText.text;
             textAdded = 0;
             return;
@@ -119,7 +119,7 @@ public class Terminal : NetworkBehaviour
             LoadNewNode(node);
         }
 
-        // A refused purchase loads nothing; its words are used up all the same.
+        // A node that loads nothing still uses up its words.
         if (textAdded != 0)
         {
             currentText = screenText.text;
@@ -256,9 +256,11 @@ public class Terminal : NetworkBehaviour
 
         int cost = Math.Max(0, node.itemCost);
         totalCostOfItems = cost;
-        if (groupCredits < cost)
+        // Credits are checked where they are spent, on the purchase node; the question before it only shows the cost.
+        if (!node.isConfirmationNode && groupCredits < cost)
         {
             useCreditsCooldown = false;
+            LoadNewNode(SpecialNode(NotEnoughCreditsNode));
             return;
         }
 
@@ -291,6 +293,17 @@ public class Terminal : NetworkBehaviour
         }
 
         LoadNewNode(node);
+    }
+
+    // The terminal's own answers, by their place in its special nodes.
+    private const int NotEnoughCreditsNode = 2;
+    private const int ParserErrorNode = 3;
+
+    private TerminalNode SpecialNode(int index)
+    {
+        return terminalNodes != null && terminalNodes.specialNodes != null && index < terminalNodes.specialNodes.Count
+            ? terminalNodes.specialNodes[index]
+            : null;
     }
 
     private static void UnlockByNode(int unlockableID)

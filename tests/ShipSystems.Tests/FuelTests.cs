@@ -83,12 +83,14 @@ public class FuelTests : System.IDisposable
         try
         {
             ShipSystemsBootstrap.FuelOnlyTravel.Value = true;
+            // Fewer credits than Rend's price: only the confirm is free, so the question must not refuse.
+            game.Terminal.groupCredits = 100;
 
             TypeCommands(game, "route rend", "confirm");
 
             Assert.Equal(Rend, game.Round.currentLevelID);
-            Assert.Equal(1000, game.Terminal.groupCredits);
-            Assert.Contains("Your new balance is 1000", game.Screen);
+            Assert.Equal(100, game.Terminal.groupCredits);
+            Assert.Contains("Your new balance is 100", game.Screen);
             Assert.Equal(26f, Ship.ReservedRouteFuel);
         }
         finally

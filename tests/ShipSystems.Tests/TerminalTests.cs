@@ -479,4 +479,34 @@ public class TerminalTests : IDisposable
         level.dungeonFlowTypes = (rarities ?? new int[0]).Select(r => new IntWithRarity { rarity = r }).ToArray();
         return level;
     }
+
+    // ------------------------------------------------- the terminal's own answers
+
+    [Fact]
+    public void TooFewCreditsForRendShowTheTerminalsRefusalInBothTerminals()
+    {
+        StandInGame game = Session.Fresh(credits: 100);
+        FreshUse();
+        game.Type("<enter>");
+        Select(game, "Rend");
+        game.Type("<enter>");
+        Assert.Contains("You do not have enough credits.", game.Type("<enter>"));
+
+        WithVanillaTerminal(vanilla =>
+        {
+            Assert.Contains("The cost to route to 85 Rend is 550", vanilla.Type("route rend"));
+            Assert.Contains("You do not have enough credits.", vanilla.Type("confirm"));
+        });
+        Assert.Equal(100, game.Terminal.groupCredits);
+        Assert.Equal(0, game.Round.currentLevelID);
+    }
+
+    [Fact]
+    public void AnUnknownWordGetsTheParserErrorInBothTerminals()
+    {
+        StandInGame game = FreshUse();
+        game.Type("<tab>");
+        Assert.Contains("No command matches that word.", game.Type("xyzzy"));
+        WithVanillaTerminal(vanilla => Assert.Contains("No command matches that word.", vanilla.Type("xyzzy")));
+    }
 }
