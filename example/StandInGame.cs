@@ -67,6 +67,7 @@ public sealed class StandInGame
         shipObject.transform.SetParent(environment.transform, false);
         Ship = shipObject.transform;
         new GameObject("ShipInside").transform.SetParent(Ship, false);
+        ShipHull();
 
         var systems = Inactive("Systems");
         Time = systems.AddComponent<TimeOfDay>();
@@ -99,6 +100,8 @@ public sealed class StandInGame
         Round.ClientPlayerList[0] = 0;
         Round.fullyLoadedPlayers.Add(0);
         Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        Round.allItemsList.itemsList.Add(Flashlight());
+        Round.shipBounds = ShipBounds();
         Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         Round.shipRoomLights = new GameObject("ShipLights").AddComponent<ShipLights>();
         RoundManager.currentLevel = Round.currentLevel;
@@ -302,4 +305,43 @@ public sealed class StandInGame
     }
 
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
+
+    // The store's basic flashlight as the game's item list holds it: its spawn prefab (kept inactive, out
+    // of the scene) carries the FlashlightItem and its NetworkObject.
+    private static Item Flashlight()
+    {
+        Item item = ScriptableObject.CreateInstance<Item>();
+        item.name = "FlashlightItem";
+        item.itemName = "Flashlight";
+        item.creditsWorth = 15;
+        item.requiresBattery = true;
+        item.spawnPrefab = Inactive("FlashlightItem");
+        item.spawnPrefab.AddComponent<NetworkObject>();
+        item.spawnPrefab.AddComponent<FlashlightItem>().itemProperties = item;
+        return item;
+    }
+
+    // The ship room's bounds trigger, which tells what lies inside the ship.
+    private BoxCollider ShipBounds()
+    {
+        var bounds = new GameObject("ShipBoundsTrigger");
+        bounds.transform.SetParent(Ship, false);
+        BoxCollider box = bounds.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.center = new Vector3(3f, 3f, -10f);
+        box.size = new Vector3(20f, 8f, 16f);
+        return box;
+    }
+
+    // The ship's outer hull, drawn with the game's HDRP/Lit hull material and its colour and mask maps.
+    private void ShipHull()
+    {
+        var hull = new GameObject("ShipHull");
+        hull.transform.SetParent(Ship, false);
+        hull.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "ShipHull" };
+        var material = new Material(Shader.Find("HDRP/Lit")) { name = "HangarShipHull" };
+        material.SetTexture("_BaseColorMap", new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "HangarShipHullColor" });
+        material.SetTexture("_MaskMap", new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "HangarShipHullMask" });
+        hull.AddComponent<MeshRenderer>().sharedMaterial = material;
+    }
 }

@@ -32,8 +32,10 @@ public class PlatformTests
 
         Assert.True(LoadReceipt.TryRead("ShipSystems.Receipt", out LoadReceipt.Snapshot receipt));
         Assert.Equal(10, receipt.Bundles.Count);
-        // No bundle files are shipped beside the plug-in here: each one is reported, not loaded.
-        Assert.DoesNotContain(receipt.Bundles, b => b.Value == BundleState.Loaded);
+        // Only the placeholder bundles are shipped beside the plug-in here (the start loads the turret console's);
+        // each other one is reported absent.
+        Assert.Contains(receipt.Bundles, b => b.Key == "zenririx-turret-console.bundle" && b.Value == BundleState.Present);
+        Assert.Contains(receipt.Bundles, b => b.Key == "zenririx-ship-battery.bundle" && b.Value == BundleState.Absent);
         Assert.Contains(receipt.Bundles, b => b.Key == "zenririx-fuel-chute.bundle" && b.Value == BundleState.Missing);
         Assert.Equal(6, receipt.Peers.Count);
         Assert.All(receipt.Peers, p => Assert.False(p.Value));

@@ -32,11 +32,14 @@ public class TurretTests
         ShipTurretApi.ShotResolved += onShot;
         try
         {
-            // The player uses the console: the seat is claimed, then mouse look turns the port gun (at
-            // most 3 degrees a frame) up to its mount limits, and ActivateItem fires.
+            // The console's screen (from its bundle) wears the console's own material, and shows the gun's
+            // feed once the player sits. The player uses the console: the seat is claimed, then mouse look
+            // turns the port gun (at most 3 degrees a frame) up to its mount limits, and ActivateItem fires.
+            Assert.EndsWith("(Console Unlit)", console.ScreenRenderer.sharedMaterial.name);
             SitAt(console);
             Assert.Equal(0UL, ShipTurretApi.OperatorClientId);
             Assert.True(ShipTurretApi.LocalIsOperator);
+            Assert.NotEqual("no screen bound", TurretViewDiagnostics.DescribeScreen());
 
             Look(new Vector2(1000f, 500f), frames: 60);
             Assert.Equal(TurretSide.Port, ShipTurretApi.SelectedSide);

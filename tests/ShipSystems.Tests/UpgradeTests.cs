@@ -4,6 +4,7 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using TelviVia.ShipSystems.Assets;
 using TelviVia.ShipSystems.Layout;
 using TelviVia.ShipSystems.Power;
 using TelviVia.ShipSystems.Upgrades.BatteryShield;
@@ -117,16 +118,22 @@ public class UpgradeTests : IDisposable
     public void J21_PaintJobsAppliesTheHeldSchemeAndSwitchesForFree()
     {
         ShipCommandController command = FreshShip(credits: 300);
+        Renderer hull = Game.Ship.Find("ShipHull").GetComponent<Renderer>();
         Assert.Equal(ShipUpgradePurchaseResult.Success,
             command.TryPurchaseUpgradeFromTerminal(ShipUpgradeId.PaintJobs, 3, Game.Terminal, out int cost));
         Assert.Equal(250, cost);
         Assert.Equal(3, ShipPaintScheme.AppliedLevel);
+        // The hull wears a copy of its material with the scheme's maps from the paint bundle.
+        Assert.Equal("ZENRIRIX.PaintJobs.3.HangarShipHull", hull.sharedMaterial.name);
+        Assert.Same(PaintMap("deep-navy"), hull.sharedMaterial.GetTexture("_BaseColorMap"));
 
         Assert.Equal(ShipUpgradePurchaseResult.Success,
             command.TryPurchaseUpgradeFromTerminal(ShipUpgradeId.PaintJobs, 8, Game.Terminal, out cost));
         Assert.Equal(0, cost);
         Assert.Equal(50, Game.Terminal.groupCredits);
         Assert.Equal(8, ShipPaintScheme.AppliedLevel);
+        Assert.Equal("ZENRIRIX.PaintJobs.8.HangarShipHull", hull.sharedMaterial.name);
+        Assert.Same(PaintMap("safety-yellow"), hull.sharedMaterial.GetTexture("_BaseColorMap"));
     }
 
     [Fact]
@@ -264,6 +271,13 @@ public class UpgradeTests : IDisposable
             Assert.Equal(ShipUpgradeGrantResult.Granted, ShipSystemsApi.ServerGrantUpgrade(upgrade));
             Game.Step();
         }
+    }
+
+    // A scheme's hull colour map as the paint bundle holds it.
+    private static Texture PaintMap(string scheme)
+    {
+        Assert.True(SidecarBundle.TryLoad("zenririx-ship-paint.bundle", out AssetBundle bundle));
+        return bundle.LoadAsset<Material>("assets/zenririx/shipsystems/paint/" + scheme + ".mat").GetTexture("_BaseColorMap");
     }
 
     private static string SavedLine() =>
