@@ -403,6 +403,11 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
 
 	internal void OnCrewFired()
 	{
+		// The fuel refill is host-only; the crew-loss reset below runs on every peer.
+		if (IsServer())
+		{
+			ResetFuelForQuota();
+		}
 		ResetAfterCrewLoss(CrewLossReason.CrewFired);
 	}
 

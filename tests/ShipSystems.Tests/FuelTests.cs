@@ -30,7 +30,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J3_RouteReservesFuelChargesOnLandingAndQuotaRefills()
+    public void J3_RouteReservesFuelChargesOnLandingAndQuotaOrFiredCrewRefills()
     {
         StandInGame game = Session.Game;
 
@@ -47,6 +47,15 @@ public class FuelTests : System.IDisposable
 
         game.Leave();
         game.Time.SetNewProfitQuota();
+        Assert.Equal(100f, Ship.Fuel);
+
+        // Rend again (by way of Vow, free), and the crew is fired after leaving.
+        game.Terminal.groupCredits = 1000;
+        TypeCommands(game, "route vow", "confirm", "route rend", "confirm");
+        game.Land();
+        game.Leave();
+        Assert.Equal(74f, Ship.Fuel);
+        game.Round.EndPlayersFiredSequenceClientRpc();
         Assert.Equal(100f, Ship.Fuel);
     }
 
