@@ -103,7 +103,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             for (int i = 0; i < levels.Length; i++) names[i] = levels[i]?.PlanetName;
 
             MoonRouteResolution resolution = MoonRouteResolver.Resolve(
-                terminal?.terminalNodes?.allKeywords, names);
+                terminal?.terminalNodes?.allKeywords, names, ShipSystemsController.IsFuelOnlyTravelActive());
             foreach (ResolvedMoonRoute route in resolution.Routes)
             {
                 TerminalKeyword noun = route.NounKeyword;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TelviVia.ShipSystems.Layout;
 using UnityEngine;
 
 namespace TelviVia.ShipSystems.ShipTerminal
@@ -14,7 +15,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
 
         internal static MoonRouteResolution Resolve(
             IReadOnlyList<TerminalKeyword> allKeywords,
-            IReadOnlyList<string> levelNames)
+            IReadOnlyList<string> levelNames,
+            bool fuelOnlyTravelActive)
         {
             var resolution = new MoonRouteResolution();
             // Null inputs are treated as empty; with no levels every confirm node is skipped as
@@ -64,7 +66,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
                         InfoNode = info,
                         ConfirmNode = confirmation,
                         RouteIndex = index,
-                        Price = Math.Max(0, confirmation.itemCost),
+                        // Fuel-only travel lists every route at no credits.
+                        Price = FuelOnlyTravelPolicy.EffectiveRouteCredits(Math.Max(0, confirmation.itemCost), fuelOnlyTravelActive),
                         SortIndex = resolution.Routes.Count,
                     });
                 }

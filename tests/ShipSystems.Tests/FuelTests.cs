@@ -99,6 +99,20 @@ public class FuelTests : System.IDisposable
             Assert.Equal(1000, game.Terminal.groupCredits);
             Assert.Contains("Your new balance is 1000", game.Screen);
             Assert.Equal(26f, Ship.ReservedRouteFuel);
+
+            // The custom terminal's MOONS row, detail and confirm show no price, and its route is free too.
+            game.Round.currentLevelID = Experimentation;
+            game.Round.currentLevel = game.Round.levels[Experimentation];
+            game.Terminal.QuitTerminal();
+            game.Step(2);
+            game.UseTerminal();
+            game.Type("<enter>");
+            string detail = Session.Plain(game.Type("<down> <down> <down> <down>"));
+            Assert.Matches(@">Rend\s+Clear\s+A\s+26\b", detail);
+            Assert.DoesNotContain("$550", detail + Session.Plain(game.Type("<enter>")));
+            Assert.Contains("Your new balance is 1000", game.Type("<enter>"));
+            Assert.Equal(Rend, game.Round.currentLevelID);
+            Assert.Equal(1000, game.Terminal.groupCredits);
         }
         finally
         {
