@@ -1178,6 +1178,18 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 return;
             }
 
+            // The credit check runs before the route is armed, so an unaffordable route shows a
+            // refusal instead of the confirm prompt. The current route is never refused for credits.
+            if (_terminal != null && !MoonDataProvider.IsCurrentRoute(route) &&
+                route.Price > 0 && _terminal.groupCredits < route.Price)
+            {
+                _expandedMoonRouteIndex = -1;
+                _inlineMoonResultRouteIndex = route.RouteIndex;
+                _lastResultText = "NOT ENOUGH CREDITS: THIS ROUTE COSTS $" + route.Price +
+                    ", YOU HAVE $" + _terminal.groupCredits + ".";
+                return;
+            }
+
             _expandedMoonRouteIndex = route.RouteIndex;
             _inlineMoonResultRouteIndex = -1;
             _lastResultText = null;

@@ -100,7 +100,9 @@ public class FuelTests : System.IDisposable
             Assert.Contains("Your new balance is 1000", game.Screen);
             Assert.Equal(26f, Ship.ReservedRouteFuel);
 
-            // The custom terminal's MOONS row, detail and confirm show no price, and its route is free too.
+            // The custom terminal's MOONS row, detail and confirm show no price, and its route is free
+            // too: fewer credits than the listed price are no refusal.
+            game.Terminal.groupCredits = 100;
             game.Round.currentLevelID = Experimentation;
             game.Round.currentLevel = game.Round.levels[Experimentation];
             game.Terminal.QuitTerminal();
@@ -110,9 +112,9 @@ public class FuelTests : System.IDisposable
             string detail = Session.Plain(game.Type("<down> <down> <down> <down>"));
             Assert.Matches(@">Rend\s+Clear\s+A\s+26\b", detail);
             Assert.DoesNotContain("$550", detail + Session.Plain(game.Type("<enter>")));
-            Assert.Contains("Your new balance is 1000", game.Type("<enter>"));
+            Assert.Contains("Your new balance is 100.", game.Type("<enter>"));
             Assert.Equal(Rend, game.Round.currentLevelID);
-            Assert.Equal(1000, game.Terminal.groupCredits);
+            Assert.Equal(100, game.Terminal.groupCredits);
         }
         finally
         {

@@ -87,12 +87,14 @@ public class TerminalTests : IDisposable
         StandInGame game = Session.Game;
         game.Round.currentLevelID = 0;
         game.Round.currentLevel = game.Round.levels[0];
-        game.Terminal.groupCredits = 1000;
+        game.Terminal.groupCredits = 100;
         ShipSystemsController.Instance.AddFuel(1000f, "test");
         FreshUse();
 
         Assert.Contains("FORTUNE-93 // MOONS", game.Type("<enter>"));
         Select(game, "Rend");
+        Assert.Contains("NOT ENOUGH CREDITS: THIS ROUTE COSTS $550, YOU HAVE $100.", Session.Plain(game.Type("<enter>")));
+        game.Terminal.groupCredits = 1000;
         Assert.Contains("ENTER AGAIN TO CONFIRM ROUTE", game.Type("<enter>"));
         Assert.Contains("Routing autopilot to 85 Rend", game.Type("<enter>"));
         Assert.Equal(450, game.Terminal.groupCredits);
