@@ -301,6 +301,25 @@ public class FuelTests : System.IDisposable
         }
     }
 
+    [Theory]
+    [InlineData("Zeta Belt=40, Neg=-3", "zeta-belt", true, 40f)]
+    [InlineData("Zeta Belt=40, Neg=-3", "Neg", true, 0f)]
+    [InlineData("Zeta Belt=40", "Other", false, 0f)]
+    public void MoonFuelCatalogue_UndetectedConstellationFeesAreTheConstellationFallback(string fees, string name, bool found, float expected)
+    {
+        _ = Session.Game;
+        try
+        {
+            ShipSystemsBootstrap.ConstellationEntryFuelCostByName.Value = fees;
+            Assert.Equal(found, MoonFuelCatalogue.TryGetConstellationOverride(name, out float value));
+            Assert.Equal(expected, value);
+        }
+        finally
+        {
+            ShipSystemsBootstrap.ConstellationEntryFuelCostByName.Value = "";
+        }
+    }
+
     // Host driving
 
     /// <summary>Walks up to the terminal afresh and types vanilla words into the command bar (TAB).</summary>

@@ -172,8 +172,11 @@ internal static class MoonFuelCatalogue
         // constellation reuse it and report no change.
         if (Constellations.ContainsKey(key)) return false;
 
-        // The constellation's generated default is DefaultEntryCost as read at bind time.
+        // The constellation's generated default is DefaultEntryCost as read at bind time, or an
+        // existing 'Undetected Constellation Entry Fees' value for the same constellation.
         float fallback = ShipFuelConfig.DefaultEntryCost;
+        if (ShipFuelConfig.ParseFloatMap(ShipSystemsBootstrap.ConstellationEntryFuelCostByName?.Value).TryGetValue(key, out float configured))
+            fallback = Math.Max(0f, configured);
         ConfigEntry<float> entry = config.Bind(
             ConstellationPriceSection,
             MoonFuelConfigKeys.Sanitize(constellationName),
@@ -244,6 +247,13 @@ internal static class MoonFuelCatalogue
                 value = Math.Max(0f, entry.Value);
                 return true;
             }
+        }
+
+        // An unedited or undetected constellation falls back to 'Undetected Constellation Entry Fees'.
+        if (ShipFuelConfig.ParseFloatMap(ShipSystemsBootstrap.ConstellationEntryFuelCostByName?.Value).TryGetValue(key, out float configured))
+        {
+            value = Math.Max(0f, configured);
+            return true;
         }
 
         return false;
