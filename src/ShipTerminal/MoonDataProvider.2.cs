@@ -513,7 +513,9 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 case RouteResult.Success:
                     return $"Autopilot routing to {route.DisplayName}.";
                 case RouteResult.RequestSent:
-                    return $"Route request sent for {route.DisplayName}. Awaiting ship fuel authorization.";
+                    return ShipSystemsController.IsFuelSystemEnabled()
+                        ? $"Route request sent for {route.DisplayName}. Awaiting ship fuel authorization."
+                        : $"Route request sent for {route.DisplayName}. Awaiting ship authorization.";
                 case RouteResult.AlreadyOrbiting:
                     return "The ship is already in orbit around this moon.";
                 case RouteResult.ChallengeFile:
@@ -754,8 +756,9 @@ namespace TelviVia.ShipSystems.ShipTerminal
             if (spaceIndex > 0)
             {
                 string prefix = text.Substring(0, spaceIndex);
-                // A name with only one word keeps its number, because spaceIndex must be above 0.
-                if (prefix.All(char.IsDigit))
+                // A name with only one word keeps its number, because spaceIndex must be above 0. A
+                // number may carry dashes ("-23- Foo"); a token of dashes alone is kept.
+                if (prefix.All(c => char.IsDigit(c) || c == '-') && prefix.Any(char.IsDigit))
                     text = text.Substring(spaceIndex + 1).Trim();
             }
 

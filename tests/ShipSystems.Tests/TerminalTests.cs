@@ -406,6 +406,33 @@ public class TerminalTests : IDisposable
         }
     }
 
+    [Theory]
+    [InlineData("71 Gordion", "Gordion")]
+    [InlineData("-23- Embrion", "Embrion")]
+    [InlineData("--- Foo", "--- Foo")]
+    [InlineData("71", "71")]
+    public void MoonRoute_DisplayNameDropsTheRouteNumber(string planet, string shown)
+    {
+        Assert.Equal(shown, new MoonRouteInfo { Level = Level(planet) }.DisplayName);
+    }
+
+    [Theory]
+    [InlineData(true, "Route request sent for Rend. Awaiting ship fuel authorization.")]
+    [InlineData(false, "Route request sent for Rend. Awaiting ship authorization.")]
+    public void MoonRoute_ClientRequestTextNamesFuelOnlyWithTheFuelSystem(bool fuel, string text)
+    {
+        _ = Session.Game;
+        try
+        {
+            ShipSystemsBootstrap.FuelSystemEnabled.Value = fuel;
+            Assert.Equal(text, MoonDataProvider.RouteResultToText(RouteResult.RequestSent, new MoonRouteInfo { Level = Level("85 Rend") }));
+        }
+        finally
+        {
+            ShipSystemsBootstrap.FuelSystemEnabled.Value = true;
+        }
+    }
+
     // ------------------------------------------------------------------ helpers
 
     // The player uses the terminal with "Enable Custom Terminal" switched off in the config; the ship's
