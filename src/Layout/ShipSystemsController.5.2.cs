@@ -601,6 +601,7 @@ namespace TelviVia.ShipSystems.Layout
             _fuelStateMessaging = null;
             _systemsEnabled = false;
             _fuelSystemEnabled = false;
+            _fuelOnlyTravel = false;
             _nextStateBroadcastAt = 0f;
         }
 
@@ -646,7 +647,7 @@ namespace TelviVia.ShipSystems.Layout
             // The payload is written field by field and OnReceiveFuelState reads it back in
             // exactly this order; adding, removing or reordering a field here without changing the
             // reader breaks every client's fuel state.
-            int payloadSize = sizeof(bool) * 3
+            int payloadSize = sizeof(bool) * 4
                 + sizeof(float) * 3
                 + sizeof(int)
                 + 96;
@@ -667,6 +668,9 @@ namespace TelviVia.ShipSystems.Layout
                 boolValue = !string.IsNullOrWhiteSpace(_currentFuelConstellationKey);
                 writer.WriteValueSafe(boolValue);
                 writer.WriteValueSafe(constellationKey);
+                // Clients price routes with the host's fuel-only travel setting.
+                boolValue = HostFuelOnlyTravelSetting;
+                writer.WriteValueSafe(boolValue);
 
                 if (targetClientId.HasValue)
                     SendToClient(MsgFuelState, targetClientId.Value, writer);
@@ -691,8 +695,10 @@ namespace TelviVia.ShipSystems.Layout
                 reader.ReadValueSafe(out int reservedRouteIndex);
                 reader.ReadValueSafe(out bool hasConstellationKey);
                 reader.ReadValueSafe(out FixedString64Bytes constellationKey);
+                reader.ReadValueSafe(out bool fuelOnlyTravel);
                 _systemsEnabled = enabled;
                 _fuelSystemEnabled = fuelSystemEnabled;
+                _fuelOnlyTravel = fuelOnlyTravel;
                 _fuelStateMessaging = manager.CustomMessagingManager;
                 _fuelInitialized = true;
                 _replicatedFuelCapacity = Mathf.Max(1f, fuelCapacity);
