@@ -93,7 +93,9 @@ public class FuelTests : System.IDisposable
         {
             ShipSystemsBootstrap.FuelOnlyTravel.Value = true;
 
-            TypeCommands(game, "route rend", "confirm");
+            TypeCommands(game, "route rend");
+            Assert.Contains("The cost to route to 85 Rend is 0.", game.Screen);
+            game.Type("confirm");
 
             Assert.Equal(Rend, game.Round.currentLevelID);
             Assert.Equal(1000, game.Terminal.groupCredits);
