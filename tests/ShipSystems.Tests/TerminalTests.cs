@@ -82,7 +82,7 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J32_MoonsPageRoutesToAPaidMoonAndChargesCredits()
+    public void J32_MoonsPageRefusesShortCreditsThenRoutesToAPaidMoonAndChargesCredits()
     {
         StandInGame game = Session.Game;
         game.Round.currentLevelID = 0;
