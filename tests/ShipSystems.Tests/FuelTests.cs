@@ -30,7 +30,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J3_RouteReservesFuelChargesOnLandingAndQuotaRefills()
+    public void J3_RouteReservesFuelChargesOnLandingAndQuotaOrFiredCrewRefills()
     {
         StandInGame game = Session.Game;
 
@@ -47,6 +47,15 @@ public class FuelTests : System.IDisposable
 
         game.Leave();
         game.Time.SetNewProfitQuota();
+        Assert.Equal(100f, Ship.Fuel);
+
+        // Rend again (by way of Vow, free), and the crew is fired after leaving.
+        game.Terminal.groupCredits = 1000;
+        TypeCommands(game, "route vow", "confirm", "route rend", "confirm");
+        game.Land();
+        game.Leave();
+        Assert.Equal(74f, Ship.Fuel);
+        game.Round.EndPlayersFiredSequenceClientRpc();
         Assert.Equal(100f, Ship.Fuel);
     }
 
@@ -86,12 +95,30 @@ public class FuelTests : System.IDisposable
             // Fewer credits than Rend's price: only the confirm is free, so the question must not refuse.
             game.Terminal.groupCredits = 100;
 
-            TypeCommands(game, "route rend", "confirm");
+            TypeCommands(game, "route rend");
+            Assert.Contains("The cost to route to 85 Rend is 0.", game.Screen);
+            game.Type("confirm");
 
             Assert.Equal(Rend, game.Round.currentLevelID);
             Assert.Equal(100, game.Terminal.groupCredits);
             Assert.Contains("Your new balance is 100", game.Screen);
             Assert.Equal(26f, Ship.ReservedRouteFuel);
+
+            // The custom terminal's MOONS row, detail and confirm show no price, and its route is free
+            // too: fewer credits than the listed price are no refusal.
+            game.Terminal.groupCredits = 100;
+            game.Round.currentLevelID = Experimentation;
+            game.Round.currentLevel = game.Round.levels[Experimentation];
+            game.Terminal.QuitTerminal();
+            game.Step(2);
+            game.UseTerminal();
+            game.Type("<enter>");
+            string detail = Session.Plain(game.Type("<down> <down> <down> <down>"));
+            Assert.Matches(@">Rend\s+Clear\s+A\s+26\b", detail);
+            Assert.DoesNotContain("$550", detail + Session.Plain(game.Type("<enter>")));
+            Assert.Contains("Your new balance is 100.", game.Type("<enter>"));
+            Assert.Equal(Rend, game.Round.currentLevelID);
+            Assert.Equal(100, game.Terminal.groupCredits);
         }
         finally
         {
@@ -274,6 +301,25 @@ public class FuelTests : System.IDisposable
         finally
         {
             ShipSystemsBootstrap.MoonFuelCostByTier.Value = saved;
+        }
+    }
+
+    [Theory]
+    [InlineData("Zeta Belt=40, Neg=-3", "zeta-belt", true, 40f)]
+    [InlineData("Zeta Belt=40, Neg=-3", "Neg", true, 0f)]
+    [InlineData("Zeta Belt=40", "Other", false, 0f)]
+    public void MoonFuelCatalogue_UndetectedConstellationFeesAreTheConstellationFallback(string fees, string name, bool found, float expected)
+    {
+        _ = Session.Game;
+        try
+        {
+            ShipSystemsBootstrap.ConstellationEntryFuelCostByName.Value = fees;
+            Assert.Equal(found, MoonFuelCatalogue.TryGetConstellationOverride(name, out float value));
+            Assert.Equal(expected, value);
+        }
+        finally
+        {
+            ShipSystemsBootstrap.ConstellationEntryFuelCostByName.Value = "";
         }
     }
 

@@ -82,17 +82,19 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J32_MoonsPageRoutesToAPaidMoonAndChargesCredits()
+    public void J32_MoonsPageRefusesShortCreditsThenRoutesToAPaidMoonAndChargesCredits()
     {
         StandInGame game = Session.Game;
         game.Round.currentLevelID = 0;
         game.Round.currentLevel = game.Round.levels[0];
-        game.Terminal.groupCredits = 1000;
+        game.Terminal.groupCredits = 100;
         ShipSystemsController.Instance.AddFuel(1000f, "test");
         FreshUse();
 
         Assert.Contains("FORTUNE-93 // MOONS", game.Type("<enter>"));
         Select(game, "Rend");
+        Assert.Contains("NOT ENOUGH CREDITS: THIS ROUTE COSTS $550, YOU HAVE $100.", Session.Plain(game.Type("<enter>")));
+        game.Terminal.groupCredits = 1000;
         Assert.Contains("ENTER AGAIN TO CONFIRM ROUTE", game.Type("<enter>"));
         Assert.Contains("Routing autopilot to 85 Rend", game.Type("<enter>"));
         Assert.Equal(450, game.Terminal.groupCredits);
@@ -401,6 +403,33 @@ public class TerminalTests : IDisposable
         finally
         {
             SpecialMoonRule.Configure(ShipSystemsBootstrap.TerminalSpecialMoons.Value);
+        }
+    }
+
+    [Theory]
+    [InlineData("71 Gordion", "Gordion")]
+    [InlineData("-23- Embrion", "Embrion")]
+    [InlineData("--- Foo", "--- Foo")]
+    [InlineData("71", "71")]
+    public void MoonRoute_DisplayNameDropsTheRouteNumber(string planet, string shown)
+    {
+        Assert.Equal(shown, new MoonRouteInfo { Level = Level(planet) }.DisplayName);
+    }
+
+    [Theory]
+    [InlineData(true, "Route request sent for Rend. Awaiting ship fuel authorization.")]
+    [InlineData(false, "Route request sent for Rend. Awaiting ship authorization.")]
+    public void MoonRoute_ClientRequestTextNamesFuelOnlyWithTheFuelSystem(bool fuel, string text)
+    {
+        _ = Session.Game;
+        try
+        {
+            ShipSystemsBootstrap.FuelSystemEnabled.Value = fuel;
+            Assert.Equal(text, MoonDataProvider.RouteResultToText(RouteResult.RequestSent, new MoonRouteInfo { Level = Level("85 Rend") }));
+        }
+        finally
+        {
+            ShipSystemsBootstrap.FuelSystemEnabled.Value = true;
         }
     }
 
