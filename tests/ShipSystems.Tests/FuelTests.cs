@@ -114,7 +114,7 @@ public class FuelTests : System.IDisposable
             game.UseTerminal();
             game.Type("<enter>");
             string detail = Session.Plain(game.Type("<down> <down> <down> <down>"));
-            Assert.Matches(@">Rend\s+Clear\s+A\s+26\b", detail);
+            Assert.Matches(@">Rend\s+Stormy\s+A\s+26\b", detail);
             Assert.DoesNotContain("$550", detail + Session.Plain(game.Type("<enter>")));
             Assert.Contains("Your new balance is 100.", game.Type("<enter>"));
             Assert.Equal(Rend, game.Round.currentLevelID);

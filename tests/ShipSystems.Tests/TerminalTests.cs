@@ -512,14 +512,17 @@ public class TerminalTests : IDisposable
     // ------------------------------------------------- the terminal's own answers
 
     [Fact]
-    public void TooFewCreditsForRendShowTheTerminalsRefusalInBothTerminals()
+    public void TooFewCreditsShowTheGamesRefusalInBothTerminals()
     {
+        // The MOONS page refuses a route on its own (J32); a store item goes to the game, which refuses it.
         StandInGame game = Session.Fresh(credits: 100);
         FreshUse();
-        game.Type("<enter>");
-        Select(game, "Rend");
+        game.Type("<down> <down> <enter>");
+        Select(game, "Boombox");
+        game.Terminal.groupCredits = 10;
         game.Type("<enter>");
         Assert.Contains("You do not have enough credits.", game.Type("<enter>"));
+        game.Terminal.groupCredits = 100;
 
         WithVanillaTerminal(vanilla =>
         {
