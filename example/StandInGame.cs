@@ -118,6 +118,8 @@ public sealed class StandInGame
         Terminal.groupCredits = credits;
         Terminal.terminalNodes = Nodes();
 
+        ShipPhysicsScene(systems.GetComponent<ShipBuildModeManager>());
+
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
             scene.SetActive(true);
         Network.ConnectedClients[0].PlayerObject = playerObject.GetComponent<NetworkObject>();
@@ -291,6 +293,7 @@ public sealed class StandInGame
     public void Land()
     {
         Lever.LeverAnimation();
+        MoonScene();
         Step(10);
     }
 
@@ -298,8 +301,138 @@ public sealed class StandInGame
     public void Leave()
     {
         Lever.LeverAnimation();
+        MoonScene();
         Step(10);
     }
 
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
+
+    // ---- The physical scene: the ship's bounds and hull, the moon's ground, entrance and AI nodes ----------------
+
+    /// <summary>The moon the ship stands on (its ground, main entrance and AI nodes), while landed.</summary>
+    public GameObject Moon { get; private set; }
+
+    // The game's layers (project settings) and the masks it builds from them.
+    private const int DefaultLayer = 0, RoomLayer = 8, CollidersLayer = 11, TriggersLayer = 13, EnemiesLayer = 19,
+        RailingLayer = 28, PlacementBlockerLayer = 27;
+
+    // Ship-local: the hull's outer wall on the battery's side stands at z = 0, the room lies behind it (+z),
+    // and the ground outside is 6.59 below the room's floor, as the plug-in's vanilla mount figures have it.
+    private const float GroundY = -6.59394f;
+
+    private void ShipPhysicsScene(ShipBuildModeManager builder)
+    {
+        string[] layers = { "Player", "Props", "Room", "InteractableObject", "Colliders", "Triggers", "Enemies", "ScanNode",
+            "Terrain", "PlaceableShipObjects", "PlacementBlocker", "Railing" };
+        int[] numbers = { 3, 6, 8, 9, 11, 13, 19, 22, 25, 26, 27, 28 };
+        for (int i = 0; i < layers.Length; i++)
+            StandInLoop.SetLayerName(numbers[i], layers[i]);
+        Round.collidersAndRoomMaskAndDefault = 1 << DefaultLayer | 1 << RoomLayer | 1 << CollidersLayer;
+        Round.walkableSurfacesMask = Round.collidersAndRoomMaskAndDefault | 1 << RailingLayer;
+        builder.placementMask = Round.collidersAndRoomMaskAndDefault;
+        builder.placementMaskAndBlockers = builder.placementMask | 1 << PlacementBlockerLayer;
+
+        Round.shipBounds = Box("ShipBoundsTrigger", Ship, new Vector3(0f, -1f, 8f), new Vector3(18f, 12f, 16f), TriggersLayer, true);
+        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(0f, 2f, 7f), new Vector3(15f, 5f, 14f),
+            TriggersLayer, true);
+        Box("ShipFloor", Ship, new Vector3(0f, -0.5f, 7f), new Vector3(15f, 1f, 14f), RoomLayer, false);
+        Box("ShipWallOut", Ship, new Vector3(0f, (GroundY + 4.5f) * 0.5f, 0.1f), new Vector3(15f, 4.5f - GroundY, 0.2f), RoomLayer, false);
+        Player.transform.localPosition = new Vector3(0f, 0f, 5f);
+    }
+
+    // Landed, the level's scene is there: ground around the ship, the main entrance (outside door and its inside
+    // twin in the facility under the moon), the facility's floor and the AI nodes inside and out.
+    private void MoonScene()
+    {
+        if (Round.inShipPhase)
+        {
+            if (Moon != null)
+                Object.Destroy(Moon);
+            Moon = null;
+            RoundManager.insideAINodes = new GameObject[0];
+            RoundManager.outsideAINodes = new GameObject[0];
+            return;
+        }
+
+        if (Moon != null)
+            return;
+        // The level's objects are placed in world space under a root at the origin.
+        Moon = new GameObject("Level");
+        Vector3 ground = Ship.TransformPoint(new Vector3(0f, GroundY, 0f));
+        Box("Ground", Moon.transform, ground + Vector3.down * 0.5f, new Vector3(300f, 1f, 300f), RoomLayer, false);
+        Vector3 facility = ground + Vector3.down * 100f;
+        Box("FacilityFloor", Moon.transform, facility + Vector3.down * 0.5f, new Vector3(80f, 1f, 80f), RoomLayer, false);
+        Entrance(ground + new Vector3(0f, 0f, -60f), true);
+        Entrance(facility, false);
+
+        var outside = new List<GameObject>();
+        var inside = new List<GameObject>();
+        for (int i = 0; i < 4; i++)
+        {
+            Quaternion around = Quaternion.Euler(0f, i * 90f, 0f);
+            outside.Add(Node("OutsideAINode", ground + around * new Vector3(0f, 0f, -40f)));
+            inside.Add(Node("AINode", facility + around * new Vector3(0f, 0f, 30f)));
+        }
+        RoundManager.outsideAINodes = outside.ToArray();
+        RoundManager.insideAINodes = inside.ToArray();
+    }
+
+    private void Entrance(Vector3 position, bool outside)
+    {
+        var door = new GameObject(outside ? "EntranceTeleportA" : "EntranceTeleportB");
+        door.transform.SetParent(Moon.transform, false);
+        door.transform.position = position;
+        EntranceTeleport entrance = door.AddComponent<EntranceTeleport>();
+        entrance.entranceId = 0;
+        entrance.isEntranceToBuilding = outside;
+        entrance.entrancePoint = new GameObject("entrancePoint").transform;
+        entrance.entrancePoint.SetParent(door.transform, false);
+        entrance.entrancePoint.localPosition = new Vector3(0f, 0f, outside ? -1.5f : 1.5f);
+    }
+
+    private GameObject Node(string name, Vector3 position)
+    {
+        var node = new GameObject(name) { tag = "AINode" };
+        node.transform.SetParent(Moon.transform, false);
+        node.transform.position = position;
+        return node;
+    }
+
+    private static BoxCollider Box(string name, Transform parent, Vector3 center, Vector3 size, int layer, bool trigger)
+    {
+        var box = new GameObject(name) { layer = layer };
+        box.transform.SetParent(parent, false);
+        box.transform.localPosition = center;
+        BoxCollider collider = box.AddComponent<BoxCollider>();
+        collider.size = size;
+        collider.isTrigger = trigger;
+        return collider;
+    }
+
+    /// <summary>
+    /// An enemy as the game spawns one from its prefab on the moon: its AI with an agent, and a collider on the
+    /// Enemies layer that hands hits to the AI. It is outside, owned by the host and listed by the round manager.
+    /// </summary>
+    public T SpawnEnemy<T>(string enemyName, Vector3 position) where T : EnemyAI
+    {
+        GameObject body = Inactive(enemyName);
+        body.transform.position = position;
+        body.AddComponent<NetworkObject>();
+        T enemy = body.AddComponent<T>();
+        enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        enemy.enemyType.enemyName = enemyName;
+        enemy.agent = body.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        var hitbox = new GameObject("Collision") { layer = EnemiesLayer };
+        hitbox.transform.SetParent(body.transform, false);
+        CapsuleCollider capsule = hitbox.AddComponent<CapsuleCollider>();
+        capsule.center = Vector3.up;
+        capsule.isTrigger = true;
+        hitbox.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+        enemy.isOutside = true;
+        body.SetActive(true);
+        body.GetComponent<NetworkObject>().Spawn();
+        RoundManager.SpawnedEnemies.Add(enemy);
+        return enemy;
+    }
 }
+

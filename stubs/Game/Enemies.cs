@@ -1,6 +1,6 @@
 // Stand-in for the game's classes (Assembly-CSharp): EnemyAI and the enemies the code drives, EnemyType,
 // AISearchRoutine, EnemyAICollisionDetect, and the hazards Landmine, SteamValveHazard, StormyWeather.
-// There is no navmesh or physics: state is kept, nothing walks or explodes.
+// Enemies run their AI interval and walk by their navmesh agent; nothing explodes.
 using System;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -36,9 +36,45 @@ public class EnemyAI : NetworkBehaviour
     public float stunNormalizedTimer;
     public int currentBehaviourStateIndex;
     public int enemyHP = 3;
+    public float AIIntervalTime = 0.2f;
+    public float updateDestinationInterval;
+
+    // The AI thinks once every AIIntervalTime; a chase keeps the destination on the target player.
+    public virtual void Update()
+    {
+        if (isEnemyDead)
+        {
+            return;
+        }
+
+        if (movingTowardsTargetPlayer && targetPlayer != null)
+        {
+            destination = targetPlayer.transform.position;
+        }
+
+        if (updateDestinationInterval >= 0f)
+        {
+            updateDestinationInterval -= Time.deltaTime;
+            return;
+        }
+
+        DoAIInterval();
+        updateDestinationInterval = AIIntervalTime;
+    }
 
     public virtual void DoAIInterval()
     {
+        if (inSpecialAnimation)
+        {
+            return;
+        }
+
+        if (moveTowardsDestination && agent != null && agent.enabled && agent.isOnNavMesh)
+        {
+            agent.SetDestination(destination);
+        }
+
+        SyncPositionToClients();
     }
 
     public virtual void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default(Vector3), PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
@@ -65,13 +101,14 @@ public class EnemyAI : NetworkBehaviour
         return !(cannotBeInShip && playerScript.isInHangarShipRoom);
     }
 
-    // Nothing blocks the view in an empty scene: the position only has to be in range and in front.
+    // The position has to be in range, unblocked by the level's colliders, and in front.
     public bool CheckLineOfSightForPosition(Vector3 objectPosition, float width = 45f, int range = 60, float proximityAwareness = -1f, Transform overrideEye = null)
     {
         Transform eye = overrideEye != null ? overrideEye : transform;
         Vector3 toTarget = objectPosition - eye.position;
         float distance = toTarget.magnitude;
-        if (distance > range)
+        if (distance > range || (StartOfRound.Instance != null
+            && Physics.Linecast(eye.position, objectPosition, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)))
         {
             return false;
         }
@@ -79,16 +116,17 @@ public class EnemyAI : NetworkBehaviour
         return distance < proximityAwareness || Vector3.Angle(eye.forward, toTarget) <= width;
     }
 
-    // Without a navmesh no path can be checked.
+    // The destination is the nearest navmesh point; with checkForPath, a position off the navmesh is refused.
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
     {
-        if (checkForPath)
+        if (checkForPath && !NavMesh.SamplePosition(position, out _, 1.75f, NavMesh.AllAreas))
         {
             return false;
         }
 
+        moveTowardsDestination = true;
         movingTowardsTargetPlayer = false;
-        destination = position;
+        destination = RoundManager.Instance != null ? RoundManager.Instance.GetNavMeshPosition(position, default, -1f) : position;
         return true;
     }
 
@@ -169,6 +207,7 @@ public class MaskedPlayerEnemy : EnemyAI
 
     public override void DoAIInterval()
     {
+        base.DoAIInterval();
     }
 
     public void SetHandsOutClientRpc(bool setOut)
@@ -198,6 +237,7 @@ public class BaboonBirdAI : EnemyAI
 
     public override void DoAIInterval()
     {
+        base.DoAIInterval();
     }
 
     public void EnemyGetUpServerRpc()
@@ -213,6 +253,7 @@ public class MouthDogAI : EnemyAI
 
     public override void DoAIInterval()
     {
+        base.DoAIInterval();
     }
 }
 

@@ -1,5 +1,5 @@
 // Stand-in for the game's classes (Assembly-CSharp): RoundManager (the level being played), TimeOfDay (the
-// profit quota), WeatherEffect. Nothing is generated, spawned or heard.
+// profit quota), WeatherEffect, EntranceTeleport. Nothing is generated, spawned or heard.
 using System;
 using System.Collections.Generic;
 using Unity.Netcode;
@@ -36,15 +36,24 @@ public class RoundManager : NetworkBehaviour
     {
     }
 
-    // Without a navmesh no position is found and the one asked for comes back.
+    // The nearest navmesh point within the radius; when there is none, the one asked for comes back.
     public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default(NavMeshHit), float sampleRadius = 5f, int areaMask = -1)
     {
-        GotNavMeshPositionResult = false;
-        return pos;
+        GotNavMeshPositionResult = NavMesh.SamplePosition(pos, out navMeshHit, sampleRadius, areaMask);
+        return GotNavMeshPositionResult ? navMeshHit.position : pos;
     }
 
+    // The main entrance (id 0): its door on the moon (the one into the building) or the one inside.
     public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false)
     {
+        foreach (EntranceTeleport entrance in UnityEngine.Object.FindObjectsOfType<EntranceTeleport>())
+        {
+            if (entrance.entranceId == 0 && entrance.isEntranceToBuilding == getOutsideEntrance)
+            {
+                return getTeleportPosition && entrance.entrancePoint != null ? entrance.entrancePoint.position : entrance.transform.position;
+            }
+        }
+
         return Vector3.zero;
     }
 
@@ -84,4 +93,11 @@ public class WeatherEffect
 {
     public GameObject effectObject;
     public GameObject effectPermanentObject;
+}
+
+public class EntranceTeleport : NetworkBehaviour
+{
+    public int entranceId;
+    public bool isEntranceToBuilding;
+    public Transform entrancePoint;
 }

@@ -63,7 +63,7 @@ namespace UnityEngine
 
         /// <summary>
         /// One frame: advance Time, FixedUpdate (0.02 s steps), Start for the newly enabled, Update, coroutines waiting on
-        /// null/seconds/other coroutines/async ops, LateUpdate, deferred Destroy, BeforeRender, end-of-frame coroutines,
+        /// null/seconds/other coroutines/async ops, navmesh agents walking, LateUpdate, deferred Destroy, BeforeRender, end-of-frame coroutines,
         /// deferred Destroy again.
         /// </summary>
         public static void Step(float deltaTime)
@@ -99,6 +99,7 @@ namespace UnityEngine
                         Lifecycle.Send(mb, Lifecycle.MessagesOf(mb.GetType()).Update);
 
                 CoroutineRunner.RunPass(false);
+                AI.NavMeshAgent.StandInMove(deltaTime);
 
                 foreach (MonoBehaviour mb in Behaviours())
                     if (Runs(mb))
