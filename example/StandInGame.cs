@@ -333,7 +333,8 @@ public sealed class StandInGame
         builder.placementMaskAndBlockers = builder.placementMask | 1 << PlacementBlockerLayer;
 
         Round.shipBounds = Box("ShipBoundsTrigger", Ship, new Vector3(0f, -1f, 8f), new Vector3(18f, 12f, 16f), TriggersLayer, true);
-        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(0f, 2f, 7f), new Vector3(15f, 5f, 14f),
+        // The room's bounds reach down the hull to below the battery's mount, as the plug-in's pose rules expect.
+        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(0f, -0.25f, 7f), new Vector3(15f, 9.5f, 14f),
             TriggersLayer, true);
         Box("ShipFloor", Ship, new Vector3(0f, -0.5f, 7f), new Vector3(15f, 1f, 14f), RoomLayer, false);
         Box("ShipWallOut", Ship, new Vector3(0f, (GroundY + 4.5f) * 0.5f, 0.1f), new Vector3(15f, 4.5f - GroundY, 0.2f), RoomLayer, false);
@@ -349,6 +350,11 @@ public sealed class StandInGame
             if (Moon != null)
                 Object.Destroy(Moon);
             Moon = null;
+            // The level's enemies go with it.
+            foreach (EnemyAI enemy in RoundManager.SpawnedEnemies)
+                if (enemy != null)
+                    Object.Destroy(enemy.gameObject);
+            RoundManager.SpawnedEnemies.Clear();
             RoundManager.insideAINodes = new GameObject[0];
             RoundManager.outsideAINodes = new GameObject[0];
             return;

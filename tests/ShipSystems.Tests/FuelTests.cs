@@ -7,6 +7,7 @@ using TelviVia.ShipSystems.Fuel;
 using TelviVia.ShipSystems.Fuel.Economy;
 using TelviVia.ShipSystems.Layout;
 using TMPro;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -147,6 +148,28 @@ public class FuelTests : System.IDisposable
         chute.OnInteract(game.Player);
         game.Step(2);
         Assert.Equal(wasOpen, Ship.FuelChuteOpen);
+    }
+
+    [Fact]
+    public void J7_AFuelCanDroppedInTheOpenChuteAddsItsFuel()
+    {
+        StandInGame game = Session.Game;
+        TypeCommands(game, "route rend", "confirm");
+        game.Land();
+        FuelChuteController chute = Object.FindObjectOfType<FuelChuteController>();
+        if (!Ship.FuelChuteOpen)
+            chute.OnInteract(game.Player);
+        game.Step(60);
+        float before = Ship.Fuel;
+
+        // Dropped, the can comes to rest on the chute's floor (its vertical offset above it).
+        Item can = game.Round.allItemsList.itemsList.Find(item => item.itemName == "Fuel Can (5 L)");
+        GameObject dropped = Object.Instantiate(can.spawnPrefab, chute.transform.position + Vector3.up * can.verticalOffset, Quaternion.identity);
+        dropped.GetComponent<NetworkObject>().Spawn();
+        game.Step(90);
+
+        Assert.True(Ship.Fuel > before);
+        game.Leave();
     }
 
     [Fact]

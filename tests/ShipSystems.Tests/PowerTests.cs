@@ -1,4 +1,4 @@
-// Ship power and the exterior battery (jobs J10-J15, J38), driven through the shared hosted session, and the
+// Ship power and the exterior battery (jobs J10-J15, J23, J38), driven through the shared hosted session, and the
 // pure rules they rest on.
 using System.Collections.Generic;
 using System.Reflection;
@@ -99,6 +99,61 @@ public class PowerTests
     }
 
     [Fact]
+    public void J11_ABlastBehindTheHullDoesNoDamage()
+    {
+        FreshLanding();
+        Controller.TryGetBatterySocketPosition(out Vector3 socket);
+        Vector3 outward = BatteryHullMount.MountOutward(Station.RootTransform.rotation);
+        try
+        {
+            Landmine.SpawnExplosion(socket - outward * 2f, true, 1f, 6f, 60);
+            Assert.Equal(0, SabotageHits());
+
+            Landmine.SpawnExplosion(socket + outward * 2f, true, 1f, 6f, 60);
+            Assert.Equal(3, SabotageHits());
+        }
+        finally
+        {
+            ForgetHits();
+        }
+    }
+
+    // A monster spawned on the moon walks to the battery's stand and strikes it until it breaks: a Masked that
+    // rolls the battery (Sabotage Chance Percent = 100), or a dog that rolled normal targeting but hears a
+    // player's voice near the ship.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void J12_AMonsterWalksToTheBatteryAndBreaksItByContact(bool drawnByVoice)
+    {
+        StandInGame game = FreshLanding();
+        float chance = ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value;
+        ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value = drawnByVoice ? 0f : 100f;
+        try
+        {
+            Vector3 node = game.RoundManager.outsideAINodes[0].transform.position;
+            EnemyAI enemy = drawnByVoice
+                ? game.SpawnEnemy<MouthDogAI>("MouthDog", node)
+                : game.SpawnEnemy<MaskedPlayerEnemy>("Masked", node);
+            game.Step(60);
+            if (drawnByVoice)
+                game.RoundManager.PlayAudibleNoise(Vector3.Lerp(node, game.Ship.position, 0.6f), 30f, 0.8f, 0, false, 75);
+            for (int i = 0; i < 1500 && !ShipSystemsApi.IsBatteryBroken(); i++)
+                game.Step();
+
+            Assert.True(ShipSystemsApi.IsBatteryBroken());
+            Controller.TryGetBatterySocketPosition(out Vector3 socket);
+            Assert.InRange(Vector3.Distance(enemy.transform.position, socket), 0f, 3f);
+        }
+        finally
+        {
+            ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value = chance;
+            game.Leave();
+            RestorePower();
+        }
+    }
+
+    [Fact]
     public void J13_FirstBreakIsRepairedByHandLaterBreaksNeedTheApparatus()
     {
         StandInGame game = FreshLanding();
@@ -151,26 +206,27 @@ public class PowerTests
         Assert.True(BatteryFurnitureRegistry.TryGetActiveAnchor(out BatteryFurnitureAnchor anchor));
         Vector3 home = Station.RootTransform.position;
         Vector3 euler = Station.RootTransform.eulerAngles;
-        // The ship's inner room, as the game's ship has it: the battery hangs on its outer wall.
-        BoxCollider room = new GameObject("ShipInnerRoomBounds").AddComponent<BoxCollider>();
-        room.transform.SetParent(game.Ship, false);
-        room.center = new Vector3(0f, -2f, 0f);
-        room.size = new Vector3(11f, 6f, 14f);
-        game.Round.shipInnerRoomBounds = room;
         try
         {
-            StandOutside(player, home + BatteryHullMount.MountOutward(Station.RootTransform.rotation) * 3f);
+            // Build mode opens from outside only while the player looks at the battery.
+            Vector3 stand = home + BatteryHullMount.MountOutward(Station.RootTransform.rotation) * 3f;
+            StandOutside(player, stand);
+            player.gameplayCamera.transform.rotation = Quaternion.LookRotation(stand - home);
+            Assert.False(manager.PlayerMeetsConditionsToBuild(true));
+            player.gameplayCamera.transform.rotation = Quaternion.LookRotation(home - stand);
+            Assert.True(manager.PlayerMeetsConditionsToBuild(true));
+
             manager.InBuildMode = true;
             typeof(ShipBuildModeManager).GetField("placingObject", Private).SetValue(manager, anchor.Placeable);
             Assert.True(manager.PlayerMeetsConditionsToBuild(true));
             Assert.False(player.isInHangarShipRoom);
 
-            Vector3 moved = home + new Vector3(0f, 0f, 1.5f);
+            Vector3 moved = home + new Vector3(1.5f, 0f, 0f);
             manager.PlaceShipObject(moved, euler, anchor.Placeable);
             game.Step(30);
             Assert.True(Vector3.Distance(moved, Station.RootTransform.position) < 0.01f);
 
-            manager.PlaceShipObject(new Vector3(0f, -2f, 0f), euler, anchor.Placeable);
+            manager.PlaceShipObject(game.Round.shipInnerRoomBounds.bounds.center, euler, anchor.Placeable);
             game.Step(30);
             Assert.True(Vector3.Distance(moved, Station.RootTransform.position) < 0.01f);
         }
@@ -179,8 +235,7 @@ public class PowerTests
             manager.PlaceShipObject(home, euler, anchor.Placeable, false);
             game.Step(30);
             manager.CancelBuildMode();
-            game.Round.shipInnerRoomBounds = null;
-            Object.Destroy(room.gameObject);
+            player.gameplayCamera.transform.rotation = Quaternion.identity;
             StandInside(player, oldPosition, oldCamera);
             game.Step(2);
         }
@@ -212,6 +267,30 @@ public class PowerTests
         {
             Object.Destroy(monitor);
             game.Step(60);
+            ForgetHits();
+        }
+    }
+
+    [Fact]
+    public void J23_SurgeGuardKillsTheMonsterWhoseBlowWouldBreakTheBattery()
+    {
+        float chance = ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value;
+        ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value = 100f;
+        Assert.Equal(ShipUpgradeGrantResult.Granted, ShipSystemsApi.ServerGrantUpgrade("SurgeGuard"));
+        StandInGame game = FreshLanding();
+        try
+        {
+            MaskedPlayerEnemy masked = game.SpawnEnemy<MaskedPlayerEnemy>("Masked", game.RoundManager.outsideAINodes[0].transform.position);
+            for (int i = 0; i < 1500 && !masked.isEnemyDead; i++)
+                game.Step();
+
+            Assert.True(masked.isEnemyDead);
+            Assert.False(ShipSystemsApi.IsBatteryBroken());
+        }
+        finally
+        {
+            ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value = chance;
+            game.Leave();
             ForgetHits();
         }
     }
@@ -442,6 +521,8 @@ public class PowerTests
         Session.RestorePower();
         Session.Game.Step(2);
     }
+
+    private static int SabotageHits() => (int)typeof(ExternalBatteryStation).GetField("_sabotageHits", Private).GetValue(Station);
 
     // Hits are forgotten by the station after 25 s; tests do not wait for it.
     private static void ForgetHits()

@@ -58,6 +58,43 @@ public class TurretTests
     }
 
     [Fact]
+    public void J30_AShellOnTheBoreHitsTheEnemyStandingWhereItLands()
+    {
+        TurretConsole console = OwnTurretAndLand();
+        var shots = new List<ShotResult>();
+        Action<ShotResult> onShot = shots.Add;
+        ShipTurretApi.ShotResolved += onShot;
+        MouthDogAI dog;
+        try
+        {
+            // The starboard gun looks out over the moon's ground, away from the ship.
+            Game.Player.transform.position = console.OperatorStand.position;
+            Assert.True(ShipTurretApi.TryClaimOperator());
+            Assert.True(ShipTurretApi.Select(TurretSide.Starboard));
+            ShipTurretApi.SetLocalAim(0f, -20f);
+            Game.Step(3);
+            Assert.True(ShipTurretApi.RequestShot());
+            ShotResult miss = Assert.Single(shots);
+            Assert.Equal(ShipTurretHitKind.World, miss.HitKind);
+
+            for (int i = 0; i < 300 && ShipTurretApi.CooldownRemaining > 0f; i++)
+                Game.Step();
+            dog = Game.SpawnEnemy<MouthDogAI>("MouthDog", miss.HitPoint);
+            dog.enemyHP = 12;
+            Assert.True(ShipTurretApi.RequestShot());
+            Game.Step(60);
+
+            Assert.Equal(ShipTurretHitKind.Enemy, shots[1].HitKind);
+            Assert.Equal(2, dog.enemyHP);
+        }
+        finally
+        {
+            ShipTurretApi.ShotResolved -= onShot;
+            EndTurretSession();
+        }
+    }
+
+    [Fact]
     public void J36_AModClaimsSelectsFiresAndHearsTheOutcomeThroughShipTurretApi()
     {
         TurretConsole console = OwnTurretAndLand();
