@@ -316,8 +316,8 @@ public sealed class StandInGame
     private const int DefaultLayer = 0, RoomLayer = 8, CollidersLayer = 11, TriggersLayer = 13, EnemiesLayer = 19,
         RailingLayer = 28, PlacementBlockerLayer = 27;
 
-    // Ship-local: the hull's outer wall on the battery's side stands at z = 0, the room lies behind it (+z),
-    // and the ground outside is 6.59 below the room's floor, as the plug-in's vanilla mount figures have it.
+    // Ship-local: the plug-in hangs the battery on the hull facing -z at z = 0, so the hull wall stands there with
+    // the room behind it (+z); the ground outside lies at the plug-in's vanilla stand floor, 6.59 below the room's.
     private const float GroundY = -6.59394f;
 
     private void ShipPhysicsScene(ShipBuildModeManager builder)
