@@ -102,7 +102,6 @@ public sealed class StandInGame
         Round.fullyLoadedPlayers.Add(0);
         Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         Round.allItemsList.itemsList.Add(Flashlight());
-        Round.shipBounds = ShipBounds();
         Round.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
         Round.shipRoomLights = new GameObject("ShipLights").AddComponent<ShipLights>();
         RoundManager.currentLevel = Round.currentLevel;
@@ -125,6 +124,8 @@ public sealed class StandInGame
         BuildStore();
         BuildWeather();
         WriteSaveFile();
+
+        ShipPhysicsScene(systems.GetComponent<ShipBuildModeManager>());
 
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
             scene.SetActive(true);
@@ -296,6 +297,7 @@ public sealed class StandInGame
     public void Land()
     {
         Lever.LeverAnimation();
+        MoonScene();
         Step(10);
     }
 
@@ -303,6 +305,7 @@ public sealed class StandInGame
     public void Leave()
     {
         Lever.LeverAnimation();
+        MoonScene();
         Step(10);
     }
 
@@ -451,18 +454,6 @@ public sealed class StandInGame
         return item;
     }
 
-    // The ship room's bounds trigger, which tells what lies inside the ship.
-    private BoxCollider ShipBounds()
-    {
-        var bounds = new GameObject("ShipBoundsTrigger");
-        bounds.transform.SetParent(Ship, false);
-        BoxCollider box = bounds.AddComponent<BoxCollider>();
-        box.isTrigger = true;
-        box.center = new Vector3(3f, 3f, -10f);
-        box.size = new Vector3(20f, 8f, 16f);
-        return box;
-    }
-
     // The ship's outer hull, drawn with the game's HDRP/Lit hull material and its colour and mask maps.
     private void ShipHull()
     {
@@ -474,4 +465,140 @@ public sealed class StandInGame
         material.SetTexture("_MaskMap", new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "HangarShipHullMask" });
         hull.AddComponent<MeshRenderer>().sharedMaterial = material;
     }
+
+    // ---- The physical scene: the ship's bounds and hull, the moon's ground, entrance and AI nodes ----------------
+
+    /// <summary>The moon the ship stands on (its ground, main entrance and AI nodes), while landed.</summary>
+    public GameObject Moon { get; private set; }
+
+    // The game's layers (project settings) and the masks it builds from them.
+    private const int DefaultLayer = 0, RoomLayer = 8, CollidersLayer = 11, TriggersLayer = 13, EnemiesLayer = 19,
+        RailingLayer = 28, PlacementBlockerLayer = 27;
+
+    // Ship-local: the plug-in hangs the battery on the hull facing -z at z = 0, so the hull wall stands there with
+    // the room behind it (+z); the ground outside lies at the plug-in's vanilla stand floor, 6.59 below the room's.
+    private const float GroundY = -6.59394f;
+
+    private void ShipPhysicsScene(ShipBuildModeManager builder)
+    {
+        string[] layers = { "Player", "Props", "Room", "InteractableObject", "Colliders", "Triggers", "Enemies", "ScanNode",
+            "Terrain", "PlaceableShipObjects", "PlacementBlocker", "Railing" };
+        int[] numbers = { 3, 6, 8, 9, 11, 13, 19, 22, 25, 26, 27, 28 };
+        for (int i = 0; i < layers.Length; i++)
+            StandInLoop.SetLayerName(numbers[i], layers[i]);
+        Round.collidersAndRoomMaskAndDefault = 1 << DefaultLayer | 1 << RoomLayer | 1 << CollidersLayer;
+        Round.walkableSurfacesMask = Round.collidersAndRoomMaskAndDefault | 1 << RailingLayer;
+        builder.placementMask = Round.collidersAndRoomMaskAndDefault;
+        builder.placementMaskAndBlockers = builder.placementMask | 1 << PlacementBlockerLayer;
+
+        // The ship's bounds take in the room and the furniture spots the plug-in poses on the other side of the hull.
+        Round.shipBounds = Box("ShipBoundsTrigger", Ship, new Vector3(0f, -1f, 0f), new Vector3(24f, 12f, 34f), TriggersLayer, true);
+        // The room's bounds reach down the hull to below the battery's mount, as the plug-in's pose rules expect.
+        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(0f, -0.25f, 7f), new Vector3(15f, 9.5f, 14f),
+            TriggersLayer, true);
+        Box("ShipFloor", Ship, new Vector3(0f, -0.5f, 7f), new Vector3(15f, 1f, 14f), RoomLayer, false);
+        Box("ShipWallOut", Ship, new Vector3(0f, (GroundY + 4.5f) * 0.5f, 0.1f), new Vector3(15f, 4.5f - GroundY, 0.2f), RoomLayer, false);
+        Player.transform.localPosition = new Vector3(0f, 0f, 5f);
+    }
+
+    // Landed, the level's scene is there: ground around the ship, the main entrance (outside door and its inside
+    // twin in the facility under the moon), the facility's floor and the AI nodes inside and out.
+    private void MoonScene()
+    {
+        if (Round.inShipPhase)
+        {
+            if (Moon != null)
+                Object.Destroy(Moon);
+            Moon = null;
+            // The level's enemies go with it.
+            foreach (EnemyAI enemy in RoundManager.SpawnedEnemies)
+                if (enemy != null)
+                    Object.Destroy(enemy.gameObject);
+            RoundManager.SpawnedEnemies.Clear();
+            RoundManager.insideAINodes = new GameObject[0];
+            RoundManager.outsideAINodes = new GameObject[0];
+            return;
+        }
+
+        if (Moon != null)
+            return;
+        // The level's objects are placed in world space under a root at the origin.
+        Moon = new GameObject("Level");
+        Vector3 ground = Ship.TransformPoint(new Vector3(0f, GroundY, 0f));
+        Box("Ground", Moon.transform, ground + Vector3.down * 0.5f, new Vector3(300f, 1f, 300f), RoomLayer, false);
+        Vector3 facility = ground + Vector3.down * 100f;
+        Box("FacilityFloor", Moon.transform, facility + Vector3.down * 0.5f, new Vector3(80f, 1f, 80f), RoomLayer, false);
+        Entrance(ground + new Vector3(0f, 0f, -60f), true);
+        Entrance(facility, false);
+
+        var outside = new List<GameObject>();
+        var inside = new List<GameObject>();
+        for (int i = 0; i < 4; i++)
+        {
+            Quaternion around = Quaternion.Euler(0f, i * 90f, 0f);
+            outside.Add(Node("OutsideAINode", ground + around * new Vector3(0f, 0f, -40f)));
+            inside.Add(Node("AINode", facility + around * new Vector3(0f, 0f, 30f)));
+        }
+        RoundManager.outsideAINodes = outside.ToArray();
+        RoundManager.insideAINodes = inside.ToArray();
+    }
+
+    private void Entrance(Vector3 position, bool outside)
+    {
+        var door = new GameObject(outside ? "EntranceTeleportA" : "EntranceTeleportB");
+        door.transform.SetParent(Moon.transform, false);
+        door.transform.position = position;
+        EntranceTeleport entrance = door.AddComponent<EntranceTeleport>();
+        entrance.entranceId = 0;
+        entrance.isEntranceToBuilding = outside;
+        entrance.entrancePoint = new GameObject("entrancePoint").transform;
+        entrance.entrancePoint.SetParent(door.transform, false);
+        entrance.entrancePoint.localPosition = new Vector3(0f, 0f, outside ? -1.5f : 1.5f);
+    }
+
+    private GameObject Node(string name, Vector3 position)
+    {
+        var node = new GameObject(name) { tag = "AINode" };
+        node.transform.SetParent(Moon.transform, false);
+        node.transform.position = position;
+        return node;
+    }
+
+    private static BoxCollider Box(string name, Transform parent, Vector3 center, Vector3 size, int layer, bool trigger)
+    {
+        var box = new GameObject(name) { layer = layer };
+        box.transform.SetParent(parent, false);
+        box.transform.localPosition = center;
+        BoxCollider collider = box.AddComponent<BoxCollider>();
+        collider.size = size;
+        collider.isTrigger = trigger;
+        return collider;
+    }
+
+    /// <summary>
+    /// An enemy as the game spawns one from its prefab on the moon: its AI with an agent, and a collider on the
+    /// Enemies layer that hands hits to the AI. It is outside, owned by the host and listed by the round manager.
+    /// </summary>
+    public T SpawnEnemy<T>(string enemyName, Vector3 position) where T : EnemyAI
+    {
+        GameObject body = Inactive(enemyName);
+        body.transform.position = position;
+        body.AddComponent<NetworkObject>();
+        T enemy = body.AddComponent<T>();
+        enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        enemy.enemyType.enemyName = enemyName;
+        enemy.agent = body.AddComponent<UnityEngine.AI.NavMeshAgent>();
+        var hitbox = new GameObject("Collision") { layer = EnemiesLayer };
+        hitbox.transform.SetParent(body.transform, false);
+        CapsuleCollider capsule = hitbox.AddComponent<CapsuleCollider>();
+        capsule.center = Vector3.up;
+        capsule.isTrigger = true;
+        hitbox.AddComponent<EnemyAICollisionDetect>().mainScript = enemy;
+        enemy.isOutside = true;
+        body.SetActive(true);
+        body.GetComponent<NetworkObject>().Spawn();
+        RoundManager.SpawnedEnemies.Add(enemy);
+        return enemy;
+    }
 }
+
