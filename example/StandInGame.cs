@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -48,8 +50,10 @@ public sealed class StandInGame
         Directory.CreateDirectory(Paths.PluginPath);
         configure?.Invoke(Paths.ConfigPath);
 
-        // The loader: a manager object that gets the plug-in component; Unity calls Awake at once.
+        // The loader: a manager object that gets the plug-in components; Unity calls Awake at once. The other
+        // plug-ins found in the plug-in folder come first, as ShipSystems names them as its dependencies.
         var manager = new GameObject("BepInEx_Manager");
+        LoadPluginFolder(manager);
         game.Plugin = manager.AddComponent<ShipSystemsPlugin>();
         game.StartSession(credits);
         game.Step(5);
@@ -302,4 +306,20 @@ public sealed class StandInGame
     }
 
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
+
+    /// <summary>
+    /// The loader's part for the plug-in folder: each assembly in it is loaded (beside the host's own, in the
+    /// host's load context) and each plug-in class in it gets its component. The folder is empty unless the
+    /// companion mods' stand-ins were put there (README).
+    /// </summary>
+    private static void LoadPluginFolder(GameObject manager)
+    {
+        AssemblyLoadContext context = AssemblyLoadContext.GetLoadContext(typeof(StandInGame).Assembly);
+        string[] files = Directory.GetFiles(Paths.PluginPath, "*.dll");
+        Array.Sort(files, StringComparer.Ordinal);
+        foreach (string file in files)
+            foreach (Type type in context.LoadFromAssemblyPath(file).GetTypes())
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
+                    manager.AddComponent(type);
+    }
 }

@@ -16,7 +16,7 @@ internal static class Session
 {
     private static StandInGame _game;
 
-    internal static StandInGame Game => _game ??= StandInGame.Start(NewRoot());
+    internal static StandInGame Game => _game ??= StandInGame.Start(CompanionRun.Active ? CompanionRun.NewRoot() : NewRoot());
 
     /// <summary>
     /// The session as a new run finds it, whatever an earlier test left: nobody at the terminal, power on,
