@@ -72,6 +72,7 @@ public sealed class StandInGame
         Ship = shipObject.transform;
         new GameObject("ShipInside").transform.SetParent(Ship, false);
         ShipHull();
+        ShipParts(Ship);
 
         var systems = Inactive("Systems");
         Time = systems.AddComponent<TimeOfDay>();
@@ -363,5 +364,61 @@ public sealed class StandInGame
         material.SetTexture("_BaseColorMap", new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "HangarShipHullColor" });
         material.SetTexture("_MaskMap", new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = "HangarShipHullMask" });
         hull.AddComponent<MeshRenderer>().sharedMaterial = material;
+    }
+
+    /// <summary>
+    /// The parts of the game's ship that the layout refits (Wider Ship, 2-Story Ship) move, resize, clone or hide,
+    /// by their paths under the ship, blank: the component the refit reads or sets, at the ship's origin.
+    /// </summary>
+    private static void ShipParts(Transform ship)
+    {
+        GameObject inside = ship.Find("ShipInside").gameObject;
+        inside.AddComponent<MeshRenderer>();
+        inside.AddComponent<MeshCollider>();
+        foreach (string path in new[]
+        {
+            "Plane.001", "ShipRails", "ShipRailPosts", "CatwalkRailLining", "CatwalkRailLiningB", "CatwalkUnderneathSupports",
+            "Railing", "WallInsulator", "WallInsulator2", "VentEntrance", "Cube.005", "Cube.006", "Cube.007", "Cube.008",
+            "Pipework2.002", "MeterBoxDevice.001", "SideMachineryLeft", "SideMachineryRight", "OutsideShipRoom",
+            "GiantCylinderMagnet", "MagnetLever", "Nerf", "StickyNoteItem", "ClipboardManual", "LightSwitchContainer",
+            "ThrusterBackLeft", "ThrusterBackRight", "ThrusterFrontLeft", "ThrusterFrontRight",
+            "LadderShort/LadderTrigger", "LadderShort (1)/LadderTrigger",
+            "ScavengerModelSuitParts/OxyCharger", "ScavengerModelSuitParts/Circle.002",
+            "AnimatedShipDoor/HangarDoorButtonPanel",
+            "ShipModels2b/ChargeStation", "ShipModels2b/AirFilterThing",
+            "ShipModels2b/Light", "ShipModels2b/Light (1)", "ShipModels2b/Light (2)", "ShipModels2b/Light (3)",
+            "ShipModels2b/Cube.005 (1)", "ShipModels2b/Cube.005 (2)", "ShipModels2b/MonitorWall/SingleScreen",
+            "ReverbTriggers/ShipDoorClosed", "ReverbTriggers/ShipDoorOpened", "ReverbTriggers/OutsideShip",
+            "ReverbTriggers/OutsideShip (1)", "ReverbTriggers/OutsideShip (2)", "ReverbTriggers/OutsideShip (3)",
+            "ReverbTriggers/OutsideShip (4)",
+        })
+            ShipPart(ship, path);
+        for (int i = 1; i <= 7; i++)
+            ShipPart(ship, "ReverbTriggers/LeavingShipTriggers/HorizontalTriggers/LeavingShip (" + i + ")");
+        ShipPart(ship, "CatwalkShip").AddComponent<MeshRenderer>();
+        ShipPart(ship, "Square").AddComponent<SpriteRenderer>();
+        foreach (string bounds in new[] { "ShipInnerRoomBoundsTrigger", "ShipStrictInnerRoomBoundsTrigger" })
+            ShipPart(ship, bounds).AddComponent<BoxCollider>();
+        foreach (string light in new[] { "Area Light (3)", "Area Light (4)", "Area Light (5)", "Area Light (7)", "Area Light (8)" })
+            ShipPart(ship, "ShipElectricLights/" + light).AddComponent<Light>();
+        foreach (string lamp in new[] { "HangingLamp (2)", "HangingLamp (3)", "HangingLamp (4)" })
+            ShipPart(ship, "ShipElectricLights/" + lamp).AddComponent<MeshRenderer>();
+    }
+
+    // The object at a path under the ship, made with the missing objects on its way.
+    private static GameObject ShipPart(Transform ship, string path)
+    {
+        Transform node = ship;
+        foreach (string name in path.Split('/'))
+        {
+            Transform child = node.Find(name);
+            if (child == null)
+            {
+                child = new GameObject(name).transform;
+                child.SetParent(node, false);
+            }
+            node = child;
+        }
+        return node.gameObject;
     }
 }

@@ -108,6 +108,7 @@ public class StartOfRound : NetworkBehaviour
         }
 
         inShipPhase = false;
+        beganLoadingNewLevel = true;
         shipHasLanded = false;
         shipIsLeaving = false;
         if (RoundManager.Instance != null)
@@ -159,6 +160,7 @@ public class StartOfRound : NetworkBehaviour
     public void SetShipReadyToLand()
     {
         inShipPhase = true;
+        beganLoadingNewLevel = false;
         shipHasLanded = false;
         shipIsLeaving = false;
     }

@@ -1,56 +1,55 @@
-// A second run of the start, with the companion mods' stand-ins (stubs/Companions) in its plug-in folder. The
-// plug-in reads which mods are loaded once (ClickableTerminal at Awake, the others at first use), and its patches
-// and the game's singletons are process-wide, so the run gets its own load context: fresh copies of the host's,
-// the plug-in's and these tests' assemblies, as a new process would have; xunit and Harmony are shared.
+// A new run of the start for one test, with the companion mods' stand-ins (stubs/Companions) in its plug-in folder.
+// The plug-in reads which mods are loaded once (ClickableTerminal at Awake, the others at first use), and its patches
+// and the game's singletons are process-wide, so each such test runs in a process of its own: this assembly started
+// again with the test's name (Main below), as the game starts anew with the mods installed.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Loader;
+using System.Threading.Tasks;
+using Xunit;
 
 namespace ShipSystems.Tests;
 
-internal sealed class CompanionRun : AssemblyLoadContext
+internal static class CompanionRun
 {
-    private static readonly string[] Own = { "ShipSystems", "ShipSystems.Tests", "example", "BepInEx", "Assembly-CSharp", "UnityEngine", "ZENRIRIXCore" };
-
     // The companions' files as their builds leave them beside the tests.
-    private static readonly string[] Companions = { "ClickableTerminal.dll", "LethalCCTV.dll" };
+    private static readonly string[] Companions = { "ClickableTerminal.dll", "LethalCCTV.dll", "WiderShipMod.dll", "newship", "MelMel2SS.dll", "deckmakership2story" };
 
-    private static Assembly _tests;
+    /// <summary>True in the process that runs with the companions.</summary>
+    internal static bool Active;
 
-    /// <summary>True in the copy of this assembly that runs with the companions.</summary>
-    internal static bool Active = false;
-
-    private CompanionRun() : base("companion-run") { }
-
-    protected override Assembly Load(AssemblyName name)
-    {
-        // The companions are the ones the loader took from the plug-in folder.
-        foreach (Assembly loaded in Assemblies)
-            if (loaded.GetName().Name == name.Name) return loaded;
-        return Array.IndexOf(Own, name.Name) >= 0
-            ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-            : null;
-    }
-
-    /// <summary>Runs the static method <paramref name="test"/> of <paramref name="owner"/> in the run's session.</summary>
+    /// <summary>Runs the static method <paramref name="test"/> of <paramref name="owner"/> in a new process.</summary>
     internal static void Run(Type owner, string test)
     {
-        if (_tests == null)
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
-            _tests = new CompanionRun().LoadFromAssemblyPath(typeof(CompanionRun).Assembly.Location);
-            _tests.GetType(typeof(CompanionRun).FullName).GetField(nameof(Active), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
-            // Started before any test's code is compiled there, so the companions come from the plug-in folder.
-            _tests.GetType(typeof(Session).FullName).GetProperty(nameof(Session.Game), BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        }
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (string argument in new[] { "exec", typeof(CompanionRun).Assembly.Location, owner.FullName, test })
+            start.ArgumentList.Add(argument);
+        using Process child = Process.Start(start);
+        Task<string> output = child.StandardOutput.ReadToEndAsync();
+        Task<string> error = child.StandardError.ReadToEndAsync();
+        child.WaitForExit();
+        string[] log = output.Result.Split('\n');
+        Assert.True(child.ExitCode == 0, error.Result + "\n" + string.Join("\n", log, Math.Max(0, log.Length - 40), Math.Min(40, log.Length)));
+    }
+
+    // The process that runs one test: its session starts with the companions.
+    private static int Main(string[] args)
+    {
+        Active = true;
         try
         {
-            _tests.GetType(owner.FullName).GetMethod(test, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            typeof(CompanionRun).Assembly.GetType(args[0]).GetMethod(args[1], BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            return 0;
         }
         catch (TargetInvocationException exception)
         {
-            ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
+            Console.Error.WriteLine(exception.InnerException);
+            return 1;
         }
     }
 
