@@ -300,6 +300,9 @@ public sealed class StandInGame
     {
         Lever.LeverAnimation();
         Step(10);
+        // A held departure (a ship refit) keeps the pulled lever in orbit until it is done.
+        for (int i = 0; i < 600 && Lever.leverHasBeenPulled && Round.inShipPhase; i++)
+            Step();
     }
 
     /// <summary>The ship leaves the moon and is back in orbit.</summary>
