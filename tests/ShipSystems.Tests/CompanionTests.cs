@@ -1,5 +1,5 @@
 // Tests of the jobs that run only beside a companion mod (J18 ClickableTerminal, J27 Ship Cameras, J20 the layout
-// refits), each in the run started with the companions' stand-ins in the plug-in folder (CompanionRun).
+// refits), each in a process of its own started with the companions' stand-ins in its plug-in folder (CompanionRun).
 using System.Linq;
 using ClickableTerminal;
 using LethalCCTV.Api;
@@ -117,8 +117,7 @@ public class CompanionTests
     // The lever holds the departure while the refit runs, then the ship departs.
     private static void PullLeverForRefit(StandInGame game)
     {
-        game.Lever.LeverAnimation();
-        for (int i = 0; i < 300 && game.Round.inShipPhase; i++) game.Step();
+        game.Land();
         Assert.False(game.Round.inShipPhase);
         Assert.Equal("SHIP REFIT COMPLETE", game.Hud.lastTipHeader);
     }
