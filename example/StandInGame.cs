@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -315,17 +314,15 @@ public sealed class StandInGame
     public bool IsLoaded(string guid) => Chainloader.PluginInfos.ContainsKey(guid);
 
     /// <summary>
-    /// The loader's part for the plug-in folder: each assembly in it is loaded (beside the host's own, in the
-    /// host's load context) and each plug-in class in it gets its component. The folder is empty unless the
-    /// companion mods' stand-ins were put there (README).
+    /// The loader's part for the plug-in folder: each assembly in it is loaded and each plug-in class in it gets
+    /// its component. The folder is empty unless the companion mods' stand-ins were put there (README).
     /// </summary>
     private static void LoadPluginFolder(GameObject manager)
     {
-        AssemblyLoadContext context = AssemblyLoadContext.GetLoadContext(typeof(StandInGame).Assembly);
         string[] files = Directory.GetFiles(Paths.PluginPath, "*.dll");
         Array.Sort(files, StringComparer.Ordinal);
         foreach (string file in files)
-            foreach (Type type in context.LoadFromAssemblyPath(file).GetTypes())
+            foreach (Type type in Assembly.LoadFrom(file).GetTypes())
                 if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
                     manager.AddComponent(type);
     }
