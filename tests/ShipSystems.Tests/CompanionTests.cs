@@ -32,6 +32,12 @@ public class CompanionTests
         StorePage.Click(game.Terminal, shield);
         Assert.Equal(600, game.Terminal.groupCredits);
         Assert.Equal(1, ShipCommandController.Instance.GetUpgradeLevel(ShipUpgradeId.BatteryShield));
+
+        // A typed answer while its window is open shows in a CONFIRM window.
+        game.Type("buy surge guard");
+        game.Type("confirm");
+        Assert.Equal("CONFIRM", Window.Open.Title);
+        Assert.StartsWith("SURGE GUARD installed for $500", Window.Open.Text);
         game.Terminal.QuitTerminal();
     }
 
