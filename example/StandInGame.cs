@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -49,8 +50,10 @@ public sealed class StandInGame
         Directory.CreateDirectory(Paths.PluginPath);
         configure?.Invoke(Paths.ConfigPath);
 
-        // The loader: a manager object that gets the plug-in component; Unity calls Awake at once.
+        // The loader: a manager object that gets the plug-in components; Unity calls Awake at once. The other
+        // plug-ins found in the plug-in folder come first, as ShipSystems names them as its dependencies.
         var manager = new GameObject("BepInEx_Manager");
+        LoadPluginFolder(manager);
         game.Plugin = manager.AddComponent<ShipSystemsPlugin>();
         game.StartSession(credits);
         game.Step(5);
@@ -126,6 +129,7 @@ public sealed class StandInGame
         WriteSaveFile();
 
         ShipPhysicsScene(systems.GetComponent<ShipBuildModeManager>());
+        ShipParts(Ship);
 
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
             scene.SetActive(true);
@@ -299,6 +303,9 @@ public sealed class StandInGame
         Lever.LeverAnimation();
         MoonScene();
         Step(10);
+        // A held departure (a ship refit) keeps the pulled lever in orbit until it is done.
+        for (int i = 0; i < 600 && Lever.leverHasBeenPulled && Round.inShipPhase; i++)
+            Step();
     }
 
     /// <summary>The ship leaves the moon and is back in orbit.</summary>
@@ -438,6 +445,20 @@ public sealed class StandInGame
         Node("NotEnoughCredits", "You do not have enough credits.\n\n"),
         Node("ParserError", "No command matches that word.\n\n"),
     };
+
+    /// <summary>
+    /// The loader's part for the plug-in folder: each assembly in it is loaded and each plug-in class in it gets
+    /// its component. The folder is empty unless the companion mods' stand-ins were put there (README).
+    /// </summary>
+    private static void LoadPluginFolder(GameObject manager)
+    {
+        string[] files = Directory.GetFiles(Paths.PluginPath, "*.dll");
+        Array.Sort(files, StringComparer.Ordinal);
+        foreach (string file in files)
+            foreach (Type type in Assembly.LoadFrom(file).GetTypes())
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() != null)
+                    manager.AddComponent(type);
+    }
 
     // The store's basic flashlight as the game's item list holds it: its spawn prefab (kept inactive, out
     // of the scene) carries the FlashlightItem and its NetworkObject.
@@ -599,6 +620,63 @@ public sealed class StandInGame
         body.GetComponent<NetworkObject>().Spawn();
         RoundManager.SpawnedEnemies.Add(enemy);
         return enemy;
+    }
+
+    /// <summary>
+    /// The parts of the game's ship that the layout refits (Wider Ship, 2-Story Ship) move, resize, clone or hide,
+    /// by their paths under the ship, blank: the component the refit reads or sets, at the ship's origin.
+    /// </summary>
+    private static void ShipParts(Transform ship)
+    {
+        GameObject inside = ship.Find("ShipInside").gameObject;
+        inside.AddComponent<MeshRenderer>();
+        inside.AddComponent<MeshCollider>();
+        foreach (string path in new[]
+        {
+            "Plane.001", "ShipRails", "ShipRailPosts", "CatwalkRailLining", "CatwalkRailLiningB", "CatwalkUnderneathSupports",
+            "Railing", "WallInsulator", "WallInsulator2", "VentEntrance", "Cube.005", "Cube.006", "Cube.007", "Cube.008",
+            "Pipework2.002", "MeterBoxDevice.001", "SideMachineryLeft", "SideMachineryRight", "OutsideShipRoom",
+            "GiantCylinderMagnet", "MagnetLever", "Nerf", "StickyNoteItem", "ClipboardManual", "LightSwitchContainer",
+            "ThrusterBackLeft", "ThrusterBackRight", "ThrusterFrontLeft", "ThrusterFrontRight",
+            "LadderShort/LadderTrigger", "LadderShort (1)/LadderTrigger",
+            "ScavengerModelSuitParts/OxyCharger", "ScavengerModelSuitParts/Circle.002",
+            "AnimatedShipDoor/HangarDoorButtonPanel",
+            "ShipModels2b/ChargeStation", "ShipModels2b/AirFilterThing",
+            "ShipModels2b/Light", "ShipModels2b/Light (1)", "ShipModels2b/Light (2)", "ShipModels2b/Light (3)",
+            "ShipModels2b/Cube.005 (1)", "ShipModels2b/Cube.005 (2)", "ShipModels2b/MonitorWall/SingleScreen",
+            "ReverbTriggers/ShipDoorClosed", "ReverbTriggers/ShipDoorOpened", "ReverbTriggers/OutsideShip",
+            "ReverbTriggers/OutsideShip (1)", "ReverbTriggers/OutsideShip (2)", "ReverbTriggers/OutsideShip (3)",
+            "ReverbTriggers/OutsideShip (4)",
+        })
+            ShipPart(ship, path);
+        for (int i = 1; i <= 7; i++)
+            ShipPart(ship, "ReverbTriggers/LeavingShipTriggers/HorizontalTriggers/LeavingShip (" + i + ")");
+        ShipPart(ship, "CatwalkShip").AddComponent<MeshRenderer>();
+        ShipPart(ship, "Square").AddComponent<SpriteRenderer>();
+        foreach (string bounds in new[] { "ShipInnerRoomBoundsTrigger", "ShipStrictInnerRoomBoundsTrigger" })
+            if (ShipPart(ship, bounds).GetComponent<BoxCollider>() == null)
+                ShipPart(ship, bounds).AddComponent<BoxCollider>().isTrigger = true;
+        foreach (string light in new[] { "Area Light (3)", "Area Light (4)", "Area Light (5)", "Area Light (7)", "Area Light (8)" })
+            ShipPart(ship, "ShipElectricLights/" + light).AddComponent<Light>();
+        foreach (string lamp in new[] { "HangingLamp (2)", "HangingLamp (3)", "HangingLamp (4)" })
+            ShipPart(ship, "ShipElectricLights/" + lamp).AddComponent<MeshRenderer>();
+    }
+
+    // The object at a path under the ship, made with the missing objects on its way.
+    private static GameObject ShipPart(Transform ship, string path)
+    {
+        Transform node = ship;
+        foreach (string name in path.Split('/'))
+        {
+            Transform child = node.Find(name);
+            if (child == null)
+            {
+                child = new GameObject(name).transform;
+                child.SetParent(node, false);
+            }
+            node = child;
+        }
+        return node.gameObject;
     }
 }
 
