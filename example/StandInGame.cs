@@ -518,7 +518,14 @@ public sealed class StandInGame
         Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(0f, -0.25f, 7f), new Vector3(15f, 9.5f, 14f),
             TriggersLayer, true);
         Box("ShipFloor", Ship, new Vector3(0f, -0.5f, 7f), new Vector3(15f, 1f, 14f), RoomLayer, false);
-        Box("ShipWallOut", Ship, new Vector3(0f, (GroundY + 4.5f) * 0.5f, 0.1f), new Vector3(15f, 4.5f - GroundY, 0.2f), RoomLayer, false);
+        // The hull wall is the ship's ShipInside mesh collider, its outer face where the plug-in's fallback mount has it.
+        GameObject inside = Ship.Find("ShipInside").gameObject;
+        inside.layer = RoomLayer;
+        inside.AddComponent<MeshCollider>().sharedMesh = new Mesh
+        {
+            name = "ShipInside",
+            vertices = new[] { new Vector3(-7.5f, GroundY, -0.0694f), new Vector3(7.5f, 4.5f, 0.2f) },
+        };
         Player.transform.localPosition = new Vector3(0f, 0f, 5f);
     }
 
@@ -630,7 +637,6 @@ public sealed class StandInGame
     {
         GameObject inside = ship.Find("ShipInside").gameObject;
         inside.AddComponent<MeshRenderer>();
-        inside.AddComponent<MeshCollider>();
         foreach (string path in new[]
         {
             "Plane.001", "ShipRails", "ShipRailPosts", "CatwalkRailLining", "CatwalkRailLiningB", "CatwalkUnderneathSupports",
