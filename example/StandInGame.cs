@@ -366,13 +366,6 @@ public sealed class StandInGame
         Player.cursorIcon = new GameObject("CursorIcon").AddComponent<UnityEngine.UI.Image>();
     }
 
-    private static Transform Child(Transform parent, string name)
-    {
-        var child = new GameObject(name).transform;
-        child.SetParent(parent, false);
-        return child;
-    }
-
     // A few of the game's store items, each with its buy word, a confirmation page and the order page.
     private void BuildStore()
     {
@@ -654,24 +647,23 @@ public sealed class StandInGame
             "ReverbTriggers/OutsideShip (1)", "ReverbTriggers/OutsideShip (2)", "ReverbTriggers/OutsideShip (3)",
             "ReverbTriggers/OutsideShip (4)",
         })
-            ShipPart(ship, path);
+            Child(ship, path);
         for (int i = 1; i <= 7; i++)
-            ShipPart(ship, "ReverbTriggers/LeavingShipTriggers/HorizontalTriggers/LeavingShip (" + i + ")");
-        ShipPart(ship, "CatwalkShip").AddComponent<MeshRenderer>();
-        ShipPart(ship, "Square").AddComponent<SpriteRenderer>();
-        foreach (string bounds in new[] { "ShipInnerRoomBoundsTrigger", "ShipStrictInnerRoomBoundsTrigger" })
-            if (ShipPart(ship, bounds).GetComponent<BoxCollider>() == null)
-                ShipPart(ship, bounds).AddComponent<BoxCollider>().isTrigger = true;
+            Child(ship, "ReverbTriggers/LeavingShipTriggers/HorizontalTriggers/LeavingShip (" + i + ")");
+        Child(ship, "CatwalkShip").gameObject.AddComponent<MeshRenderer>();
+        Child(ship, "Square").gameObject.AddComponent<SpriteRenderer>();
+        // The room's bounds trigger is already there (ShipPhysicsScene); its strict twin is not.
+        Child(ship, "ShipStrictInnerRoomBoundsTrigger").gameObject.AddComponent<BoxCollider>().isTrigger = true;
         foreach (string light in new[] { "Area Light (3)", "Area Light (4)", "Area Light (5)", "Area Light (7)", "Area Light (8)" })
-            ShipPart(ship, "ShipElectricLights/" + light).AddComponent<Light>();
+            Child(ship, "ShipElectricLights/" + light).gameObject.AddComponent<Light>();
         foreach (string lamp in new[] { "HangingLamp (2)", "HangingLamp (3)", "HangingLamp (4)" })
-            ShipPart(ship, "ShipElectricLights/" + lamp).AddComponent<MeshRenderer>();
+            Child(ship, "ShipElectricLights/" + lamp).gameObject.AddComponent<MeshRenderer>();
     }
 
-    // The object at a path under the ship, made with the missing objects on its way.
-    private static GameObject ShipPart(Transform ship, string path)
+    // The object at a path under the parent, made with the missing objects on its way.
+    private static Transform Child(Transform parent, string path)
     {
-        Transform node = ship;
+        Transform node = parent;
         foreach (string name in path.Split('/'))
         {
             Transform child = node.Find(name);
@@ -682,7 +674,7 @@ public sealed class StandInGame
             }
             node = child;
         }
-        return node.gameObject;
+        return node;
     }
 }
 
