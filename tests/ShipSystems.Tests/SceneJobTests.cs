@@ -73,8 +73,7 @@ public class SceneJobTests
             string page = Session.Plain(game.Type("<down> <down> <enter>"));
             Assert.Contains("// STORE", page);
             Assert.Contains("Shovel", page);
-            for (int i = 0; i < 6 && !Selected(game.Screen).Contains("Shovel"); i++)
-                game.Type("<down>");
+            Session.Select(game, "Shovel", "<down>");
 
             Assert.Contains("Please CONFIRM or DENY", game.Type("<enter>"));
             Assert.Contains("Ordered Shovel", game.Type("<enter>"));
@@ -87,7 +86,4 @@ public class SceneJobTests
             game.Terminal.QuitTerminal();
         }
     }
-
-    private static string Selected(string screen) =>
-        Session.Plain(screen).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(">")) ?? string.Empty;
 }

@@ -2,6 +2,7 @@
 // singletons are process-wide, so every test shares this hosted session and sets what it needs.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using ShipSystems.Example;
@@ -50,6 +51,18 @@ internal static class Session
 
     /// <summary>Screen text without its rich-text tags.</summary>
     internal static string Plain(string screen) => Regex.Replace(screen ?? string.Empty, "<[^>]*>", string.Empty);
+
+    /// <summary>The selected row of a terminal page (the line that starts with '>'), without its tags.</summary>
+    internal static string Selected(string screen) =>
+        Plain(screen).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(">", StringComparison.Ordinal)) ?? string.Empty;
+
+    /// <summary>Presses the key (the cursor wraps) until the selected row names the wanted entry.</summary>
+    internal static void Select(StandInGame game, string name, string key = "<up>")
+    {
+        for (int i = 0; i < 20 && !Selected(game.Screen).Contains(name); i++)
+            game.Type(key);
+        Assert.Contains(name, Selected(game.Screen));
+    }
 
     internal static string NewRoot()
     {

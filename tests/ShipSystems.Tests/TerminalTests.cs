@@ -70,9 +70,9 @@ public class TerminalTests : IDisposable
     {
         StandInGame game = FreshUse();
         Assert.Contains("FORTUNE-93 // MAIN TERMINAL", game.Screen);
-        Assert.Equal("> MOONS", Selected(game.Screen));
+        Assert.Equal("> MOONS", Session.Selected(game.Screen));
         game.Type("<down>");
-        Assert.Equal("> SHIP UPGRADES", Selected(game.Screen));
+        Assert.Equal("> SHIP UPGRADES", Session.Selected(game.Screen));
 
         game.Type("<tab>");
         Assert.Contains("FORTUNE-93 // MOONS", game.Type("moons"));
@@ -92,7 +92,7 @@ public class TerminalTests : IDisposable
         FreshUse();
 
         Assert.Contains("FORTUNE-93 // MOONS", game.Type("<enter>"));
-        Select(game, "Rend");
+        Session.Select(game, "Rend");
         Assert.Contains("NOT ENOUGH CREDITS: THIS ROUTE COSTS $550, YOU HAVE $100.", Session.Plain(game.Type("<enter>")));
         game.Terminal.groupCredits = 1000;
         Assert.Contains("ENTER AGAIN TO CONFIRM ROUTE", game.Type("<enter>"));
@@ -110,9 +110,9 @@ public class TerminalTests : IDisposable
         FreshUse();
 
         game.Type("<down> <enter>");
-        Select(game, "PAINT JOBS");
+        Session.Select(game, "PAINT JOBS");
         game.Type("<enter>");
-        Select(game, "Deep Navy", "<down>");
+        Session.Select(game, "Deep Navy", "<down>");
         Assert.Contains("[ENTER] confirm $250", Session.Plain(game.Type("<enter>")));
         Assert.Contains("PAINT JOBS installed for $250", game.Type("<enter>"));
         Assert.Equal(750, game.Terminal.groupCredits);
@@ -472,23 +472,6 @@ public class TerminalTests : IDisposable
         return game;
     }
 
-    // Moves the cursor (wrapping) until the selected row names the wanted entry.
-    private static void Select(StandInGame game, string name, string key = "<up>")
-    {
-        for (int i = 0; i < 20 && !Selected(game.Screen).Contains(name); i++)
-            game.Type(key);
-        Assert.Contains(name, Selected(game.Screen));
-    }
-
-    // The screen as read: rich-text tags dropped.
-
-    private static string Selected(string screen)
-    {
-        return Session.Plain(screen).Split('\n')
-            .Select(line => line.Trim())
-            .FirstOrDefault(line => line.StartsWith(">", StringComparison.Ordinal)) ?? string.Empty;
-    }
-
     private static TerminalKeywordInfo Info(string word, bool verb = false, bool defaultVerb = false, bool access = false, bool result = true)
     {
         return new TerminalKeywordInfo(word, verb, defaultVerb, false, result, access);
@@ -518,7 +501,7 @@ public class TerminalTests : IDisposable
         StandInGame game = Session.Fresh(credits: 100);
         FreshUse();
         game.Type("<down> <down> <enter>");
-        Select(game, "Boombox");
+        Session.Select(game, "Boombox");
         game.Terminal.groupCredits = 10;
         game.Type("<enter>");
         Assert.Contains("You do not have enough credits.", game.Type("<enter>"));

@@ -283,28 +283,13 @@ public class UpgradeTests : IDisposable
     private static string SavedLine() =>
         ES3.Load(RefitSaveCodec.SaveKey, Game.GameNetwork.currentSaveFileName, string.Empty);
 
-    // The screen without rich-text tags.
-
-    private static string SelectedLine(string screen) =>
-        Session.Plain(screen).Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(">")) ?? string.Empty;
-
-    // Arrow keys down the current list until the wanted row is selected.
-    private static string Select(string label)
-    {
-        string screen = Game.Screen;
-        for (int i = 0; i < 20 && !SelectedLine(screen).Contains(label); i++)
-            screen = Game.Type("<down>");
-        Assert.Contains(label, SelectedLine(screen));
-        return screen;
-    }
-
     private static string OpenMainMenuEntry(string entry)
     {
         // Back out of whatever page, prompt or level list is open, to the main menu.
         for (int i = 0; i < 6 && !Session.Plain(Game.Screen).Contains("// MAIN TERMINAL"); i++)
             Game.Type("<esc>");
         Game.Type("<up> <up> <up>");
-        Select(entry);
+        Session.Select(Game, entry, "<down>");
         return Session.Plain(Game.Type("<enter>"));
     }
 
@@ -313,7 +298,7 @@ public class UpgradeTests : IDisposable
     private static void OpenUpgrade(string title)
     {
         OpenShipUpgrades();
-        Select(title);
+        Session.Select(Game, title, "<down>");
     }
 
     // Rend's route fuel in the MOONS page's last column.
