@@ -174,9 +174,8 @@ internal static class MoonFuelCatalogue
 
         // The constellation's generated default is DefaultEntryCost as read at bind time, or an
         // existing 'Undetected Constellation Entry Fees' value for the same constellation.
-        float fallback = ShipFuelConfig.DefaultEntryCost;
-        if (ShipFuelConfig.ParseFloatMap(ShipSystemsBootstrap.ConstellationEntryFuelCostByName?.Value).TryGetValue(key, out float configured))
-            fallback = Math.Max(0f, configured);
+        if (!TryGetUndetectedEntryFee(key, out float fallback))
+            fallback = ShipFuelConfig.DefaultEntryCost;
         ConfigEntry<float> entry = config.Bind(
             ConstellationPriceSection,
             MoonFuelConfigKeys.Sanitize(constellationName),
@@ -250,13 +249,15 @@ internal static class MoonFuelCatalogue
         }
 
         // An unedited or undetected constellation falls back to 'Undetected Constellation Entry Fees'.
-        if (ShipFuelConfig.ParseFloatMap(ShipSystemsBootstrap.ConstellationEntryFuelCostByName?.Value).TryGetValue(key, out float configured))
-        {
-            value = Math.Max(0f, configured);
-            return true;
-        }
+        return TryGetUndetectedEntryFee(key, out value);
+    }
 
-        return false;
+    // The 'Undetected Constellation Entry Fees' value for a normalized constellation key, clamped to 0.
+    private static bool TryGetUndetectedEntryFee(string key, out float value)
+    {
+        bool found = ShipFuelConfig.ParseFloatMap(ShipSystemsBootstrap.ConstellationEntryFuelCostByName?.Value).TryGetValue(key, out value);
+        value = Math.Max(0f, value);
+        return found;
     }
 
     /// <summary>Whether the moon matches an entry of the blacklisted-moons setting; the resolver makes such a moon free.</summary>
