@@ -174,8 +174,9 @@ internal static class MoonFuelCatalogue
 
         // The constellation's generated default is DefaultEntryCost as read at bind time, or an
         // existing 'Undetected Constellation Entry Fees' value for the same constellation.
-        if (!TryGetUndetectedEntryFee(key, out float fallback))
-            fallback = ShipFuelConfig.DefaultEntryCost;
+        float fallback = ShipFuelConfig.DefaultEntryCost;
+        if (TryGetUndetectedEntryFee(key, out float configured))
+            fallback = configured;
         ConfigEntry<float> entry = config.Bind(
             ConstellationPriceSection,
             MoonFuelConfigKeys.Sanitize(constellationName),
