@@ -55,12 +55,6 @@ internal sealed class GeneralImprovementsMonitorPropertyBlock
 
     internal int MaterialIndex { get; }
 
-    internal Texture Texture { get; private set; }
-
-    internal Vector2 Scale { get; private set; } = Vector2.one;
-
-    internal Vector2 Offset { get; private set; }
-
     /// <summary>
     /// The lease is unreleased, the renderer still exists and the slot index is inside its
     /// materials. Being overwritten by another owner does not end it: its owner re-applies on
@@ -80,9 +74,6 @@ internal sealed class GeneralImprovementsMonitorPropertyBlock
     {
         if (Renderer == null) return;
         _released = false;
-        Texture = texture;
-        Scale = scale;
-        Offset = offset;
         Renderer.GetPropertyBlock(_block, MaterialIndex);
         if (texture != null) _block.SetTexture(MainTexId, texture);
         _block.SetVector(MainTexStId, new Vector4(scale.x, scale.y, offset.x, offset.y));
@@ -93,7 +84,6 @@ internal sealed class GeneralImprovementsMonitorPropertyBlock
     internal void Release()
     {
         _released = true;
-        Texture = null;
         // Only the current holder frees the slot; a newer owner's texture stays.
         if (Holders.TryGetValue(Key, out int holder) && holder == _ownerToken)
         {
