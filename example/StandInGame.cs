@@ -489,8 +489,10 @@ public sealed class StandInGame
     private const int DefaultLayer = 0, RoomLayer = 8, CollidersLayer = 11, TriggersLayer = 13, EnemiesLayer = 19,
         RailingLayer = 28, PlacementBlockerLayer = 27;
 
-    // Ship-local: the plug-in hangs the battery on the hull facing -z at z = 0, so the hull wall stands there with
-    // the room behind it (+z); the ground outside lies at the plug-in's vanilla stand floor, 6.59 below the room's.
+    // Ship-local, from the plug-in's own poses: the room lies on the ship's -z side between the starboard wall (the
+    // console and shelf stand against it near z -10) and the port wall, its floor at 0; the guns hang outside those
+    // two walls. The battery hangs lower down, at hand height above the ground outside (6.59 below the room's floor),
+    // on the -z face of the hull at z -0.07, which stands beyond the port wall and below the room's floor.
     private const float GroundY = -6.59394f;
 
     private void ShipPhysicsScene(ShipBuildModeManager builder)
@@ -505,21 +507,24 @@ public sealed class StandInGame
         builder.placementMask = Round.collidersAndRoomMaskAndDefault;
         builder.placementMaskAndBlockers = builder.placementMask | 1 << PlacementBlockerLayer;
 
-        // The ship's bounds take in the room and the furniture spots the plug-in poses on the other side of the hull.
-        Round.shipBounds = Box("ShipBoundsTrigger", Ship, new Vector3(0f, -1f, 0f), new Vector3(24f, 12f, 34f), TriggersLayer, true);
+        // The ship's bounds take in the room, its walls and the hull down to the ground.
+        Round.shipBounds = Box("ShipBoundsTrigger", Ship, new Vector3(1.5f, -1f, -5.2f), new Vector3(23.8f, 12f, 14.5f), TriggersLayer, true);
         // The room's bounds reach down the hull to below the battery's mount, as the plug-in's pose rules expect.
-        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(0f, -0.25f, 7f), new Vector3(15f, 9.5f, 14f),
+        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(1.4f, 0f, -5.7f), new Vector3(17.6f, 10f, 9f),
             TriggersLayer, true);
-        Box("ShipFloor", Ship, new Vector3(0f, -0.5f, 7f), new Vector3(15f, 1f, 14f), RoomLayer, false);
-        // The hull wall is the ship's ShipInside mesh collider, its outer face where the plug-in's fallback mount has it.
+        Box("ShipFloor", Ship, new Vector3(1.4f, -0.5f, -5.7f), new Vector3(17.6f, 1f, 9f), RoomLayer, false);
+        Box("PortWall", Ship, new Vector3(1.4f, 2.5f, -1.1f), new Vector3(17.6f, 5f, 0.2f), RoomLayer, false);
+        Box("StarboardWall", Ship, new Vector3(1.4f, 2.5f, -10.3f), new Vector3(17.6f, 5f, 0.2f), RoomLayer, false);
+        // The hull the battery hangs on is the ship's ShipInside mesh collider, its face where the plug-in's fallback
+        // mount has it; it ends at the room's floor, under the port gun's field of fire.
         GameObject inside = Ship.Find("ShipInside").gameObject;
         inside.layer = RoomLayer;
         inside.AddComponent<MeshCollider>().sharedMesh = new Mesh
         {
             name = "ShipInside",
-            vertices = new[] { new Vector3(-7.5f, GroundY, -0.0694f), new Vector3(7.5f, 4.5f, 0.2f) },
+            vertices = new[] { new Vector3(-7.5f, GroundY, -0.0694f), new Vector3(7.5f, 0f, 0.2f) },
         };
-        Player.transform.localPosition = new Vector3(0f, 0f, 5f);
+        Player.transform.localPosition = new Vector3(0f, 0f, -5f);
     }
 
     // Landed, the level's scene is there: ground around the ship, the main entrance (outside door and its inside
@@ -589,9 +594,10 @@ public sealed class StandInGame
     {
         var box = new GameObject(name) { layer = layer };
         box.transform.SetParent(parent, false);
+        // A unit box scaled to size, as the game's bounds triggers are (the layout refits set their scale).
         box.transform.localPosition = center;
+        box.transform.localScale = size;
         BoxCollider collider = box.AddComponent<BoxCollider>();
-        collider.size = size;
         collider.isTrigger = trigger;
         return collider;
     }

@@ -89,8 +89,8 @@ internal static class TurretWallMount
 {
     private const float MountX = 1.6f;
     private const float MountY = 2.7f;
-    private const float PortWallZ = -2.55f;
-    private const float StarboardWallZ = -9.95f;
+    private const float PortWallZ = -1.0f;
+    private const float StarboardWallZ = -10.4f;
     // How far the Wider layouts move the starboard wall out.
     private const float WiderOutset = 5f;
 

@@ -85,7 +85,7 @@ public class CompanionTests
         // The Wider tables: the battery stands on the wider hull's floor, 7 cm higher; the starboard gun
         // moves out with the starboard wall.
         Assert.Equal(0.07f, battery.localPosition.y - vanillaBattery.y, 3);
-        Assert.Equal(-14.95f, game.Ship.Find("MITEZOShipSystems_TurretMount_" + TurretSides.Tag(TurretSide.Starboard)).localPosition.z, 3);
+        Assert.Equal(-15.4f, game.Ship.Find("MITEZOShipSystems_TurretMount_" + TurretSides.Tag(TurretSide.Starboard)).localPosition.z, 3);
     }
 
     [Fact]

@@ -60,8 +60,10 @@ public class TurretTests
         }
     }
 
-    [Fact]
-    public void J30_AShellOnTheBoreHitsTheEnemyStandingWhereItLands()
+    [Theory]
+    [InlineData(TurretSide.Port)]
+    [InlineData(TurretSide.Starboard)]
+    public void J30_AShellOnTheBoreHitsTheEnemyStandingWhereItLands(TurretSide side)
     {
         TurretConsole console = OwnTurretAndLand();
         var shots = new List<ShotResult>();
@@ -70,15 +72,19 @@ public class TurretTests
         MouthDogAI dog;
         try
         {
-            // The starboard gun looks out over the moon's ground, away from the ship.
+            // Each gun looks out over the moon's ground, away from the ship: aimed straight out and down, its
+            // shell lands on the ground 10-12 m in front of its mount.
             Game.Player.transform.position = console.OperatorStand.position;
             Assert.True(ShipTurretApi.TryClaimOperator());
-            Assert.True(ShipTurretApi.Select(TurretSide.Starboard));
-            ShipTurretApi.SetLocalAim(0f, -20f);
+            Assert.True(ShipTurretApi.Select(side));
+            ShipTurretApi.SetLocalAim(0f, -42f);
             Game.Step(3);
             Assert.True(ShipTurretApi.RequestShot());
             ShotResult miss = Assert.Single(shots);
             Assert.Equal(ShipTurretHitKind.World, miss.HitKind);
+            Vector3 mount = Game.Ship.Find("MITEZOShipSystems_TurretMount_" + TurretSides.Tag(side)).position;
+            Vector3 reach = miss.HitPoint - mount;
+            Assert.InRange(new Vector2(reach.x, reach.z).magnitude, 10f, 12f);
 
             for (int i = 0; i < 300 && ShipTurretApi.CooldownRemaining > 0f; i++)
                 Game.Step();
@@ -286,11 +292,11 @@ public class TurretTests
     }
 
     [Theory]
-    [InlineData(TurretSide.Port, (int)ShipLayoutType.Wider, -2.55f, 0f)]
-    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.Vanilla, -9.95f, 180f)]
-    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.Wider, -14.95f, 180f)]
-    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.WiderAndTwoStory, -14.95f, 180f)]
-    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.TwoStory, -9.95f, 180f)]
+    [InlineData(TurretSide.Port, (int)ShipLayoutType.Wider, -1f, 0f)]
+    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.Vanilla, -10.4f, 180f)]
+    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.Wider, -15.4f, 180f)]
+    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.WiderAndTwoStory, -15.4f, 180f)]
+    [InlineData(TurretSide.Starboard, (int)ShipLayoutType.TwoStory, -10.4f, 180f)]
     public void TurretWallMount_OnlyTheWiderLayoutsMoveTheStarboardMountOut(TurretSide side, int layout, float z, float yaw)
     {
         TurretWallPose pose = TurretWallMount.Get(side, (ShipLayoutType)layout);
