@@ -129,6 +129,7 @@ public sealed class StandInGame
         WriteSaveFile();
 
         ShipPhysicsScene(systems.GetComponent<ShipBuildModeManager>());
+        BuildModeGhost(systems.GetComponent<ShipBuildModeManager>());
         ShipParts(Ship);
 
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
@@ -525,6 +526,22 @@ public sealed class StandInGame
             vertices = new[] { new Vector3(-7.5f, GroundY, -0.0694f), new Vector3(7.5f, 0f, 0.2f) },
         };
         Player.transform.localPosition = new Vector3(0f, 0f, -5f);
+    }
+
+    // The build mode's part of the scene: the layer it picks placeables on, and the ghost that shows the picked
+    // object's mesh where it would go, tinted green where it may be placed and red where not. Hidden until used.
+    private static void BuildModeGhost(ShipBuildModeManager builder)
+    {
+        const int PlaceableShipObjectsLayer = 26;
+        builder.placeableShipObjectsMask = 1 << PlaceableShipObjectsLayer;
+        var ghost = new GameObject("PlacementGhost");
+        ghost.AddComponent<MeshFilter>();
+        builder.ghostObject = ghost.transform;
+        builder.ghostObjectRenderer = ghost.AddComponent<MeshRenderer>();
+        builder.ghostObjectGreen = new Material((Shader)null) { name = "GhostGreen", color = new Color(0f, 1f, 0f, 0.4f) };
+        builder.ghostObjectRed = new Material((Shader)null) { name = "GhostRed", color = new Color(1f, 0f, 0f, 0.4f) };
+        builder.ghostObjectRenderer.sharedMaterial = builder.ghostObjectGreen;
+        ghost.SetActive(false);
     }
 
     // Landed, the level's scene is there: ground around the ship, the main entrance (outside door and its inside

@@ -1,6 +1,7 @@
 // Stand-in for the game's classes (Assembly-CSharp): the ship's parts — HangarShipDoor, StartMatchLever,
 // ShipLights, ShipBuildModeManager, PlaceableShipObject, AutoParentToShip, UnlockableItem, UnlockablesList,
-// InteractTrigger and its events, AudioReverbTrigger, TVScript. No animation, sound or ghost is shown.
+// InteractTrigger and its events, AudioReverbTrigger, TVScript. No animation or sound plays; the build mode's ghost
+// is posed and tinted but not drawn.
 using System;
 using System.Collections.Generic;
 using GameNetcodeStuff;
@@ -113,16 +114,21 @@ public class ShipBuildModeManager : NetworkBehaviour
 {
     public static ShipBuildModeManager Instance;
 
+    // How far the player's camera reaches to pick a placeable and to aim its ghost.
+    private const float BuildReach = 4f;
+
     public bool InBuildMode;
     // Private in the game; the plug-in reaches these by reflection as non-public members.
     internal bool CanConfirmPosition;
     internal PlaceableShipObject placingObject;
+    // The ghost and its tints are the scene's (the host sets them).
     public Transform ghostObject;
-    internal MeshRenderer ghostObjectRenderer;
-    internal Material ghostObjectGreen;
-    internal Material ghostObjectRed;
+    public MeshRenderer ghostObjectRenderer;
+    public Material ghostObjectGreen;
+    public Material ghostObjectRed;
     public int placementMask;
     public int placementMaskAndBlockers;
+    public int placeableShipObjectsMask;
 
     public void Awake()
     {
@@ -141,11 +147,99 @@ public class ShipBuildModeManager : NetworkBehaviour
         return round == null || !(round.shipIsLeaving || round.suckingFurnitureOutOfShip);
     }
 
+    // The player's build-mode key (an input action in the game): picks the placeable the camera looks at and
+    // shows its ghost where it stands.
+    public void EnterBuildMode()
+    {
+        Transform eye = LocalCamera();
+        if (InBuildMode || eye == null || !PlayerMeetsConditionsToBuild()
+            || !Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, BuildReach, placeableShipObjectsMask, QueryTriggerInteraction.Ignore))
+        {
+            return;
+        }
+
+        PlaceableShipObject placeable = hit.collider.GetComponent<PlaceableShipObject>();
+        if (placeable == null)
+        {
+            return;
+        }
+
+        placingObject = placeable;
+        InBuildMode = true;
+        CanConfirmPosition = false;
+        if (ghostObject != null)
+        {
+            Transform placed = placeable.parentObject != null ? placeable.parentObject.transform : placeable.transform;
+            MeshFilter ghostMesh = ghostObject.GetComponent<MeshFilter>();
+            if (ghostMesh != null && placeable.mainMesh != null)
+            {
+                ghostMesh.sharedMesh = placeable.mainMesh.sharedMesh;
+            }
+
+            ghostObject.SetPositionAndRotation(placed.position, placed.rotation);
+            ghostObject.gameObject.SetActive(true);
+        }
+    }
+
+    // In build mode the ghost follows the player's aim onto the ship's surfaces, keeping the object's rotation,
+    // and may be placed where it stands in the ship's room.
+    public void Update()
+    {
+        if (!InBuildMode)
+        {
+            return;
+        }
+
+        Transform eye = LocalCamera();
+        if (placingObject == null || eye == null || !PlayerMeetsConditionsToBuild(false))
+        {
+            CancelBuildMode();
+            return;
+        }
+
+        if (ghostObject == null)
+        {
+            return;
+        }
+
+        ghostObject.position = Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, BuildReach, placementMask, QueryTriggerInteraction.Ignore)
+            ? hit.point
+            : eye.position + eye.forward * BuildReach;
+        StartOfRound round = StartOfRound.Instance;
+        CanConfirmPosition = round == null || round.shipInnerRoomBounds == null || round.shipInnerRoomBounds.bounds.Contains(ghostObject.position);
+        if (ghostObjectRenderer != null)
+        {
+            ghostObjectRenderer.sharedMaterial = CanConfirmPosition ? ghostObjectGreen : ghostObjectRed;
+        }
+    }
+
+    // The player's confirm key: the object goes where the ghost stands, only while the ghost may be placed.
+    public void ConfirmBuildMode()
+    {
+        if (!InBuildMode || placingObject == null || ghostObject == null || !CanConfirmPosition)
+        {
+            return;
+        }
+
+        PlaceShipObject(ghostObject.position, ghostObject.eulerAngles, placingObject);
+        CancelBuildMode(false);
+    }
+
     public void CancelBuildMode(bool cancelBeforePlacement = true)
     {
         InBuildMode = false;
         placingObject = null;
         CanConfirmPosition = false;
+        if (ghostObject != null)
+        {
+            ghostObject.gameObject.SetActive(false);
+        }
+    }
+
+    private static Transform LocalCamera()
+    {
+        PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        return player != null && player.gameplayCamera != null ? player.gameplayCamera.transform : null;
     }
 
     // Moves the furniture to the world pose and stores the pose on the ship and on its unlockable.
