@@ -79,7 +79,7 @@ public sealed class StandInGame
         Hud = systems.AddComponent<HUDManager>();
         GameNetwork = systems.AddComponent<GameNetworkManager>();
         systems.AddComponent<ShipBuildModeManager>();
-        systems.AddComponent<IngamePlayerSettings>();
+        GameInput(systems.AddComponent<IngamePlayerSettings>());
         GameNetwork.isHostingGame = true;
         GameNetwork.currentSaveFileName = "LCSaveFile1";
 
@@ -134,6 +134,21 @@ public sealed class StandInGame
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
             scene.SetActive(true);
         Network.ConnectedClients[0].PlayerObject = playerObject.GetComponent<NetworkObject>();
+    }
+
+    // The game's input actions, with their default keys: project-wide, and on the player's PlayerInput that the
+    // settings hold. The host presses one through StandInPerform; no device drives them.
+    private static void GameInput(IngamePlayerSettings settings)
+    {
+        var actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        InputActionMap movement = actions.AddActionMap("Movement");
+        movement.AddAction("Interact", "<Keyboard>/e");
+        movement.AddAction("ActivateItem", "<Mouse>/leftButton");
+        movement.AddAction("OpenMenu", "<Keyboard>/escape");
+        actions.Enable();
+        InputSystem.actions = actions;
+        settings.playerInput = settings.gameObject.AddComponent<PlayerInput>();
+        settings.playerInput.actions = actions;
     }
 
     private static GameObject Inactive(string name)

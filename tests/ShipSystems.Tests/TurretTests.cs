@@ -32,26 +32,32 @@ public class TurretTests
         ShipTurretApi.ShotResolved += onShot;
         try
         {
-            // The console's screen (from its bundle) wears the console's own material, and shows the gun's
-            // feed once the player sits. The player uses the console: the seat is claimed, then mouse look
-            // turns the port gun (at most 3 degrees a frame) up to its mount limits, and ActivateItem fires.
+            // The console's prompt names the player's Interact key, and its screen (from its bundle) wears the
+            // console's own material, which shows the gun's view once the player sits. The player uses the
+            // console: the seat is claimed, then mouse look turns the port gun (at most 3 degrees a frame) up
+            // to its mount limits, ActivateItem fires and OpenMenu leaves the seat.
+            Assert.Equal("Operate turret : [E]", console.Trigger.hoverTip);
             Assert.EndsWith("(Console Unlit)", console.ScreenRenderer.sharedMaterial.name);
             SitAt(console);
             Assert.Equal(0UL, ShipTurretApi.OperatorClientId);
             Assert.True(ShipTurretApi.LocalIsOperator);
-            Assert.NotEqual("no screen bound", TurretViewDiagnostics.DescribeScreen());
+            Assert.NotNull(ShipTurret.ScreenView);
+            Assert.Same(ShipTurret.ScreenView, console.ScreenRenderer.sharedMaterial.GetTexture("_UnlitColorMap"));
 
             Look(new Vector2(1000f, 500f), frames: 60);
             Assert.Equal(TurretSide.Port, ShipTurretApi.SelectedSide);
             Assert.Equal(new Vector2(80f, 25f), ShipTurretApi.Aim);
 
-            Press(Game.Player, "ActivateItem");
+            Press("ActivateItem");
 
             ShotResult shot = Assert.Single(shots);
             Assert.True(shot.Accepted);
             Assert.Equal(ShipTurretShotReason.Accepted, shot.Reason);
             Assert.Equal(TurretSide.Port, shot.Side);
             Assert.InRange(ShipTurretApi.CooldownRemaining, 6.5f, 7f);
+
+            Press("OpenMenu");
+            Assert.Equal(NoOperator, ShipTurretApi.OperatorClientId);
         }
         finally
         {
@@ -527,19 +533,10 @@ public class TurretTests
         Game.Step();
     }
 
-    // The game's project-wide actions hold ActivateItem, OpenMenu and Interact; the host presses one.
-    private static void Press(PlayerControllerB player, string actionName)
+    // The host's project-wide actions hold ActivateItem, OpenMenu and Interact; the player presses one.
+    private static void Press(string actionName)
     {
-        if (InputSystem.actions == null)
-        {
-            InputActionAsset asset = ScriptableObject.CreateInstance<InputActionAsset>();
-            InputActionMap map = asset.AddActionMap("Movement");
-            foreach (string name in new[] { "ActivateItem", "OpenMenu", "Interact" })
-                map.AddAction(name);
-            asset.Enable();
-            InputSystem.actions = asset;
-        }
-        InputAction action = InputSystem.actions.FindAction(actionName);
+        InputAction action = InputSystem.actions.FindAction(actionName, true);
         action.StandInPerform(1f);
         Game.Step();
         action.StandInCancel();

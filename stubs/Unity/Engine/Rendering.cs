@@ -17,8 +17,46 @@ namespace UnityEngine
         private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>(StringComparer.Ordinal);
         private static readonly List<string> s_names = new List<string>();
 
+        // The properties the game's shaders declare, for the shaders the plug-in looks up by name: those of them
+        // the plug-in reads or writes. Any other shader (a placeholder) declares none.
+        private static readonly string[] s_hdrpSurface =
+        {
+            "_SurfaceType", "_BlendMode", "_SrcBlend", "_DstBlend", "_AlphaSrcBlend", "_AlphaDstBlend", "_ZWrite",
+            "_TransparentZWrite", "_CullMode", "_TransparentCullMode", "_ZTestDepthEqualForOpaque", "_ZTestTransparent",
+            "_DoubleSidedEnable", "_AlphaCutoffEnable", "_TransparentSortPriority", "_EnableFogOnTransparent",
+            "_EmissiveColor", "_EmissiveColorMap", "_EmissiveColorLDR", "_EmissiveIntensity", "_UseEmissiveIntensity",
+            "_EmissiveExposureWeight",
+        };
+
+        private static readonly Dictionary<string, HashSet<string>> s_declared = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal)
+        {
+            ["HDRP/Unlit"] = Declared(s_hdrpSurface, "_UnlitColor", "_UnlitColorMap"),
+            ["HDRP/Lit"] = Declared(s_hdrpSurface, "_BaseColor", "_BaseColorMap", "_MaskMap", "_NormalMap", "_Metallic",
+                "_Smoothness", "_MetallicRemapMin", "_MetallicRemapMax", "_SmoothnessRemapMin", "_SmoothnessRemapMax",
+                "_AORemapMin", "_AORemapMax"),
+            ["Standard"] = Declared(null, "_Color", "_MainTex", "_Metallic", "_Glossiness", "_BumpMap", "_EmissionColor",
+                "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite"),
+            ["Particles/Standard Unlit"] = Declared(null, "_Color", "_MainTex", "_EmissionColor", "_Mode", "_SrcBlend",
+                "_DstBlend", "_ZWrite"),
+            ["TextMeshPro/Sprite"] = Declared(null, "_Color", "_MainTex"),
+        };
+
+        private static HashSet<string> Declared(string[] shared, params string[] own)
+        {
+            var properties = new HashSet<string>(own, StringComparer.Ordinal);
+            if (shared != null) properties.UnionWith(shared);
+            return properties;
+        }
+
         private Shader() { }
         private Shader(string shaderName) { name = shaderName; }
+
+        internal bool Declares(int nameID)
+        {
+            string property;
+            lock (s_ids) property = nameID > 0 && nameID <= s_names.Count ? s_names[nameID - 1] : null;
+            return property != null && name != null && s_declared.TryGetValue(name, out var declared) && declared.Contains(property);
+        }
 
         public bool isSupported => true;
 
@@ -136,12 +174,12 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(val)) S.Tags.Remove(tag); else S.Tags[tag] = val;
         }
 
-        // A blank placeholder shader declares nothing: a property exists once something was stored in it.
+        // A property exists when the material's shader declares it, or once something was stored in it.
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int nameID)
         {
             State s = S;
-            return s.Colors.ContainsKey(nameID) || s.Floats.ContainsKey(nameID) || s.Textures.ContainsKey(nameID)
+            return (shader != null && shader.Declares(nameID)) || s.Colors.ContainsKey(nameID) || s.Floats.ContainsKey(nameID) || s.Textures.ContainsKey(nameID)
                 || s.Offsets.ContainsKey(nameID) || s.Scales.ContainsKey(nameID);
         }
 
