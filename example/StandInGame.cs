@@ -79,7 +79,7 @@ public sealed class StandInGame
         Hud = systems.AddComponent<HUDManager>();
         GameNetwork = systems.AddComponent<GameNetworkManager>();
         systems.AddComponent<ShipBuildModeManager>();
-        systems.AddComponent<IngamePlayerSettings>();
+        GameInput(systems.AddComponent<IngamePlayerSettings>());
         GameNetwork.isHostingGame = true;
         GameNetwork.currentSaveFileName = "LCSaveFile1";
 
@@ -135,6 +135,21 @@ public sealed class StandInGame
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
             scene.SetActive(true);
         Network.ConnectedClients[0].PlayerObject = playerObject.GetComponent<NetworkObject>();
+    }
+
+    // The game's input actions, with their default keys: project-wide, and on the player's PlayerInput that the
+    // settings hold. The host presses one through StandInPerform; no device drives them.
+    private static void GameInput(IngamePlayerSettings settings)
+    {
+        var actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        InputActionMap movement = actions.AddActionMap("Movement");
+        movement.AddAction("Interact", "<Keyboard>/e");
+        movement.AddAction("ActivateItem", "<Mouse>/leftButton");
+        movement.AddAction("OpenMenu", "<Keyboard>/escape");
+        actions.Enable();
+        InputSystem.actions = actions;
+        settings.playerInput = settings.gameObject.AddComponent<PlayerInput>();
+        settings.playerInput.actions = actions;
     }
 
     private static GameObject Inactive(string name)
@@ -510,11 +525,13 @@ public sealed class StandInGame
 
         // The ship's bounds take in the room, its walls and the hull down to the ground.
         Round.shipBounds = Box("ShipBoundsTrigger", Ship, new Vector3(1.5f, -1f, -5.2f), new Vector3(23.8f, 12f, 14.5f), TriggersLayer, true);
-        // The room's bounds reach down the hull to below the battery's mount, as the plug-in's pose rules expect.
-        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(1.4f, 0f, -5.7f), new Vector3(17.6f, 10f, 9f),
+        // The room's bounds reach down the hull to below the battery's mount, as the plug-in's pose rules expect, and
+        // end 2 m short of the hull, so that the plain battery the plug-in builds without its art (1.8 m deep) faces out
+        // of them.
+        Round.shipInnerRoomBounds = Box("ShipInnerRoomBoundsTrigger", Ship, new Vector3(1.4f, 0f, -6.2f), new Vector3(17.6f, 10f, 8f),
             TriggersLayer, true);
-        Box("ShipFloor", Ship, new Vector3(1.4f, -0.5f, -5.7f), new Vector3(17.6f, 1f, 9f), RoomLayer, false);
-        Box("PortWall", Ship, new Vector3(1.4f, 2.5f, -1.1f), new Vector3(17.6f, 5f, 0.2f), RoomLayer, false);
+        Box("ShipFloor", Ship, new Vector3(1.4f, -0.5f, -6.2f), new Vector3(17.6f, 1f, 8f), RoomLayer, false);
+        Box("PortWall", Ship, new Vector3(1.4f, 2.5f, -2.1f), new Vector3(17.6f, 5f, 0.2f), RoomLayer, false);
         Box("StarboardWall", Ship, new Vector3(1.4f, 2.5f, -10.3f), new Vector3(17.6f, 5f, 0.2f), RoomLayer, false);
         // The hull the battery hangs on is the ship's ShipInside mesh collider, its face where the plug-in's fallback
         // mount has it; it ends at the room's floor, under the port gun's field of fire.

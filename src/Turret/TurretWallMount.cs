@@ -89,7 +89,7 @@ internal static class TurretWallMount
 {
     private const float MountX = 1.6f;
     private const float MountY = 2.7f;
-    private const float PortWallZ = -1.0f;
+    private const float PortWallZ = -2.0f;
     private const float StarboardWallZ = -10.4f;
     // How far the Wider layouts move the starboard wall out.
     private const float WiderOutset = 5f;

@@ -206,39 +206,65 @@ public class PowerTests
         Assert.True(BatteryFurnitureRegistry.TryGetActiveAnchor(out BatteryFurnitureAnchor anchor));
         Vector3 home = Station.RootTransform.position;
         Vector3 euler = Station.RootTransform.eulerAngles;
+        Vector3 outward = BatteryHullMount.MountOutward(Station.RootTransform.rotation);
+        float cap = ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value;
         try
         {
             // Build mode opens from outside only while the player looks at the battery.
-            Vector3 stand = home + BatteryHullMount.MountOutward(Station.RootTransform.rotation) * 3f;
+            Vector3 stand = home + outward * 2f;
             StandOutside(player, stand);
-            player.gameplayCamera.transform.rotation = Quaternion.LookRotation(stand - home);
-            Assert.False(manager.PlayerMeetsConditionsToBuild(true));
-            player.gameplayCamera.transform.rotation = Quaternion.LookRotation(home - stand);
-            Assert.True(manager.PlayerMeetsConditionsToBuild(true));
+            Aim(game, stand + outward);
+            manager.EnterBuildMode();
+            Assert.False(manager.InBuildMode);
+            Aim(game, home);
+            manager.EnterBuildMode();
+            Assert.True(manager.InBuildMode);
 
-            manager.InBuildMode = true;
-            typeof(ShipBuildModeManager).GetField("placingObject", Private).SetValue(manager, anchor.Placeable);
-            Assert.True(manager.PlayerMeetsConditionsToBuild(true));
-            Assert.False(player.isInHangarShipRoom);
-
-            Vector3 moved = home + new Vector3(1.5f, 0f, 0f);
-            manager.PlaceShipObject(moved, euler, anchor.Placeable);
+            // The ghost follows the aim: red on the room's floor and, with the cap at 2 m, 3 m along the hull; a
+            // confirm on red places nothing. Green 1.5 m along the hull, where a confirm moves the battery.
+            Aim(game, stand + new Vector3(0f, 3.5f, 0f) - outward * 0.5f);
+            Assert.Same(manager.ghostObjectRed, manager.ghostObjectRenderer.sharedMaterial);
+            manager.ConfirmBuildMode();
+            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = 2f;
+            Aim(game, home + new Vector3(3f, 0f, 0f) - outward);
+            Assert.Same(manager.ghostObjectRed, manager.ghostObjectRenderer.sharedMaterial);
+            manager.ConfirmBuildMode();
             game.Step(30);
-            Assert.True(Vector3.Distance(moved, Station.RootTransform.position) < 0.01f);
+            Assert.True(Vector3.Distance(home, Station.RootTransform.position) < 0.01f);
 
+            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = cap;
+            Aim(game, home + new Vector3(1.5f, 0f, 0f) - outward);
+            Assert.Same(manager.ghostObjectGreen, manager.ghostObjectRenderer.sharedMaterial);
+            Vector3 ghost = manager.ghostObject.position;
+            manager.ConfirmBuildMode();
+            game.Step(30);
+            Assert.False(manager.InBuildMode);
+            Assert.True(Vector3.Distance(ghost, Station.RootTransform.position) < 0.01f);
+            Assert.InRange(Vector3.Distance(home, ghost), 1f, 2f);
+
+            // A pose in the room that reaches the manager anyway (a client's placement) is refused there too.
             manager.PlaceShipObject(game.Round.shipInnerRoomBounds.bounds.center, euler, anchor.Placeable);
             game.Step(30);
-            Assert.True(Vector3.Distance(moved, Station.RootTransform.position) < 0.01f);
+            Assert.True(Vector3.Distance(ghost, Station.RootTransform.position) < 0.01f);
         }
         finally
         {
+            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = cap;
+            manager.CancelBuildMode();
             manager.PlaceShipObject(home, euler, anchor.Placeable, false);
             game.Step(30);
-            manager.CancelBuildMode();
             player.gameplayCamera.transform.rotation = Quaternion.identity;
             StandInside(player, oldPosition, oldCamera);
             game.Step(2);
         }
+    }
+
+    // The player turns the camera toward a point and a few frames pass.
+    private static void Aim(StandInGame game, Vector3 target)
+    {
+        Transform eye = game.Player.gameplayCamera.transform;
+        eye.rotation = Quaternion.LookRotation(target - eye.position);
+        game.Step(2);
     }
 
     [Fact]

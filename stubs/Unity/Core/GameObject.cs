@@ -248,13 +248,25 @@ namespace UnityEngine
 
         // ---- statics ----
 
-        // A primitive carries a mesh filter, a renderer and a matching collider; the mesh itself is blank here.
+        // A primitive carries a mesh filter, a renderer and a collider of the engine's shape. Its mesh holds the
+        // corners of the engine's primitive (a unit cube; sphere radius 0.5; capsule and cylinder radius 0.5, y
+        // from -1 to 1; plane 10 x 10 in xz; quad 1 x 1 in xy), so its bounds are the engine's.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject go = new GameObject(type.ToString());
-            MeshFilter filter = go.AddComponent<MeshFilter>();
-            filter.sharedMesh = new Mesh { name = type.ToString() };
+            Vector3 extents = type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(0.5f, 1f, 0.5f)
+                : type == PrimitiveType.Plane ? new Vector3(5f, 0f, 5f)
+                : type == PrimitiveType.Quad ? new Vector3(0.5f, 0.5f, 0f)
+                : new Vector3(0.5f, 0.5f, 0.5f);
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++)
+                corners[i] = new Vector3((i & 1) == 0 ? -extents.x : extents.x, (i & 2) == 0 ? -extents.y : extents.y,
+                    (i & 4) == 0 ? -extents.z : extents.z);
+            var mesh = new Mesh { name = type.ToString(), vertices = corners };
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>();
+            // The collider's default shape is the primitive's: box size 1, sphere radius 0.5, capsule radius 0.5 and
+            // height 2 (the cylinder's too, as in the engine); plane and quad collide with their mesh.
             switch (type)
             {
                 case PrimitiveType.Sphere:
@@ -268,7 +280,7 @@ namespace UnityEngine
                     go.AddComponent<BoxCollider>();
                     break;
                 default:
-                    go.AddComponent<MeshCollider>();
+                    go.AddComponent<MeshCollider>().sharedMesh = mesh;
                     break;
             }
 
