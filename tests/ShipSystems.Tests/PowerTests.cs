@@ -211,7 +211,7 @@ public class PowerTests
         try
         {
             // Build mode opens from outside only while the player looks at the battery.
-            Vector3 stand = home + outward * 2f;
+            Vector3 stand = home + outward;
             StandOutside(player, stand);
             Aim(game, stand + outward);
             manager.EnterBuildMode();
@@ -220,27 +220,29 @@ public class PowerTests
             manager.EnterBuildMode();
             Assert.True(manager.InBuildMode);
 
-            // The ghost follows the aim: red on the room's floor and, with the cap at 2 m, 3 m along the hull; a
-            // confirm on red places nothing. Green 1.5 m along the hull, where a confirm moves the battery.
-            Aim(game, stand + new Vector3(0f, 3.5f, 0f) - outward * 0.5f);
+            // The ghost follows the aim: green 3 m along the hull, red there once the cap is 2 m and red on the room's
+            // floor. A confirm on red places nothing; a confirm on green moves the battery.
+            Vector3 along = home + new Vector3(3f, 0f, 0f) - outward;
+            Aim(game, along);
+            Assert.Same(manager.ghostObjectGreen, manager.ghostObjectRenderer.sharedMaterial);
+            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = 2f;
+            game.Step(2);
             Assert.Same(manager.ghostObjectRed, manager.ghostObjectRenderer.sharedMaterial);
             manager.ConfirmBuildMode();
-            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = 2f;
-            Aim(game, home + new Vector3(3f, 0f, 0f) - outward);
+            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = cap;
+            Aim(game, stand + new Vector3(0f, 4f, 0f) + outward);
             Assert.Same(manager.ghostObjectRed, manager.ghostObjectRenderer.sharedMaterial);
             manager.ConfirmBuildMode();
             game.Step(30);
             Assert.True(Vector3.Distance(home, Station.RootTransform.position) < 0.01f);
 
-            ShipSystemsBootstrap.BatteryMaxPlacementDistance.Value = cap;
-            Aim(game, home + new Vector3(1.5f, 0f, 0f) - outward);
-            Assert.Same(manager.ghostObjectGreen, manager.ghostObjectRenderer.sharedMaterial);
+            Aim(game, along);
             Vector3 ghost = manager.ghostObject.position;
             manager.ConfirmBuildMode();
             game.Step(30);
             Assert.False(manager.InBuildMode);
             Assert.True(Vector3.Distance(ghost, Station.RootTransform.position) < 0.01f);
-            Assert.InRange(Vector3.Distance(home, ghost), 1f, 2f);
+            Assert.InRange(Vector3.Distance(home, ghost), 2.5f, 3.5f);
 
             // A pose in the room that reaches the manager anyway (a client's placement) is refused there too.
             manager.PlaceShipObject(game.Round.shipInnerRoomBounds.bounds.center, euler, anchor.Placeable);
