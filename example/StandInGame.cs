@@ -91,6 +91,7 @@ public sealed class StandInGame
         Player.isInHangarShipRoom = true;
         Player.playerClientId = 0;
         Player.gameplayCamera = new GameObject("PlayerCamera").AddComponent<Camera>();
+        Player.quickMenuManager = systems.AddComponent<QuickMenuManager>();
         GameNetwork.localPlayerController = Player;
 
         var roundObject = Inactive("StartOfRound");

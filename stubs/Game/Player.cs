@@ -147,6 +147,28 @@ namespace GameNetcodeStuff
             }
         }
 
+        // The player's own input callbacks hang on the player's actions while it is enabled: the menu key opens or
+        // shuts the quick menu.
+        public void OnEnable()
+        {
+            InputAction openMenu = OpenMenuAction();
+            if (openMenu != null) openMenu.performed += OpenMenu_performed;
+        }
+
+        public void OnDisable()
+        {
+            InputAction openMenu = OpenMenuAction();
+            if (openMenu != null) openMenu.performed -= OpenMenu_performed;
+        }
+
+        private static InputAction OpenMenuAction()
+        {
+            IngamePlayerSettings settings = IngamePlayerSettings.Instance;
+            return settings != null && settings.playerInput != null && settings.playerInput.actions != null
+                ? settings.playerInput.actions.FindAction("OpenMenu", false)
+                : null;
+        }
+
         public void OpenMenu_performed(InputAction.CallbackContext context)
         {
             if (quickMenuManager != null)

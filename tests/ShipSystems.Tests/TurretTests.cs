@@ -58,6 +58,7 @@ public class TurretTests
 
             Press("OpenMenu");
             Assert.Equal(NoOperator, ShipTurretApi.OperatorClientId);
+            Assert.False(Game.Player.quickMenuManager.isMenuOpen);
         }
         finally
         {
