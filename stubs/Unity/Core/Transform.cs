@@ -116,6 +116,19 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
 
+        // World bounds of a local box: its eight corners taken through this transform (colliders, renderers).
+        internal Bounds TransformBox(Vector3 center, Vector3 size)
+        {
+            Vector3 e = size * 0.5f;
+            var result = new Bounds(TransformPoint(center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+            {
+                var corner = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
+                result.Encapsulate(TransformPoint(center + corner));
+            }
+            return result;
+        }
+
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;

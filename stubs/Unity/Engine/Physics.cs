@@ -90,19 +90,9 @@ namespace UnityEngine
             return b.size.x > 0f && b.size.z > 0f;
         }
 
-        // World bounds of a local box: the eight corners taken through the transform.
-        internal Bounds WorldBox(Vector3 center, Vector3 size)
-        {
-            if (transform == null) return new Bounds(center, size);
-            Vector3 e = size * 0.5f;
-            var result = new Bounds(transform.TransformPoint(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                var corner = new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
-                result.Encapsulate(transform.TransformPoint(center + corner));
-            }
-            return result;
-        }
+        // World bounds of a local box through the collider's transform.
+        internal Bounds WorldBox(Vector3 center, Vector3 size) =>
+            transform != null ? transform.TransformBox(center, size) : new Bounds(center, size);
     }
 
     public class BoxCollider : Collider

@@ -268,12 +268,7 @@ namespace UnityEngine
             get
             {
                 Bounds local = localBounds;
-                if (transform == null) return local;
-                var world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    world.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
-                        new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f))));
-                return world;
+                return transform != null ? transform.TransformBox(local.center, local.size) : local;
             }
         }
 
