@@ -78,7 +78,7 @@ public sealed class StandInGame
         RoundManager = systems.AddComponent<RoundManager>();
         Hud = systems.AddComponent<HUDManager>();
         GameNetwork = systems.AddComponent<GameNetworkManager>();
-        systems.AddComponent<ShipBuildModeManager>();
+        ShipBuildModeManager builder = systems.AddComponent<ShipBuildModeManager>();
         GameInput(systems.AddComponent<IngamePlayerSettings>());
         GameNetwork.isHostingGame = true;
         GameNetwork.currentSaveFileName = "LCSaveFile1";
@@ -129,8 +129,8 @@ public sealed class StandInGame
         BuildWeather();
         WriteSaveFile();
 
-        ShipPhysicsScene(systems.GetComponent<ShipBuildModeManager>());
-        BuildModeGhost(systems.GetComponent<ShipBuildModeManager>());
+        ShipPhysicsScene(builder);
+        BuildModeGhost(builder);
         ShipParts(Ship);
 
         foreach (GameObject scene in new[] { systems, playerObject, roundObject, leverObject, terminalObject })
