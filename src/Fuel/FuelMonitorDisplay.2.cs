@@ -343,9 +343,18 @@ namespace TelviVia.ShipSystems.Fuel
         /// </summary>
         private bool YieldsToAnnouncementOverlay()
         {
-            // Only painted slots with a live renderer yield; a slot hosting text through the host
-            // canvas never stands down for the announcement.
-            if (_boundRenderer == null || _slotHostsText
+            // Only painted slots yield, judged by the bound renderer or, while released, by the
+            // configured slot; a slot hosting text through the host canvas never stands down for
+            // the announcement.
+            MeshRenderer renderer = _boundRenderer;
+            bool hostsText = _slotHostsText;
+            if (renderer == null && GeneralImprovementsMonitors.BetterMonitorsActive
+                && FuelMonitorHost.TryResolveSlot(ConfiguredSlot, out FuelMonitorHost.Slot configured))
+            {
+                renderer = configured.Renderer;
+                hostsText = configured.CanHostText;
+            }
+            if (renderer == null || hostsText
                 || !MonitorArbiter.IsSurfaceRegistered("monitor.announcement")
                 || !MonitorArbiter.TryGetOwner("monitor.announcement", out _))
             {
@@ -354,7 +363,7 @@ namespace TelviVia.ShipSystems.Fuel
             System.Collections.Generic.List<(MeshRenderer, int)> membership
                 = GeneralImprovementsMonitors.EnumerateAnnouncementSurfaces(assignableOnly: true);
             for (int i = 0; i < membership.Count; i++)
-                if (membership[i].Item1 == _boundRenderer) return true;
+                if (membership[i].Item1 == renderer) return true;
             return false;
         }
 
