@@ -293,7 +293,9 @@ namespace TelviVia.ShipSystems.Layout
 
             try
             {
-                return RouteThrough((IList)_constellationStuff.GetValue(null), name, LivePriceOf,
+                bool fuelOnlyTravelActive = ShipSystemsController.IsFuelOnlyTravelActive();
+                return RouteThrough((IList)_constellationStuff.GetValue(null), name,
+                    mapper => EffectivePrice(LivePrice(mapper), fuelOnlyTravelActive),
                     SetDisplayConstellations, TravelToNewConstellation, ReadAcceptAnything, WriteAcceptAnything,
                     out failureText);
             }
