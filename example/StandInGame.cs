@@ -208,6 +208,7 @@ public sealed class StandInGame
             TerminalNode ask = Node(word + "Route",
                 "The cost to route to " + level.PlanetName + " is [totalCost]. Please CONFIRM or DENY.\n\n");
             ask.buyRerouteToMoon = -2;
+            ask.displayPlanetInfo = level.levelID;
             ask.itemCost = prices[level.levelID];
             ask.isConfirmationNode = true;
             ask.overrideOptions = true;

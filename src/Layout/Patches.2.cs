@@ -409,10 +409,15 @@ namespace TelviVia.ShipSystems.Layout
 
             if (node.displayPlanetInfo >= 0)
             {
-                // Confirm prompts are skipped here because the reroute branch above already
-                // decorates them.
+                // Confirm prompts get the routing fuel block rather than the planet info layout.
                 if (IsRouteConfirmText(__result))
                 {
+                    ShipFuelQuote confirmQuote = controller.GetServerRouteQuote(node.displayPlanetInfo);
+                    if (confirmQuote.FuelSystemAvailable)
+                    {
+                        __result = AppendRoutingFuelText(__result, confirmQuote);
+                    }
+
                     return;
                 }
 

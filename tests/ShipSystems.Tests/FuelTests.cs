@@ -35,7 +35,10 @@ public class FuelTests : System.IDisposable
     {
         StandInGame game = Session.Game;
 
-        TypeCommands(game, "route rend", "confirm");
+        // The question already shows the fuel the route takes.
+        TypeCommands(game, "route rend");
+        Assert.Matches(@"Rend is 550\.\n\nFUEL: 100/100 .* COST: 26\nAFTER ROUTE: 74\n\nPlease CONFIRM", game.Screen);
+        game.Type("confirm");
 
         Assert.Equal(Rend, game.Round.currentLevelID);
         Assert.Equal(450, game.Terminal.groupCredits);
