@@ -392,6 +392,7 @@ namespace TelviVia.ShipSystems.Layout
 			// along world X by 2 units per array index, so index 3 sits 6 units to the right. This
 			// keeps the held players from overlapping.
 			Vector3 holdingPos = sor.elevatorTransform.position + Vector3.up * 30f;
+			var preHoldPositions = new Dictionary<PlayerControllerB, Vector3>();
 			if (players != null)
 			{
 				for (int i = 0; i < players.Length; i++)
@@ -416,6 +417,7 @@ namespace TelviVia.ShipSystems.Layout
 						LayoutDisabledControllers.Add(p);
 						// Temporary holding position above the ship during the layout swap. Players are
 						// placed on the new layout's floor after apply.
+						preHoldPositions[p] = p.transform.position;
 						p.transform.position = holdingPos + Vector3.right * (i * 2f);
 					}
 					catch (Exception ex) { ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Player pre-teleport failed: {ex.Message}"); }
@@ -559,6 +561,13 @@ namespace TelviVia.ShipSystems.Layout
 			}
 			else if (!succeeded)
 			{
+				foreach (var entry in preHoldPositions)
+				{
+					if (entry.Key != null)
+					{
+						entry.Key.transform.position = entry.Value;
+					}
+				}
 				RestorePlayerControllers(players);
 				ShipLayoutBootstrap.Log?.LogWarning("[ShipLayout] Layout apply failed.");
 			}
@@ -1918,6 +1927,23 @@ namespace TelviVia.ShipSystems.Layout
 				}
 			}
 
+			private static readonly Dictionary<Transform, Vector3> ShiftedPositions = new Dictionary<Transform, Vector3>();
+
+			private static void AddLocalOnce(Transform ship, string path, Vector3 delta)
+			{
+				GameObject? go = Find(ship, path);
+				if (go == null)
+				{
+					return;
+				}
+				if (ShiftedPositions.TryGetValue(go.transform, out Vector3 shifted) && go.transform.localPosition == shifted)
+				{
+					return;
+				}
+				go.transform.localPosition += delta;
+				ShiftedPositions[go.transform] = go.transform.localPosition;
+			}
+
 			private static void SetSprite(Transform ship, string path, string spriteAssetPath)
 			{
 				GameObject? go = Find(ship, path);
@@ -2142,18 +2168,18 @@ namespace TelviVia.ShipSystems.Layout
 					MoveToPoint(ship, "Pipework2.002", new Vector3(-4.9f, 1.5f, -14.8f));
 					MoveToPoint(ship, "AnimatedShipDoor/HangarDoorButtonPanel", new Vector3(-3.42f, 2.2f, -4.25f));
 					SetAngles(ship, "AnimatedShipDoor/HangarDoorButtonPanel", new Vector3(90f, 0f, 0f));
-					// AddLocal is relative, so each of these shifts adds to whatever offset the
-					// object already has.
-					AddLocal(ship, "OutsideShipRoom", Vector3.forward * 5f);
+					// AddLocalOnce is relative, but skips an object still at the position its
+					// previous shift left it in.
+					AddLocalOnce(ship, "OutsideShipRoom", Vector3.forward * 5f);
 					CloneLocal(ship, "OutsideShipRoom", "OutsideShipRoom0", new Vector3(0f, 5f, 2f));
-					AddLocal(ship, "SideMachineryLeft", Vector3.back * 5f + Vector3.left * 3f);
-					AddLocal(ship, "SideMachineryRight", Vector3.forward * 5f);
-					AddLocal(ship, "StickyNoteItem", Vector3.back * 5f);
-					AddLocal(ship, "ThrusterBackRight", Vector3.forward * 5f);
-					AddLocal(ship, "ThrusterBackLeft", Vector3.back * 5f);
-					AddLocal(ship, "ThrusterFrontRight", Vector3.forward * 5f);
-					AddLocal(ship, "ThrusterFrontLeft", Vector3.back * 5f);
-					AddLocal(ship, "VentEntrance", Vector3.back * 5f);
+					AddLocalOnce(ship, "SideMachineryLeft", Vector3.back * 5f + Vector3.left * 3f);
+					AddLocalOnce(ship, "SideMachineryRight", Vector3.forward * 5f);
+					AddLocalOnce(ship, "StickyNoteItem", Vector3.back * 5f);
+					AddLocalOnce(ship, "ThrusterBackRight", Vector3.forward * 5f);
+					AddLocalOnce(ship, "ThrusterBackLeft", Vector3.back * 5f);
+					AddLocalOnce(ship, "ThrusterFrontRight", Vector3.forward * 5f);
+					AddLocalOnce(ship, "ThrusterFrontLeft", Vector3.back * 5f);
+					AddLocalOnce(ship, "VentEntrance", Vector3.back * 5f);
 				}
 				else
 				{
