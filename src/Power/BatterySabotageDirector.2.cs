@@ -94,8 +94,8 @@ internal static class BatterySabotageDirector
             }
 
             // A second pass over every spawned enemy catches saboteurs that have no state entry
-            // yet, and additional attackers, by radius alone; this pass does not check targeting
-            // at all.
+            // yet, and additional attackers, by radius alone; saboteur types still have to be
+            // actively targeting the battery.
             var living = RoundManager.Instance?.SpawnedEnemies;
             // The radius is floored at 0.1, so a zero or negative setting still leaves a small
             // contact area; 4.2 squared is about 17.64.
@@ -107,8 +107,9 @@ internal static class BatterySabotageDirector
                 for (var i = 0; i < living.Count; i++)
                 {
                     var enemy = living[i];
-                    if ((IsSaboteurType(enemy) || IsAdditionalAttacker(enemy)) &&
-                        (enemy.transform.position - batteryPosition).sqrMagnitude <= radiusSquared)
+                    if ((IsAdditionalAttacker(enemy) &&
+                         (enemy.transform.position - batteryPosition).sqrMagnitude <= radiusSquared) ||
+                        (IsSaboteurType(enemy) && IsEnemySabotagingAtBattery(enemy, batteryPosition, out _)))
                     {
                         return true;
                     }
