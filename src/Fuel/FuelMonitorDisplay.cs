@@ -446,9 +446,18 @@ namespace TelviVia.ShipSystems.Fuel
         /// announcement screens. A slot hosting GeneralImprovements' text canvas is exempt.</summary>
         private bool YieldsToAnnouncementOverlay()
         {
-            // A slot hosting GI's text canvas never yields. The check also needs a bound renderer
-            // to compare against.
-            if (_boundRenderer == null || _slotHostsText)
+            // A slot hosting GI's text canvas never yields. While the slot is released, the
+            // configured slot stands in for the bound renderer.
+            MeshRenderer renderer = _boundRenderer;
+            bool hostsText = _slotHostsText;
+            if (renderer == null && GeneralImprovementsMonitors.BetterMonitorsActive
+                && FuelMonitorHost.TryResolveSlot(ConfiguredSlot, out FuelMonitorHost.Slot configured))
+            {
+                renderer = configured.Renderer;
+                hostsText = configured.CanHostText;
+            }
+
+            if (renderer == null || hostsText)
             {
                 return false;
             }
@@ -466,7 +475,7 @@ namespace TelviVia.ShipSystems.Fuel
             List<(MeshRenderer, int)> surfaces = GeneralImprovementsMonitors.EnumerateAnnouncementSurfaces(true);
             for (int i = 0; i < surfaces.Count; i++)
             {
-                if (surfaces[i].Item1 == _boundRenderer)
+                if (surfaces[i].Item1 == renderer)
                 {
                     return true;
                 }
