@@ -68,13 +68,18 @@ internal static class BatterySabotageDirector
                 0.1f,
                 ShipSystemsBootstrap.BatterySabotageRadius?.Value ?? 4.2f);
             var radiusSquared = radius * radius;
-            // Every saboteur type near the battery counts, targeted or not; additional
-            // attackers are gated by their own status.
+            // Additional attackers near the battery count by radius; saboteur types still have
+            // to be actively targeting the battery.
             if (enemies is not null)
             {
                 for (var i = 0; i < enemies.Count; i++)
                 {
-                    if (!IsSaboteurType(enemies[i]) && !IsAdditionalAttacker(enemies[i]))
+                    if (IsSaboteurType(enemies[i]) && IsEnemySabotagingAtBattery(enemies[i], batteryPosition, out _))
+                    {
+                        return true;
+                    }
+
+                    if (!IsAdditionalAttacker(enemies[i]))
                     {
                         continue;
                     }
