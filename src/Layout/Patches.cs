@@ -389,9 +389,15 @@ namespace TelviVia.ShipSystems.Layout
 
             if (node.displayPlanetInfo >= 0)
             {
-                // Text showing both CONFIRM and DENY is not rebuilt into the planet-info layout.
+                // Text showing both CONFIRM and DENY gets the routing fuel block rather than the
+                // planet-info layout.
                 if (IsRouteConfirmText(__result))
                 {
+                    var confirmQuote = controller.GetServerRouteQuote(node.displayPlanetInfo);
+                    if (confirmQuote.FuelSystemAvailable)
+                    {
+                        __result = AppendRoutingFuelText(__result, confirmQuote);
+                    }
                     return;
                 }
 
