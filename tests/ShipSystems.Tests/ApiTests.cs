@@ -1,4 +1,4 @@
-// Tests of what the plug-in offers other mods (jobs J35, J39, J40, J41) and the grant rules they rest on.
+// Tests of what the plug-in offers other mods and the grant rules they rest on.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -18,7 +18,7 @@ public class ApiTests
     public ApiTests() => Session.Fresh();
 
     [Fact]
-    public void J35_ServerGrantUpgradeGrantsOneLevelAndSaysGranted()
+    public void ServerGrantUpgradeGrantsOneLevelAndSaysGranted()
     {
         ShipCommandController command = ShipCommandController.Instance;
         try
@@ -35,7 +35,7 @@ public class ApiTests
     }
 
     [Fact]
-    public void J35_HasUpgradeNeverReportsTheTurretEvenWhenOwned()
+    public void HasUpgradeNeverReportsTheTurretEvenWhenOwned()
     {
         ShipCommandController command = ShipCommandController.Instance;
         try
@@ -52,7 +52,7 @@ public class ApiTests
     }
 
     [Fact]
-    public void J39_RouteCatalogIsReadByItsPublicTypeFromTheTerminal()
+    public void RouteCatalogIsReadByItsPublicTypeFromTheTerminal()
     {
         // Other mods read the catalog through the registry by type, so the types must be visible outside.
         Assert.True(typeof(TelviVia.Core.IRouteCatalogProvider).IsPublic && typeof(TelviVia.Core.RouteFeatureInfo).IsPublic);
@@ -62,7 +62,7 @@ public class ApiTests
     }
 
     [Fact]
-    public void J39_RegisteredProvidersAnswerFromTheLiveShip()
+    public void RegisteredProvidersAnswerFromTheLiveShip()
     {
         ShipCommandController command = ShipCommandController.Instance;
         try
@@ -92,7 +92,7 @@ public class ApiTests
     }
 
     [Fact]
-    public void J40_QuotaRewardsPayFuelIntoTheTankAndGrantAnUpgrade()
+    public void QuotaRewardsPayFuelIntoTheTankAndGrantAnUpgrade()
     {
         ShipCommandController command = ShipCommandController.Instance;
         try
@@ -123,7 +123,7 @@ public class ApiTests
     }
 
     [Fact]
-    public void J41_WithoutGeneralImprovementsTheFuelMonitorUsesTheShipsOwnScreen()
+    public void WithoutGeneralImprovementsTheFuelMonitorUsesTheShipsOwnScreen()
     {
         Session.Game.Step();
         Assert.False(GeneralImprovementsMonitors.BetterMonitorsActive);

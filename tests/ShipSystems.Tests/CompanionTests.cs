@@ -1,4 +1,4 @@
-// Tests of the jobs that run only beside a companion mod (J18 ClickableTerminal, J27 Ship Cameras, J20 the layout
+// Tests of the jobs that run only beside a companion mod (ClickableTerminal, Ship Cameras, the layout
 // refits), each in a process of its own started with the companions' stand-ins in its plug-in folder (CompanionRun).
 using System.Linq;
 using ClickableTerminal;
@@ -15,7 +15,7 @@ namespace ShipSystems.Tests;
 public class CompanionTests
 {
     [Fact]
-    public void J18_WithClickableTerminalTheCustomTerminalStaysOffAndAClickInItsStoreBuysAnUpgrade()
+    public void WithClickableTerminalTheCustomTerminalStaysOffAndAClickInItsStoreBuysAnUpgrade()
         => CompanionRun.Run(typeof(CompanionTests), nameof(ClickableTerminalStore));
 
     private static void ClickableTerminalStore()
@@ -42,7 +42,7 @@ public class CompanionTests
     }
 
     [Fact]
-    public void J27_ShipCamerasBuildTheirHullCamerasAndRegisterTheirFeedsUntilTheCrewIsFired()
+    public void ShipCamerasBuildTheirHullCamerasAndRegisterTheirFeedsUntilTheCrewIsFired()
         => CompanionRun.Run(typeof(CompanionTests), nameof(ShipCameras));
 
     private static void ShipCameras()
@@ -62,7 +62,7 @@ public class CompanionTests
     }
 
     [Fact]
-    public void J20_WiderShipRefitsTheHullAtTheLeverPullAndTheMountsFollowTheWiderTables()
+    public void WiderShipRefitsTheHullAtTheLeverPullAndTheMountsFollowTheWiderTables()
         => CompanionRun.Run(typeof(CompanionTests), nameof(WiderShip));
 
     private static void WiderShip()
@@ -89,7 +89,7 @@ public class CompanionTests
     }
 
     [Fact]
-    public void J20_TwoStoryShipBuildsTheUpperDeckAtTheLeverPull()
+    public void TwoStoryShipBuildsTheUpperDeckAtTheLeverPull()
         => CompanionRun.Run(typeof(CompanionTests), nameof(TwoStoryShip));
 
     private static void TwoStoryShip()

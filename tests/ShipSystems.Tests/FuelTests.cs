@@ -1,4 +1,4 @@
-// Tests of the fuel jobs (J3-J9) through the shared hosted session, and of the price and fuel-only-travel rules they rest on.
+// Tests of the fuel jobs through the shared hosted session, and of the price and fuel-only-travel rules they rest on.
 using System.IO;
 using System.Linq;
 using ShipSystems.Example;
@@ -31,7 +31,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J3_RouteReservesFuelChargesOnLandingAndQuotaOrFiredCrewRefills()
+    public void RouteReservesFuelChargesOnLandingAndQuotaOrFiredCrewRefills()
     {
         StandInGame game = Session.Game;
 
@@ -64,7 +64,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J3_RouteTheTankCannotPayIsRefused()
+    public void RouteTheTankCannotPayIsRefused()
     {
         StandInGame game = Session.Game;
         try
@@ -90,7 +90,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J4_FuelOnlyTravelRoutesForFuelWithoutCredits()
+    public void FuelOnlyTravelRoutesForFuelWithoutCredits()
     {
         StandInGame game = Session.Game;
         try
@@ -131,7 +131,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J5_GeneratedMoonPriceEntryOverridesTheTierPrice()
+    public void GeneratedMoonPriceEntryOverridesTheTierPrice()
     {
         StandInGame game = Session.Game;
         string file = File.ReadAllText(ShipSystemsBootstrap.ConfigFile.ConfigFilePath);
@@ -152,7 +152,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J6_LandingAddsTheFuelItemsToTheMoonsScrapPool()
+    public void LandingAddsTheFuelItemsToTheMoonsScrapPool()
     {
         StandInGame game = Session.Game;
 
@@ -166,7 +166,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J7_InteractingWithTheChuteOpensAndClosesIt()
+    public void InteractingWithTheChuteOpensAndClosesIt()
     {
         StandInGame game = Session.Game;
         FuelChuteController chute = Object.FindObjectOfType<FuelChuteController>();
@@ -183,7 +183,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J7_AFuelCanDroppedInTheOpenChuteAddsItsFuel()
+    public void AFuelCanDroppedInTheOpenChuteAddsItsFuel()
     {
         StandInGame game = Session.Game;
         TypeCommands(game, "route rend", "confirm");
@@ -205,7 +205,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J8_FuelMonitorBesideTheQuotaScreenFollowsTheTank()
+    public void FuelMonitorBesideTheQuotaScreenFollowsTheTank()
     {
         StandInGame game = Session.Game;
         try
@@ -226,7 +226,7 @@ public class FuelTests : System.IDisposable
     }
 
     [Fact]
-    public void J9_VanillaMoonsCatalogueShowsFuelTags()
+    public void VanillaMoonsCatalogueShowsFuelTags()
     {
         StandInGame game = Session.Game;
         game.Terminal.QuitTerminal();

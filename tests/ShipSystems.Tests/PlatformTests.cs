@@ -1,4 +1,4 @@
-// Tests of the platform jobs (J1 announce, host and teardown; J2 config prune).
+// Tests of the platform jobs (announce, host and teardown; config prune).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,7 +21,7 @@ public class PlatformTests
     public PlatformTests() => Session.Fresh();
 
     [Fact]
-    public void J1_AwakePublishesHandshakeAndLoadReceipt()
+    public void AwakePublishesHandshakeAndLoadReceipt()
     {
         var game = Session.Game;
         Assert.True(Chainloader.PluginInfos.ContainsKey(ShipSystemsPlugin.Guid));
@@ -43,7 +43,7 @@ public class PlatformTests
     }
 
     [Fact]
-    public void J1_HostOutlivesTheLoaderObjectAndKeepsThePatches()
+    public void HostOutlivesTheLoaderObjectAndKeepsThePatches()
     {
         var game = Session.Game;
         // A mod's Find-based cleanup destroys the loader's manager object mid-session.
@@ -61,7 +61,7 @@ public class PlatformTests
     private static readonly List<string> ShutdownOrder = new List<string>();
 
     [Fact]
-    public void J1_TeardownStepsRunInPriorityOrder()
+    public void TeardownStepsRunInPriorityOrder()
     {
         // The plug-in's own steps are registered again under a probe owner and their Shutdown bodies
         // are skipped: running the real ones would end the shared session.
@@ -94,10 +94,10 @@ public class PlatformTests
         return false;
     }
 
-    // J2 is not joined in the built generation (the built bootstrap never calls PruneSafely and still
+    // The config prune is not joined in the built generation (the built bootstrap never calls PruneSafely and still
     // binds both settings), so the file-level prune is tested on its own.
     [Fact]
-    public void J2_PruneRemovesRetiredSettingsAfterABackup()
+    public void PruneRemovesRetiredSettingsAfterABackup()
     {
         string path = Path.Combine(Session.NewRoot(), ShipSystemsPlugin.Guid + ".cfg");
         string original = "[Compatibility]\nUndetected Constellation Entry Fees = Alpha=20\n\n" +

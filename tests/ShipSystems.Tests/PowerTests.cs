@@ -1,4 +1,4 @@
-// Ship power and the exterior battery (jobs J10-J15, J23, J38), driven through the shared hosted session, and the
+// Ship power and the exterior battery, driven through the shared hosted session, and the
 // pure rules they rest on.
 using System.Collections.Generic;
 using System.Reflection;
@@ -28,7 +28,7 @@ public class PowerTests
     // ---- Jobs ------------------------------------------------------------------------------------------------
 
     [Fact]
-    public void J10_BrokenBatteryTakesPowerOfflineAndLocksTerminalAndLever()
+    public void BrokenBatteryTakesPowerOfflineAndLocksTerminalAndLever()
     {
         StandInGame game = FreshLanding();
         try
@@ -56,7 +56,7 @@ public class PowerTests
     [InlineData("shotgun", 2)]
     [InlineData("landmine", 1)]
     [InlineData("shovel", 6)]
-    public void J11_HitsThroughTheGameBreakTheBattery(string weapon, int hitsToBreak)
+    public void HitsThroughTheGameBreakTheBattery(string weapon, int hitsToBreak)
     {
         StandInGame game = FreshLanding();
         PlayerControllerB player = game.Player;
@@ -99,7 +99,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void J11_ABlastBehindTheHullDoesNoDamage()
+    public void ABlastBehindTheHullDoesNoDamage()
     {
         FreshLanding();
         Controller.TryGetBatterySocketPosition(out Vector3 socket);
@@ -124,7 +124,7 @@ public class PowerTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void J12_AMonsterWalksToTheBatteryAndBreaksItByContact(bool drawnByVoice)
+    public void AMonsterWalksToTheBatteryAndBreaksItByContact(bool drawnByVoice)
     {
         StandInGame game = FreshLanding();
         float chance = ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value;
@@ -154,7 +154,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void J13_FirstBreakIsRepairedByHandLaterBreaksNeedTheApparatus()
+    public void FirstBreakIsRepairedByHandLaterBreaksNeedTheApparatus()
     {
         StandInGame game = FreshLanding();
         PlayerControllerB player = game.Player;
@@ -196,7 +196,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void J14_BuildModeMovesTheBatteryAlongTheHullAndRefusesTheRoom()
+    public void BuildModeMovesTheBatteryAlongTheHullAndRefusesTheRoom()
     {
         StandInGame game = FreshLanding();
         PlayerControllerB player = game.Player;
@@ -270,7 +270,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void J15_CriticalHitFlashesTheWarningOnTheShipMonitors()
+    public void CriticalHitFlashesTheWarningOnTheShipMonitors()
     {
         StandInGame game = FreshLanding();
         MeshRenderer screen = game.Ship.Find("ShipModels2b/MonitorWall").GetComponentInChildren<MeshRenderer>();
@@ -328,7 +328,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void J23_SurgeGuardKillsTheMonsterWhoseBlowWouldBreakTheBattery()
+    public void SurgeGuardKillsTheMonsterWhoseBlowWouldBreakTheBattery()
     {
         float chance = ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value;
         ShipSystemsBootstrap.BatterySabotageTargetChancePercent.Value = 100f;
@@ -352,7 +352,7 @@ public class PowerTests
     }
 
     [Fact]
-    public void J38_DebugApiEditsTheBatteryPoseOnlyWithTheDevTool()
+    public void DebugApiEditsTheBatteryPoseOnlyWithTheDevTool()
     {
         StandInGame game = FreshLanding();
         Vector3 scale = Station.RootTransform.localScale;

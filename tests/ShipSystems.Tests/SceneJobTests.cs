@@ -12,7 +12,7 @@ namespace ShipSystems.Tests;
 public class SceneJobTests
 {
     [Fact]
-    public void J10_OutageLocksTheLeverAndTheCursorTipSaysNoShipPower()
+    public void OutageLocksTheLeverAndTheCursorTipSaysNoShipPower()
     {
         StandInGame game = Session.Fresh();
         game.Land();
@@ -39,7 +39,7 @@ public class SceneJobTests
     }
 
     [Fact]
-    public void J19_TheRaisedLevelsAreWrittenAtOnceOnlyIntoASaveTheGameHasWritten()
+    public void TheRaisedLevelsAreWrittenAtOnceOnlyIntoASaveTheGameHasWritten()
     {
         StandInGame game = Session.Fresh(credits: 0);
         string save = game.GameNetwork.currentSaveFileName;
@@ -65,7 +65,7 @@ public class SceneJobTests
     }
 
     [Fact]
-    public void J33_StorePageBuysAnItemThroughItsConfirmation()
+    public void StorePageBuysAnItemThroughItsConfirmation()
     {
         StandInGame game = Session.Fresh(credits: 100);
         try

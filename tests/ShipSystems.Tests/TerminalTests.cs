@@ -1,4 +1,4 @@
-// Tests of the ship terminal jobs (J17, J18, J31-J34) through the shared hosted session, and of the rules they rest on.
+// Tests of the ship terminal jobs through the shared hosted session, and of the rules they rest on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +30,7 @@ public class TerminalTests : IDisposable
     // ---------------------------------------------------------------- jobs
 
     [Fact]
-    public void J17_VanillaTerminalListsAndBuysShipUpgradesWithTheCustomTerminalOff()
+    public void VanillaTerminalListsAndBuysShipUpgradesWithTheCustomTerminalOff()
     {
         WithVanillaTerminal(game =>
         {
@@ -54,7 +54,7 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J18_WithoutClickableTerminalTheCustomTerminalStaysOnAndItsStoreIsNotPatched()
+    public void WithoutClickableTerminalTheCustomTerminalStaysOnAndItsStoreIsNotPatched()
     {
         _ = Session.Game;
         Assert.False(ClickableTerminalCompat.Installed);
@@ -66,7 +66,7 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J31_ArrowKeysNavigateTheMenuAndTypedCommandsReachVanilla()
+    public void ArrowKeysNavigateTheMenuAndTypedCommandsReachVanilla()
     {
         StandInGame game = FreshUse();
         Assert.Contains("FORTUNE-93 // MAIN TERMINAL", game.Screen);
@@ -82,7 +82,7 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J32_MoonsPageRefusesShortCreditsThenRoutesToAPaidMoonAndChargesCredits()
+    public void MoonsPageRefusesShortCreditsThenRoutesToAPaidMoonAndChargesCredits()
     {
         StandInGame game = Session.Game;
         game.Round.currentLevelID = 0;
@@ -102,7 +102,7 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J33_ShipUpgradesPageBuysASchemeFromItsLevelRows()
+    public void ShipUpgradesPageBuysASchemeFromItsLevelRows()
     {
         StandInGame game = Session.Game;
         game.GameNetwork.ResetSavedGameValues();
@@ -120,7 +120,7 @@ public class TerminalTests : IDisposable
     }
 
     [Fact]
-    public void J34_IdleScreenShowsCreditsAndFuelAndFollowsTheCredits()
+    public void IdleScreenShowsCreditsAndFuelAndFollowsTheCredits()
     {
         StandInGame game = Session.Game;
         game.Terminal.QuitTerminal();
@@ -497,7 +497,7 @@ public class TerminalTests : IDisposable
     [Fact]
     public void TooFewCreditsShowTheGamesRefusalInBothTerminals()
     {
-        // The MOONS page refuses a route on its own (J32); a store item goes to the game, which refuses it.
+        // The MOONS page refuses a route on its own; a store item goes to the game, which refuses it.
         StandInGame game = Session.Fresh(credits: 100);
         FreshUse();
         game.Type("<down> <down> <enter>");

@@ -1,5 +1,5 @@
-// Tests of the ship turret: J30 (the refit, the wall console and a shot), J36 (ShipTurretApi and ShotResult as other
-// mods use them), J37 (ShipTurretDebugApi), and the pure rules they rest on (TurretWire, TurretWallMount,
+// Tests of the ship turret: the refit, the wall console and a shot; ShipTurretApi and ShotResult as other
+// mods use them; ShipTurretDebugApi; and the pure rules they rest on (TurretWire, TurretWallMount,
 // TurretPeerRules, TurretConsoleFocusPolicy, TurretConsoleRules).
 using System;
 using System.Collections.Generic;
@@ -24,7 +24,7 @@ public class TurretTests
     private static StandInGame Game => Session.Game;
 
     [Fact]
-    public void J30_OwningTheTurretBuildsGunsAndConsoleAndTheSeatedOperatorAimsAndFires()
+    public void OwningTheTurretBuildsGunsAndConsoleAndTheSeatedOperatorAimsAndFires()
     {
         TurretConsole console = OwnTurretAndLand();
         var shots = new List<ShotResult>();
@@ -70,7 +70,7 @@ public class TurretTests
     [Theory]
     [InlineData(TurretSide.Port)]
     [InlineData(TurretSide.Starboard)]
-    public void J30_AShellOnTheBoreHitsTheEnemyStandingWhereItLands(TurretSide side)
+    public void AShellOnTheBoreHitsTheEnemyStandingWhereItLands(TurretSide side)
     {
         TurretConsole console = OwnTurretAndLand();
         var shots = new List<ShotResult>();
@@ -110,7 +110,7 @@ public class TurretTests
     }
 
     [Fact]
-    public void J36_AModClaimsSelectsFiresAndHearsTheOutcomeThroughShipTurretApi()
+    public void AModClaimsSelectsFiresAndHearsTheOutcomeThroughShipTurretApi()
     {
         TurretConsole console = OwnTurretAndLand();
         var operators = new List<ulong>();
@@ -153,7 +153,7 @@ public class TurretTests
     }
 
     [Fact]
-    public void J37_ADevToolAimsAnIdleGunWithinItsLimitsAndReadsTheStatus()
+    public void ADevToolAimsAnIdleGunWithinItsLimitsAndReadsTheStatus()
     {
         OwnTurretAndLand();
         try

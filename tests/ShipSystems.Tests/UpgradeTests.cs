@@ -1,4 +1,4 @@
-// Job tests for the ship upgrades (refits), J16-J29: each buys or grants a level through the plug-in's own
+// Job tests for the ship upgrades (refits): each buys or grants a level through the plug-in's own
 // path (the terminal's SHIP UPGRADES page, the controller's purchase path, ShipSystemsApi) and checks
 // what the upgrade does in the hosted session.
 using System;
@@ -35,7 +35,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J16_BuyingARefitOnTheTerminalChargesCreditsSetsAndSavesTheLevel()
+    public void BuyingARefitOnTheTerminalChargesCreditsSetsAndSavesTheLevel()
     {
         ShipCommandController command = FreshShip(credits: 700);
 
@@ -59,7 +59,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J19_StartingUpgradesRaiseEachLoadedSaveAndAreAllAFiredCrewKeeps()
+    public void StartingUpgradesRaiseEachLoadedSaveAndAreAllAFiredCrewKeeps()
     {
         ShipCommandController command = FreshShip(credits: 0);
         string save = Game.GameNetwork.currentSaveFileName;
@@ -90,7 +90,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J20_AnOwnedWiderShipWithoutItsModDegradesToVanillaAndTheLeverDepartsWithoutRefit()
+    public void AnOwnedWiderShipWithoutItsModDegradesToVanillaAndTheLeverDepartsWithoutRefit()
     {
         ShipCommandController command = FreshShip(credits: 0);
         Assert.Equal(ShipUpgradeGrantResult.RequiredModMissing, ShipSystemsApi.ServerGrantUpgrade("WiderShip"));
@@ -115,7 +115,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J21_PaintJobsAppliesTheHeldSchemeAndSwitchesForFree()
+    public void PaintJobsAppliesTheHeldSchemeAndSwitchesForFree()
     {
         ShipCommandController command = FreshShip(credits: 300);
         Renderer hull = Game.Ship.Find("ShipHull").GetComponent<Renderer>();
@@ -137,7 +137,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J22_BatteryShieldHalvesEveryBatteryHitAndSlowsSwings()
+    public void BatteryShieldHalvesEveryBatteryHitAndSlowsSwings()
     {
         FreshShip(credits: 0);
         Assert.Equal(4, ExternalBatteryStation.DamageModifier?.ModifyDamage(4) ?? 4);
@@ -150,7 +150,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J23_SurgeGuardKillsTheMonsterWhoseBlowWouldBreakTheBattery()
+    public void SurgeGuardKillsTheMonsterWhoseBlowWouldBreakTheBattery()
     {
         FreshShip(credits: 0);
         ShipSystemsController systems = ShipSystemsController.Instance;
@@ -165,7 +165,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J24_ReserveCellAllowsAThirdBatteryBreakPerLanding()
+    public void ReserveCellAllowsAThirdBatteryBreakPerLanding()
     {
         FreshShip(credits: 0);
         Assert.Equal(2, ShipSystemsController.BatteryBreaksAllowedThisRound);
@@ -176,7 +176,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J25_DoorCapacitorHoldsTheHangarDoorLongerPerLevel()
+    public void DoorCapacitorHoldsTheHangarDoorLongerPerLevel()
     {
         FreshShip(credits: 0);
         HangarShipDoor door = Door();
@@ -191,7 +191,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J26_FuelEfficiencyCutsTheRouteFuelShownOnTheMoonsPage()
+    public void FuelEfficiencyCutsTheRouteFuelShownOnTheMoonsPage()
     {
         FreshShip(credits: 0);
         // Orbiting Experimentation, so Rend is a route with a fuel cost.
@@ -210,7 +210,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J27_ShipCamerasWithoutLethalCctvAreNotOfferedNorGranted()
+    public void ShipCamerasWithoutLethalCctvAreNotOfferedNorGranted()
     {
         FreshShip(credits: 1000);
         string page = OpenShipUpgrades();
@@ -224,7 +224,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J29_BrighterFloodlightsRaiseTheRoofLampsAndSweepAtLevelTwo()
+    public void BrighterFloodlightsRaiseTheRoofLampsAndSweepAtLevelTwo()
     {
         FreshShip(credits: 0);
         Light lamp = Floodlight(out Transform lampTransform);
@@ -334,7 +334,7 @@ public class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void J28_TheBoughtShelfRacksFourFlashlightsLampsTheFilledSlotsAndATripReplacesADroppedOne()
+    public void TheBoughtShelfRacksFourFlashlightsLampsTheFilledSlotsAndATripReplacesADroppedOne()
     {
         Assert.Equal(ShipUpgradePurchaseResult.Success, ShipCommandController.Instance.TryPurchaseUpgradeFromTerminal(
             ShipUpgradeId.FlashlightShelf, 1, Game.Terminal, out int cost));
