@@ -100,11 +100,11 @@ internal static class MoonCatalogueColumns
         List<Row> rows = new List<Row>();
         float nameWidth = 0f;
         float contractWidth = 0f;
-        float gap = measure(" ");
+        float spaceWidth = measure(" ");
         // The column gap is twice the wider of a space and one M advance, and at least 1. A space
         // of 5 and an M of 9 give 18. A NaN measure ends in promotion.
-        float space = Math.Max(1f, Math.Max(gap, measure("MM") - measure("M"))) * 2f;
-        if (!Finite(space)) return PromoteToDetails(text);
+        float columnGap = Math.Max(1f, Math.Max(spaceWidth, measure("MM") - measure("M"))) * 2f;
+        if (!Finite(columnGap)) return PromoteToDetails(text);
 
         for (int i = 0; i < lines.Length; i++)
         {
@@ -145,8 +145,8 @@ internal static class MoonCatalogueColumns
 
         // A widest name of 80, a widest contract of 60 and a gap of 18 put contracts at 98 and
         // weather at 176.
-        float contractColumn = nameWidth + space;
-        float weatherColumn = contractColumn + contractWidth + space;
+        float contractColumn = nameWidth + columnGap;
+        float weatherColumn = contractColumn + contractWidth + columnGap;
         // Every row is checked before any is rewritten, so one row that cannot fit promotes the
         // whole text.
         foreach (Row row in rows)
@@ -159,7 +159,7 @@ internal static class MoonCatalogueColumns
                     ? weatherColumn + measure(row.Weather)
                     : contractColumn + measure(row.Contract);
             if (!Finite(existingWidth) || !Finite(fuelDrawnWidth) ||
-                existingWidth > availableWidth - (row.Fuel.Success ? fuelDrawnWidth + space : 0f))
+                existingWidth > availableWidth - (row.Fuel.Success ? fuelDrawnWidth + columnGap : 0f))
                 return PromoteToDetails(text);
         }
 
@@ -169,9 +169,9 @@ internal static class MoonCatalogueColumns
             if (row.Contract != null)
             {
                 // Padding subtracts one space width, because it starts with a literal space.
-                combined = row.Name + Padding(contractColumn - measure(row.Name), gap)
+                combined = row.Name + Padding(contractColumn - measure(row.Name), spaceWidth)
                     + row.Contract;
-                if (row.HasWeather) combined += Padding(weatherColumn - contractColumn - measure(row.Contract), gap);
+                if (row.HasWeather) combined += Padding(weatherColumn - contractColumn - measure(row.Contract), spaceWidth);
                 combined += row.Weather;
             }
             // Fuel is appended in its original form, raw or rendered.
