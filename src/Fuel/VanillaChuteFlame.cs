@@ -136,15 +136,15 @@ internal sealed class VanillaChuteFlame : MonoBehaviour
         _strength = Mathf.Clamp01(strength);
         // Anything at or below 0.001 counts as off, and Tick uses the same threshold so a hidden
         // flame is not animated.
-        var trueStart = _strength <= 0.001f;
-        _sprite.enabled = !trueStart;
-        _volume.enabled = !trueStart;
+        var hidden = _strength <= 0.001f;
+        _sprite.enabled = !hidden;
+        _volume.enabled = !hidden;
         if (_hasEmission) _material.SetColor("_EmissiveColor", _nativeEmission * _strength);
         // Alpha is kept, so a weak flame is darker but keeps the same coverage.
         if (_hasColor)
             _material.SetColor("_UnlitColor", new Color(_nativeColor.r * _strength, _nativeColor.g * _strength,
                                                         _nativeColor.b * _strength, _nativeColor.a));
-        _rimLight.enabled = !trueStart;
+        _rimLight.enabled = !hidden;
         // 40 lumen at full strength, scaled linearly; for example, 0.5 gives 20.
         _rimLightData.SetIntensity(40f * _strength, LightUnit.Lumen);
         // Slightly compress the visible plume only; the variation animation and the sprite palette
