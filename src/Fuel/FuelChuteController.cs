@@ -1198,7 +1198,7 @@ namespace TelviVia.ShipSystems.Fuel
                 // Realtime wait: a rejected item gets 1.67 s to play its return motion, and an
                 // accepted item gets the 0.24 s sink before its fuel is counted.
                 yield return new WaitForSecondsRealtime(
-                    rejected ? 1.6700001f : FuelItemSinkSeconds
+                    rejected ? FuelChuteTransferMotion.RejectSeconds : FuelItemSinkSeconds
                 );
                 // The item may be despawned or destroyed elsewhere during the wait. Unity's
                 // overloaded null check catches that, and the finally block then skips it too.
