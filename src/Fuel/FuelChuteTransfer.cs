@@ -75,7 +75,7 @@ internal sealed class FuelChuteTransfer : MonoBehaviour
         var elapsed = Time.unscaledTime - _began;
         // Fires the eject callback once, at 0.94 s, which equals EjectAt (0.24 + 0.7), the moment
         // the rise begins.
-        if (_rejected && !_ejectionPlayed && elapsed >= 0.94f)
+        if (_rejected && !_ejectionPlayed && elapsed >= FuelChuteTransferMotion.EjectAt)
         {
             _ejectionPlayed = true;
             _onEject?.Invoke();
