@@ -760,7 +760,7 @@ namespace TelviVia.ShipSystems.Fuel
 
         private IEnumerator FlameFlareRoutine(int added, int requested)
         {
-            const float duration = 1.45f;
+            const float duration = FuelAcceptanceEnvelope.Duration;
             // The peak size follows the larger of added and requested, so a partly accepted
             // deposit still flares for what was offered.
             float peak = FuelAcceptanceEnvelope.PeakScale(Mathf.Max(added, requested));
