@@ -68,7 +68,7 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
                 return damage;
             }
 
-            factor = Math.Max(0.1f, Math.Min(1f, factor));
+            factor = Math.Max(BatteryShieldSettings.MinDamageFactor, Math.Min(BatteryShieldSettings.MaxDamageFactor, factor));
 
             // Decimal keeps the boundary case stable: 0.1f's binary value times 20 lands a hair above 2.0,
             // which a double ceiling would round up to 3; decimal holds it and ceils cleanly to 2.
@@ -82,7 +82,7 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
         {
             // The factor is clamped to 1-5, so the interval is never shortened. Example: 2 s at
             // factor 1.5 gives 3 s.
-            factor = Math.Max(1f, Math.Min(5f, factor));
+            factor = Math.Max(BatteryShieldSettings.MinAttackIntervalFactor, Math.Min(BatteryShieldSettings.MaxAttackIntervalFactor, factor));
             return seconds * factor;
         }
 
@@ -108,7 +108,7 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
                 _lastLoggedInterval = scaled;
                 // Clamped again only so the logged factor matches the one ScaleInterval actually
                 // used.
-                factor = Math.Max(1f, Math.Min(5f, factor));
+                factor = Math.Max(BatteryShieldSettings.MinAttackIntervalFactor, Math.Min(BatteryShieldSettings.MaxAttackIntervalFactor, factor));
                 ModuleLog.ShipSystems.LogInfo(
                     $"[ShipSystems.BatteryShield] Monster swing interval {seconds:0.00}s -> {scaled:0.00}s (x{factor:0.00}).");
             }
