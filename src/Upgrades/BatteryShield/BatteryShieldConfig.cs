@@ -21,29 +21,29 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
             DamageFactor = config.Bind(
                 Section,
                 "Damage Factor",
-                0.5f,
+                BatteryShieldSettings.DefaultDamageFactor,
                 new ConfigDescription(
                     "Host multiplier on every hit to the external battery while the Battery Shield refit is owned and enabled (0.1-1); results round up, so a hit never drops to zero.",
-                    new AcceptableValueRange<float>(0.1f, 1f)));
+                    new AcceptableValueRange<float>(BatteryShieldSettings.MinDamageFactor, BatteryShieldSettings.MaxDamageFactor)));
             AttackIntervalFactor = config.Bind(
                 Section,
                 "Attack Interval Factor",
-                1.5f,
+                BatteryShieldSettings.DefaultAttackIntervalFactor,
                 new ConfigDescription(
                     "Host multiplier on the seconds between monster damage pulses on the battery while the Battery Shield refit is owned and enabled (1-5); scales Battery/Monster Hit Interval.",
-                    new AcceptableValueRange<float>(1f, 5f)));
+                    new AcceptableValueRange<float>(BatteryShieldSettings.MinAttackIntervalFactor, BatteryShieldSettings.MaxAttackIntervalFactor)));
             FieldVisible = config.Bind(
                 Section,
                 "Field Visible",
-                true,
+                BatteryShieldSettings.DefaultFieldVisible,
                 "Locally show the translucent shield field and its hit pulse around the battery; the emitter, its hum and the host's protection stay either way.");
             HumVolume = config.Bind(
                 Section,
                 "Hum Volume",
-                0.35f,
+                BatteryShieldSettings.DefaultHumVolume,
                 new ConfigDescription(
                     "Local volume of the shield emitter's looping hum (0-1); zero mutes it.",
-                    new AcceptableValueRange<float>(0f, 1f)));
+                    new AcceptableValueRange<float>(BatteryShieldSettings.MinHumVolume, BatteryShieldSettings.MaxHumVolume)));
 
             // The entry is captured once. If none exists, the refit counts as enabled.
             ConfigEntry<bool> enabledEntry = ShipSystemsBootstrap.GetRefitEnabledEntry(ShipUpgradeId.BatteryShield);
