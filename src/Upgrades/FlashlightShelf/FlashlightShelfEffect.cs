@@ -14,10 +14,10 @@ internal sealed class FlashlightShelfEffect : IRefitEffect
 {
     public ShipUpgradeId Id => ShipUpgradeId.FlashlightShelf;
 
-    private readonly NetworkObjectReference[] _slots = new NetworkObjectReference[4];
-    private readonly bool[] _bound = new bool[4];
-    private readonly bool[] _restore = new bool[4];
-    private readonly int[] _restoreCharge = new int[4];
+    private readonly NetworkObjectReference[] _slots = new NetworkObjectReference[FlashlightShelfRules.SlotCount];
+    private readonly bool[] _bound = new bool[FlashlightShelfRules.SlotCount];
+    private readonly bool[] _restore = new bool[FlashlightShelfRules.SlotCount];
+    private readonly int[] _restoreCharge = new int[FlashlightShelfRules.SlotCount];
     /// <summary>
     /// Per-slot state is indexed 0..3 in parallel across these arrays, one entry per rack socket.
     /// </summary>
