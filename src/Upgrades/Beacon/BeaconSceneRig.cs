@@ -185,7 +185,7 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
             {
                 Transform child = post.GetChild(i);
                 // Ordinal comparison, so matching depends neither on culture nor on case.
-                if (!child.name.StartsWith("Floodlight", System.StringComparison.Ordinal))
+                if (!child.name.StartsWith(BeaconRules.LampPrefix, System.StringComparison.Ordinal))
                 {
                     continue;
                 }
@@ -208,7 +208,7 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
             }
 
             // `Cube.006` is the fixture, so yaw turns it with the lamps.
-            Transform fixture = post.Find("Cube.006");
+            Transform fixture = post.Find(BeaconRules.CrossBarName);
             if (fixture != null)
             {
                 moving.Add(fixture);
