@@ -574,7 +574,7 @@ namespace TelviVia.ShipSystems.Fuel
             if (!colors) return value;
             // Fuel at or below a tenth of capacity turns red; for capacity 60 that is 6 units or
             // less, and a capacity under 1 uses a limit of 0.1.
-            string color = fuel > Mathf.Max(1.0f, capacity) * 0.10f ? "EFB939" : "ff0000";
+            string color = fuel > Mathf.Max(1.0f, capacity) * 0.10f ? FuelPalette.GoldHex : "ff0000";
             return "<color=#" + color + ">" + value + "</color>";
         }
 

@@ -36,7 +36,7 @@ namespace TelviVia.ShipSystems.Fuel
             budget = Finite(width) ? width - slack : width;
             if (!Finite(width) || width <= 0f) return suffix;
             string baseRow = ">>> " + prefix + name + suffix;
-            string payload = "<color=#EFB939>" + icon + cost + "</color>";
+            string payload = "<color=#" + FuelPalette.GoldHex + ">" + icon + cost + "</color>";
             float reservation = measure(payload) + EdgePad;
             // Capped at 100%; for width 300 in an area of 600, the label is placed at 50%.
             float percent = Math.Min(100f, 100f * width / areaWidth);
