@@ -72,13 +72,13 @@ namespace TelviVia.ShipSystems.Fuel
             if (shader == null) return;
             // The 24x24 atlas with point filtering keeps the pixel art sharp; clamping stops edge
             // bleed.
-            Texture2D atlas = new Texture2D(24, 24, TextureFormat.RGBA32, false) { name = "ShipFuelIcon" };
+            Texture2D atlas = new Texture2D(FuelIconPixels.Size, FuelIconPixels.Size, TextureFormat.RGBA32, false) { name = "ShipFuelIcon" };
             atlas.filterMode = FilterMode.Point; atlas.wrapMode = TextureWrapMode.Clamp;
             atlas.hideFlags = HideFlags.HideAndDontSave;
-            Color32[] colors = new Color32[24 * 24];
-            for (int y = 0; y < 24; y++)
-                for (int x = 0; x < 24; x++)
-                    colors[(23 - y) * 24 + x] = FuelIconPixels.IsInk(x, y) ? new Color32(255, 255, 255, 255) : new Color32(0, 0, 0, 0);
+            Color32[] colors = new Color32[FuelIconPixels.Size * FuelIconPixels.Size];
+            for (int y = 0; y < FuelIconPixels.Size; y++)
+                for (int x = 0; x < FuelIconPixels.Size; x++)
+                    colors[(FuelIconPixels.Size - 1 - y) * FuelIconPixels.Size + x] = FuelIconPixels.IsInk(x, y) ? new Color32(255, 255, 255, 255) : new Color32(0, 0, 0, 0);
             atlas.SetPixels32(colors);
             // Apply with makeNoLongerReadable true frees the CPU copy once the pixels are
             // uploaded.
@@ -86,7 +86,7 @@ namespace TelviVia.ShipSystems.Fuel
             Material material = new Material(shader) { name = "ShipFuelIconMaterial", mainTexture = atlas,
                 hideFlags = HideFlags.HideAndDontSave };
             TMP_SpriteGlyph glyph = new TMP_SpriteGlyph(0, new UnityEngine.TextCore.GlyphMetrics(16f, 16f, 0f, 14f, 14f),
-                new UnityEngine.TextCore.GlyphRect(0, 0, 24, 24), 1f, 0);
+                new UnityEngine.TextCore.GlyphRect(0, 0, FuelIconPixels.Size, FuelIconPixels.Size), 1f, 0);
             _asset = ScriptableObject.CreateInstance<TMP_SpriteAsset>();
             _asset.name = "ShipFuelIcons"; _asset.hideFlags = HideFlags.HideAndDontSave;
             _asset.version = "1.1.0";
