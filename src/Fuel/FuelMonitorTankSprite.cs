@@ -14,7 +14,7 @@ internal static class FuelMonitorTankSprite
     /// Each cell is 24 art pixels times Scale 4, so 96 px square; the sheet is 11 x 96 = 1056 px
     /// wide.
     /// </summary>
-    private const int Cell = 24 * Scale;
+    private const int Cell = FuelIconPixels.Size * Scale;
     private const int Columns = 11;
     private const int Width = Columns * Cell;
     /// <summary>
@@ -99,7 +99,7 @@ internal static class FuelMonitorTankSprite
                             int artX = px / Scale;
                             // Texture rows count from the bottom while the art counts from the
                             // top, so the art row is flipped.
-                            int artY = 23 - py / Scale;
+                            int artY = FuelIconPixels.Size - 1 - py / Scale;
                             bool ink = FuelIconPixels.IsInk(artX, artY);
                             bool fill = FuelIconPixels.IsInterior(artX, artY)
                                 && py - Cell / 6 < 60 * _level / 100f;
@@ -112,7 +112,7 @@ internal static class FuelMonitorTankSprite
 
                     TMP_SpriteGlyph glyph = new(
                         (uint)_level,
-                        new UnityEngine.TextCore.GlyphMetrics(96, 96, 0, 84, 96),
+                        new UnityEngine.TextCore.GlyphMetrics(Cell, Cell, 0, 84, Cell),
                         new UnityEngine.TextCore.GlyphRect(x, y, Cell, Cell),
                         1f,
                         0);
