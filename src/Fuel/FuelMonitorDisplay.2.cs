@@ -703,10 +703,10 @@ namespace TelviVia.ShipSystems.Fuel
             _rigCamera.clearFlags = CameraClearFlags.SolidColor;
             _rigCamera.backgroundColor = style.BackgroundColor;
             _rigCamera.orthographic = true;
-            _rigCamera.orthographicSize = 128f;
+            _rigCamera.orthographicSize = RenderHeight / 2f;
             // The orthographic size of 128 and aspect 320/256 frame the canvas exactly: half its
             // 256 height and its width-to-height ratio.
-            _rigCamera.aspect = 320f / 256.0f;
+            _rigCamera.aspect = (float)RenderWidth / RenderHeight;
             _rigCamera.nearClipPlane = 0.1f;
             _rigCamera.farClipPlane = 30f;
             // The camera sees only layer 5, the layer given to the canvas and text objects.
