@@ -21,7 +21,7 @@ internal static class ShipLayoutBootstrap
         // The tick order is 350, while ShipSystemsBootstrap registers 300 under the same plugin
         // id.
         ModuleTickRegistry.RegisterTick(
-            "com.zenririx.company.shipsystems",
+            ShipSystemsBootstrap.PluginGuid,
             TickOrder,
             "ShipLayoutBootstrap",
             Tick);
@@ -29,7 +29,7 @@ internal static class ShipLayoutBootstrap
         // ShipSystemsBootstrap uses as its PluginGuid. Patches from both bootstraps therefore
         // share one owner id.
         Harmony h = harmony ??
-            new Harmony("com.zenririx.company.shipsystems");
+            new Harmony(ShipSystemsBootstrap.PluginGuid);
 
         ShipLayoutRefresh.EnsureSubscriptions(Registrations);
 

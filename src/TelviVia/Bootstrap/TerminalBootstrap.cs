@@ -20,7 +20,7 @@ internal static class TerminalBootstrap
     {
         Log = Logger;
         // A null harmony gets a fresh instance, so the patches below are always applied.
-        var activeHarmony = harmony ?? new Harmony("com.zenririx.company.shipsystems");
+        var activeHarmony = harmony ?? new Harmony(ShipSystemsBootstrap.PluginGuid);
         activeHarmony.PatchAll(typeof(BeginUsingTerminalPatch));
         activeHarmony.PatchAll(typeof(QuitTerminalPatch));
         activeHarmony.PatchAll(typeof(TerminalStartPatch));
