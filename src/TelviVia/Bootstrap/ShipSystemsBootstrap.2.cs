@@ -215,7 +215,7 @@ internal static class ShipSystemsBootstrap
             "Host setting. When true, routing the ship to any moon costs no credits but still costs fuel. Covers every moon, modded moons included, in both the custom terminal and the vanilla terminal. Needs the fuel system: while General Enabled or Fuel Enabled is off this setting does nothing. Clients use the host's value; their own value has no effect. Set it back to false to restore the normal route prices.");
         // Name=price pairs by risk tier. With the defaults, an A-tier moon costs 26 units, an
         // unknown tier 12, and Company 0.
-        MoonFuelCostByTier = config.Bind("Fuel Pricing", "Moon Prices by Risk", "Company=0,D=6,C=10,B=18,A=26,S=34,Unknown=12",
+        MoonFuelCostByTier = config.Bind("Fuel Pricing", ShipFuelConfig.MoonFuelCostByTierConfigName, "Company=0,D=6,C=10,B=18,A=26,S=34,Unknown=12",
             "Host default moon landing prices in fuel units by risk tier for newly detected moons. Edit Fuel Moon Prices for a particular moon; persisted overrides are kept.");
         ConstellationEntryFuelCostByName = config.Bind("Compatibility", "Undetected Constellation Entry Fees", "",
             "Host Name=Fee pairs in fuel units for constellations not yet detected; seeds a detected Fuel Constellations entry and remains a fallback for undetected groups. Detected entries take priority.");
