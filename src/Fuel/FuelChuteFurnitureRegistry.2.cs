@@ -333,7 +333,7 @@ namespace TelviVia.ShipSystems.Fuel
         /// </summary>
         private static void PrepareSpawnPose(UnlockableItem item)
         {
-            if ((object)item == null)
+            if (item == null)
             {
                 return;
             }
