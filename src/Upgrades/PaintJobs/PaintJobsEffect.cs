@@ -217,9 +217,9 @@ namespace TelviVia.ShipSystems.Upgrades.PaintJobs
                 Transform child = ship.GetChild(index);
                 string name = child.name;
                 bool layout = false;
-                for (int root = 0; root < LayoutRoots.Length; root++)
+                for (int rootIndex = 0; rootIndex < LayoutRoots.Length; rootIndex++)
                 {
-                    if (name == LayoutRoots[root])
+                    if (name == LayoutRoots[rootIndex])
                     {
                         layout = true;
                         break;
@@ -231,9 +231,9 @@ namespace TelviVia.ShipSystems.Upgrades.PaintJobs
                 }
                 _layoutRenderers.Clear();
                 child.GetComponentsInChildren(true, _layoutRenderers);
-                for (int renderer = 0; renderer < _layoutRenderers.Count; renderer++)
+                for (int rendererIndex = 0; rendererIndex < _layoutRenderers.Count; rendererIndex++)
                 {
-                    Reconcile(_layoutRenderers[renderer], level);
+                    Reconcile(_layoutRenderers[rendererIndex], level);
                 }
             }
             _layoutRenderers.Clear();
@@ -279,9 +279,9 @@ namespace TelviVia.ShipSystems.Upgrades.PaintJobs
             }
             if (!paintable)
             {
-                if (_snapshots.TryGetValue(renderer, out Snapshot missing))
+                if (_snapshots.TryGetValue(renderer, out Snapshot stale))
                 {
-                    RestoreOwnedMaterials(renderer, missing);
+                    RestoreOwnedMaterials(renderer, stale);
                 }
                 _snapshots.Remove(renderer);
                 _live.Clear();
