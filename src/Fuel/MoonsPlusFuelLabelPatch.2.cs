@@ -92,46 +92,46 @@ namespace TelviVia.ShipSystems.Fuel
                 return;
             }
 
-            Assembly stuff = AppDomain.CurrentDomain.GetAssemblies()
+            Assembly terminalStuffAssembly = AppDomain.CurrentDomain.GetAssemblies()
                 .FirstOrDefault(a => a.GetName().Name == "darmuhsTerminalStuff");
             // Returns when the mod is absent or this same assembly was already handled, whether it
             // succeeded or failed.
-            if (stuff == null || stuff == _attemptedAssembly)
+            if (terminalStuffAssembly == null || terminalStuffAssembly == _attemptedAssembly)
             {
                 return;
             }
 
-            _attemptedAssembly = stuff;
+            _attemptedAssembly = terminalStuffAssembly;
 
             try
             {
-                Type moon = stuff.GetType("TerminalStuff.MoonsTweaks.MoonInfo");
-                Type moons = stuff.GetType("TerminalStuff.MoonsTweaks.MoonsPlus");
-                MethodInfo postfix = moon?.GetMethod(
+                Type moonInfoType = terminalStuffAssembly.GetType("TerminalStuff.MoonsTweaks.MoonInfo");
+                Type moonsPlusType = terminalStuffAssembly.GetType("TerminalStuff.MoonsTweaks.MoonsPlus");
+                MethodInfo postfix = moonInfoType?.GetMethod(
                     "AddToMenuName",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
                     null,
                     Type.EmptyTypes,
                     null);
-                _level = moon?.GetField("Level", System.Reflection.BindingFlags.Instance | Members);
-                _menuItem = moon?.GetField("MenuItem", System.Reflection.BindingFlags.Instance | Members);
-                Type menuItem = _menuItem?.FieldType;
+                _level = moonInfoType?.GetField("Level", System.Reflection.BindingFlags.Instance | Members);
+                _menuItem = moonInfoType?.GetField("MenuItem", System.Reflection.BindingFlags.Instance | Members);
+                Type menuItemType = _menuItem?.FieldType;
 
-                _name = menuItem?.GetProperty("Name", System.Reflection.BindingFlags.Instance | Members);
-                _prefix = menuItem?.GetProperty("Prefix", System.Reflection.BindingFlags.Instance | Members);
-                _suffix = menuItem?.GetProperty("Suffix", System.Reflection.BindingFlags.Instance | Members);
+                _name = menuItemType?.GetProperty("Name", System.Reflection.BindingFlags.Instance | Members);
+                _prefix = menuItemType?.GetProperty("Prefix", System.Reflection.BindingFlags.Instance | Members);
+                _suffix = menuItemType?.GetProperty("Suffix", System.Reflection.BindingFlags.Instance | Members);
 
-                _enabled = stuff.GetType("TerminalStuff.Configs.Commands")?.GetProperty(
+                _enabled = terminalStuffAssembly.GetType("TerminalStuff.Configs.Commands")?.GetProperty(
                     "TerminalMoonsPlus",
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                _reels = stuff.GetType("TerminalStuff.Configs.MoonsPlusConfig")?.GetProperty(
+                _reels = terminalStuffAssembly.GetType("TerminalStuff.Configs.MoonsPlusConfig")?.GetProperty(
                     "ShowVideoReels",
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                _showingReel = moons?.GetProperty(
+                _showingReel = moonsPlusType?.GetProperty(
                     "ShowingReel",
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
 
-                _menu = moons?.GetField(
+                _menu = moonsPlusType?.GetField(
                     "MoonsPlusMenu",
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                 _menuNode = _menu?.FieldType.GetField("MenuNode", System.Reflection.BindingFlags.Instance | Members);
@@ -364,12 +364,12 @@ namespace TelviVia.ShipSystems.Fuel
             {
                 EntriesByKey.Clear();
                 MissedKeys.Clear();
-                for (int s = 0; s < moons.Count; s++)
+                for (int i = 0; i < moons.Count; i++)
                 {
                     // The first entry with a given lookup key wins; later duplicates are ignored.
-                    if (!EntriesByKey.ContainsKey(moons[s].LookupKey))
+                    if (!EntriesByKey.ContainsKey(moons[i].LookupKey))
                     {
-                        EntriesByKey.Add(moons[s].LookupKey, moons[s]);
+                        EntriesByKey.Add(moons[i].LookupKey, moons[i]);
                     }
                 }
 
