@@ -95,9 +95,9 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
 
         private static bool LightsOn()
         {
-            var start = StartOfRound.Instance;
-            if (start == null) return true; // No round yet: treat the lights as on.
-            var lights = start.shipRoomLights;
+            var round = StartOfRound.Instance;
+            if (round == null) return true; // No round yet: treat the lights as on.
+            var lights = round.shipRoomLights;
             // Without a lights object the lights count as on.
             return lights == null || lights.areLightsOn;
         }
