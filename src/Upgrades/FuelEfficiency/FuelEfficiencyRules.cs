@@ -26,11 +26,11 @@ internal static class FuelEfficiencyRules
         int bounded = Math.Min(90, percent);
         // For example a cost of 45 at 30 percent is 31.5, rounded away from zero to 32; a cost of
         // 1 at 30 percent is 0.7, rounded to 1.
-        float cut = (float)Math.Round(
+        float reduced = (float)Math.Round(
             (double)baseCost * (100 - bounded) / 100.0,
             MidpointRounding.AwayFromZero);
 
         // Rounding down to zero would silently erase a real cost.
-        return baseCost >= 1f ? Math.Max(1f, cut) : cut;
+        return baseCost >= 1f ? Math.Max(1f, reduced) : reduced;
     }
 }
