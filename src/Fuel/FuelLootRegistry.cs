@@ -386,11 +386,11 @@ namespace TelviVia.ShipSystems.Fuel
 
         private static bool HasSameSpawnPrefabName(Item existing, Item item)
         {
-            var existingName = existing?.spawnPrefab != null ? existing.spawnPrefab.name : null;
-            var itemName = item?.spawnPrefab != null ? item.spawnPrefab.name : null;
-            return !string.IsNullOrWhiteSpace(existingName) &&
-                   !string.IsNullOrWhiteSpace(itemName) &&
-                   string.Equals(existingName, itemName, StringComparison.OrdinalIgnoreCase);
+            var existingPrefabName = existing?.spawnPrefab != null ? existing.spawnPrefab.name : null;
+            var itemPrefabName = item?.spawnPrefab != null ? item.spawnPrefab.name : null;
+            return !string.IsNullOrWhiteSpace(existingPrefabName) &&
+                   !string.IsNullOrWhiteSpace(itemPrefabName) &&
+                   string.Equals(existingPrefabName, itemPrefabName, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool IsFuelLootPrefab(GameObject prefab)
