@@ -237,13 +237,13 @@ internal static class FuelMonitorHost
 
         try
         {
-            TextMeshProUGUI friendlyMonitor = StartOfRound.Instance != null
+            TextMeshProUGUI quotaMonitorText = StartOfRound.Instance != null
                 ? StartOfRound.Instance.profitQuotaMonitorText
                 : null;
-            if (friendlyMonitor != null)
+            if (quotaMonitorText != null)
             {
-                font = friendlyMonitor.font;
-                sprites = friendlyMonitor.spriteAsset;
+                font = quotaMonitorText.font;
+                sprites = quotaMonitorText.spriteAsset;
             }
         }
         catch
@@ -269,10 +269,10 @@ internal static class FuelMonitorHost
         }
 
         // The wall's own background image, when findable, wins over the host setting.
-        Image wallFabric = FindMonitorGroupBackground(nearScreen);
-        if (wallFabric != null)
+        Image wallBackground = FindMonitorGroupBackground(nearScreen);
+        if (wallBackground != null)
         {
-            backgroundColor = wallFabric.color;
+            backgroundColor = wallBackground.color;
         }
 
         return new Style(font, sprites, textColor, backgroundColor, centered);
