@@ -17,10 +17,10 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
         {
             // Outside a live networked session the level is treated as zero, so the main menu
             // never installs the hook or shows the field.
-            int value = InActiveSession() ? level : 0;
+            int effectiveLevel = InActiveSession() ? level : 0;
             // The teardown is registered only on the first owned level. Teardown clears the flag,
             // so the next session registers it again.
-            if (value >= 1 && !_teardownRegistered)
+            if (effectiveLevel >= 1 && !_teardownRegistered)
             {
                 _teardownRegistered = true;
                 ShipLayoutBootstrap.Registrations.Add("battery shield", Teardown);
@@ -28,8 +28,8 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
 
             // Every client runs this with isHost false, which only removes the hook. Clients still
             // get the presenter.
-            BatteryShieldHost.Apply(value, context.IsHost);
-            BatteryShieldPresenter.Apply(value >= 1);
+            BatteryShieldHost.Apply(effectiveLevel, context.IsHost);
+            BatteryShieldPresenter.Apply(effectiveLevel >= 1);
         }
 
         private static bool InActiveSession()
