@@ -47,10 +47,10 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
             // yaw is measured from it rather than stacked on the last one.
             _basePosition = new Vector3[moving.Length];
             _baseRotation = new Quaternion[moving.Length];
-            for (int a = 0; a < moving.Length; a++)
+            for (int i = 0; i < moving.Length; i++)
             {
-                _basePosition[a] = moving[a].localPosition;
-                _baseRotation[a] = moving[a].localRotation;
+                _basePosition[i] = moving[i].localPosition;
+                _baseRotation[i] = moving[i].localRotation;
             }
         }
 
@@ -70,17 +70,17 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
                     return false;
                 }
 
-                for (int a = 0; a < _lights.Length; a++)
+                for (int i = 0; i < _lights.Length; i++)
                 {
-                    if (_lights[a] == null)
+                    if (_lights[i] == null)
                     {
                         return false;
                     }
                 }
 
-                for (int a = 0; a < _moving.Length; a++)
+                for (int i = 0; i < _moving.Length; i++)
                 {
-                    if (_moving[a] == null)
+                    if (_moving[i] == null)
                     {
                         return false;
                     }
@@ -119,24 +119,24 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
             // quaternion, so no float drift builds up.
             if (degrees == 0f)
             {
-                for (int a = 0; a < _moving.Length; a++)
+                for (int i = 0; i < _moving.Length; i++)
                 {
-                    if (_moving[a] == null)
+                    if (_moving[i] == null)
                     {
                         continue;
                     }
 
-                    _moving[a].localPosition = _basePosition[a];
-                    _moving[a].localRotation = _baseRotation[a];
+                    _moving[i].localPosition = _basePosition[i];
+                    _moving[i].localRotation = _baseRotation[i];
                 }
 
                 return;
             }
 
             Quaternion q = Quaternion.AngleAxis(degrees, _axis);
-            for (int a = 0; a < _moving.Length; a++)
+            for (int i = 0; i < _moving.Length; i++)
             {
-                if (_moving[a] == null)
+                if (_moving[i] == null)
                 {
                     continue;
                 }
@@ -144,8 +144,8 @@ namespace TelviVia.ShipSystems.Upgrades.Beacon
                 // Orbits each transform about the pivot and turns it in place by the same
                 // rotation, so lamps and fixture move as one rigid piece. Example: a lamp 1 unit
                 // off the pivot at yaw 90 ends up 1 unit off along the perpendicular direction.
-                _moving[a].localPosition = _pivot + (q * (_basePosition[a] - _pivot));
-                _moving[a].localRotation = q * _baseRotation[a];
+                _moving[i].localPosition = _pivot + (q * (_basePosition[i] - _pivot));
+                _moving[i].localRotation = q * _baseRotation[i];
             }
         }
 
