@@ -627,17 +627,17 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
         // then eases back to the baseline read from the material.
         private void TickPulse()
         {
-            float s = (Time.unscaledTime - _pulseStartedAt) / PulseSeconds;
-            if (s >= 1f)
+            float progress = (Time.unscaledTime - _pulseStartedAt) / PulseSeconds;
+            if (progress >= 1f)
             {
                 EndPulse();
                 return;
             }
 
-            // A quadratic ease-out from 1 to 0. At s = 0.5 the ease is 0.25: alpha has covered a
+            // A quadratic ease-out from 1 to 0. At progress = 0.5 the ease is 0.25: alpha has covered a
             // quarter of the way from base toward the pulse peak, and emissive is the base times 1
             // + 8 × 0.25 = 3.
-            float ease = (1f - s) * (1f - s);
+            float ease = (1f - progress) * (1f - progress);
             if (_hasBaseColor)
             {
                 Color color = _baseColor;
@@ -680,23 +680,23 @@ namespace TelviVia.ShipSystems.Upgrades.BatteryShield
 
             float volume = BatteryShieldSettings.HumVolume.Invoke();
             string reason = HumStopReason(broken, volume);
-            bool valid = reason == null;
+            bool shouldPlay = reason == null;
             // The volume setting is applied only while the gate is open; a change made while
             // stopped takes effect at the next Play.
-            if (valid && _hum.volume != volume)
+            if (shouldPlay && _hum.volume != volume)
             {
                 _hum.volume = volume;
             }
 
             // Play and Stop are issued, and logged, only when the gate changes, so a looping
             // source is never restarted every frame.
-            if (valid == _humPlaying)
+            if (shouldPlay == _humPlaying)
             {
                 return;
             }
 
-            _humPlaying = valid;
-            if (valid)
+            _humPlaying = shouldPlay;
+            if (shouldPlay)
             {
                 _hum.Play();
                 ModuleLog.ShipSystems.LogInfo(
