@@ -17,13 +17,13 @@ namespace TelviVia.ShipSystems.Fuel
             foreach (Collider stale in trigger.GetComponents<Collider>())
                 stale.enabled = false;
 
-            var rim = trigger.GetComponents<BoxCollider>();
+            var existingBoxes = trigger.GetComponents<BoxCollider>();
             // Existing BoxColliders are reused in order and new ones are added only when fewer
             // than four exist; even indices sit at +0.65 and odd at -0.65.
             for (int i = 0; i < 4; i++)
             {
-                var segment = i < rim.Length
-                    ? rim[i]
+                var segment = i < existingBoxes.Length
+                    ? existingBoxes[i]
                     : trigger.gameObject.AddComponent<BoxCollider>();
                 bool lateral = i >= 2;
                 float offset = i % 2 == 0 ? 0.65f : -0.65f;
@@ -33,7 +33,7 @@ namespace TelviVia.ShipSystems.Fuel
                 segment.enabled = true;
             }
             // A thin throat sits 0.062 below the rim, reusing a fifth BoxCollider if one exists.
-            var throat = rim.Length > 4 ? rim[4] : trigger.gameObject.AddComponent<BoxCollider>();
+            var throat = existingBoxes.Length > 4 ? existingBoxes[4] : trigger.gameObject.AddComponent<BoxCollider>();
             throat.center = new Vector3(0f, -0.062f, 0f);
             throat.size = new Vector3(1.08f, 0.006f, 1.08f);
             throat.isTrigger = true;
