@@ -107,9 +107,9 @@ namespace TelviVia.ShipSystems.Fuel
             private readonly Color[] _lineStarts;
             private readonly Color[] _lineEnds;
             private readonly TMP_Text _detail;
-            private TMP_SpriteAsset _sprite;
+            private TMP_SpriteAsset _originalSprite;
             private TMP_SpriteAsset _installedSprite;
-            private bool _richText;
+            private bool _originalRichText;
             private bool _applied, _detailApplied;
             private string _originalText, _fuelText;
 
@@ -173,8 +173,8 @@ namespace TelviVia.ShipSystems.Fuel
                 _detailApplied = _detail != null && value.HasValue;
                 if (_detailApplied)
                 {
-                    _sprite = _detail.spriteAsset;
-                    _richText = _detail.richText;
+                    _originalSprite = _detail.spriteAsset;
+                    _originalRichText = _detail.richText;
                     _originalText = _detail.text;
                     // Install may set or extend the sprite asset and force rich text on; the
                     // values taken just above allow both to be undone.
@@ -206,8 +206,8 @@ namespace TelviVia.ShipSystems.Fuel
                     // The text is put back only while it still shows this binding's fuel text, so
                     // a label the game rewrote is not overwritten.
                     if (_detail.text == _fuelText) _detail.text = _originalText;
-                    if (_detail.spriteAsset == _installedSprite) _detail.spriteAsset = _sprite;
-                    if (_detail.richText) _detail.richText = _richText;
+                    if (_detail.spriteAsset == _installedSprite) _detail.spriteAsset = _originalSprite;
+                    if (_detail.richText) _detail.richText = _originalRichText;
                 }
                 _applied = false;
             }
