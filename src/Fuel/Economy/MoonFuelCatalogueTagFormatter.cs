@@ -193,12 +193,12 @@ internal static class MoonFuelCatalogueTagFormatter
 
             foreach (var alias in tag.Aliases)
             {
-                var existing = IndexOfAlias(candidates, alias);
-                if (existing < 0)
+                var existingIndex = IndexOfAlias(candidates, alias);
+                if (existingIndex < 0)
                 {
                     candidates.Add(new AliasCandidate(alias, tag.Body));
                 }
-                else if (!string.Equals(candidates[existing].Body, tag.Body, StringComparison.Ordinal))
+                else if (!string.Equals(candidates[existingIndex].Body, tag.Body, StringComparison.Ordinal))
                 {
                     // An alias claimed by two tags with different prices is ambiguous, so it is
                     // dropped entirely rather than showing a guess.
