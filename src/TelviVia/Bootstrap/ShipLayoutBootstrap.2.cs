@@ -28,25 +28,25 @@ internal static class ShipLayoutBootstrap
         // When no Harmony instance is passed in, a new one is made under the same id that
         // ShipSystemsBootstrap uses as its PluginGuid. Patches from both bootstraps therefore
         // share one owner id.
-        Harmony h = harmony ??
+        Harmony layoutHarmony = harmony ??
             new Harmony(ShipSystemsBootstrap.PluginGuid);
 
         ShipLayoutRefresh.EnsureSubscriptions(Registrations);
 
-        h.PatchAll(typeof(CommandPatches));
-        h.PatchAll(typeof(ShipSystems.Upgrades.DoorCapacitor.DoorCapacitorPatches));
+        layoutHarmony.PatchAll(typeof(CommandPatches));
+        layoutHarmony.PatchAll(typeof(ShipSystems.Upgrades.DoorCapacitor.DoorCapacitorPatches));
 
         ShipLayoutModIntegration.NeutralizeInstalledShipModPatches();
 
-        ShipLayoutModIntegration.InstallCustomPostersLayoutBridge(h);
+        ShipLayoutModIntegration.InstallCustomPostersLayoutBridge(layoutHarmony);
 
         ShipCommandController.EnsureInstance();
         ShipSystemsModuleProviders.EnsureLayoutProvidersRegistered(Registrations);
-        int refit = RefitEffects.RegisterFromAssembly(typeof(RefitEffects).Assembly);
+        int refitCount = RefitEffects.RegisterFromAssembly(typeof(RefitEffects).Assembly);
         // Registered only after RegisterFromAssembly has filled RefitEffects, so ReleaseAll clears
         // the effects that were actually registered.
         Registrations.Add("refit effects", RefitEffects.Clear);
-        Log.LogInfo($"[ShipSystems.Refit] Registered {refit} refit effect(s).");
+        Log.LogInfo($"[ShipSystems.Refit] Registered {refitCount} refit effect(s).");
         Log.LogInfo(
             $"{PluginName} loaded.");
     }
