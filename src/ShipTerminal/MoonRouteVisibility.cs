@@ -182,7 +182,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             // Comparing through the underlying integer type avoids depending on the enum type,
             // which is known only at runtime.
             var underlying = Enum.GetUnderlyingType(contentType.PropertyType);
-            var isExternal = Expression.NotEqual(
+            var isNotExternal = Expression.NotEqual(
                 Expression.Convert(Expression.Property(typed, contentType), underlying),
                 Expression.Constant(Convert.ChangeType(external, underlying), underlying));
 
@@ -190,10 +190,10 @@ namespace TelviVia.ShipSystems.ShipTerminal
             // hidden bit can be set.
             var flags = Expression.Or(
                 Expression.Condition(Expression.Property(typed, routeHidden),
-                    Expression.Constant(1),
+                    Expression.Constant((int)RouteHiders.LevelLoaderHidden),
                     Expression.Constant(0)),
-                Expression.Condition(Expression.AndAlso(Expression.Property(typed, routeRemoved), isExternal),
-                    Expression.Constant(2),
+                Expression.Condition(Expression.AndAlso(Expression.Property(typed, routeRemoved), isNotExternal),
+                    Expression.Constant((int)RouteHiders.LevelLoaderRemoved),
                     Expression.Constant(0)));
             return Expression.Lambda<Func<object, int>>(flags, extendedLevel).Compile();
         }
