@@ -751,18 +751,18 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 level = row.Mitezo.Value.Level;
                 maxLevel = row.Mitezo.Value.MaxLevel;
             }
-            bool price = !string.IsNullOrEmpty(row.Price);
+            bool hasPrice = !string.IsNullOrEmpty(row.Price);
             bool showLevel = maxLevel > 1;
             // LVL statuses are left out here because the LEVEL segment already shows the same
             // numbers.
-            bool status = !string.IsNullOrEmpty(row.Status) && !row.Status.StartsWith("LVL ", StringComparison.Ordinal);
+            bool hasStatus = !string.IsNullOrEmpty(row.Status) && !row.Status.StartsWith("LVL ", StringComparison.Ordinal);
             sb.AppendLine(BuildBoxLine(
-                (price ? "PRICE " : null, TerminalPalette.Chrome),
+                (hasPrice ? "PRICE " : null, TerminalPalette.Chrome),
                 (row.Price, TerminalPalette.White),
-                (showLevel ? (price ? MoonDetailSegmentGap : string.Empty) + "LEVEL " : null, TerminalPalette.Chrome),
+                (showLevel ? (hasPrice ? MoonDetailSegmentGap : string.Empty) + "LEVEL " : null, TerminalPalette.Chrome),
                 (showLevel ? level + "/" + maxLevel : null, TerminalPalette.White),
-                (status ? (price || showLevel ? MoonDetailSegmentGap : string.Empty) + "STATUS " : null, TerminalPalette.Chrome),
-                (status ? row.Status : null, TerminalPalette.White)).Text);
+                (hasStatus ? (hasPrice || showLevel ? MoonDetailSegmentGap : string.Empty) + "STATUS " : null, TerminalPalette.Chrome),
+                (hasStatus ? row.Status : null, TerminalPalette.White)).Text);
         }
 
         /// <summary>
@@ -863,7 +863,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             {
                 // Late-game upgrades are bought through that mod's own terminal page. Returning
                 // "mitezo" hands the word to the caller to submit.
-                return "mitezo";
+                return MitezoUpgradeSource.StoreCommand;
             }
             // A refit with selectable levels opens its level list instead of being bought
             // directly. A locked one does not open.
@@ -942,15 +942,15 @@ namespace TelviVia.ShipSystems.ShipTerminal
             List<ConstellationInfo> visible = constellations.Where(constellation => constellation != null).ToList();
             // When the first constellation is special, the company constellation is moved to sit
             // right after it. Otherwise it moves to the front.
-            int idleIndex = visible.Count > 0 && visible[0].IsSpecial
+            int companySlot = visible.Count > 0 && visible[0].IsSpecial
                 ? 1
                 : 0;
             int companyIndex = visible.FindIndex(MoonDataProvider.IsCompanyConstellation);
-            if (companyIndex > idleIndex)
+            if (companyIndex > companySlot)
             {
                 ConstellationInfo company = visible[companyIndex];
                 visible.RemoveAt(companyIndex);
-                visible.Insert(idleIndex, company);
+                visible.Insert(companySlot, company);
             }
             _constellations = visible;
             // A single fallback constellation switches to the one-table standalone layout without
@@ -970,7 +970,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             _moonTableRows = _moonTableScrolls
                 ? MoonRouteViewportRows
                 : Mathf.Clamp(maxRouteCount, 1, MoonRouteUnscrolledRows);
-            int groupCount = 0;
+            int extraRailLines = 0;
             // Counts extra rail lines. A divider follows the company constellation unless it is
             // last, and a spacer follows the leading special entry when a later constellation has
             // routes.
@@ -978,19 +978,19 @@ namespace TelviVia.ShipSystems.ShipTerminal
             {
                 if (MoonDataProvider.IsCompanyConstellation(visible[i]))
                 {
-                    groupCount++;
+                    extraRailLines++;
                 }
             }
-            if (idleIndex > 0 && visible.Skip(1).Any(group => group.Routes?.Count > 0))
+            if (companySlot > 0 && visible.Skip(1).Any(group => group.Routes?.Count > 0))
             {
-                groupCount++;
+                extraRailLines++;
             }
             // The rail needs 2 border lines plus one per constellation plus the extra lines. Above
             // 10 it scrolls.
-            _moonRailScrolls = !_moonLayoutStandalone && 2 + visible.Count + groupCount > MoonRailMaxLines;
+            _moonRailScrolls = !_moonLayoutStandalone && 2 + visible.Count + extraRailLines > MoonRailMaxLines;
             // Every divider or spacer takes one of the 6 entry rows of a scrolling rail. The
             // minimum is 1.
-            _moonRailEntryRows = Math.Max(1, 6 - groupCount);
+            _moonRailEntryRows = Math.Max(1, 6 - extraRailLines);
             CoerceMoonMasterDetailSelection();
         }
 
@@ -2395,7 +2395,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 return part;
             }
             StringBuilder formatted = new StringBuilder(part.Length);
-            bool first = false;
+            bool afterFirstLetter = false;
             foreach (char character in part)
             {
                 if (!char.IsLetter(character))
@@ -2403,8 +2403,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
                     formatted.Append(character);
                     continue;
                 }
-                formatted.Append(first ? char.ToLowerInvariant(character) : char.ToUpperInvariant(character));
-                first = true;
+                formatted.Append(afterFirstLetter ? char.ToLowerInvariant(character) : char.ToUpperInvariant(character));
+                afterFirstLetter = true;
             }
             return formatted.ToString();
         }
@@ -2643,7 +2643,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             _mitezoBindAttempted = true;
             // Without that plugin id loaded, no binding is tried and the LATEGAME section stays
             // empty.
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.malco.lethalcompany.moreshipupgrades"))
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(MitezoUpgradeSource.PluginGuid))
             {
                 return null;
             }
