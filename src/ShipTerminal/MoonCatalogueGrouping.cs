@@ -133,13 +133,13 @@ namespace TelviVia.ShipSystems.ShipTerminal
             {
                 IReadOnlyList<string> names = routeNames[i];
                 // Display name and noun.
-                string planetKey = NormalizeKey(names != null && names.Count > 1 ? names[1] : null);
+                string displayKey = NormalizeKey(names != null && names.Count > 1 ? names[1] : null);
                 string nounKey = NormalizeKey(names != null && names.Count > 2 ? names[2] : null);
                 // Exclusion beats both configuration and auto-detection.
-                if (excluded.Contains(planetKey) || excluded.Contains(nounKey))
+                if (excluded.Contains(displayKey) || excluded.Contains(nounKey))
                     continue;
 
-                int rank = configured.IndexOf(planetKey);
+                int rank = configured.IndexOf(displayKey);
                 if (rank < 0)
                     rank = configured.IndexOf(nounKey);
                 // A route that is neither configured nor auto-detected is not special at all.
@@ -147,7 +147,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
                     continue;
 
                 // Gordion leads the group: the ship's home moon first, custom ranks only after it.
-                ordered.Add((i, planetKey == "gordion" ? -1 : rank >= 0 ? rank : configured.Count, planetKey));
+                ordered.Add((i, displayKey == "gordion" ? -1 : rank >= 0 ? rank : configured.Count, displayKey));
             }
 
             // Ties break by normalized name, then by route index, so the order is fully
@@ -257,8 +257,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
             // token.
             Comparison<int> byOrder = (left, right) =>
             {
-                int byRank = order[left].CompareTo(order[right]);
-                return byRank != 0 ? byRank : left.CompareTo(right);
+                int byToken = order[left].CompareTo(order[right]);
+                return byToken != 0 ? byToken : left.CompareTo(right);
             };
 
             var groups = new List<MoonGroupPlan>(listings.Count + 1);
