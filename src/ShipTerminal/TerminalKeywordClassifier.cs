@@ -73,7 +73,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             {
                 case TerminalMenuPage.Moons: return "moons";
                 case TerminalMenuPage.Store: return "store";
-                case TerminalMenuPage.Contracts: return "contractlist";
+                case TerminalMenuPage.Contracts: return TerminalKeywordClassifier.ContractsWord;
                 case TerminalMenuPage.Bestiary: return "bestiary";
                 case TerminalMenuPage.Storage: return "storage";
                 case TerminalMenuPage.Scan: return "scan";
@@ -93,10 +93,10 @@ namespace TelviVia.ShipSystems.ShipTerminal
         internal static TerminalKeywordCatalog Classify(
             IReadOnlyList<TerminalKeywordInfo> keywords, IReadOnlyList<string> externalAppCommands, bool contractsPublished)
         {
-            // The page at index 1 is listed whatever the keywords are.
-            var pages = 1 << 1; // the page at index 1 is always listed
-            var flashVerb = false;
-            var flashNoun = false;
+            // The SHIP UPGRADES page is listed whatever the keywords are.
+            var pages = 1 << (int)TerminalMenuPage.ShipUpgrades; // the SHIP UPGRADES page is always listed
+            var viewVerb = false;
+            var monitorNoun = false;
             var other = new List<string>();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -110,8 +110,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
                     if (page == TerminalMenuPage.ViewMonitor)
                     {
                         // Display "view monitor" needs both graph words to exist.
-                        flashVerb |= info.IsVerb && string.Equals(info.Word, "view", StringComparison.OrdinalIgnoreCase);
-                        flashNoun |= string.Equals(info.Word, "monitor", StringComparison.OrdinalIgnoreCase);
+                        viewVerb |= info.IsVerb && string.Equals(info.Word, "view", StringComparison.OrdinalIgnoreCase);
+                        monitorNoun |= string.Equals(info.Word, "monitor", StringComparison.OrdinalIgnoreCase);
                     }
                     else if (page != TerminalMenuPage.Contracts || contractsPublished)
                     {
@@ -137,7 +137,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 AddOther(command, other, seen);
             }
 
-            if (flashVerb && flashNoun)
+            if (viewVerb && monitorNoun)
             {
                 pages |= 1 << (int)TerminalMenuPage.ViewMonitor;
             }
