@@ -156,14 +156,14 @@ internal static class TerminalInputDriver
     // Ends the session once the terminal is gone or no longer in use.
     internal static void EndIfTerminalGone()
     {
-        var gone = _terminal;
-        if (gone != null && gone.terminalInUse)
+        var terminal = _terminal;
+        if (terminal != null && terminal.terminalInUse)
         {
             return;
         }
         // The terminal may already have been destroyed; the reference check still sees a session
         // that was running.
-        var wasRunning = !ReferenceEquals(gone, null);
+        var wasRunning = !ReferenceEquals(terminal, null);
         End();
         if (wasRunning)
         {
@@ -349,10 +349,10 @@ internal static class TerminalInputDriver
     internal static bool BeforeSubmit(ref TerminalSubmitState state)
     {
         var session = TerminalSession.Active;
-        var state0 = Machine.State;
+        var inputState = Machine.State;
         var command = TerminalInputCommand.None;
 
-        if (state0 == TerminalInputState.Menu || state0 == TerminalInputState.Typed)
+        if (inputState == TerminalInputState.Menu || inputState == TerminalInputState.Typed)
         {
             // Menu and Typed are only reached with a session and a terminal, so neither is
             // null-checked.
@@ -368,7 +368,7 @@ internal static class TerminalInputDriver
                 if (Verbose)
                 {
                     LogVerbose(
-                        $"OnSubmit in {state0} ignored: "
+                        $"OnSubmit in {inputState} ignored: "
                         + (cancelled
                             ? "Escape cancelled the edit"
                             : !live
@@ -379,7 +379,7 @@ internal static class TerminalInputDriver
             }
         }
 
-        switch (state0)
+        switch (inputState)
         {
             case TerminalInputState.Menu:
                 if (command == TerminalInputCommand.SubmitToVanilla)
@@ -555,7 +555,7 @@ internal static class TerminalInputDriver
         state.ExternalClaim = ClaimedByExternalApp(text, current);
         // Must match what IsUnanswered compares: the prompt left on screen once the bar text is
         // taken off.
-        state.StrippedText = "\n> ";
+        state.StrippedText = TerminalSession.VanillaSubmitPrefix;
         session.WriteVanillaSubmit(text);
         _submitInFlight = true;
         return true;
