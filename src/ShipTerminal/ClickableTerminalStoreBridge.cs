@@ -150,7 +150,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             // A registered plugin whose Instance is null counts as absent.
             PluginInfo pluginInfo;
             Assembly clickableTerminal = Chainloader.PluginInfos.TryGetValue(
-                "dev.davesco.ClickableTerminal", out pluginInfo) && pluginInfo?.Instance != null
+                ClickableTerminalCompat.PluginGuid, out pluginInfo) && pluginInfo?.Instance != null
                 ? pluginInfo.Instance.GetType().Assembly
                 : null;
             if (clickableTerminal == null)
@@ -232,11 +232,10 @@ namespace TelviVia.ShipSystems.ShipTerminal
 
             // Every bound type is created with Activator.CreateInstance(nonPublic: true), which
             // needs a parameterless constructor of any visibility.
-            var defaultConstructor = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
             var types = new[] { _sectionType, _menuEntryType, _factsType, _targetType, _windowType };
             for (int i = 0; i < types.Length; i++)
             {
-                if (types[i].GetConstructor(defaultConstructor, null, Type.EmptyTypes, null) == null)
+                if (types[i].GetConstructor(InstanceMembers, null, Type.EmptyTypes, null) == null)
                     missing.Add(types[i].Name + "()");
             }
 
@@ -254,7 +253,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
         {
             // The field type must match exactly. Otherwise SetValue with the row values would
             // throw later, inside a patch.
-            FieldInfo field = owner.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo field = owner.GetField(name, InstanceMembers);
             if (field != null && field.FieldType == type) return field;
 
             missing.Add(owner.Name + "." + name);
@@ -372,7 +371,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             {
                 section = Activator.CreateInstance(_sectionType, nonPublic: true);
                 _sectionGroup.SetValue(section, "SHIP UPGRADES");
-                _sectionTitle.SetValue(section, "SHIP UPGRADES");
+                _sectionTitle.SetValue(section, ClickableTerminalRules.ShipUpgradesSection);
                 sections.Insert(before, section);
             }
 
