@@ -442,14 +442,14 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 }
             }
 
-            List<string> lanCommands = new List<string>();
-            ExternalTerminalApps.Commands(lanCommands);
+            List<string> externalAppCommands = new List<string>();
+            ExternalTerminalApps.Commands(externalAppCommands);
             ZENRIRIXCore.Modules.Objectives.IMoonAssignmentDirectory assignments;
             // Whether the objectives module offers its assignment map changes how the classifier
             // sorts contract words.
             bool assignmentMapAvailable = ZENRIRIXCore.Modules.ModuleCapabilityRegistry.TryGet(
                 "zenririx.objectives.assignments", out assignments);
-            _catalogue = TerminalKeywordClassifier.Classify(infos, lanCommands, assignmentMapAvailable);
+            _catalogue = TerminalKeywordClassifier.Classify(infos, externalAppCommands, assignmentMapAvailable);
             BuildHomeRows();
             if (ShipSystemsBootstrap.VerboseLogging?.Value ?? false)
             {
@@ -503,9 +503,9 @@ namespace TelviVia.ShipSystems.ShipTerminal
         /// </summary>
         private static bool PassesCommandFilters(TerminalKeywordInfo info)
         {
-            TerminalKeywordInfo alreadyShown = new TerminalKeywordInfo(FilterProbeWord, info.IsVerb,
+            TerminalKeywordInfo probe = new TerminalKeywordInfo(FilterProbeWord, info.IsVerb,
                 info.HasDefaultVerb, info.IsCompatibleNoun, info.HasResult, info.AccessesTerminalObject);
-            return TerminalKeywordClassifier.Classify(new[] { alreadyShown }, Array.Empty<string>(), false).Other.Count == 1;
+            return TerminalKeywordClassifier.Classify(new[] { probe }, Array.Empty<string>(), false).Other.Count == 1;
         }
 
         private void BuildHomeRows()
