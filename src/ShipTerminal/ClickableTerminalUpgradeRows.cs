@@ -77,12 +77,12 @@ namespace TelviVia.ShipSystems.ShipTerminal
             {
                 int level = owned + 1;
                 // A next level without a price drops the whole row.
-                if (!priceOf(row.Id, level, out int standing)) return;
+                if (!priceOf(row.Id, level, out int price)) return;
 
                 entry.Buyable = true;
                 entry.Level = level;
-                entry.Price = standing;
-                entry.PriceCell = "$" + Number(standing);
+                entry.Price = price;
+                entry.PriceCell = "$" + Number(price);
             }
 
             Finish(entry, row, definition, groupCredits);
@@ -123,12 +123,12 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 else
                 {
                     // A level without a price is not listed.
-                    if (!priceOf(row.Id, level, out int standing)) continue;
+                    if (!priceOf(row.Id, level, out int price)) continue;
 
                     entry.Buyable = true;
                     entry.Level = level;
-                    entry.Price = standing;
-                    entry.PriceCell = "$" + Number(standing);
+                    entry.Price = price;
+                    entry.PriceCell = "$" + Number(price);
                 }
 
                 Finish(entry, row, definition, groupCredits);
