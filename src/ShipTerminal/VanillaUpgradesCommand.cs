@@ -282,23 +282,23 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 }
             }
 
-            string yield = null;
+            string wordOwner = null;
             // An application command for the word wins even over a repointable keyword.
             if (host.IsApplicationCommand(Word))
             {
-                yield = "an Interactive Terminal API application";
+                wordOwner = "an Interactive Terminal API application";
             }
             else if (existing != null && !IsRepointable(existing.specialKeywordResult))
             {
-                yield = "terminal keyword '" + existing.name + "'";
+                wordOwner = "terminal keyword '" + existing.name + "'";
             }
 
             // OwnsWord false makes the store and help pages point to BUY instead of UPGRADES.
-            state.OwnsWord = yield == null;
-            if (yield != null)
+            state.OwnsWord = wordOwner == null;
+            if (wordOwner != null)
             {
-                ReportOnce("word:" + yield,
-                    "[ShipUpgrades] 'upgrades' is owned by " + yield + "; the vanilla upgrade list stays under 'buy <upgrade>'.");
+                ReportOnce("word:" + wordOwner,
+                    "[ShipUpgrades] 'upgrades' is owned by " + wordOwner + "; the vanilla upgrade list stays under 'buy <upgrade>'.");
                 // A previous pass may have minted ours.
                 keywords.RemoveAll(keyword => keyword != null && keyword.name == KeywordName);
                 return;
@@ -1098,7 +1098,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
         {
             // A pending level applies only to the upgrade it was typed for, and it is consumed
             // here either way.
-            int offeredLevel = state.HasPending && state.PendingId == id ? state.PendingLevel : 0;
+            int typedLevel = state.HasPending && state.PendingId == id ? state.PendingLevel : 0;
             state.HasPending = false;
             state.Armed = false;
             node.overrideOptions = false;
@@ -1132,7 +1132,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
             // The level comes from the typed level if one was given. Otherwise a selectable
             // upgrade gets 0, which shows the scheme list, and any other upgrade gets the next
             // level, e.g. row.Level 2 gives 3.
-            int level = offeredLevel > 0 ? offeredLevel : definition.SelectableLevels ? 0 : row.Level + 1;
+            int level = typedLevel > 0 ? typedLevel : definition.SelectableLevels ? 0 : row.Level + 1;
             if (definition.SelectableLevels && level == 0)
             {
                 StringBuilder text = new StringBuilder(title).Append('\n');
