@@ -37,13 +37,13 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 // IsDropped sets the hiders in both branches. A route that is kept can still have
                 // hiders, and that case is logged below.
                 if (MoonRouteVisibility.IsDropped(level, nounWord,
-                        out RouteHiders _hiders))
+                        out RouteHiders hiders))
                 {
                     resolution.Skipped.Add(level.PlanetName +
-                        " (hidden by " + MoonRouteVisibility.DescribeHiders(_hiders) + ")");
+                        " (hidden by " + MoonRouteVisibility.DescribeHiders(hiders) + ")");
                     continue;
                 }
-                if (_hiders != RouteHiders.None)
+                if (hiders != RouteHiders.None)
                 {
                     // A special that a route owner hides but that is still
                     // listed is named in the log, with why it is special and
@@ -53,7 +53,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
                     (listedGatedMoons ?? (listedGatedMoons =
                         new List<string>())).Add(
                             level.PlanetName + " (" +
-                            MoonRouteVisibility.DescribeHiders(_hiders) +
+                            MoonRouteVisibility.DescribeHiders(hiders) +
                             "; special " + specialReason +
                             "; route noun " + nounWord + ")");
                 }
@@ -222,10 +222,10 @@ namespace TelviVia.ShipSystems.ShipTerminal
                 // source constellation.
                 MoonSourceAccess[] sourceInfo = MoonCatalogueGrouping.GetSourceAccess(
                     routes.Count, plan, ConstellationUnlockRules.IsUnlocked);
-                foreach (int si in specialOrder)
+                foreach (int specialIndex in specialOrder)
                 {
-                    routes[si].SourceConstellationLocked = !sourceInfo[si].Unlocked;
-                    routes[si].LockedConstellationName = sourceInfo[si].LockedConstellationName;
+                    routes[specialIndex].SourceConstellationLocked = !sourceInfo[specialIndex].Unlocked;
+                    routes[specialIndex].LockedConstellationName = sourceInfo[specialIndex].LockedConstellationName;
                 }
                 // Re-plan with the specials pulled out in their configured order.
                 plan = MoonCatalogueGrouping.Plan(kept, ConstellationsModCompat.Installed,
