@@ -22,7 +22,7 @@ namespace TelviVia.ShipSystems.ShipTerminal
         /// Only a terminal of this game's type can match; any other object gives false.
         /// </summary>
         public bool IsSessionActiveFor(object terminal)
-            => terminal is Terminal bepInExTerminal && TerminalSession.IsOnScreenFor(bepInExTerminal);
+            => terminal is Terminal gameTerminal && TerminalSession.IsOnScreenFor(gameTerminal);
 
         public object ActiveSessionTerminal
             => TerminalSession.OnScreenTerminal;
