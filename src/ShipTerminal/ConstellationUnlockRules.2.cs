@@ -45,8 +45,8 @@ namespace TelviVia.ShipSystems.ShipTerminal
 
             // A missing TimeOfDay counts as zero fulfilled quotas, so any positive requirement
             // stays locked.
-            int quotaIndex = TimeOfDay.Instance != null ? Math.Max(0, TimeOfDay.Instance.timesFulfilledQuota) : 0;
-            return quotaIndex >= rule.RequiredQuotaCount;
+            int fulfilledQuotas = TimeOfDay.Instance != null ? Math.Max(0, TimeOfDay.Instance.timesFulfilledQuota) : 0;
+            return fulfilledQuotas >= rule.RequiredQuotaCount;
         }
 
         /// <summary>
