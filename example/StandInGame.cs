@@ -517,9 +517,9 @@ public sealed class StandInGame
     {
         string[] layers = { "Player", "Props", "Room", "InteractableObject", "Colliders", "Triggers", "Enemies", "ScanNode",
             "Terrain", "PlaceableShipObjects", "PlacementBlocker", "Railing" };
-        int[] numbers = { 3, 6, 8, 9, 11, 13, 19, 22, 25, 26, 27, 28 };
+        int[] layerNumbers = { 3, 6, RoomLayer, 9, CollidersLayer, TriggersLayer, EnemiesLayer, 22, 25, 26, PlacementBlockerLayer, RailingLayer };
         for (int i = 0; i < layers.Length; i++)
-            StandInLoop.SetLayerName(numbers[i], layers[i]);
+            StandInLoop.SetLayerName(layerNumbers[i], layers[i]);
         Round.collidersAndRoomMaskAndDefault = 1 << DefaultLayer | 1 << RoomLayer | 1 << CollidersLayer;
         Round.walkableSurfacesMask = Round.collidersAndRoomMaskAndDefault | 1 << RailingLayer;
         builder.placementMask = Round.collidersAndRoomMaskAndDefault;
