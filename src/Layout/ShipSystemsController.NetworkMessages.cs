@@ -237,7 +237,7 @@ internal sealed partial class ShipSystemsController
         // The host plays the arc itself here, and clients play it from the message.
         if (!IsServerRuntime() || attacker == null) return;
         var arcTransform = attacker.transform;
-        var arcTarget = arcTransform.position + (Vector3.up * 1.0f);
+        var arcTarget = arcTransform.position + (Vector3.up * BatteryShockBodyHeight);
         SurgeGuardArc.Play(socket, arcTransform, arcTarget);
         // Zero stands for an attacker not spawned on the network, and receivers skip the lookup
         // for it.
@@ -418,46 +418,46 @@ internal sealed partial class ShipSystemsController
         reader.ReadValueSafe(out int ability);
         switch (ability)
         {
-            case 4:
+            case AbilityBatteryFailureSequence:
                 _batteryStation?.ShowBrokenState();
                 StartBatteryFailureLocalEffects();
                 break;
-            case 3:
+            case AbilityBatteryBroken:
                 _batteryStation?.ShowBrokenState();
                 ForceHangarDoorOpenLocal();
                 break;
-            case 7:
+            case AbilityBatteryCritical:
                 PlayBatteryCriticalLocal();
                 break;
-            case 8:
+            case AbilityBatteryRestoredSpare:
                 OnBatteryRestoredLocal(false);
                 SetShipAlarmAnimation(false);
                 break;
-            case 5:
+            case AbilityBatterySabotageHit:
                 // Without a battery socket the effect plays at the elevator, or at the world
                 // origin if that is missing too.
                 if (!TryGetBatterySocketPosition(out var socketPosition))
                 {
-                    var elevator = StartOfRound.Instance;
-                    socketPosition = elevator != null && elevator.elevatorTransform != null
-                        ? elevator.elevatorTransform.position : Vector3.zero;
+                    var startOfRound = StartOfRound.Instance;
+                    socketPosition = startOfRound != null && startOfRound.elevatorTransform != null
+                        ? startOfRound.elevatorTransform.position : Vector3.zero;
                 }
                 PlayBatterySabotageFeedbackLocal(socketPosition, 1, false);
                 break;
-            case 6:
+            case AbilityBatteryRestored:
                 OnBatteryRestoredLocal(true);
                 SetShipAlarmAnimation(false);
                 break;
-            case 10:
+            case AbilityBatterySabotageHitCritical:
                 if (!TryGetBatterySocketPosition(out var tamperPosition))
                 {
-                    var elevatorLocal = StartOfRound.Instance;
-                    tamperPosition = elevatorLocal != null && elevatorLocal.elevatorTransform != null
-                        ? elevatorLocal.elevatorTransform.position : Vector3.zero;
+                    var startOfRound = StartOfRound.Instance;
+                    tamperPosition = startOfRound != null && startOfRound.elevatorTransform != null
+                        ? startOfRound.elevatorTransform.position : Vector3.zero;
                 }
                 PlayBatterySabotageFeedbackLocal(tamperPosition, 1, true);
                 break;
-            case 11:
+            case AbilityBatteryAlarmStop:
                 _batteryStation?.EndSabotageAlarm("host-stop");
                 break;
             case 9:
