@@ -57,7 +57,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
         long hideStart = System.Diagnostics.Stopwatch.GetTimestamp();
         _batteryStation?.ShowBrokenState();
         BroadcastPowerState();
-        BroadcastAbilityEvent(4);
+        BroadcastAbilityEvent(AbilityBatteryFailureSequence);
         StartBatteryFailureLocalEffects();
         // Any earlier failure coroutine is stopped first, so only one delayed completion can set
         // power offline and open the doors.
@@ -86,7 +86,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
         ForceHangarDoorOpenServer();
         ApplyEmergencyProtocol(active: true);
         BroadcastPowerState();
-        BroadcastAbilityEvent(3);
+        BroadcastAbilityEvent(AbilityBatteryBroken);
         ForceHangarDoorOpenLocal();
         // The field is cleared last so StopCoroutine is not called later on a finished routine.
         _batteryFailureServerCoroutine = null;
@@ -494,7 +494,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
             return;
         }
 
-        BroadcastAbilityEvent(7);
+        BroadcastAbilityEvent(AbilityBatteryCritical);
         // The server plays the alarm locally as well.
         PlayBatteryCriticalLocal();
     }
@@ -534,7 +534,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
         BroadcastPowerState();
         // The event id tells clients which restore item was used: 6 for apparatus, 8 for spare
         // battery.
-        BroadcastAbilityEvent(usedApparatus ? 6 : 8);
+        BroadcastAbilityEvent(usedApparatus ? AbilityBatteryRestored : AbilityBatteryRestoredSpare);
         ShipSystemsBootstrap.Log.LogInfo($"[MITEZOShipSystems] Ship power restored by {(usedApparatus ? "apparatus" : "spare battery")}.");
         // Noise comes from the battery socket when it is known, else from the restoring player.
         // With neither, no noise is reported.
@@ -616,16 +616,16 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
             return true;
         }
 
-        string text = item.itemProperties != null ? item.itemProperties.itemName : item.name;
-        if (string.IsNullOrWhiteSpace(text))
+        string itemName = item.itemProperties != null ? item.itemProperties.itemName : item.name;
+        if (string.IsNullOrWhiteSpace(itemName))
         {
             return false;
         }
 
         // Name matching is a fallback for apparatus items that are not LungProp instances. Any
         // item name containing either substring counts.
-        return text.IndexOf("apparatus", StringComparison.OrdinalIgnoreCase) >= 0
-            || text.IndexOf("lung", StringComparison.OrdinalIgnoreCase) >= 0;
+        return itemName.IndexOf("apparatus", StringComparison.OrdinalIgnoreCase) >= 0
+            || itemName.IndexOf("lung", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     private static PlayerControllerB FindPlayerByClientId(ulong clientId)
@@ -852,11 +852,11 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
 
         if (!player.isInHangarShipRoom)
         {
-            // Outside the ship room, a player counts only within 8 m of the inner room bounds,
-            // since 64 is the squared distance.
+            // Outside the ship room, a player counts only within BatteryVoiceShipDistance of the
+            // inner room bounds, compared as a squared distance.
             return ship.shipInnerRoomBounds != null
                 && ship.shipInnerRoomBounds.bounds.SqrDistance(player.transform.position)
-                    <= 64f;
+                    <= BatteryVoiceShipDistance * BatteryVoiceShipDistance;
         }
 
         // Players inside the ship room always count.
@@ -967,7 +967,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
     /// Two breaks are allowed per round, or three with the reserve cell installed.
     /// </summary>
     internal static int BatteryBreaksAllowedThisRound =>
-        2 + (TelviVia.ShipSystems.Upgrades.ReserveCell.ReserveCellHost.Installed ? 1 : 0);
+        BaseBatteryBreaksPerRound + (TelviVia.ShipSystems.Upgrades.ReserveCell.ReserveCellHost.Installed ? ReserveCellExtraBreaks : 0);
 
     internal bool BatteryBreakSpentThisRound => _batteryBreaksThisRound >= BatteryBreaksAllowedThisRound;
 
