@@ -153,7 +153,7 @@ namespace TelviVia.ShipSystems.Layout
 
             // Real time is used so the two-second spacing holds even when game time is scaled or
             // paused.
-            _nextRestoreItemFallbackCheckAt = now + 2f;
+            _nextRestoreItemFallbackCheckAt = now + RestoreItemFallbackIntervalSeconds;
 
             if (_restoreUsesSpareBattery)
             {
@@ -449,7 +449,7 @@ namespace TelviVia.ShipSystems.Layout
 
             // Both restore and technician repair require the player to be within 7 units of the
             // battery socket.
-            if (Vector3.Distance(player.transform.position, socket) > 7f)
+            if (Vector3.Distance(player.transform.position, socket) > BatteryRecoveryReachMeters)
             {
                 return BatteryRecoveryRejection.TooFarFromBattery;
             }
@@ -521,7 +521,7 @@ namespace TelviVia.ShipSystems.Layout
                 return BatteryRecoveryRejection.BatteryPositionUnavailable;
             }
 
-            if (Vector3.Distance(player.transform.position, socket) > 7f)
+            if (Vector3.Distance(player.transform.position, socket) > BatteryRecoveryReachMeters)
             {
                 return BatteryRecoveryRejection.TooFarFromBattery;
             }
@@ -953,12 +953,12 @@ namespace TelviVia.ShipSystems.Layout
             // Frames of 20 ms or less are ignored, and at most one report is logged every 30
             // seconds.
             double totalMs = StopwatchTicksToMilliseconds(stamps[^1] - stamps[0]);
-            if (totalMs <= 20d || Time.unscaledTime < _nextTickPerfReportAt)
+            if (totalMs <= TickPerfReportMilliseconds || Time.unscaledTime < _nextTickPerfReportAt)
             {
                 return;
             }
 
-            _nextTickPerfReportAt = Time.unscaledTime + 30f;
+            _nextTickPerfReportAt = Time.unscaledTime + TickPerfReportIntervalSeconds;
             int largest = 0;
             double largestMs = -1d;
             var breakdown = new StringBuilder(160);
