@@ -81,7 +81,7 @@ namespace TelviVia.ShipSystems.Layout
             // the next tick.
             if (Time.unscaledTime >= _nextWorldProbeAt)
             {
-                _nextWorldProbeAt = Time.unscaledTime + (shipWorldReady ? 0.40f : WorldProbeMissingShipIntervalSeconds);
+                _nextWorldProbeAt = Time.unscaledTime + (shipWorldReady ? WorldProbeReadyIntervalSeconds : WorldProbeMissingShipIntervalSeconds);
                 if (shipWorldReady)
                 {
                     phaseStart = Stopwatch.GetTimestamp();
@@ -134,7 +134,7 @@ namespace TelviVia.ShipSystems.Layout
             if (_slowTickPerfWindowStartedAt < 0f)
             {
                 _slowTickPerfWindowStartedAt = now;
-                _nextSlowTickPerfReportAt = now + 30f;
+                _nextSlowTickPerfReportAt = now + SlowTickPerfReportIntervalSeconds;
             }
 
             double elapsed = SlowTickElapsedMilliseconds(passStart);
@@ -154,8 +154,8 @@ namespace TelviVia.ShipSystems.Layout
             // report falls on the window's first frame.
             double window = Math.Max(0.001, now - _slowTickPerfWindowStartedAt);
             bool worthAWarning =
-                _slowTickPerfTotalMilliseconds / window > 5.0 ||
-                _slowTickPerfMaxPassMilliseconds > 4.0;
+                _slowTickPerfTotalMilliseconds / window > SlowTickPerfReportRateMillisecondsPerSecond ||
+                _slowTickPerfMaxPassMilliseconds > SlowTickPerfReportSingleCallMilliseconds;
             if (!worthAWarning)
             {
                 ResetSlowTickPerfWindow(now);
@@ -191,7 +191,7 @@ namespace TelviVia.ShipSystems.Layout
             _slowTickPerfMaxPassMilliseconds = 0;
             _slowTickPerfCalls = 0;
             _slowTickPerfWindowStartedAt = now;
-            _nextSlowTickPerfReportAt = now + 30f;
+            _nextSlowTickPerfReportAt = now + SlowTickPerfReportIntervalSeconds;
         }
 
         private static bool ExternalMonitorTakeoverActive => ShipPresentationScopes.ExternalTakeoverActive;
@@ -348,7 +348,7 @@ namespace TelviVia.ShipSystems.Layout
             }
 
             double totalMilliseconds = batteryMilliseconds + fuelMilliseconds;
-            if (totalMilliseconds <= 20.0)
+            if (totalMilliseconds <= WorldFirstBuildPerfReportMilliseconds)
             {
                 return;
             }
@@ -413,10 +413,10 @@ namespace TelviVia.ShipSystems.Layout
 
             if (!IsLandedOnMoon() && target != null)
             {
-                StartMatchLever ship = target.GetComponentInParent<StartMatchLever>();
+                StartMatchLever lever = target.GetComponentInParent<StartMatchLever>();
                 Terminal terminal = target.GetComponentInParent<Terminal>();
 
-                if (ship != null || terminal != null)
+                if (lever != null || terminal != null)
                 {
                     return false;
                 }
