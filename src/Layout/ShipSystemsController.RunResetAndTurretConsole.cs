@@ -35,7 +35,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
 	private readonly BatteryNoiseSenderThrottle _batteryNoiseSenderThrottle = new BatteryNoiseSenderThrottle();
 	private readonly List<BatteryNoiseListener> _batteryNoiseListeners = new List<BatteryNoiseListener>(64);
 	private readonly List<EnemyAI> _batteryNoiseEnemies = new List<EnemyAI>(64);
-	private readonly HashSet<(ulong SenderId, bool CanRestore, BatteryRecoveryRejection Reason)> _loggedRecoveryRejections = new HashSet<(ulong, bool, BatteryRecoveryRejection)>();
+	private readonly HashSet<(ulong SenderId, bool Technician, BatteryRecoveryRejection Reason)> _loggedRecoveryRejections = new HashSet<(ulong, bool, BatteryRecoveryRejection)>();
 	private bool _lastInShipPhase = true;
 
 	private readonly double[] _slowTickPerfStepTotals = new double[SlowTickPerfStepNames.Length];
@@ -379,12 +379,12 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
 			List<GrabbableObject> contents = bag.objectsInBag;
 			// Iterates backwards so that RemoveAt does not shift entries not yet visited. Null
 			// entries are dropped as well.
-			for (int content = contents.Count - 1; content >= 0; content--)
+			for (int contentIndex = contents.Count - 1; contentIndex >= 0; contentIndex--)
 			{
-				GrabbableObject contained = contents[content];
+				GrabbableObject contained = contents[contentIndex];
 				if (contained == null || IsShipSystemsSpareBattery(contained))
 				{
-					contents.RemoveAt(content);
+					contents.RemoveAt(contentIndex);
 				}
 			}
 		}
@@ -521,7 +521,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
 
 		// The probe is throttled to once every 0.4 seconds of unscaled time, so it keeps running
 		// while the game is paused or slowed.
-		_turretConsoleNextProbeAt = Time.unscaledTime + 0.4f;
+		_turretConsoleNextProbeAt = Time.unscaledTime + TurretConsoleProbeSeconds;
 		ProbeTurretConsole();
 	}
 
@@ -778,7 +778,7 @@ internal sealed partial class ShipSystemsController : MonoBehaviour
 		FinishTurretConsoleStaging();
 		// Any abort delays the next attempt by 5 seconds. A repeated identical reason is not
 		// logged again until a different reason or a success clears it.
-		_turretConsoleRetryAt = Time.unscaledTime + 5f;
+		_turretConsoleRetryAt = Time.unscaledTime + TurretConsoleRetrySeconds;
 		if (string.Equals(_turretConsoleLastStopReason, reason, StringComparison.Ordinal))
 		{
 			return;
