@@ -52,7 +52,7 @@ namespace TelviVia.ShipSystems.Layout
             SurgeShipPowerLocal();
             _failureStages.End("Surge", stageStarted);
 
-            // This stage seeds the flicker with a fresh poweredLightsAnimators list. If that refresh is
+            // This stage seeds the flicker with a fresh allPoweredLightsAnimators list. If that refresh is
             // impossible, skip the flicker instead of flickering a stale list.
             bool refreshedLights = true;
             if (PoweredLightsListMissing())
@@ -412,7 +412,7 @@ namespace TelviVia.ShipSystems.Layout
                 // Manual drive so each MoveNext is timed on its own. A try/catch around a `yield return`
                 // is not allowed in iterator methods, so the move is wrapped instead and the failure flag
                 // stands in for the throw.
-                IEnumerator load_ = LoadBatteryAudioClipFromDisk(file, clip =>
+                IEnumerator loader = LoadBatteryAudioClipFromDisk(file, clip =>
                 {
                     assign(clip);
                     resolved++;
@@ -425,7 +425,7 @@ namespace TelviVia.ShipSystems.Layout
                     bool more;
                     try
                     {
-                        more = load_.MoveNext();
+                        more = loader.MoveNext();
                     }
                     catch (Exception exception)
                     {
@@ -453,7 +453,7 @@ namespace TelviVia.ShipSystems.Layout
 
                     // Counts the frames used by the inner yields. The request's async operation
                     // counts as one yield, even though it can span many frames.
-                    yield return load_.Current;
+                    yield return loader.Current;
                     frames++;
                 }
             }
@@ -920,7 +920,7 @@ namespace TelviVia.ShipSystems.Layout
             }
 
             // Runs at most once every two seconds of unscaled time, and also after a throw.
-            _nextMonitorWallPrewarmAt = Time.unscaledTime + 2.0f;
+            _nextMonitorWallPrewarmAt = Time.unscaledTime + MonitorWallPrewarmIntervalSeconds;
             try
             {
                 if (!GeneralImprovementsMonitors.BetterMonitorsActive)
