@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Unity.Collections;
 using Unity.Netcode;
-using MonitorFinder = TelviVia.ShipSystems.Fuel.FuelMonitorDisplay;
 using TelviVia.Bootstrap;
 using TelviVia.ShipSystems.Fuel;
 using TelviVia.ShipSystems.Power;
@@ -46,7 +45,7 @@ namespace TelviVia.ShipSystems.Layout
             _systemsActive = false;
             _shipWorldReady = false;
             _fuelMonitorStarted = false;
-            MonitorFinder.Shutdown();
+            FuelMonitorDisplay.Shutdown();
         }
 
         /// <summary>
@@ -656,21 +655,21 @@ namespace TelviVia.ShipSystems.Layout
                 // FixedString64Bytes has a fixed byte capacity, so the key has to fit in it; the
                 // extra bool lets clients tell "no constellation" apart from an empty string.
                 FixedString64Bytes constellationKey = _currentFuelConstellationKey ?? string.Empty;
-                bool boolValue = SystemsEnabled;
-                writer.WriteValueSafe(boolValue);
-                boolValue = FuelSystemEnabled;
-                writer.WriteValueSafe(boolValue);
+                bool systemsEnabled = SystemsEnabled;
+                writer.WriteValueSafe(systemsEnabled);
+                bool fuelSystemEnabled = FuelSystemEnabled;
+                writer.WriteValueSafe(fuelSystemEnabled);
                 writer.WriteValueSafe(_fuel);
                 float fuelCapacity = FuelCapacity;
                 writer.WriteValueSafe(fuelCapacity);
                 writer.WriteValueSafe(_reservedRouteFuel);
                 writer.WriteValueSafe(_reservedFuelRoute.RouteIndex);
-                boolValue = !string.IsNullOrWhiteSpace(_currentFuelConstellationKey);
-                writer.WriteValueSafe(boolValue);
+                bool hasConstellationKey = !string.IsNullOrWhiteSpace(_currentFuelConstellationKey);
+                writer.WriteValueSafe(hasConstellationKey);
                 writer.WriteValueSafe(constellationKey);
                 // Clients price routes with the host's fuel-only travel setting.
-                boolValue = HostFuelOnlyTravelSetting;
-                writer.WriteValueSafe(boolValue);
+                bool fuelOnlyTravel = HostFuelOnlyTravelSetting;
+                writer.WriteValueSafe(fuelOnlyTravel);
 
                 if (targetClientId.HasValue)
                     SendToClient(MsgFuelState, targetClientId.Value, writer);
