@@ -741,7 +741,7 @@ namespace TelviVia.ShipSystems.Layout
             {
                 try
                 {
-                    string serialized = ES3.Load<string>("PririVia.OwnedRefits", saveName, string.Empty);
+                    string serialized = ES3.Load<string>(RefitSaveCodec.SaveKey, saveName, string.Empty);
                     changed = _owned.ReplaceWith(RefitSaveCodec.Decode(serialized));
                     ShipLayoutBootstrap.Log.LogInfo(
                         "[ShipSystems.Refit] Loaded OwnedRefits '" + serialized + "' from " + saveName +
@@ -823,7 +823,7 @@ namespace TelviVia.ShipSystems.Layout
             try
             {
                 string serialized = RefitSaveCodec.Encode(_owned);
-                ES3.Save<string>("PririVia.OwnedRefits", serialized, saveName);
+                ES3.Save<string>(RefitSaveCodec.SaveKey, serialized, saveName);
                 ShipLayoutBootstrap.Log.LogInfo(
                     "[ShipSystems.Refit] Saved OwnedRefits '" + serialized + "' to " + saveName + ".");
             }
@@ -950,9 +950,9 @@ namespace TelviVia.ShipSystems.Layout
                     failure = " (" + ex.GetType().Name + ": " + ex.Message + ")";
                 }
 
-                // A default decision means either vanilla began loading the level or a new hold
+                // A None decision means either vanilla began loading the level or a new hold
                 // has taken over the departure. Either way the lever must not be reset here.
-                if (RefitDepartureRules.AfterResume(sor.beganLoadingNewLevel, _hold.IsHolding) == default)
+                if (RefitDepartureRules.AfterResume(sor.beganLoadingNewLevel, _hold.IsHolding) == RefitHoldAction.None)
                 {
                     ShipLayoutBootstrap.Log.LogInfo(
                         _hold.IsHolding
@@ -1387,7 +1387,7 @@ namespace TelviVia.ShipSystems.Layout
                 // The count comes from the wire, so it is bounded before it sizes an allocation. A
                 // negative count or one above 128 drops the whole message and leaves the current
                 // mirror and ledger untouched.
-                if (count < 0 || count > 128)
+                if (count < 0 || count > RefitStateMessage.MaxWireLength)
                 {
                     ShipLayoutBootstrap.Log.LogWarning($"[MITEZOShipSystems] Ignored refit state with {count} values.");
                     return;
