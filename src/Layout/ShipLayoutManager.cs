@@ -241,7 +241,7 @@ namespace TelviVia.ShipSystems.Layout
 		/// <summary>
 		/// Child names under the ship that the ladder diagnostic looks for.
 		/// </summary>
-		private static readonly string[] LadderDiagnosticNames = new string[] { "LadderShort", "LadderShort (1)" };
+		private static readonly string[] LadderDiagnosticNames = new string[] { TwoStoryRoomTriggers.FrontLadderPath, TwoStoryRoomTriggers.RearLadderPath };
 
 		/// <summary>
 		/// Changes only when an apply succeeds. A failed apply keeps the previous value.
@@ -706,7 +706,7 @@ namespace TelviVia.ShipSystems.Layout
 		{
 			// A missing post leaves the baseline uncaptured, so a later Vanilla restore has
 			// nothing to restore to.
-			Transform? post = ship.Find("ShipModels2b/ShipLightsPost");
+			Transform? post = ship.Find(TwoStoryRoofPost.PostPath);
 			if (post == null)
 			{
 				ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Roof post ShipModels2b/ShipLightsPost not found for layout={layout}; not moved.");
@@ -2263,7 +2263,7 @@ namespace TelviVia.ShipSystems.Layout
 					setCount++;
 				}
 
-				Transform ladderShort = ship.Find("LadderShort");
+				Transform ladderShort = ship.Find(TwoStoryRoomTriggers.FrontLadderPath);
 				string yaw = ladderShort != null ? ladderShort.localEulerAngles.y.ToString("F1") : "n/a";
 				ShipLayoutBootstrap.Log?.LogInfo(
 					$"[ShipLayout] Room triggers ported from 2 Story Ship 2.2.14 for {layout}: " +
@@ -2284,7 +2284,7 @@ namespace TelviVia.ShipSystems.Layout
 					ApplyTriggerPose(existing, in pose);
 					return "reused";
 				}
-				Transform source = ship.Find("ReverbTriggers/OutsideShip");
+				Transform source = ship.Find(TwoStoryRoomTriggers.CloneSourcePath);
 				if (source == null || source.parent == null)
 				{
 					return "missing-source";
@@ -2292,7 +2292,7 @@ namespace TelviVia.ShipSystems.Layout
 				GameObject clone = UnityEngine.Object.Instantiate(source.gameObject, source.parent);
 				// The clone gets a fixed name. The comparison with the path in the pose table
 				// takes care of the reuse above.
-				clone.name = "MelMel.OutsideShip0";
+				clone.name = TwoStoryRoomTriggers.CloneName;
 				ApplyTriggerPose(clone.transform, in pose);
 				return "created";
 			}

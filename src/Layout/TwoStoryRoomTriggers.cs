@@ -54,7 +54,7 @@ namespace TelviVia.ShipSystems.Layout
         public const string FrontLadderPath = "LadderShort";
         /// <summary>
         /// These names have to match the hierarchy exactly, including the space and the
-        /// parentheses. The ladder tables below repeat them as literals and must stay in step.
+        /// parentheses. The ladder tables below use these constants.
         /// </summary>
         public const string RearLadderPath = "LadderShort (1)";
         // The trigger 2-Story clones, and the name of the clone.
@@ -150,7 +150,7 @@ namespace TelviVia.ShipSystems.Layout
         /// The path is "ReverbTriggers/" plus CloneName.
         /// </summary>
         private static readonly TwoStoryTriggerPose WiderAndTwoStoryClone =
-            Row("ReverbTriggers/" + CloneName, 8f, 7f, 6f, 22f, 4f, 1f);
+            Row(Reverb + CloneName, 8f, 7f, 6f, 22f, 4f, 1f);
 
         /// <summary>
         /// Only the front ladder sets a yaw, 120 here against 90 on the plain two-story layout. The
@@ -158,13 +158,13 @@ namespace TelviVia.ShipSystems.Layout
         /// </summary>
         private static readonly TwoStoryLadderPose[] WiderAndTwoStoryLadders =
         {
-            new TwoStoryLadderPose("LadderShort", 9.4f, -2.6f, 4.4f, true, 120f),
-            new TwoStoryLadderPose("LadderShort (1)", -9f, -2.6f, -16.2f, false, 0f),
+            new TwoStoryLadderPose(FrontLadderPath, 9.4f, -2.6f, 4.4f, true, 120f),
+            new TwoStoryLadderPose(RearLadderPath, -9f, -2.6f, -16.2f, false, 0f),
         };
         private static readonly TwoStoryLadderPose[] TwoStoryLadders =
         {
-            new TwoStoryLadderPose("LadderShort", 9.4f, -2.6f, 1.4f, true, 90f),
-            new TwoStoryLadderPose("LadderShort (1)", -9f, -2.6f, -11.2f, false, 0f),
+            new TwoStoryLadderPose(FrontLadderPath, 9.4f, -2.6f, 1.4f, true, 90f),
+            new TwoStoryLadderPose(RearLadderPath, -9f, -2.6f, -11.2f, false, 0f),
         };
     }
 }
