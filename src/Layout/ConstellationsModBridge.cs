@@ -118,7 +118,7 @@ namespace TelviVia.ShipSystems.Layout
                 // The prefix is found by its name string, which must stay in step with the
                 // LoadSpecialPrefix method below.
                 MethodInfo prefix = typeof(ConstellationsModBridge).GetMethod(
-                    "LoadSpecialPrefix", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                    "LoadSpecialPrefix", StaticMembers);
                 harmony.Patch(_loadSpecial, prefix: new HarmonyMethod(prefix));
                 // This is set only after Patch succeeds. Because IsAvailable requires it, reading
                 // and routing stay off unless the mod's page can be suppressed.
