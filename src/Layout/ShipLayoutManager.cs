@@ -397,28 +397,28 @@ namespace TelviVia.ShipSystems.Layout
 			{
 				for (int i = 0; i < players.Length; i++)
 				{
-					var p = players[i];
+					var player = players[i];
 					// Dead players are not moved and their controllers are not touched here.
-					if (p == null || p.isPlayerDead)
+					if (player == null || player.isPlayerDead)
 					{
 						continue;
 					}
 					try
 					{
-						var cc = p.GetComponent<CharacterController>();
-						if (cc != null)
+						var characterController = player.GetComponent<CharacterController>();
+						if (characterController != null)
 						{
 							// The CharacterController must be off before the position is written;
 							// otherwise the controller can fight the teleport.
-							cc.enabled = false;
+							characterController.enabled = false;
 						}
 						// Recorded before the move, so a player whose teleport throws still gets
 						// the controller re-enabled later.
-						LayoutDisabledControllers.Add(p);
+						LayoutDisabledControllers.Add(player);
 						// Temporary holding position above the ship during the layout swap. Players are
 						// placed on the new layout's floor after apply.
-						preHoldPositions[p] = p.transform.position;
-						p.transform.position = holdingPos + Vector3.right * (i * 2f);
+						preHoldPositions[player] = player.transform.position;
+						player.transform.position = holdingPos + Vector3.right * (i * 2f);
 					}
 					catch (Exception ex) { ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Player pre-teleport failed: {ex.Message}"); }
 				}
@@ -434,25 +434,25 @@ namespace TelviVia.ShipSystems.Layout
 				var grabbables = UnityEngine.Object.FindObjectsOfType<GrabbableObject>();
 				for (int i = 0; i < grabbables.Length; i++)
 				{
-					var g = grabbables[i];
+					var grabbable = grabbables[i];
 					// Held items follow their holder, and items already flagged isInElevator are
 					// skipped. Only loose ones are anchored.
-					if (g == null || g.isHeld || g.isInElevator)
+					if (grabbable == null || grabbable.isHeld || grabbable.isInElevator)
 					{
 						continue;
 					}
 					// With no shipBounds collider, every loose item not already in the elevator is
 					// anchored, wherever it lies.
-					if (shipBoundsCol != null && !shipBoundsCol.bounds.Contains(g.transform.position))
+					if (shipBoundsCol != null && !shipBoundsCol.bounds.Contains(grabbable.transform.position))
 					{
 						continue;
 					}
 					// The original parent is saved before reparenting, so step 3 can restore it,
 					// including a null (scene root) parent.
-					anchoredItems.Add((g, g.transform.parent));
+					anchoredItems.Add((grabbable, grabbable.transform.parent));
 					// worldPositionStays=true keeps each item where it is in the world. It then
 					// rides along with anything that moves the elevator transform during the swap.
-					g.transform.SetParent(sor.elevatorTransform, true);
+					grabbable.transform.SetParent(sor.elevatorTransform, true);
 				}
 			}
 			catch (Exception ex) { ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Item anchor failed: {ex.Message}"); }
@@ -497,14 +497,14 @@ namespace TelviVia.ShipSystems.Layout
 			{
 				for (int i = 0; i < players.Length; i++)
 				{
-					var p = players[i];
-					if (p == null || p.isPlayerDead)
+					var player = players[i];
+					if (player == null || player.isPlayerDead)
 					{
 						continue;
 					}
 					try
 					{
-						var cc = p.GetComponent<CharacterController>();
+						var characterController = player.GetComponent<CharacterController>();
 						// Raycast downward from a point inside the ship so the player lands on actual
 						// floor geometry. Falls back to the vanilla-floor Y if the raycast misses.
 						Vector3 safePos;
@@ -517,38 +517,38 @@ namespace TelviVia.ShipSystems.Layout
 						{
 							// The 0.9 half-height fallback is used when the player has no
 							// CharacterController.
-							float playerHalfHeight = cc != null ? cc.height * 0.5f : 0.9f;
+							float playerHalfHeight = characterController != null ? characterController.height * 0.5f : 0.9f;
 							// Center placed half a height plus 0.1 above the hit. For a height of
 							// 2, the center sits 1.1 above the floor point.
 							safePos = floorHit.point + Vector3.up * (playerHalfHeight + 0.1f);
-							ShipLayoutBootstrap.Log?.LogDebug($"[ShipLayout] Floor found for {p.playerUsername} at {floorHit.point} distance={floorHit.distance:F2} halfHeight={playerHalfHeight:F2}");
+							ShipLayoutBootstrap.Log?.LogDebug($"[ShipLayout] Floor found for {player.playerUsername} at {floorHit.point} distance={floorHit.distance:F2} halfHeight={playerHalfHeight:F2}");
 						}
 						else
 						{
 							// Fallback to vanilla elevator floor Y, shifted up by half height
-							float playerHalfHeight = cc != null ? cc.height * 0.5f : 0.9f;
+							float playerHalfHeight = characterController != null ? characterController.height * 0.5f : 0.9f;
 							// Ship-local Y of -1.5 plus half-height plus 0.1. With the 0.9 default
 							// this is -0.5, at ship-local Z = -5. The fallback does not offset
 							// players by index, so all of them land on the same point.
 							safePos = sor.elevatorTransform.TransformPoint(new Vector3(0f, -1.5f + playerHalfHeight + 0.1f, -5f));
-							ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Floor raycast missed for {p.playerUsername}; using fallback.");
+							ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Floor raycast missed for {player.playerUsername}; using fallback.");
 						}
-						if (cc != null)
+						if (characterController != null)
 						{
 							// Disabled again here, because the player may have been skipped in
 							// step 1 or the controller re-enabled in between.
-							cc.enabled = false;
+							characterController.enabled = false;
 						}
-						LayoutDisabledControllers.Add(p);
-						p.transform.position = safePos;
+						LayoutDisabledControllers.Add(player);
+						player.transform.position = safePos;
 						// The controller is re-enabled right after each teleport. A throw also
 						// falls through to a restore, so a failure cannot leave a player frozen.
-						RestorePlayerController(p);
+						RestorePlayerController(player);
 					}
 					catch (Exception ex)
 					{
 						ShipLayoutBootstrap.Log?.LogWarning($"[ShipLayout] Player post-teleport failed: {ex.Message}");
-						RestorePlayerController(p);
+						RestorePlayerController(player);
 					}
 				}
 				// Second sweep over all players. It also reaches players whose controllers were
@@ -611,13 +611,13 @@ namespace TelviVia.ShipSystems.Layout
 			}
 			try
 			{
-				var cc = player.GetComponent<CharacterController>();
-				if (cc != null)
+				var characterController = player.GetComponent<CharacterController>();
+				if (characterController != null)
 				{
 					// Collision detection is re-enabled explicitly, not only the component, so a
 					// controller with collisions turned off elsewhere is also reset.
-					cc.detectCollisions = true;
-					cc.enabled = true;
+					characterController.detectCollisions = true;
+					characterController.enabled = true;
 				}
 				if (player.thisController != null)
 				{
@@ -815,11 +815,11 @@ namespace TelviVia.ShipSystems.Layout
 				return "n/a";
 			// Sampled 0.25 above the node, so a point lying exactly on a floor surface still falls
 			// inside boxes that start at that floor.
-			Vector3 p = node.position + Vector3.up * 0.25f;
-			string shipBounds = sor.shipBounds != null ? sor.shipBounds.bounds.Contains(p).ToString() : "n/a";
-			string innerRoom = sor.shipInnerRoomBounds != null ? sor.shipInnerRoomBounds.bounds.Contains(p).ToString() : "n/a";
-			List<string> rings = new List<string>();
-			List<string> leavers = new List<string>();
+			Vector3 samplePoint = node.position + Vector3.up * 0.25f;
+			string shipBounds = sor.shipBounds != null ? sor.shipBounds.bounds.Contains(samplePoint).ToString() : "n/a";
+			string innerRoom = sor.shipInnerRoomBounds != null ? sor.shipInnerRoomBounds.bounds.Contains(samplePoint).ToString() : "n/a";
+			List<string> shipRoomReverbs = new List<string>();
+			List<string> exitReverbs = new List<string>();
 			for (int i = 0; i < reverbs.Length; i++)
 			{
 				AudioReverbTrigger reverb = reverbs[i];
@@ -830,10 +830,10 @@ namespace TelviVia.ShipSystems.Layout
 				var col = reverb.GetComponent<Collider>();
 				if (col == null || !col.enabled || !reverb.gameObject.activeInHierarchy)
 					continue;
-				if (col.bounds.Contains(p))
-					(reverb.isShipRoom ? rings : leavers).Add(reverb.name);
+				if (col.bounds.Contains(samplePoint))
+					(reverb.isShipRoom ? shipRoomReverbs : exitReverbs).Add(reverb.name);
 			}
-			return $"shipBounds={shipBounds} inner={innerRoom} shipRoomReverb=[{string.Join(",", rings)}] exitReverb=[{string.Join(",", leavers)}]";
+			return $"shipBounds={shipBounds} inner={innerRoom} shipRoomReverb=[{string.Join(",", shipRoomReverbs)}] exitReverb=[{string.Join(",", exitReverbs)}]";
 		}
 
 		// Hover-raycast result at the bottom node: is the hit the ladder trigger itself, or blocked first?
