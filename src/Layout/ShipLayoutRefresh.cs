@@ -52,8 +52,8 @@ internal static class ShipLayoutRefresh
     /// </summary>
     private static void RefreshStartOfRoundBounds()
     {
-        var s = StartOfRound.Instance;
-        if (s == null)
+        var startOfRound = StartOfRound.Instance;
+        if (startOfRound == null)
         {
             return;
         }
@@ -63,7 +63,7 @@ internal static class ShipLayoutRefresh
             BoxCollider ship = null;
             BoxCollider inner = null;
             BoxCollider strict = null;
-            var elevator = s.elevatorTransform;
+            var elevator = startOfRound.elevatorTransform;
             if (elevator != null)
             {
                 ship = ShipLayoutManager.FindCollider(elevator, "ShipBoundsTrigger");
@@ -75,17 +75,17 @@ internal static class ShipLayoutRefresh
             // it to null.
             if (ship != null)
             {
-                s.shipBounds = ship;
+                startOfRound.shipBounds = ship;
             }
 
             if (inner != null)
             {
-                s.shipInnerRoomBounds = inner;
+                startOfRound.shipInnerRoomBounds = inner;
             }
 
             if (strict != null)
             {
-                s.shipStrictInnerRoomBounds = strict;
+                startOfRound.shipStrictInnerRoomBounds = strict;
             }
 
             TelviVia.Bootstrap.ShipLayoutBootstrap.Log?.LogInfo(

@@ -62,10 +62,10 @@ internal sealed class ShipRefitTransition : MonoBehaviour
             return;
         }
 
-        var obj = new GameObject("MITEZOShipRefitTransition");
+        var host = new GameObject("MITEZOShipRefitTransition");
         // Kept across scene loads so the one overlay outlives scene changes.
-        DontDestroyOnLoad(obj);
-        _instance = obj.AddComponent<ShipRefitTransition>();
+        DontDestroyOnLoad(host);
+        _instance = host.AddComponent<ShipRefitTransition>();
         _instance.BuildUi();
     }
 
@@ -103,16 +103,16 @@ internal sealed class ShipRefitTransition : MonoBehaviour
     private static TextMeshProUGUI CreateText(Transform parent, string name, float size,
         FontStyles style, Vector2 anchor, Vector2 anchoredPosition)
     {
-        var obj = new GameObject(name, typeof(RectTransform));
-        obj.transform.SetParent(parent, false);
-        var rect = obj.GetComponent<RectTransform>();
+        var textObject = new GameObject(name, typeof(RectTransform));
+        textObject.transform.SetParent(parent, false);
+        var rect = textObject.GetComponent<RectTransform>();
         rect.anchorMin = anchor;
         rect.anchorMax = anchor;
         rect.pivot = new Vector2(0.5f, 0.5f);
         rect.anchoredPosition = anchoredPosition;
         rect.sizeDelta = new Vector2(900f, 80f);
 
-        var text = obj.AddComponent<TextMeshProUGUI>();
+        var text = textObject.AddComponent<TextMeshProUGUI>();
         text.alignment = TextAlignmentOptions.Center;
         text.color = new Color(0.96f, 0.98f, 1f, 1f);
         text.fontSize = size;
