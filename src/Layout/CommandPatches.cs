@@ -51,7 +51,7 @@ namespace TelviVia.ShipSystems.Layout
             StartOfRound sor = __instance != null ? __instance.playersManager : null;
             if (sor == null) return true;
 
-            RoundManager rm = RoundManager.Instance;
+            RoundManager roundManager = RoundManager.Instance;
             // The arguments mirror the conditions under which the unpatched lever would start, so
             // the controller can tell a real start from one the game would reject anyway.
             bool vanillaWouldStart = RefitDepartureRules.HostLeverWouldStart(
@@ -59,7 +59,7 @@ namespace TelviVia.ShipSystems.Layout
                 sor.inShipPhase,
                 sor.beganLoadingNewLevel,
                 SceneManager.sceneCount > 1,
-                rm == null || rm.dungeonIsGenerating,
+                roundManager == null || roundManager.dungeonIsGenerating,
                 sor.connectedPlayersAmount + 1 > 1 || __instance.singlePlayerEnabled,
                 sor.fullyLoadedPlayers != null && sor.fullyLoadedPlayers.Count >= sor.connectedPlayersAmount + 1);
 
@@ -143,10 +143,10 @@ namespace TelviVia.ShipSystems.Layout
 
             foreach (Transform child in lightsHolder)
             {
-                string n = child.name;
+                string childName = child.name;
                 // Objects named with _left or _right, and any placed above y 500, are skipped and
                 // keep whatever state they already have.
-                if (n.EndsWith("_left") || n.EndsWith("_right")) continue;
+                if (childName.EndsWith("_left") || childName.EndsWith("_right")) continue;
                 if (child.position.y > 500f) continue;
 
                 Light light = child.GetComponent<Light>();
@@ -154,9 +154,9 @@ namespace TelviVia.ShipSystems.Layout
                 // material swap.
                 if (light != null) { light.enabled = ___areLightsOn; continue; }
 
-                MeshRenderer mr = child.GetComponent<MeshRenderer>();
+                MeshRenderer meshRenderer = child.GetComponent<MeshRenderer>();
                 // Assigning materials gives each renderer its own instances of the cached array.
-                if (mr != null && defaultMats != null) mr.materials = defaultMats;
+                if (meshRenderer != null && defaultMats != null) meshRenderer.materials = defaultMats;
             }
         }
 
@@ -166,23 +166,23 @@ namespace TelviVia.ShipSystems.Layout
         /// unavailable.</summary>
         private static bool AllowShipStart(StartOfRound sor, bool vanillaWouldStart)
         {
-            ShipCommandController c = GetController();
+            ShipCommandController controller = GetController();
             // With no controller the start proceeds, so a failed controller never locks players on
             // the ground.
-            if (c == null) return true;
+            if (controller == null) return true;
 
-            LeverStartDecision decision = c.DecideShipStart(sor, vanillaWouldStart);
+            LeverStartDecision decision = controller.DecideShipStart(sor, vanillaWouldStart);
             if (decision == LeverStartDecision.HoldActive)
-                HUDManager.Instance?.DisplayTip("SHIP REFIT", c.GetShipLockReason(), true);
+                HUDManager.Instance?.DisplayTip("SHIP REFIT", controller.GetShipLockReason(), true);
             return decision == LeverStartDecision.Proceed;
         }
 
         private static void ReportReplicatedShipStartHold()
         {
-            ShipCommandController c = GetController();
-            if (c == null || !c.HasReplicatedShipStartHold()) return;
+            ShipCommandController controller = GetController();
+            if (controller == null || !controller.HasReplicatedShipStartHold()) return;
 
-            HUDManager.Instance?.DisplayTip("SHIP REFIT", c.GetShipLockReason(), true);
+            HUDManager.Instance?.DisplayTip("SHIP REFIT", controller.GetShipLockReason(), true);
         }
 
         private static ShipCommandController GetController()
