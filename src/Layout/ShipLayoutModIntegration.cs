@@ -203,7 +203,7 @@ internal static class ShipLayoutModIntegration
 
         try
         {
-            // UnpatchID removes every patch registered under that Harmony id, not one patch.
+            // UnpatchAll removes every patch registered under that Harmony id, not one patch.
             new Harmony(modHarmonyId).UnpatchAll(modHarmonyId);
             TelviVia.Bootstrap.ShipLayoutBootstrap.Log?.LogInfo(
                 $"[ShipLayoutModIntegration] Removed {label}'s auto-apply Harmony patches; TelviVia gates this layout behind its own ship upgrades instead.");
