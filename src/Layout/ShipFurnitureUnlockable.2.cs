@@ -21,8 +21,8 @@ namespace TelviVia.ShipSystems.Layout
         /// <summary>
         /// Cached boxed values reused by SetCanConfirmPosition.
         /// </summary>
-        private static readonly object BoxedTrue = (object)true;
-        private static readonly object BoxedFalse = (object)false;
+        private static readonly object BoxedTrue = true;
+        private static readonly object BoxedFalse = false;
 
         // Real placement masks are cached on first read from the build-mode manager.
         private const int VanillaPlacementMask = 0x00000901;
@@ -284,7 +284,7 @@ namespace TelviVia.ShipSystems.Layout
                 _canConfirmPositionField ??= typeof(ShipBuildModeManager).GetField("CanConfirmPosition", BindingFlags.Instance | BindingFlags.NonPublic);
                 // Preboxed booleans avoid allocating on each call, since this may run every frame
                 // in build mode.
-                _canConfirmPositionField?.SetValue(manager, value ? (object)ShipFurnitureUnlockable.BoxedTrue : ShipFurnitureUnlockable.BoxedFalse);
+                _canConfirmPositionField?.SetValue(manager, value ? ShipFurnitureUnlockable.BoxedTrue : ShipFurnitureUnlockable.BoxedFalse);
             }
             catch
             {
