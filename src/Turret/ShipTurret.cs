@@ -947,14 +947,14 @@ namespace TelviVia.ShipSystems.Turret
             TurretWallMount.ClampAim(side, layout, yaw, pitch, out float clampedYaw, out float clampedPitch);
             float pitchFloor = TurretWallMount.PitchMinDeg(side, layout, clampedYaw);
             bool yawInside = Mathf.Abs(yaw) <= yawLimit;
-            bool pitchInside = pitch >= pitchFloor && pitch <= 25f;
+            bool pitchInside = pitch >= pitchFloor && pitch <= ShipTurretAuthority.PitchMaxDeg;
             return LogDebugResult("Debug: solve aim " + TurretSides.Tag(side)
                 + " target=" + DebugPosition(target)
                 + " yaw=" + DebugNumber(yaw)
                 + " pitch=" + DebugNumber(pitch)
                 + " inside=" + (yawInside && pitchInside).ToString()
                 + " yawInside=" + yawInside.ToString() + " (limit " + DebugNumber(yawLimit) + ")"
-                + " pitchInside=" + pitchInside.ToString() + " (" + DebugNumber(pitchFloor) + ".." + DebugNumber(25f) + " on " + layout.ToString() + ")"
+                + " pitchInside=" + pitchInside.ToString() + " (" + DebugNumber(pitchFloor) + ".." + DebugNumber(ShipTurretAuthority.PitchMaxDeg) + " on " + layout.ToString() + ")"
                 + " clamped=" + DebugAim(clampedYaw, clampedPitch));
         }
 
@@ -990,7 +990,7 @@ namespace TelviVia.ShipSystems.Turret
             ShipLayoutType layout = MountedLayout;
             float yawLimit = TurretWallMount.YawLimitDeg(side);
             List<float> yaws = SweepValues(-yawLimit, yawLimit, stepDeg);
-            List<float> pitches = SweepValues(-46f, 25f, stepDeg);
+            List<float> pitches = SweepValues(ShipTurretAuthority.PitchMinDeg, ShipTurretAuthority.PitchMaxDeg, stepDeg);
             List<string> allowedContacts = new List<string>();
             List<string> belowContacts = new List<string>();
             int allowedPoses = 0;
@@ -1033,7 +1033,7 @@ namespace TelviVia.ShipSystems.Turret
                 .Append(" layout=").Append(layout)
                 .Append(" step=").Append(DebugNumber(stepDeg))
                 .Append(" envelope yaw ").Append(DebugNumber(-yawLimit)).Append("..").Append(DebugNumber(yawLimit))
-                .Append(" pitch ").Append(DebugNumber(-46f)).Append("..").Append(DebugNumber(25f));
+                .Append(" pitch ").Append(DebugNumber(ShipTurretAuthority.PitchMinDeg)).Append("..").Append(DebugNumber(ShipTurretAuthority.PitchMaxDeg));
             AppendSweepFloors(text, side, layout);
             AppendSweepContacts(text, "allowed", allowedPoses, allowedContacts);
             AppendSweepContacts(text, "below the floor", belowPoses, belowContacts);
@@ -1373,7 +1373,7 @@ namespace TelviVia.ShipSystems.Turret
                 return true;
             }
             TurretShotRequestWire request = new TurretShotRequestWire(side, gun.LocalYaw, gun.LocalPitch);
-            using (FastBufferWriter writer = new FastBufferWriter(9, Allocator.Temp))
+            using (FastBufferWriter writer = new FastBufferWriter(TurretWire.ShotRequestBytes, Allocator.Temp))
             {
                 NgoWireWriter wireWriter = new NgoWireWriter(writer);
                 TurretWire.Write(ref wireWriter, in request);
@@ -1392,7 +1392,7 @@ namespace TelviVia.ShipSystems.Turret
                 return;
             }
             TurretAimWire aim = new TurretAimWire(side, yaw, pitch);
-            using (FastBufferWriter writer = new FastBufferWriter(9, Allocator.Temp))
+            using (FastBufferWriter writer = new FastBufferWriter(TurretWire.AimBytes, Allocator.Temp))
             {
                 NgoWireWriter wireWriter = new NgoWireWriter(writer);
                 TurretWire.Write(ref wireWriter, in aim);
@@ -1410,7 +1410,7 @@ namespace TelviVia.ShipSystems.Turret
         private static bool SendOperatorRequest(TurretOperatorOp op, TurretSide side)
         {
             TurretOperatorRequestWire request = new TurretOperatorRequestWire(op, side);
-            using (FastBufferWriter writer = new FastBufferWriter(2, Allocator.Temp))
+            using (FastBufferWriter writer = new FastBufferWriter(TurretWire.OperatorRequestBytes, Allocator.Temp))
             {
                 NgoWireWriter wireWriter = new NgoWireWriter(writer);
                 TurretWire.Write(ref wireWriter, in request);
@@ -1653,7 +1653,7 @@ namespace TelviVia.ShipSystems.Turret
             {
                 int rayCount = Physics.RaycastNonAlloc(start, direction, ShotHits, length, -1, QueryTriggerInteraction.Collide);
                 ConsiderShotHits(ShotHits, rayCount, ref hasWorldHit, ref worldHit, ref enemyHit, ref enemy, false);
-                int sphereCount = Physics.SphereCastNonAlloc(start, 0.72f, direction, ShotSphereHits, length, -1, QueryTriggerInteraction.Collide);
+                int sphereCount = Physics.SphereCastNonAlloc(start, ShipTurretShotPolicy.EnemyShotRadius, direction, ShotSphereHits, length, -1, QueryTriggerInteraction.Collide);
                 ConsiderShotHits(ShotSphereHits, sphereCount, ref hasWorldHit, ref worldHit, ref enemyHit, ref enemy, true);
             }
             bool worldStruck = muzzleWorld != null || hasWorldHit;
@@ -1736,7 +1736,7 @@ namespace TelviVia.ShipSystems.Turret
             enemyCollider = null;
             point = origin;
             float bestSqr = float.PositiveInfinity;
-            int count = Physics.OverlapSphereNonAlloc(origin, 0.72f, ShotOverlaps, -1, QueryTriggerInteraction.Collide);
+            int count = Physics.OverlapSphereNonAlloc(origin, ShipTurretShotPolicy.EnemyShotRadius, ShotOverlaps, -1, QueryTriggerInteraction.Collide);
             for (int i = 0; i < count; i++)
             {
                 Collider collider = ShotOverlaps[i];
@@ -1804,7 +1804,7 @@ namespace TelviVia.ShipSystems.Turret
         private static int HostBlastEnemies(Vector3 point, Vector3 normal, float now)
         {
             int enemyCount = 0;
-            int count = Physics.OverlapSphereNonAlloc(point, 5f, BlastOverlaps, -1, QueryTriggerInteraction.Collide);
+            int count = Physics.OverlapSphereNonAlloc(point, ShipTurretBlast.RadiusMetres, BlastOverlaps, -1, QueryTriggerInteraction.Collide);
             for (int i = 0; i < count; i++)
             {
                 Collider collider = BlastOverlaps[i];
@@ -2219,7 +2219,7 @@ namespace TelviVia.ShipSystems.Turret
             ShipTurretBlast.SuppressVanillaEnemyHit = true;
             try
             {
-                Landmine.SpawnExplosion(point, true, 2f, 5f, 40, 0f, null, false);
+                Landmine.SpawnExplosion(point, true, ShipTurretBlast.PlayerKillRangeMetres, ShipTurretBlast.PlayerDamageRangeMetres, ShipTurretBlast.PlayerDamage, 0f, null, false);
             }
             catch (Exception ex)
             {
@@ -2241,7 +2241,7 @@ namespace TelviVia.ShipSystems.Turret
         private static void SendState(ulong? target, ulong replyTo)
         {
             TurretStateWire state = HostState(replyTo, Time.realtimeSinceStartup);
-            using (FastBufferWriter writer = new FastBufferWriter(41, Allocator.Temp))
+            using (FastBufferWriter writer = new FastBufferWriter(TurretWire.StateBytes, Allocator.Temp))
             {
                 NgoWireWriter wireWriter = new NgoWireWriter(writer);
                 TurretWire.Write(ref wireWriter, in state);
@@ -2257,7 +2257,7 @@ namespace TelviVia.ShipSystems.Turret
         private static void BroadcastAimState(TurretSide side)
         {
             TurretAimStateWire aim = new TurretAimStateWire(side, Authority.Yaw(side), Authority.Pitch(side));
-            using (FastBufferWriter writer = new FastBufferWriter(9, Allocator.Temp))
+            using (FastBufferWriter writer = new FastBufferWriter(TurretWire.AimStateBytes, Allocator.Temp))
             {
                 NgoWireWriter wireWriter = new NgoWireWriter(writer);
                 TurretWire.Write(ref wireWriter, in aim);
@@ -2268,7 +2268,7 @@ namespace TelviVia.ShipSystems.Turret
 
         private static void SendShotResult(ulong? target, in TurretShotResultWire shot)
         {
-            using (FastBufferWriter writer = new FastBufferWriter(76, Allocator.Temp))
+            using (FastBufferWriter writer = new FastBufferWriter(TurretWire.ShotResultBytes, Allocator.Temp))
             {
                 NgoWireWriter wireWriter = new NgoWireWriter(writer);
                 TurretWire.Write(ref wireWriter, in shot);

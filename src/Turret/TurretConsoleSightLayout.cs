@@ -215,7 +215,7 @@ namespace TelviVia.ShipSystems.Turret
         {
             // Pitch is clamped to -46..25 degrees so the pointer stays on the ladder spine, which
             // spans -73.6..40 px at 1.6 px/deg. NaN maps to the zero mark.
-            return float.IsNaN(pitch) ? 0f : System.Math.Max(-46f, System.Math.Min(25f, pitch)) * LadderPixelsPerDegree;
+            return float.IsNaN(pitch) ? 0f : System.Math.Max(ShipTurretAuthority.PitchMinDeg, System.Math.Min(ShipTurretAuthority.PitchMaxDeg, pitch)) * LadderPixelsPerDegree;
         }
 
         internal static int LadderMarkDegrees(int index)
