@@ -223,10 +223,10 @@ namespace TelviVia.ShipSystems.Turret
             gun.Mount = mount;
 
             Transform model = BuildVisual(gun, mount);
-            gun.YawPivot = model.Find("YawPivot");
-            gun.PitchPivot = model.Find("YawPivot/PitchPivot");
-            gun.GunNode = model.Find("YawPivot/PitchPivot/Gun");
-            gun.Muzzle = model.Find("YawPivot/PitchPivot/Muzzle");
+            gun.YawPivot = model.Find(ShipTurretRigContract.YawPivotPath);
+            gun.PitchPivot = model.Find(ShipTurretRigContract.PitchPivotPath);
+            gun.GunNode = model.Find(ShipTurretRigContract.GunPath);
+            gun.Muzzle = model.Find(ShipTurretRigContract.MuzzlePath);
             gun.YawRestRotation = gun.YawPivot.localRotation;
             gun.PitchRestRotation = gun.PitchPivot.localRotation;
             gun.GunRestPosition = gun.GunNode.localPosition;
@@ -237,8 +237,8 @@ namespace TelviVia.ShipSystems.Turret
             // Zero scale would divide by zero, so it is treated as 1.
             if (parentScaleZ < 1e-6f) parentScaleZ = 1f;
             gun.GunRecoilAxis = gun.GunNode.localRotation * Vector3.back / parentScaleZ;
-            CreateCamera(gun, model.Find("YawPivot/PitchPivot/Camera"));
-            BindLamp(gun, model.Find("YawPivot/PitchPivot/StatusLamp"));
+            CreateCamera(gun, model.Find(ShipTurretRigContract.CameraPath));
+            BindLamp(gun, model.Find(ShipTurretRigContract.StatusLampPath));
             BindPaint(model);
             EnsureAudioSources(gun);
             gun.VisualYaw = gun.TargetYaw;
@@ -1124,8 +1124,8 @@ namespace TelviVia.ShipSystems.Turret
         private static string SweepProxyName(BoxCollider box)
         {
             string name = box.gameObject.name;
-            if (!name.StartsWith("ColliderProxy_", StringComparison.Ordinal)) return name;
-            return name.Substring("ColliderProxy_".Length);
+            if (!name.StartsWith(ShipTurretRigContract.ColliderProxyPrefix, StringComparison.Ordinal)) return name;
+            return name.Substring(ShipTurretRigContract.ColliderProxyPrefix.Length);
         }
 
         private static string SweepLayerName(int layer)
@@ -2453,7 +2453,7 @@ namespace TelviVia.ShipSystems.Turret
             }
             // Outline targets are rescanned every 0.2 s instead of every render.
             if (now < gun.NextOutlineScanAt) return;
-            gun.NextOutlineScanAt = now + 0.2f;
+            gun.NextOutlineScanAt = now + ShipTurretOutlineRules.ScanIntervalSeconds;
             if (!EnsureOutline(gun)) return;
 
             OutlineEffect outline = gun.Outline;
@@ -2519,11 +2519,11 @@ namespace TelviVia.ShipSystems.Turret
                 ModuleLog.ShipSystems.LogWarning(LogPrefix + "Outline shaders unavailable (ZENRIRIXCore's outline bundle missing?); the turret feed shows no enemy outlines.");
                 return false;
             }
-            OutlineEffect outline = OutlineEffect.AttachManualComposite(gun.Camera, "turret-outline");
+            OutlineEffect outline = OutlineEffect.AttachManualComposite(gun.Camera, ShipTurretOutlineRules.LeaseName);
             if (outline == null) return false;
             outline.ApplyFeedStyle();
             outline.DepthTestAgainstDisplay = true;
-            outline.LineTexels = 2f;
+            outline.LineTexels = ShipTurretOutlineRules.LineTexels;
             outline.UpdateMaterialsPublicProperties();
             gun.Outline = outline;
             if (_outlineSelector == null) _outlineSelector = new OutlineRendererSelector();
@@ -2647,7 +2647,7 @@ namespace TelviVia.ShipSystems.Turret
 
         private static void SpawnBurstDust(Vector3 point, Vector3 normal)
         {
-            GameObject dust = CreateFallbackDust(point, normal, 2.2f);
+            GameObject dust = CreateFallbackDust(point, normal, ShipTurretShotVfxProfile.BurstDustScale);
             if (dust != null) UnityEngine.Object.Destroy(dust, 4f);
         }
 
@@ -2656,9 +2656,9 @@ namespace TelviVia.ShipSystems.Turret
             Vector3 forward = direction.sqrMagnitude > 0.001f ? direction.normalized : Vector3.forward;
             Quaternion rotation = Quaternion.LookRotation(forward, Vector3.up);
             GameObject flash = CreateMuzzleFlash(origin + forward * 0.22f, rotation);
-            if (flash != null) UnityEngine.Object.Destroy(flash, 0.185f);
+            if (flash != null) UnityEngine.Object.Destroy(flash, ShipTurretShotVfxProfile.FlashDestroyDelay);
             GameObject smoke = CreateMuzzleSmoke(origin + forward * 0.38f, rotation);
-            if (smoke != null) UnityEngine.Object.Destroy(smoke, 2.48f);
+            if (smoke != null) UnityEngine.Object.Destroy(smoke, ShipTurretShotVfxProfile.SmokeDestroyDelay);
         }
 
         private static GameObject CreateMuzzleFlash(Vector3 position, Quaternion rotation)
@@ -2668,10 +2668,10 @@ namespace TelviVia.ShipSystems.Turret
             ParticleSystem particles = flash.AddComponent<ParticleSystem>();
             particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = particles.main;
-            main.duration = 0.04f;
-            main.startLifetime = new ParticleSystem.MinMaxCurve(0.055f, 0.095f);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(1.8f, 4.6f);
-            main.startSize = new ParticleSystem.MinMaxCurve(0.34f, 0.82f);
+            main.duration = ShipTurretShotVfxProfile.FlashEmissionDuration;
+            main.startLifetime = new ParticleSystem.MinMaxCurve(ShipTurretShotVfxProfile.FlashLifetimeMin, ShipTurretShotVfxProfile.FlashLifetimeMax);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(ShipTurretShotVfxProfile.FlashSpeedMin, ShipTurretShotVfxProfile.FlashSpeedMax);
+            main.startSize = new ParticleSystem.MinMaxCurve(ShipTurretShotVfxProfile.FlashSizeMin, ShipTurretShotVfxProfile.FlashSizeMax);
             main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.92f, 0.48f, 0.95f), new Color(1f, 0.34f, 0.06f, 0.72f));
             main.loop = false;
             main.playOnAwake = false;
@@ -2697,12 +2697,12 @@ namespace TelviVia.ShipSystems.Turret
             Light light = lightObject.AddComponent<Light>();
             light.type = LightType.Point;
             light.color = new Color(1f, 0.72f, 0.28f, 1f);
-            light.range = 6f;
+            light.range = ShipTurretShotVfxProfile.FlashLightRange;
             light.shadows = LightShadows.None;
             HDAdditionalLightData lightData = lightObject.GetComponent<HDAdditionalLightData>();
             if (lightData == null) lightData = lightObject.AddComponent<HDAdditionalLightData>();
-            if (lightData != null) lightData.SetIntensity(1800f, UnityEngine.Rendering.HighDefinition.LightUnit.Lumen);
-            UnityEngine.Object.Destroy(lightObject, 0.08f);
+            if (lightData != null) lightData.SetIntensity(ShipTurretShotVfxProfile.FlashLightLumens, UnityEngine.Rendering.HighDefinition.LightUnit.Lumen);
+            UnityEngine.Object.Destroy(lightObject, ShipTurretShotVfxProfile.FlashLightDuration);
             particles.Play();
             return flash;
         }
@@ -2714,10 +2714,10 @@ namespace TelviVia.ShipSystems.Turret
             ParticleSystem particles = smoke.AddComponent<ParticleSystem>();
             particles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = particles.main;
-            main.duration = 0.08f;
-            main.startLifetime = new ParticleSystem.MinMaxCurve(1.8f, 2.3f);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(0.8f, 1.6f);
-            main.startSize = new ParticleSystem.MinMaxCurve(0.3f, 0.58f);
+            main.duration = ShipTurretShotVfxProfile.SmokeEmissionDuration;
+            main.startLifetime = new ParticleSystem.MinMaxCurve(ShipTurretShotVfxProfile.SmokeLifetimeMin, ShipTurretShotVfxProfile.SmokeLifetimeMax);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(ShipTurretShotVfxProfile.SmokeSpeedMin, ShipTurretShotVfxProfile.SmokeSpeedMax);
+            main.startSize = new ParticleSystem.MinMaxCurve(ShipTurretShotVfxProfile.SmokeSizeMin, ShipTurretShotVfxProfile.SmokeSizeMax);
             main.startColor = Color.white;
             main.loop = false;
             main.playOnAwake = false;
@@ -2740,11 +2740,11 @@ namespace TelviVia.ShipSystems.Turret
             ParticleSystem.VelocityOverLifetimeModule velocity = particles.velocityOverLifetime;
             velocity.enabled = true;
             velocity.space = ParticleSystemSimulationSpace.World;
-            velocity.y = 0.22f;
+            velocity.y = ShipTurretShotVfxProfile.SmokeUpwardDrift;
             ParticleSystem.LimitVelocityOverLifetimeModule limit = particles.limitVelocityOverLifetime;
             limit.enabled = true;
             limit.dampen = 0f;
-            limit.drag = 1.8f;
+            limit.drag = ShipTurretShotVfxProfile.SmokeDrag;
             limit.multiplyDragByParticleVelocity = true;
             ParticleSystemRenderer renderer = smoke.GetComponent<ParticleSystemRenderer>();
             if (renderer != null)
@@ -2779,7 +2779,7 @@ namespace TelviVia.ShipSystems.Turret
                 new[]
                 {
                     new GradientAlphaKey(ShipTurretShotVfxProfile.SmokeAlpha(0f), 0f),
-                    new GradientAlphaKey(ShipTurretShotVfxProfile.SmokeAlpha(0.06f), 0.06f),
+                    new GradientAlphaKey(ShipTurretShotVfxProfile.SmokeAlpha(ShipTurretShotVfxProfile.SmokeAlphaPeakTime), ShipTurretShotVfxProfile.SmokeAlphaPeakTime),
                     new GradientAlphaKey(ShipTurretShotVfxProfile.SmokeAlpha(1f), 1f)
                 });
             _smokeSizeCurve = AnimationCurve.Linear(0f, ShipTurretShotVfxProfile.SmokeSizeMultiplier(0f), 1f, ShipTurretShotVfxProfile.SmokeSizeMultiplier(1f));
@@ -2824,7 +2824,7 @@ namespace TelviVia.ShipSystems.Turret
                 {
                     // Alpha fades over 2.3 s, the longest start lifetime, and the property block
                     // is written only when the value changes.
-                    float alpha = ShipTurretShotVfxProfile.SmokeAlpha((now - puff.StartedAt) / 2.3f);
+                    float alpha = ShipTurretShotVfxProfile.SmokeAlpha((now - puff.StartedAt) / ShipTurretShotVfxProfile.SmokeLifetimeMax);
                     if (alpha != puff.Alpha)
                     {
                         puff.Alpha = alpha;
@@ -2836,7 +2836,7 @@ namespace TelviVia.ShipSystems.Turret
 
         private static void ApplyMuzzleSmokeAlpha(ParticleSystemRenderer renderer, float alpha)
         {
-            Color color = new Color(0.5f, 0.5f, 0.47f, 0.64f * alpha);
+            Color color = new Color(ShipTurretShotVfxProfile.SmokeRed, ShipTurretShotVfxProfile.SmokeGreen, ShipTurretShotVfxProfile.SmokeBlue, ShipTurretShotVfxProfile.SmokeOpacity * alpha);
             _smokeProperties.SetColor(SmokeUnlitColorId, color);
             _smokeProperties.SetColor(SmokeBaseColorId, color);
             _smokeProperties.SetColor(SmokeColorId, color);
@@ -2848,8 +2848,8 @@ namespace TelviVia.ShipSystems.Turret
             GameObject streakObject = new GameObject("ZENRIRIX_ShipTurretShell");
             LineRenderer line = streakObject.AddComponent<LineRenderer>();
             line.useWorldSpace = true;
-            line.positionCount = 4;
-            line.widthMultiplier = 0.08f;
+            line.positionCount = ShipTurretShotVfxProfile.ShellStreakPoints;
+            line.widthMultiplier = ShipTurretShotVfxProfile.ShellStreakWidth;
             line.numCapVertices = 2;
             line.shadowCastingMode = ShadowCastingMode.Off;
             line.receiveShadows = false;
@@ -2868,10 +2868,10 @@ namespace TelviVia.ShipSystems.Turret
         {
             LineRenderer line = shell.Streak;
             if (line == null) return;
-            const int last = 3;
+            const int last = ShipTurretShotVfxProfile.ShellStreakPoints - 1;
             for (int i = 0; i <= last; i++)
             {
-                float t = flightSeconds - 0.06f * i / last;
+                float t = flightSeconds - ShipTurretShotVfxProfile.ShellStreakSeconds * i / last;
                 line.SetPosition(i, ShipTurretShell.PositionAt(shell.Origin, shell.Direction, shell.Gravity, t));
             }
         }
@@ -2960,10 +2960,10 @@ namespace TelviVia.ShipSystems.Turret
                     }
                 }
             }
-            _muzzleSmokeMaterial = CreateSoftParticleMaterial("ZENRIRIX_ShipTurretMuzzleSmokeMaterial", new Color(0.5f, 0.5f, 0.47f, 0.64f), false);
+            _muzzleSmokeMaterial = CreateSoftParticleMaterial("ZENRIRIX_ShipTurretMuzzleSmokeMaterial", new Color(ShipTurretShotVfxProfile.SmokeRed, ShipTurretShotVfxProfile.SmokeGreen, ShipTurretShotVfxProfile.SmokeBlue, ShipTurretShotVfxProfile.SmokeOpacity), false);
             _smokeUsesRendererAlpha = _effectShader != null
-                && _effectShader.name != "Sprites/Default"
-                && _effectShader.name != "Legacy Shaders/Particles/Alpha Blended";
+                && _effectShader.name != ShipTurretShotVfxProfile.SpritesDefaultShader
+                && _effectShader.name != ShipTurretShotVfxProfile.LegacyAlphaBlendedShader;
             return _muzzleSmokeMaterial;
         }
 
@@ -2993,7 +2993,7 @@ namespace TelviVia.ShipSystems.Turret
             if (material.HasProperty("_TintColor")) material.SetColor("_TintColor", color);
             if (additive)
             {
-                Color emission = color * 6f;
+                Color emission = color * ShipTurretShotVfxProfile.FlashEmissionMultiplier;
                 if (material.HasProperty("_EmissionColor")) material.SetColor("_EmissionColor", emission);
                 if (material.HasProperty("_EmissiveColor")) material.SetColor("_EmissiveColor", emission);
             }
@@ -3018,7 +3018,7 @@ namespace TelviVia.ShipSystems.Turret
             material.EnableKeyword("_ALPHABLEND_ON");
             material.DisableKeyword("_ALPHATEST_ON");
             material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-            if (shader.name == "HDRP/Unlit")
+            if (shader.name == ShipTurretShotVfxProfile.HdrpUnlitShader)
             {
                 try
                 {
@@ -3141,7 +3141,7 @@ namespace TelviVia.ShipSystems.Turret
                     }
                     continue;
                 }
-                GameObject proxyObject = new GameObject("ColliderProxy_" + proxy.Name) { layer = layer };
+                GameObject proxyObject = new GameObject(ShipTurretRigContract.ColliderProxyPrefix + proxy.Name) { layer = layer };
                 proxyObject.transform.SetParent(parent, false);
                 BoxCollider box = proxyObject.AddComponent<BoxCollider>();
                 box.isTrigger = false;
@@ -3217,11 +3217,11 @@ namespace TelviVia.ShipSystems.Turret
                     color = StandInMetalColor;
                     break;
                 case ShipTurretRigContract.FallbackMaterial.Lamp:
-                    name = "M_ShipTurret_Lamp";
+                    name = ShipTurretRigContract.LampMaterialName;
                     color = StandInLampColor;
                     break;
                 default:
-                    name = "M_ShipTurret_Metal";
+                    name = ShipTurretRigContract.MetalMaterialName;
                     color = StandInMetalColor;
                     break;
             }
@@ -3502,8 +3502,8 @@ namespace TelviVia.ShipSystems.Turret
         private static readonly List<Renderer> OutlineRenderers = new List<Renderer>();
         private static readonly AnimationCurve SmokeFrameCurve = AnimationCurve.Linear(0f, 0f, 1f, 1f);
         private static readonly SmokePuff[] ActiveSmoke = new SmokePuff[8];
-        private static readonly ParticleSystem.Burst[] SmokeBurst = { new ParticleSystem.Burst(0f, (short)24) };
-        private static readonly ParticleSystem.Burst[] FlashBurst = { new ParticleSystem.Burst(0f, (short)24) };
+        private static readonly ParticleSystem.Burst[] SmokeBurst = { new ParticleSystem.Burst(0f, ShipTurretShotVfxProfile.SmokeCount) };
+        private static readonly ParticleSystem.Burst[] FlashBurst = { new ParticleSystem.Burst(0f, ShipTurretShotVfxProfile.FlashCount) };
         private static readonly int SmokeUnlitColorId = Shader.PropertyToID("_UnlitColor");
         private static readonly int SmokeBaseColorId = Shader.PropertyToID("_BaseColor");
         private static readonly int SmokeColorId = Shader.PropertyToID("_Color");
