@@ -1951,19 +1951,19 @@ namespace TelviVia.ShipSystems.Turret
         }
 
         private float _fillScaleY = 1f;
-        private readonly TMP_Text[] _scrTapeLabels = new TMP_Text[5];
-        private readonly int[] _scrTapeLabelDegrees = new int[5];
-        private readonly bool[] _scrTapeLabelShown = new bool[5];
-        private readonly float[] _scrTickX = new float[13];
-        private readonly bool[] _scrTickMajor = new bool[13];
-        private readonly int[] _scrTickDegrees = new int[13];
-        private readonly Vector3[] _scrTickVertices = new Vector3[13 * 4];
-        private readonly TurretConsoleSightRect[] _scrPointerRects = new TurretConsoleSightRect[2];
-        private readonly Vector3[] _scrPointerVertices = new Vector3[2 * 4];
+        private readonly TMP_Text[] _scrTapeLabels = new TMP_Text[TurretConsoleSightLayout.MaxTapeLabels];
+        private readonly int[] _scrTapeLabelDegrees = new int[TurretConsoleSightLayout.MaxTapeLabels];
+        private readonly bool[] _scrTapeLabelShown = new bool[TurretConsoleSightLayout.MaxTapeLabels];
+        private readonly float[] _scrTickX = new float[TurretConsoleSightLayout.MaxTapeTicks];
+        private readonly bool[] _scrTickMajor = new bool[TurretConsoleSightLayout.MaxTapeTicks];
+        private readonly int[] _scrTickDegrees = new int[TurretConsoleSightLayout.MaxTapeTicks];
+        private readonly Vector3[] _scrTickVertices = new Vector3[TurretConsoleSightLayout.MaxTapeTicks * 4];
+        private readonly TurretConsoleSightRect[] _scrPointerRects = new TurretConsoleSightRect[TurretConsoleSightLayout.PointerStrokeCount];
+        private readonly Vector3[] _scrPointerVertices = new Vector3[TurretConsoleSightLayout.PointerStrokeCount * 4];
 
-        private readonly char[] _scrSlotBuffer = new char[9];
-        private readonly char[] _scrLabelBuffer = new char[4];
-        private readonly char[] _scrCaptionBuffer = new char[33];
+        private readonly char[] _scrSlotBuffer = new char[TurretConsoleScreenText.SlotBufferLength];
+        private readonly char[] _scrLabelBuffer = new char[TurretConsoleScreenText.LabelBufferLength];
+        private readonly char[] _scrCaptionBuffer = new char[TurretConsoleScreenText.CaptionBufferLength];
         private int _scrSlotKey = int.MinValue;
         private int _scrYawKey = int.MinValue;
         private int _scrTagSide = -1;
@@ -2122,16 +2122,16 @@ namespace TelviVia.ShipSystems.Turret
             // one sight unit is the root's unit times 1/1024. Example: root scale 1 and screen
             // scale 2 give a local scale of 0.5/1024 on that axis.
             sight.localScale = new Vector3(
-                ScaleRatio(rootScale.x, screenScale.x) * 0.0009765625f,
-                ScaleRatio(rootScale.y, screenScale.y) * 0.0009765625f,
-                ScaleRatio(rootScale.z, screenScale.z) * 0.0009765625f);
+                ScaleRatio(rootScale.x, screenScale.x) * TurretConsoleSightLayout.PixelMetres,
+                ScaleRatio(rootScale.y, screenScale.y) * TurretConsoleSightLayout.PixelMetres,
+                ScaleRatio(rootScale.z, screenScale.z) * TurretConsoleSightLayout.PixelMetres);
 
             _scrLineMaterial = new Material(_scrMaterial.shader) { name = "TurretConsole_SightLines" };
             TurretConsoleScreenBinding.ApplySurface<ScreenMaterialOps>(
                 new ScreenMaterialOps(_scrLineMaterial, null, Vector2.one, Vector2.zero),
                 _scrShader);
 
-            TurretConsoleSightRect[] strokes = new TurretConsoleSightRect[23];
+            TurretConsoleSightRect[] strokes = new TurretConsoleSightRect[TurretConsoleSightLayout.CardStrokeCount];
             int count = TurretConsoleSightLayout.WriteCardStrokes(strokes);
             Vector3[] cardVertices = new Vector3[count * 4];
             for (int i = 0; i < count; i++)
@@ -2161,17 +2161,17 @@ namespace TelviVia.ShipSystems.Turret
             TMP_FontAsset font = ResolveSightFont();
             FaceInfo face = font != null ? font.faceInfo : default(FaceInfo);
             float charSize = TurretConsoleSightLayout.FontSizeForCap(
-                11f,
+                TurretConsoleSightLayout.TopCapPixels,
                 face.capLine,
                 face.pointSize,
                 face.scale);
             float labelSize = TurretConsoleSightLayout.FontSizeForCap(
-                8f,
+                TurretConsoleSightLayout.LabelCapPixels,
                 face.capLine,
                 face.pointSize,
                 face.scale);
             Color ink = InkColor(TurretConsoleSightInk.Green);
-            float halfW = 220f;
+            float halfW = TurretConsoleSightLayout.TextEdgeX;
             // halfW is half the 440-unit card width. Example: the tag centre is at -220 + 60 =
             // -160, so its left edge meets the card's left edge.
             _scrTag = CreateOverlayText(
@@ -2180,7 +2180,7 @@ namespace TelviVia.ShipSystems.Turret
                 font,
                 charSize,
                 TextAlignmentOptions.CaplineLeft,
-                new Vector2(-halfW + (TagWidth / 2f), 135f),
+                new Vector2(-halfW + (TagWidth / 2f), TurretConsoleSightLayout.TopRowY),
                 new Vector2(TagWidth, TextRowHeight),
                 ink);
             _scrSlot = CreateOverlayText(
@@ -2189,7 +2189,7 @@ namespace TelviVia.ShipSystems.Turret
                 font,
                 charSize,
                 TextAlignmentOptions.CaplineRight,
-                new Vector2(halfW - (SlotWidth / 2f), 135f),
+                new Vector2(halfW - (SlotWidth / 2f), TurretConsoleSightLayout.TopRowY),
                 new Vector2(SlotWidth, TextRowHeight),
                 ink);
             _scrCaption = CreateOverlayText(
@@ -2198,7 +2198,7 @@ namespace TelviVia.ShipSystems.Turret
                 font,
                 charSize,
                 TextAlignmentOptions.CaplineLeft,
-                new Vector2(-halfW + (CaptionWidth / 2f), -135f),
+                new Vector2(-halfW + (CaptionWidth / 2f), TurretConsoleSightLayout.CaptionRowY),
                 new Vector2(CaptionWidth, TextRowHeight),
                 ink);
 
@@ -2211,7 +2211,7 @@ namespace TelviVia.ShipSystems.Turret
                     font,
                     labelSize,
                     TextAlignmentOptions.Capline,
-                    new Vector2(0f, 114f),
+                    new Vector2(0f, TurretConsoleSightLayout.TapeLabelY),
                     new Vector2(LabelWidth, TextRowHeight),
                     ink);
                 // Tape labels start hidden. UpdateTape shows only as many as there are major
@@ -2224,7 +2224,7 @@ namespace TelviVia.ShipSystems.Turret
                 _scrTapeLabelShown[i] = false;
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < TurretConsoleSightLayout.LadderMarkCount; i++)
             {
                 int degrees = TurretConsoleSightLayout.LadderMarkDegrees(i);
                 TMP_Text text = CreateOverlayText(
@@ -2235,7 +2235,7 @@ namespace TelviVia.ShipSystems.Turret
                     TextAlignmentOptions.CaplineRight,
                     new Vector2(
                         156f,
-                        degrees * 1.6f),
+                        degrees * TurretConsoleSightLayout.LadderPixelsPerDegree),
                     new Vector2(LabelWidth, TextRowHeight),
                     ink);
                 int length = TurretConsoleScreenText.WriteScaleLabel(_scrLabelBuffer, degrees);
@@ -2646,7 +2646,7 @@ namespace TelviVia.ShipSystems.Turret
             int labels = 0;
             // There are always 13 slots. Unused ticks collapse to zero-area quads, so the vertex
             // count stays fixed and the triangle list built once stays valid.
-            for (int i = 0; i < 13; i++)
+            for (int i = 0; i < TurretConsoleSightLayout.MaxTapeTicks; i++)
             {
                 if (i >= count)
                 {
@@ -2683,8 +2683,8 @@ namespace TelviVia.ShipSystems.Turret
                 return;
             }
 
-            Transform transform = label.transform;
-            transform.localPosition = new Vector3(x, 114f, 0f);
+            Transform labelTransform = label.transform;
+            labelTransform.localPosition = new Vector3(x, TurretConsoleSightLayout.TapeLabelY, 0f);
             if (_scrTapeLabelDegrees[index] != degrees)
             {
                 _scrTapeLabelDegrees[index] = degrees;
@@ -2726,7 +2726,7 @@ namespace TelviVia.ShipSystems.Turret
                 _scrPointerRects,
                 pitchTenths / 10f);
             // Always two quads. Missing strokes are collapsed so the mesh size stays fixed.
-            for (int stroke = 0; stroke < 2; stroke++)
+            for (int stroke = 0; stroke < TurretConsoleSightLayout.PointerStrokeCount; stroke++)
             {
                 if (stroke < count)
                 {
@@ -3040,7 +3040,7 @@ namespace TelviVia.ShipSystems.Turret
                     wrapMode = TextureWrapMode.Clamp,
                     hideFlags = HideFlags.HideAndDontSave
                 };
-                _scrCardBackground.SetPixel(0, 0, RgbColor(0x050E09));
+                _scrCardBackground.SetPixel(0, 0, RgbColor(TurretConsoleSightLayout.BackgroundRgb));
                 // Apply with makeNoLongerReadable true uploads the pixel and drops the CPU copy.
                 // The texture is shared by all consoles and is never rebuilt while it exists.
                 _scrCardBackground.Apply(false, true);
@@ -3137,7 +3137,7 @@ namespace TelviVia.ShipSystems.Turret
             Transform root = VisualRoot != null ? VisualRoot : transform;
             // The band is lifted 0.002 along the root's forward axis in front of the screen, so it
             // does not z-fight with the glass.
-            scan.position = screen.transform.position + root.TransformVector(0f, 0f, 0.002f);
+            scan.position = screen.transform.position + root.TransformVector(0f, 0f, TurretConsoleScanlines.LiftMetres);
 
             _scrScan.AddComponent<MeshFilter>().sharedMesh = mesh;
             _scrScanRenderer = _scrScan.AddComponent<MeshRenderer>();
@@ -3681,7 +3681,7 @@ namespace TelviVia.ShipSystems.Turret
                     ScreenRenderer.transform.position.y,
                     ScreenRenderer.bounds.center.y)
                 : "none";
-            string elv = elevator != null
+            string elevatorText = elevator != null
                 ? string.Format(
                     "{0:F3} scale {1:F3}",
                     elevator.position,
@@ -3691,7 +3691,7 @@ namespace TelviVia.ShipSystems.Turret
                 "[MITEZOShipSystems.TurretConsole] Console truth ("
                 + trigger + ", " + who + ", root y " + rootY.ToString("F3")
                 + ", ship floor y " + hit + ", delta " + delta + ", "
-                + "offset " + offset + ", screen y " + screen + ", elevator " + elv + ").");
+                + "offset " + offset + ", screen y " + screen + ", elevator " + elevatorText + ").");
         }
     }
 }
