@@ -505,22 +505,22 @@ internal static class TurretConsoleFurnitureRegistry
     /// </summary>
     internal static TurretConsoleDefaultFrame ResolveDefaultFrame(Transform ship, out bool onMonitorWall)
     {
-        var monitorWall = ship != null ? ship.Find("ShipModels2b/MonitorWall") : null;
+        var monitorWall = ship != null ? ship.Find(TurretConsoleSpec.MonitorWallPath) : null;
         var wallPosition = TurretConsoleSpec.VanillaMonitorWallPosition;
         // These values stand in for the monitor wall when the ship has no ShipModels2b/MonitorWall
         // child; EnsurePrefabBuilt uses the same numbers.
-        var wallYaw = 9.192f;
-        var wallDimension = 1.1554868f;
+        var wallYaw = TurretConsoleSpec.VanillaMonitorWallYawDeg;
+        var wallScale = TurretConsoleSpec.VanillaMonitorWallScale;
         onMonitorWall = monitorWall != null && ship != null;
         if (onMonitorWall)
         {
             wallPosition = TurretConsolePlacement.ToAutoParentOffset(ElevatorFrame(ship), monitorWall.position);
             wallYaw = TurretConsolePlacement.YawOf(ship.InverseTransformDirection(monitorWall.forward));
-            wallDimension = monitorWall.lossyScale.x;
+            wallScale = monitorWall.lossyScale.x;
         }
 
         return TurretConsolePlacement.ComputeDefaultFrame(
-            ShipLayoutManager.CurrentLayout, wallPosition, wallYaw, wallDimension);
+            ShipLayoutManager.CurrentLayout, wallPosition, wallYaw, wallScale);
     }
 
     internal static TurretConsoleDefaultPose ResolveDefaultPose(Transform ship, Transform self)
@@ -541,9 +541,9 @@ internal static class TurretConsoleFurnitureRegistry
         // so it can reach up to 1.5 m behind the unsnapped pose.
         var wallHit = TryNearestHit(
             TurretConsolePlacement.FromAutoParentOffset(
-                frameLocal, unsnappedLocal + outward * 1f),
+                frameLocal, unsnappedLocal + outward * TurretConsolePlacement.WallProbeStandOff),
             ship.TransformDirection(-outward),
-            2.5f, mask, self, out var hit);
+            TurretConsolePlacement.WallProbeLength, mask, self, out var hit);
         var wallLocal = wallHit ? TurretConsolePlacement.ToAutoParentOffset(frameLocal, hit.point) : unsnappedLocal;
         // With no wall hit the normal is straight up, and SnapToWall is also told no hit, so the
         // unsnapped pose is used.
@@ -600,7 +600,7 @@ internal static class TurretConsoleFurnitureRegistry
             var owner = hitCollider.GetComponentInParent<AutoParentToShip>();
             // Hits on furniture parented to the ship or on layer 26, the layer placeable handles
             // use, are flagged for SelectShipFloor to skip.
-            var skipAsDamper = owner != null || hitCollider.gameObject.layer == 26;
+            var skipAsDamper = owner != null || hitCollider.gameObject.layer == TurretConsoleSpec.PlaceableLayer;
             FloorCandidates[i] = new TurretConsoleFloorCandidate(
                 FloorProbeHits[i].distance,
                 ShipOwnedColliders.IsShipOwned(hitCollider, ship),
@@ -716,7 +716,7 @@ internal static class TurretConsoleFurnitureRegistry
         // The prefab starts at the vanilla default pose; spawned copies are re-placed against the
         // real ship layout later.
         TurretConsolePlacement.ComputeDefaultPose(
-            TurretConsoleSpec.VanillaMonitorWallPosition, 9.192f, 1.1554868f,
+            TurretConsoleSpec.VanillaMonitorWallPosition, TurretConsoleSpec.VanillaMonitorWallYawDeg, TurretConsoleSpec.VanillaMonitorWallScale,
             TurretConsolePlacement.DefaultWallMount(ShipLayoutType.Vanilla), out var rootLocal, out var rootYaw);
         var root = new GameObject("MITEZOShipSystems_TurretConsoleFurniture");
         var parent = ShipFurnitureUnlockable.ConfigurePrefabRoot(
@@ -780,9 +780,9 @@ internal static class TurretConsoleFurnitureRegistry
     private static Transform CreateOperatorStand(Transform root)
     {
         TurretConsolePlacement.ProjectStand(
-            TurretConsoleSpec.OperatorAnchorLocal, 180f, false, 0f, out var standLocal, out var standYaw);
+            TurretConsoleSpec.OperatorAnchorLocal, TurretConsoleSpec.OperatorAnchorYawDeg, false, 0f, out var standLocal, out var standYaw);
 
-        var stand = new GameObject("OperatorStand");
+        var stand = new GameObject(TurretConsoleSpec.OperatorStandChild);
         stand.transform.SetParent(root, false);
         stand.transform.localPosition = standLocal;
         stand.transform.localRotation = Quaternion.Euler(0f, standYaw, 0f);
@@ -792,14 +792,14 @@ internal static class TurretConsoleFurnitureRegistry
     private static void ConfigurePlaceableHandle(
         GameObject root, AutoParentToShip parent, Vector3 boxCentre, Vector3 boxSize)
     {
-        var handle = new GameObject("TurretConsole_PlaceableHandle");
+        var handle = new GameObject(TurretConsoleSpec.PlaceableHandleChild);
         handle.transform.SetParent(root.transform, false);
         handle.transform.localPosition = boxCentre;
         handle.transform.localRotation = Quaternion.identity;
         handle.transform.localScale = Vector3.one;
         // Layer 26 matches the damper layer that TryProbeShipFloor skips, so the handle's own
         // colliders are not taken as floor.
-        handle.layer = 26;
+        handle.layer = TurretConsoleSpec.PlaceableLayer;
         FuelRuntimeUtility.SetTagSafe(handle, "PlaceableObject");
 
         // A trigger collider serves placement checks and a solid one with the same box blocks
@@ -933,15 +933,15 @@ internal static class TurretConsoleFurnitureRegistry
             CreateFallbackHousing(visual.transform);
         }
 
-        visual.name = "Visual";
+        visual.name = TurretConsoleSpec.VisualChild;
         visual.transform.localPosition = Vector3.zero;
         visual.transform.localRotation = Quaternion.identity;
         visual.transform.localScale = Vector3.one;
         EnsureAnchor(
-            visual.transform, "OperatorAnchor",
-            TurretConsoleSpec.OperatorAnchorLocal, Quaternion.Euler(0f, 180f, 0f));
+            visual.transform, TurretConsoleSpec.OperatorAnchorPath,
+            TurretConsoleSpec.OperatorAnchorLocal, Quaternion.Euler(0f, TurretConsoleSpec.OperatorAnchorYawDeg, 0f));
         EnsureAnchor(
-            visual.transform, "WallSnap",
+            visual.transform, TurretConsoleSpec.WallSnapPath,
             TurretConsoleSpec.WallSnapLocal, Quaternion.identity);
     }
 

@@ -103,16 +103,16 @@ namespace TelviVia.ShipSystems.Turret
         /// </summary>
         private static readonly TurretConsoleWallMount LegacyPanelMount = new TurretConsoleWallMount(new Vector3(-0.845f, -2.665f, -3.408f), -9.19f, new Vector3(0f, 0f, 0f));
         private static readonly TurretConsoleWallMount LegacyTwoStoryPanelMount = new TurretConsoleWallMount(new Vector3(-0.845f, -2.665f, -3.408f), -9.19f, new Vector3(0f, 0f, -5f));
-        private static readonly TurretConsoleWallMount PanelMount = new TurretConsoleWallMount(PanelWallLocal, 11.768f, new Vector3(0f, 0f, 0f));
-        private static readonly TurretConsoleWallMount WiderPanelMount = new TurretConsoleWallMount(WiderPanelWallLocal, -71.052f, new Vector3(0f, 0f, 0f));
-        private static readonly TurretConsoleWallMount WiderAndTwoStoryPanelMount = new TurretConsoleWallMount(PanelWallLocal, 11.768f, WiderAndTwoStoryShipShift);
+        private static readonly TurretConsoleWallMount PanelMount = new TurretConsoleWallMount(PanelWallLocal, PanelWallLocalYawDeg, new Vector3(0f, 0f, 0f));
+        private static readonly TurretConsoleWallMount WiderPanelMount = new TurretConsoleWallMount(WiderPanelWallLocal, WiderPanelWallLocalYawDeg, new Vector3(0f, 0f, 0f));
+        private static readonly TurretConsoleWallMount WiderAndTwoStoryPanelMount = new TurretConsoleWallMount(PanelWallLocal, PanelWallLocalYawDeg, WiderAndTwoStoryShipShift);
 
         internal static float WallOffset { get { return TurretConsoleSpec.InteractCentre.z; } }
         /// <summary>
-        /// 2.42 is the screen height above the floor. ProjectStand, ScreenHeight, MountOnWall and
-        /// TryEnforceScreenHeight repeat it, so they must change together.
+        /// 2.42 (TurretConsoleSpec.ScreenCentreHeight) is the screen height above the floor. ProjectStand,
+        /// ScreenHeight, MountOnWall and TryEnforceScreenHeight use the same constant.
         /// </summary>
-        internal static float HandleYOffset { get { return (2.42f + (TurretConsoleSpec.InteractCentre.y)); } }
+        internal static float HandleYOffset { get { return (TurretConsoleSpec.ScreenCentreHeight + (TurretConsoleSpec.InteractCentre.y)); } }
 
         // host only, once the world is ready: spawn when unlocked, despawn when locked
         internal static TurretConsoleSpawnAction ResolveSpawnAction(bool isHost, bool worldReady, bool unlocked, bool spawned)
@@ -128,7 +128,7 @@ namespace TelviVia.ShipSystems.Turret
         internal static void ProjectStand(Vector3 anchor, float anchorYawDeg, bool floorHit, float floorY, out Vector3 stand, out float standYawDeg)
         {
             // With an anchor at y 3 and no floor hit, the stand sits at y 0.58.
-            float y = floorHit ? floorY : (anchor.y - 2.42f);
+            float y = floorHit ? floorY : (anchor.y - TurretConsoleSpec.ScreenCentreHeight);
             stand = new Vector3(anchor.x, y, anchor.z);
             standYawDeg = anchorYawDeg;
         }
@@ -203,13 +203,13 @@ namespace TelviVia.ShipSystems.Turret
         internal static float ScreenHeight(float fallbackRootY, bool floorHit, float floorY)
         {
             // With a floor this is floor + 2.42; without one the given root y is used unchanged.
-            return floorHit ? (floorY + 2.42f) : fallbackRootY;
+            return floorHit ? (floorY + TurretConsoleSpec.ScreenCentreHeight) : fallbackRootY;
         }
 
         // the faced wall point at the screen height above the floor
         internal static Vector3 MountOnWall(Vector3 facedLocal, float floorLocalY)
         {
-            return new Vector3(facedLocal.x, floorLocalY + 2.42f, facedLocal.z);
+            return new Vector3(facedLocal.x, floorLocalY + TurretConsoleSpec.ScreenCentreHeight, facedLocal.z);
         }
 
         // ship-owned, level geometry that is neither furniture nor the console itself
@@ -323,7 +323,7 @@ namespace TelviVia.ShipSystems.Turret
             {
                 return false;
             }
-            float level = floorLocalY + 2.42f;
+            float level = floorLocalY + TurretConsoleSpec.ScreenCentreHeight;
             // A root within 1 cm of the level is left as it is. With the floor at 0, a y of 2.425
             // is kept, while 2.45 is set to 2.42.
             if (Math.Abs(level - (vanillaRootLocal.y)) <= FollowDefaultMetres)
@@ -434,9 +434,9 @@ namespace TelviVia.ShipSystems.Turret
             Vector3 legacyRoot; float legacyYaw;
             // This is the fixed wall pose the old defaults were measured against. Only X, Z and
             // yaw are compared, and height is ignored.
-            ComputeDefaultPose(TurretConsoleSpec.VanillaMonitorWallPosition, 9.192f, 1.1554868f, mount, out legacyRoot, out legacyYaw);
+            ComputeDefaultPose(TurretConsoleSpec.VanillaMonitorWallPosition, TurretConsoleSpec.VanillaMonitorWallYawDeg, TurretConsoleSpec.VanillaMonitorWallScale, mount, out legacyRoot, out legacyYaw);
             float dx = (root.x) - (legacyRoot.x), dz = (root.z) - (legacyRoot.z);
-            return dx * dx + dz * dz <= 0.05f * 0.05f && Math.Abs(WrapDegrees(yawDeg - legacyYaw)) <= 1f;
+            return dx * dx + dz * dz <= LegacyDefaultMetres * LegacyDefaultMetres && Math.Abs(WrapDegrees(yawDeg - legacyYaw)) <= LegacyDefaultDegrees;
         }
     }
 }

@@ -116,11 +116,11 @@ namespace TelviVia.ShipSystems.Turret
             Vector3 monitorPoint = TurretConsolePlacement.MountOnWall(facedWorld, floorY);
 
             // the wall is re-measured at the mount height from just in front of it
-            Vector3 backed = TurretConsolePlacement.FromAutoParentOffset(elevator, monitorPoint) + facing * 0.5f;
+            Vector3 backed = TurretConsolePlacement.FromAutoParentOffset(elevator, monitorPoint) + facing * WallConfirmBack;
             RaycastHit refined;
             // This starts 0.5 in front of the mount point and reaches 1 unit back, so the wall
             // must lie within 0.5 behind that point.
-            if (!TurretConsoleFurnitureRegistry.TryNearestHit(backed, -facing, 1f, mask, base.transform, out refined))
+            if (!TurretConsoleFurnitureRegistry.TryNearestHit(backed, -facing, WallConfirmBack + WallConfirmReach, mask, base.transform, out refined))
             {
                 return false;
             }
