@@ -65,7 +65,7 @@ internal sealed class TurretConsoleFocusMachine
                 if (!claimActive) return Leave(TurretConsoleExit.Refused, now, callRelease: true);
                 // After 5 seconds claiming without a view, give up and release so the host drops
                 // any late grant.
-                if (now - FocusStartedAt > 5f)
+                if (now - FocusStartedAt > TurretConsoleRules.ClaimTimeoutSeconds)
                     return Leave(TurretConsoleExit.ClaimTimedOut, now, callRelease: true);
                 return TurretConsoleStep.None;
 
@@ -93,12 +93,12 @@ internal sealed class TurretConsoleFocusMachine
     /// quit.
     /// </summary>
     internal bool InteractShouldQuit(float now)
-        => State != TurretConsoleFocusState.Idle && now - FocusStartedAt >= 0.3f;
+        => State != TurretConsoleFocusState.Idle && now - FocusStartedAt >= TurretConsoleRules.InteractQuitGuardSeconds;
 
     // A stray keypress must not re-open the quick menu while focused or right
     // after leaving.
     internal bool SuppressQuickMenu(float now)
-        => State != TurretConsoleFocusState.Idle || now - LastExitAt < 0.25f;
+        => State != TurretConsoleFocusState.Idle || now - LastExitAt < TurretConsoleRules.QuickMenuGuardSeconds;
 
     // The shared tail of every exit: back to idle, stamp LastExitAt, and tell
     // the shell to unfocus (and call release, when the host must hear it).

@@ -91,7 +91,7 @@ internal static class TurretConsoleFocusPolicy
 
     // Eases the camera FOV back to 60.
     internal static float StepFov(float fov, float dt)
-        => TurretConsoleRules.Ease(fov, 60f, 6f, dt);
+        => TurretConsoleRules.Ease(fov, TurretConsoleRules.TerminalFov, TurretConsoleRules.FovEaseRate, dt);
 
     /// <summary>
     /// A dead player or a head more than 3 m from the anchor snaps rather than eases back.
