@@ -214,7 +214,7 @@ namespace TelviVia.ShipSystems.Turret
                 dy = -dy;
             }
             // A negative dt is treated as zero, which stops all motion for the frame.
-            float limit = MaxSlewDegreesPerSecond * System.Math.Max(dt, (float)0);
+            float limit = MaxSlewDegreesPerSecond * System.Math.Max(dt, 0f);
 
             dx = System.Math.Max(-limit, System.Math.Min(limit, dx));
             dy = System.Math.Max(-limit, System.Math.Min(limit, dy));
@@ -253,7 +253,7 @@ namespace TelviVia.ShipSystems.Turret
             // A negative time (no shot yet) leaves the button up; it stays pressed for 0.12 s.
             return secondsSinceShot >= 0f && secondsSinceShot < FireButtonPressSeconds
                 ? FireButtonTravelMetres
-                : (float)0;
+                : 0f;
         }
 
         internal static float GripRecoil(float secondsSinceShot)
@@ -266,7 +266,7 @@ namespace TelviVia.ShipSystems.Turret
             // Recoil decays exponentially, and values below 0.01 degrees snap to zero. Example:
             // after 0.1 s it is 2·e^-1.2 ≈ 0.6 degrees.
             float amount = GripRecoilDegrees * (float)System.Math.Exp(-GripRecoilEaseRate * secondsSinceShot);
-            return amount < 0.01f ? (float)0 : amount;
+            return amount < 0.01f ? 0f : amount;
         }
 
         internal static float Ease(float current, float target, float rate, float dt)

@@ -30,7 +30,7 @@ namespace TelviVia.ShipSystems.Turret
 
         internal static byte RowAlphaByte(int row)
         {
-            return (byte)(RowAlpha(row) * 255f + (float)0.5);
+            return (byte)(RowAlpha(row) * 255f + 0.5f);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace TelviVia.ShipSystems.Turret
             {
                 return 0f;
             }
-            return textureHeight * fillScaleY / (float)PeriodRows;
+            return textureHeight * fillScaleY / PeriodRows;
         }
     }
 }
