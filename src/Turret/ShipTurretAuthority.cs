@@ -232,7 +232,7 @@ internal sealed class ShipTurretAuthority
         TurretSide side,
         in TurretShipFacts ship,
         in TurretSenderFacts who,
-        TurretSettings s,
+        TurretSettings settings,
         float now)
     {
         // Order fixes which reason is reported when several fail; operator and side come first,
@@ -258,7 +258,7 @@ internal sealed class ShipTurretAuthority
 
         // Reach here has no slack, so an operator kept in the seat by the slack still cannot fire
         // from past reach.
-        if (who.ConsoleDistance > s.ReachMetres)
+        if (who.ConsoleDistance > settings.ReachMetres)
             return ShipTurretShotReason.OutOfReach;
 
         // True while in the ship phase, which this reports as InOrbit.
@@ -292,7 +292,7 @@ internal sealed class ShipTurretAuthority
         float pitchHint,
         in TurretShipFacts ship,
         in TurretSenderFacts who,
-        TurretSettings s,
+        TurretSettings settings,
         float now,
         ITurretMuzzle muzzle)
     {
@@ -302,7 +302,7 @@ internal sealed class ShipTurretAuthority
 
         // Its result is deliberately ignored in effect: a refused aim still lets the shot be
         // evaluated with the previous pose.
-        ShipTurretShotReason reason = EvaluateShot(sender, side, in ship, in who, s, now);
+        ShipTurretShotReason reason = EvaluateShot(sender, side, in ship, in who, settings, now);
         if (reason != ShipTurretShotReason.Accepted)
             return TurretShotOutcome.Refused(reason);
 
@@ -315,7 +315,7 @@ internal sealed class ShipTurretAuthority
 
         // Cooldown starts only once a ray exists; with a 7 s cooldown at now = 100, the next shot
         // is allowed at 107.
-        _nextShotAt[i] = now + s.CooldownSeconds;
+        _nextShotAt[i] = now + settings.CooldownSeconds;
         return new TurretShotOutcome(ShipTurretShotReason.Accepted, origin, direction);
     }
 
