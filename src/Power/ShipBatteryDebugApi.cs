@@ -53,7 +53,7 @@ namespace TelviVia.ShipSystems.Power
         public static string GetStatus()
         {
             if (!DevToolEnabled())
-                return "Battery placement dev tool is off ([Advanced] Battery Placement Dev Tool).";
+                return ExternalBatteryStation.PlacementDevToolOffStatus;
             return ShipSystemsController.Instance?.GetBatteryDebugStatus() ?? "ship systems unavailable";
         }
 
@@ -81,7 +81,7 @@ namespace TelviVia.ShipSystems.Power
             {
                 _loggedDevToolOff = true;
                 ShipSystemsBootstrap.Log?.LogInfo(
-                    "[MITEZOShipSystems.BatteryPlacement] Battery placement dev tool is off ([Advanced] Battery Placement Dev Tool).");
+                    "[MITEZOShipSystems.BatteryPlacement] " + ExternalBatteryStation.PlacementDevToolOffStatus);
             }
             return false;
         }
