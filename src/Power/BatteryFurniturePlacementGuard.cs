@@ -57,7 +57,7 @@ internal sealed class BatteryFurniturePlacementGuard : MonoBehaviour
             ghost.position, ghost.eulerAngles, ship.position, ship.rotation,
             out Vector3 posePosition, out Quaternion poseRotation);
         float configuredDistance = ShipSystemsBootstrap.BatteryMaxPlacementDistance?.Value
-            ?? 30f;
+            ?? BatteryFurniturePose.DefaultMaxPlacementDistance;
         bool landingShapeValid = BatteryFurniturePose.EvaluatePlacement(
             posePosition, poseRotation, end, room, hasRoom,
             BatteryFurniturePose.ClampMaxDistance(configuredDistance)) == BatteryPoseVerdict.Valid;
@@ -114,7 +114,7 @@ internal sealed class BatteryFurniturePlacementGuard : MonoBehaviour
             hitPoint = BatteryHullMount.VisibleFace(hitPoint, normal, hullSkinOutset);
 
         BatteryHullMount.ComputePose(hitPoint, normal, shipUp,
-            station.MountRearExtent, 0.7f,
+            station.MountRearExtent, BatteryHullMount.MountScale,
             out Vector3 position, out Quaternion rotation);
         ghost.SetPositionAndRotation(position, rotation);
     }

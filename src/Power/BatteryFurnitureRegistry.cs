@@ -27,7 +27,7 @@ namespace TelviVia.ShipSystems.Power
         /// 1.18) * 0.7 gives about (0.252, 1.771, 0.826).
         /// </summary>
         private static readonly Vector3 BaySize =
-            new Vector3(0.36f, 2.53f, 1.18f) * 0.7f;
+            new Vector3(0.36f, 2.53f, 1.18f) * BatteryHullMount.MountScale;
 
         private static GameObject _prefab;
         private static UnlockableItem _unlockable;
@@ -337,8 +337,8 @@ namespace TelviVia.ShipSystems.Power
                 BatteryHullMount.SpotFromLadder(spec, spec.LadderX),
                 BatteryHullMount.FallbackOutwardNormal,
                 Vector3.up,
-                0.179f,
-                0.7f,
+                BatteryHullMount.DefaultRearExtent,
+                BatteryHullMount.MountScale,
                 out Vector3 position,
                 out Quaternion rotation);
 

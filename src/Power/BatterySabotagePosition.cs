@@ -188,7 +188,7 @@ internal sealed class BatterySabotagePosition
             _loggedBattery = _battery;
             _lastLoggedStand = chosen;
             ShipSystemsBootstrap.Log?.LogInfo($"[MITEZOShipSystems.BatterySabotage] Sabotage stand chosen: stand={chosen}, " +
-                $"insideShipRoom={BatteryExteriorPlacement.IsInsideShipRoom(_room, chosen, 0.15f)}, " +
+                $"insideShipRoom={BatteryExteriorPlacement.IsInsideShipRoom(_room, chosen, BatteryExteriorPlacement.StandRoomMargin)}, " +
                 $"outward={_outward}, candidates={_candidateCount}, " +
                 $"rejectedInsideShip={rejectedInsideShip}, front={_frontDistance:0.000}, " +
                 $"fromFront={Mathf.Sqrt(BatteryExteriorPlacement.HorizontalDistanceSquared(chosen, _frontTarget)):0.000}.");

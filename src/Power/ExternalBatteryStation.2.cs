@@ -192,7 +192,7 @@ namespace TelviVia.ShipSystems.Power
         private int _buildLastAdvancedFrame = -1;
         private readonly double[] _buildStepMilliseconds = new double[BatteryStationBuildPlan.StepCount];
         private readonly Vector3[] _dropGroundCandidates = new Vector3[9];
-        private readonly BatteryDropCandidate[] _dropRayHits = new BatteryDropCandidate[175];
+        private readonly BatteryDropCandidate[] _dropRayHits = new BatteryDropCandidate[BatteryDropSearch.CandidateCount];
         private float _mountRearExtent = MountRearExtentFallback;
         private readonly BatterySabotagePosition _standSearch = new BatterySabotagePosition();
         private int _standSearchLastFrame = -1;
@@ -1248,7 +1248,7 @@ namespace TelviVia.ShipSystems.Power
             return IsBuilt
                 && _hasSabotageNavMeshSample
                 && TryGetShipInnerRoomBounds(out Bounds innerRoom)
-                && !BatteryExteriorPlacement.IsInsideShipRoom(innerRoom, position, 0.15f);
+                && !BatteryExteriorPlacement.IsInsideShipRoom(innerRoom, position, BatteryExteriorPlacement.StandRoomMargin);
         }
 
         internal bool HasFurnitureAnchor => _furnitureAnchor != null;
@@ -1273,7 +1273,7 @@ namespace TelviVia.ShipSystems.Power
                 anchor,
                 _cachedPlacement.LocalPosition,
                 _cachedPlacement.LocalRotation,
-                _mountRearExtent * 0.7f);
+                _mountRearExtent * BatteryHullMount.MountScale);
             _furnitureAnchor = anchor;
             _furnitureObserved = false;
             _hasAcceptedMove = false;
@@ -1558,7 +1558,7 @@ namespace TelviVia.ShipSystems.Power
             }
 
             PlaceableShipObject placeable = anchor.Placeable;
-            float wallOffset = _mountRearExtent * 0.7f;
+            float wallOffset = _mountRearExtent * BatteryHullMount.MountScale;
             if (placeable != null && placeable.wallOffset != wallOffset)
             {
                 placeable.wallOffset = wallOffset;
@@ -1619,7 +1619,7 @@ namespace TelviVia.ShipSystems.Power
                 return;
             }
 
-            float distance = ShipSystemsBootstrap.BatteryMaxPlacementDistance?.Value ?? 30f;
+            float distance = ShipSystemsBootstrap.BatteryMaxPlacementDistance?.Value ?? BatteryFurniturePose.DefaultMaxPlacementDistance;
             BatteryPoseVerdict verdict = BatteryFurniturePose.EvaluatePlacement(
                 localPosition,
                 localRotation,
@@ -2075,7 +2075,7 @@ namespace TelviVia.ShipSystems.Power
             _brokenSmokePending = true;
 
             bool insideInnerRoom = TryGetShipInnerRoomBounds(out Bounds innerRoom)
-                && BatteryExteriorPlacement.IsInsideShipRoom(innerRoom, landing.End, 0.5f);
+                && BatteryExteriorPlacement.IsInsideShipRoom(innerRoom, landing.End, BatteryExteriorPlacement.DropRoomMargin);
             ShipSystemsBootstrap.Log?.LogInfo(
                 $"[MITEZOShipSystems.Battery] Broken battery drop: ground={landing.Ground}, end={landing.End}, "
                 + $"insideShipRoom={insideInnerRoom}, "
@@ -2109,7 +2109,7 @@ namespace TelviVia.ShipSystems.Power
             outward = outward.sqrMagnitude > FollowMountPositionToleranceSqr
                 ? outward.normalized
                 : Vector3.forward;
-            Vector3 lateral = hasInnerRoom
+            Vector3 dropOutward = hasInnerRoom
                 ? BatteryExteriorPlacement.OutwardDirection(innerRoom, _socketWorldPosition, outward)
                 : outward;
 
@@ -2124,16 +2124,16 @@ namespace TelviVia.ShipSystems.Power
                     obstacleMask = round.collidersAndRoomMaskAndDefault
                         | (1 << ResolveLayer("Railing", RailingLayerFallback));
                     walkableMask = round.walkableSurfacesMask;
-                    for (int lateralIndex = 0; lateralIndex < 5; lateralIndex++)
+                    for (int lateralIndex = 0; lateralIndex < BatteryDropSearch.LateralCount; lateralIndex++)
                     {
-                        for (int heightIndex = 0; heightIndex < 35; heightIndex++)
+                        for (int distanceIndex = 0; distanceIndex < BatteryDropSearch.DistanceCount; distanceIndex++)
                         {
-                            // Casts 5 lateral steps by 35 heights, 175 rays, filling the fixed
+                            // Casts 5 lateral steps by 35 distances, 175 rays, filling the fixed
                             // candidate array by index.
-                            Vector3 rayOrigin = BatteryDropSearch.RayOrigin(_socketWorldPosition, lateral, lateralIndex, heightIndex);
-                            if (Physics.Raycast(rayOrigin, Vector3.down, out RaycastHit hit, 8f, walkableMask, QueryTriggerInteraction.Ignore))
+                            Vector3 rayOrigin = BatteryDropSearch.RayOrigin(_socketWorldPosition, dropOutward, lateralIndex, distanceIndex);
+                            if (Physics.Raycast(rayOrigin, Vector3.down, out RaycastHit hit, BatteryDropSearch.RayLength, walkableMask, QueryTriggerInteraction.Ignore))
                             {
-                                _dropRayHits[BatteryDropSearch.CandidateIndex(lateralIndex, heightIndex)] = new BatteryDropCandidate
+                                _dropRayHits[BatteryDropSearch.CandidateIndex(lateralIndex, distanceIndex)] = new BatteryDropCandidate
                                 {
                                     Hit = true,
                                     Point = hit.point,
@@ -2166,7 +2166,7 @@ namespace TelviVia.ShipSystems.Power
                 hasInnerRoom,
                 innerRoom,
                 sinkCenter,
-                lateral,
+                dropOutward,
                 _dropGroundCandidates);
         }
 
@@ -3887,7 +3887,7 @@ namespace TelviVia.ShipSystems.Power
             Vector3 direction = ship.TransformDirection(BatteryHullMount.ProbeDirection);
             Ray ray = new Ray(origin, direction);
 
-            if (!hull.Raycast(ray, out RaycastHit hit, 12f))
+            if (!hull.Raycast(ray, out RaycastHit hit, BatteryHullMount.HullProbeDistance))
             {
                 return "hull " + spec.HullColliderPath + " probe missed";
             }
@@ -4263,7 +4263,7 @@ namespace TelviVia.ShipSystems.Power
                 // Without room bounds nobody counts.
                 if (sabotaging
                     && hasInnerRoom
-                    && !BatteryExteriorPlacement.IsInsideShipRoom(innerRoom, enemy.transform.position, 0.15f)
+                    && !BatteryExteriorPlacement.IsInsideShipRoom(innerRoom, enemy.transform.position, BatteryExteriorPlacement.StandRoomMargin)
                     && IsEnemyAbleToHitBattery(enemy))
                 {
                     saboteurs.Add(enemy);
@@ -4937,7 +4937,7 @@ namespace TelviVia.ShipSystems.Power
         private void BuildBatteryVisuals()
         {
             long createStart = Stopwatch.GetTimestamp();
-            _batteryBody = BatteryAssetLoader.CreateBatteryVisual(_root.transform, "BatteryCoreVisual", 2.53f);
+            _batteryBody = BatteryAssetLoader.CreateBatteryVisual(_root.transform, "BatteryCoreVisual", BatteryAssetLoader.AuthoredMaxDimension);
             _replaceableCell = BatteryAssetLoader.ReplaceableCellOf(_batteryBody);
             _buildCreateVisualMilliseconds = ElapsedMilliseconds(createStart);
             DisableCollision(_batteryBody);
