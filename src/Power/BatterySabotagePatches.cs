@@ -105,8 +105,8 @@ internal static class BatterySabotagePatches
             // to a non-stand destination, stops 1.15 short so two Masked do not fight for one
             // spot.
             var stopRadius = isStand && !IsAnotherMaskedNearer(masked, destination, distance)
-                ? 0.1f
-                : 1.15f;
+                ? BatteryExteriorPlacement.StandArrivalRadius
+                : BatteryExteriorPlacement.SharedStandArrivalRadius;
 
             if (distance <= stopRadius)
             {

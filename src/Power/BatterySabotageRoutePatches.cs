@@ -88,7 +88,7 @@ internal static class BatterySabotageRoutePatches
         BeginRoute(dog, route, DogKind);
         // A roaming dog (state 0) is moved to alerted, and its suspicion is raised to at least 3,
         // so vanilla's interval does not send it back to roaming.
-        if (dog.currentBehaviourStateIndex == 0)
+        if (dog.currentBehaviourStateIndex == DogRoamingState)
             dog.SwitchToBehaviourState(DogAlertedState);
         if (dog.roamPlanet != null && dog.roamPlanet.inProgress)
             dog.StopSearch(dog.roamPlanet);
@@ -157,7 +157,7 @@ internal static class BatterySabotageRoutePatches
     private static RouteState GetRouteForTarget(EnemyAI enemy, string kind)
     {
         // Reasons are checked in order; the first failing one is logged on hand-back.
-        var reason = !((NetworkBehaviour)enemy).IsOwner
+        var reason = !enemy.IsOwner
             ? "not owner"
             : enemy.isEnemyDead
                 ? "dead"
@@ -250,8 +250,8 @@ internal static class BatterySabotageRoutePatches
     private static float GetStopRadius(EnemyAI enemy, Vector3 stand, float distance, bool isStand)
     {
         if (!isStand || IsAnotherEnemyNearer(enemy, stand, distance))
-            return 1.15f;
-        return 0.1f;
+            return BatteryExteriorPlacement.SharedStandArrivalRadius;
+        return BatteryExteriorPlacement.StandArrivalRadius;
     }
 
     private static bool HoldAtStand(EnemyAI enemy, RouteState route, string kind, float distance,
