@@ -4,43 +4,43 @@ namespace TelviVia.ShipSystems.Power
 {
     internal static class BatteryNoiseTrigger
     {
-        internal static bool CanHear(in BatteryNoiseListener l, in BatteryNoiseEvent n, float hearingRange)
+        internal static bool CanHear(in BatteryNoiseListener listener, in BatteryNoiseEvent noise, float hearingRange)
         {
             // Muffled noise under 0.9 loudness inside a closed ship never reaches outdoor
             // listeners.
-            if (n.InsideClosedShip && n.Loudness < 0.9f && l.Outdoor)
+            if (noise.InsideClosedShip && noise.Loudness < 0.9f && listener.Outdoor)
                 return false;
             // Dogs use the noise's own range; other kinds use the fixed hearing range, halved
             // inside a closed ship.
-            float range = l.Kind == BatterySaboteurKind.Dog ? n.Range : hearingRange;
-            if (n.InsideClosedShip)
+            float range = listener.Kind == BatterySaboteurKind.Dog ? noise.Range : hearingRange;
+            if (noise.InsideClosedShip)
                 range *= 0.5f;
-            if (!(l.Distance <= range))
+            if (!(listener.Distance <= range))
                 return false;
-            if (l.Kind == BatterySaboteurKind.Dog)
-                return (l.Occluded ? n.Loudness * 0.5f : n.Loudness) >= 0.25f;
+            if (listener.Kind == BatterySaboteurKind.Dog)
+                return (listener.Occluded ? noise.Loudness * 0.5f : noise.Loudness) >= 0.25f;
             return true;
         }
 
-        internal static int SelectTarget(List<BatteryNoiseListener> listeners, in BatteryNoiseEvent n, float hearingRange)
+        internal static int SelectTarget(List<BatteryNoiseListener> listeners, in BatteryNoiseEvent noise, float hearingRange)
         {
             int chosen = -1;
             float best = float.PositiveInfinity;
             for (int i = 0; i < listeners.Count; i++)
             {
-                var l = listeners[i];
-                bool actionable = l.Kind == BatterySaboteurKind.Masked || l.Kind == BatterySaboteurKind.Bundy ||
-                                  l.Kind == BatterySaboteurKind.Dog || l.Kind == BatterySaboteurKind.Hawk;
-                if (!actionable || !l.Alive || !l.Outdoor || l.AlreadyTargeted)
+                var listener = listeners[i];
+                bool actionable = listener.Kind == BatterySaboteurKind.Masked || listener.Kind == BatterySaboteurKind.Bundy ||
+                                  listener.Kind == BatterySaboteurKind.Dog || listener.Kind == BatterySaboteurKind.Hawk;
+                if (!actionable || !listener.Alive || !listener.Outdoor || listener.AlreadyTargeted)
                     continue;
                 // Skipping listeners no nearer than the best so far keeps the nearest one; on
                 // equal distance the earlier index wins.
-                if (l.HasReachablePlayerTarget || l.Distance >= best)
+                if (listener.HasReachablePlayerTarget || listener.Distance >= best)
                     continue;
-                if (!CanHear(in l, in n, hearingRange))
+                if (!CanHear(in listener, in noise, hearingRange))
                     continue;
                 chosen = i;
-                best = l.Distance;
+                best = listener.Distance;
             }
             // Returns -1 when no listener qualifies, including for an empty list.
             return chosen;
@@ -54,9 +54,9 @@ namespace TelviVia.ShipSystems.Power
                 case BatterySaboteurKind.Dog:
                     // Dogs count as engaged from state 2 upward, hawks only at state 2, and masked
                     // only when in state 1 and also holding a reachable target.
-                    return behaviourState >= 2 || hasReachableTargetPlayer;
+                    return behaviourState >= BatterySabotageDirector.DogChaseState || hasReachableTargetPlayer;
                 case BatterySaboteurKind.Hawk:
-                    return behaviourState == 2 || hasReachableTargetPlayer;
+                    return behaviourState == BatterySabotageDirector.HawkThreatState || hasReachableTargetPlayer;
                 case BatterySaboteurKind.Masked:
                     return behaviourState == 1 && hasReachableTargetPlayer;
                 default:
