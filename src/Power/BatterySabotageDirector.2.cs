@@ -374,8 +374,8 @@ internal static class BatterySabotageDirector
             return false;
         }
 
-        var sor = ShipSystemsController.Instance;
-        if (sor == null || sor.IsBatterySabotageSearchPending)
+        var controller = ShipSystemsController.Instance;
+        if (controller == null || controller.IsBatterySabotageSearchPending)
         {
             return false;
         }
@@ -385,7 +385,7 @@ internal static class BatterySabotageDirector
             return true;
         }
 
-        isSabotageStand = sor.TryGetBatterySabotagePosition(out destination);
+        isSabotageStand = controller.TryGetBatterySabotagePosition(out destination);
         return isSabotageStand;
     }
 
@@ -957,8 +957,8 @@ internal static class BatterySabotageDirector
 
         var standDistance = "n/a";
         var focusDistance = "n/a";
-        var sor = ShipSystemsController.Instance;
-        if (sor != null && sor.TryGetBatterySabotagePosition(out var stand))
+        var controller = ShipSystemsController.Instance;
+        if (controller != null && controller.TryGetBatterySabotagePosition(out var stand))
         {
             standDistance = Vector3.Distance(masked.destination, stand).ToString("0.##");
             focusDistance = Vector3.Distance(masked.focusOnPosition, stand).ToString("0.##");
@@ -1422,10 +1422,10 @@ internal static class BatterySabotageDirector
 
     private static bool IsBatteryAvailable()
     {
-        var sor = ShipSystemsController.Instance;
-        return sor != null && sor.IsBatterySabotageAvailable() &&
-               !sor.BatteryBreakSpentThisRound &&
-               sor.TryGetBatterySabotagePosition(out _);
+        var controller = ShipSystemsController.Instance;
+        return controller != null && controller.IsBatterySabotageAvailable() &&
+               !controller.BatteryBreakSpentThisRound &&
+               controller.TryGetBatterySabotagePosition(out _);
     }
 
     private static bool CanHoldBatteryTargets(ShipSystemsController? controller)
