@@ -142,19 +142,19 @@ internal static class BatteryExteriorPlacement
         float bestEnemy = float.PositiveInfinity;
         for (int i = 0; i < count; i++)
         {
-            float d = HorizontalDistanceSquared(nodes[i], ship);
-            float e = (nodes[i] - enemy).sqrMagnitude;
-            if (d >= HandBackShipDistance * HandBackShipDistance)
+            float shipDistanceSq = HorizontalDistanceSquared(nodes[i], ship);
+            float enemyDistanceSq = (nodes[i] - enemy).sqrMagnitude;
+            if (shipDistanceSq >= HandBackShipDistance * HandBackShipDistance)
             {
                 // Among far nodes only a strictly closer enemy replaces the current best, so the
                 // first node wins ties.
-                if (bestClear && e >= bestEnemy) continue;
+                if (bestClear && enemyDistanceSq >= bestEnemy) continue;
                 bestClear = true;
             }
-            else if (bestClear || d < bestShip || (d == bestShip && e >= bestEnemy)) continue;
+            else if (bestClear || shipDistanceSq < bestShip || (shipDistanceSq == bestShip && enemyDistanceSq >= bestEnemy)) continue;
             bestIndex = i;
-            bestEnemy = e;
-            bestShip = d;
+            bestEnemy = enemyDistanceSq;
+            bestShip = shipDistanceSq;
         }
         return bestIndex;
     }
