@@ -275,10 +275,10 @@ namespace TelviVia.ShipSystems.Power
                 _lights[i].enabled = _working;
                 // Light 0 follows the charge bars and light 1 follows the lamp, matching the order
                 // in which EnsureInitialized creates them.
-                float cd = i == 0
+                float lumens = i == 0
                     ? 0.35f + 0.15f * charge
                     : 0.45f * breath;
-                _lightData[i].SetIntensity(_working ? cd : 0f, LightUnit.Lumen);
+                _lightData[i].SetIntensity(_working ? lumens : 0f, LightUnit.Lumen);
             }
         }
 
