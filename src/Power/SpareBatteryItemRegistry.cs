@@ -397,13 +397,13 @@ namespace TelviVia.ShipSystems.Power
         /// <summary>
         /// Setting a tag that is not defined throws, so the failure is only logged.
         /// </summary>
-        private static void SetTagSafe(GameObject obj, string tag)
+        private static void SetTagSafe(GameObject target, string tag)
         {
-            if (obj == null)
+            if (target == null)
                 return;
             try
             {
-                obj.tag = tag;
+                target.tag = tag;
             }
             catch
             {
