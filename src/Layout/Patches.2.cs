@@ -409,19 +409,18 @@ namespace TelviVia.ShipSystems.Layout
 
             if (node.displayPlanetInfo >= 0)
             {
+                ShipFuelQuote quote = controller.GetServerRouteQuote(node.displayPlanetInfo);
                 // Confirm prompts get the routing fuel block rather than the planet info layout.
                 if (IsRouteConfirmText(__result))
                 {
-                    ShipFuelQuote confirmQuote = controller.GetServerRouteQuote(node.displayPlanetInfo);
-                    if (confirmQuote.FuelSystemAvailable)
+                    if (quote.FuelSystemAvailable)
                     {
-                        __result = AppendRoutingFuelText(__result, confirmQuote);
+                        __result = AppendRoutingFuelText(__result, quote);
                     }
 
                     return;
                 }
 
-                ShipFuelQuote quote = controller.GetServerRouteQuote(node.displayPlanetInfo);
                 if (quote.FuelSystemAvailable && ShowFuelOnMoonScreens)
                 {
                     __result = BuildPlanetInfoFuelText(__result, quote);

@@ -389,19 +389,18 @@ namespace TelviVia.ShipSystems.Layout
 
             if (node.displayPlanetInfo >= 0)
             {
+                var planetInfoQuote = controller.GetServerRouteQuote(node.displayPlanetInfo);
                 // Text showing both CONFIRM and DENY gets the routing fuel block rather than the
                 // planet-info layout.
                 if (IsRouteConfirmText(__result))
                 {
-                    var confirmQuote = controller.GetServerRouteQuote(node.displayPlanetInfo);
-                    if (confirmQuote.FuelSystemAvailable)
+                    if (planetInfoQuote.FuelSystemAvailable)
                     {
-                        __result = AppendRoutingFuelText(__result, confirmQuote);
+                        __result = AppendRoutingFuelText(__result, planetInfoQuote);
                     }
                     return;
                 }
 
-                var planetInfoQuote = controller.GetServerRouteQuote(node.displayPlanetInfo);
                 if (planetInfoQuote.FuelSystemAvailable && ShowFuelOnMoonScreens)
                 {
                     __result = BuildPlanetInfoFuelText(__result, planetInfoQuote);
