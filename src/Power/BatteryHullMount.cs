@@ -60,55 +60,55 @@ internal static class BatteryHullMount
 		"Vanilla",
 		"ShipInside",
 		"ShipHull",
-		cellLocalZ: 0.0584f,
+		skinOutset: 0.0584f,
 		ladderX: -9.7073f,
 		standFloorY: -6.59394f,
-		displayY: -0.0694f);
+		fallbackFaceZ: -0.0694f);
 
 	private static readonly BatteryMountSpec VanillaOnRightHullSpec = new(
 		"Vanilla",
 		"ShipInsideRight/ship",
 		"ShipHull",
-		cellLocalZ: 0.0584f,
+		skinOutset: 0.0584f,
 		ladderX: -9.7073f,
 		standFloorY: -6.59394f,
-		displayY: -0.0694f);
+		fallbackFaceZ: -0.0694f);
 
 	private static readonly BatteryMountSpec WiderSpec = new(
 		"Wider",
 		"ShipInsideBoth/ship",
-		hullRoot: null,
-		cellLocalZ: 0f,
+		skinRendererName: null,
+		skinOutset: 0f,
 		ladderX: -14.6490f,
 		standFloorY: -6.52394f,
-		displayY: -0.0679f);
+		fallbackFaceZ: -0.0679f);
 
 	private static readonly BatteryMountSpec WiderLeftSpec = new(
 		"Wider",
 		"ShipInsideLeft/ship",
-		hullRoot: null,
-		cellLocalZ: 0f,
+		skinRendererName: null,
+		skinOutset: 0f,
 		ladderX: -14.6490f,
 		standFloorY: -6.52394f,
-		displayY: -0.0679f);
+		fallbackFaceZ: -0.0679f);
 
 	private static readonly BatteryMountSpec TwoStorySpec = new(
 		"TwoStory",
 		"MelanieShip_MITEZO/WallOut",
 		"ShipHull",
-		cellLocalZ: 0.0584f,
+		skinOutset: 0.0584f,
 		ladderX: -9.7073f,
 		standFloorY: -8.59394f,
-		displayY: -0.2124f);
+		fallbackFaceZ: -0.2124f);
 
 	private static readonly BatteryMountSpec WiderAndTwoStorySpec = new(
 		"WiderAndTwoStory",
 		"MelanieShip_MITEZO/WallOut",
-		hullRoot: null,
-		cellLocalZ: 0f,
+		skinRendererName: null,
+		skinOutset: 0f,
 		ladderX: -14.6490f,
 		standFloorY: -8.59394f,
-		displayY: -0.2124f);
+		fallbackFaceZ: -0.2124f);
 
 	internal static BatteryMountSpec GetSpec(
 		string layout,
